@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using XmlToValnetix.Arayuz;
+using XmlToValnetix.Cizim;
+namespace XmlToValnetix
+{
+    public partial class CizimEkrani : Form
+    {
+        /// <summary>Nokta kataloğu düğümü — No/X/Y/Z/Kod/Pafta/Tabaka sütunları ve seçili satırlar için komut menüsü.</summary>
+        private AracAlaniDugumu NoktaListesi(AracAlaniDugumu dugum, System.Func<IEnumerable<NoktaNesnesi>> kaynak)
+        {
+            NesneListesi<NoktaNesnesi>(dugum, kaynak, new AracAlaniSutunu[] { Sutun<NoktaNesnesi>("No", 70, n => n.NoktaAdi, false), Sutun<NoktaNesnesi>("X", 95, n => Sayi(n.X, "0.000"), true), Sutun<NoktaNesnesi>("Y", 95, n => Sayi(n.Y, "0.000"), true), Sutun<NoktaNesnesi>("Z", 70, n => Sayi(n.Z, "0.000"), true), Sutun<NoktaNesnesi>("Kod", 60, n => n.Kod, false), Sutun<NoktaNesnesi>("Pafta", 60, n => n.Pafta, false), Sutun<NoktaNesnesi>("Tabaka", 80, n => n.TabakaAdi, false) });
+            dugum.SatirMenusu = satirlar =>
+            {
+                var secili = satirlar.OfType<NoktaNesnesi>().ToList();
+                return (new[]
+                {
+                    new AracAlaniKomutu("Nokta Editöründe Aç...", () => NoktaEditorunuAc(secili), true),
+                    AracAlaniKomutu.Ayrac
+                }).Concat(NesneKomutlari(secili.Cast<CizimNesnesi>().ToList()));
+            };
+            return dugum;
+        }
+
+        /// <summary>Yüzey ağacı düğümü — kaynağına göre güncelleme/yeniden oluşturma komutları; tanım altında noktalar
+        /// ve üçgenler.</summary>
+        private AracAlaniDugumu YuzeyDugumu(YuzeyNesnesi yuzey, int sira)
+        {
+            List<CizimNesnesi> tek = new List<CizimNesnesi> { yuzey };
+            string baslik = !string.IsNullOrWhiteSpace(yuzey.Ad) ? yuzey.Ad : "Yüzey " + (sira + 1);
+            string uyari = KoridorYuzeyiDurumu(yuzey) ?? HacimYuzeyiDurumu(yuzey)
+                ?? YuzeyTanimHesap.GuncelDegil(yuzey, cizimPaneli1.Nesneler);
+            KoridorKaynagi kaynak = yuzey.KoridorKaynagi;
+            YuzeyHacmi hacim = yuzey.HacimKaynagi;
+            AracAlaniKomutu[] guncelle = kaynak != null
+                ? new[]
+                  {
+                      new AracAlaniKomutu("Güncelle", () => KoridorYuzeyiniGuncelle(kaynak),
+                          kaynak.Koridor != null && cizimPaneli1.Nesneler.Contains(kaynak.Koridor)) { Kalin = uyari != null },
+                      AracAlaniKomutu.Ayrac
+                  }
+                : (hacim != null
+                    ? new[]
+                    {
+                        new AracAlaniKomutu("Güncelle", () => HacimYuzeyiniGuncelle(hacim),
+                            hacim.Hesap != null && cizimPaneli1.HacimHesaplari.Contains(hacim.Hesap)) { Kalin = uyari != null },
+                        new AracAlaniKomutu("Hacim Paneli...", HacimPaneliniAc, true),
+                        AracAlaniKomutu.Ayrac
+                    }
+                    : (yuzey.Tanim != null
+                        ? new[] { new AracAlaniKomutu("Yeniden Oluştur", () => YuzeyAgininiUret(yuzey), true) { Kalin = uyari != null }, AracAlaniKomutu.Ayrac }
+                        : new AracAlaniKomutu[0]));
+
+            AracAlaniDugumu dugum = new AracAlaniDugumu(baslik, KomutSimgesi("Yüzey"))
+            {
+                Anahtar = "yuzey:" + sira + ":" + yuzey.Ad, Nesne = yuzey, Uyari = uyari,
+                Aciklama = yuzey.NoktaSayisi + " nokta, " + yuzey.UcgenSayisi + " üçgen\nStil: " + yuzey.StilAdi
+                    + (yuzey.Kilitli ? " (kilitli)" : "")
+                    + (kaynak != null ? "\nKaynak koridor: " + kaynak.KoridorAdi : "")
+                    + (hacim?.Hesap != null ? "\nHacim yüzeyi: " + yuzey.KaynakHacim : ""),
+                CiftTik = () => secim(yuzey),
+                Menu = () => guncelle.Concat(OzelliklerKomutu(new List<CizimNesnesi> { yuzey })).Concat(GorunumKomutlari(tek))
+                    .Concat(ParcalaraAyirKomutu(new[] { yuzey }))
+            };
+            AracAlaniDugumu tanim = dugum.Ekle(new AracAlaniDugumu("Tanım", KlasorSimgesi) { Anahtar = "tanim", Acik = true });
+            AracAlaniDugumu noktalar = tanim.Ekle(new AracAlaniDugumu(Adetli("Noktalar", yuzey.NoktaSayisi), KomutSimgesi("Nokta"))
+            {
+                Anahtar = "noktalar",
+                Sutunlar = new List<AracAlaniSutunu> { Sutun<int>("No", 70, s => (s + 1) + ".", false), Sutun<int>("X", 95, s => Sayi(yuzey.Noktalar[s].X, "0.000"), true),
+                             Sutun<int>("Y", 95, s => Sayi(yuzey.Noktalar[s].Y, "0.000"), true), Sutun<int>("Z", 70, s => Sayi(yuzey.Noktalar[s].Z, "0.000"), true) },
+                Satirlar = () => Dizin(yuzey.NoktaSayisi)
+            });
+            noktalar.SatirCiftTik = satirlar => { if (satirlar.Count > 0) secim(yuzey.Noktalar[(int)satirlar[0]]); };
+            noktalar.SatirMenusu = _ => new[] { new AracAlaniKomutu("Nokta Editöründe Aç...", () => secim(tanim.Kaynak as CizimNesnesi), true) };
+            tanim.Ekle(new AracAlaniDugumu(Adetli("Üçgenler", yuzey.UcgenSayisi), KomutSimgesi("Üçgen"))
+            {
+                Anahtar = "ucgenler", Aciklama = "Yüzeyin üçgen ağı."
+            });
+            TanimDugumleriniEkle(tanim, yuzey);
+            dugum.Yakinda("Hacim Hesapları", null, "İki yüzey arasında kazı/dolgu.");
+            return dugum;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using Common;
+
+namespace XmlToValnetix
+{
+    public class deneme
+    {
+    }
+}

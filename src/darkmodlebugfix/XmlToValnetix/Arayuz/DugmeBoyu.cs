@@ -1,0 +1,9 @@
+namespace XmlToValnetix.Arayuz
+{
+    public enum DugmeBoyu
+    {
+        Buyuk,
+        Kucuk,
+        Simge,
+    }
+}

@@ -1,0 +1,12 @@
+namespace XmlToValnetix.Projeksiyon
+{
+    public enum ProjeksiyonSistemi
+    {
+        Tanimsiz,
+        Ed50,
+        Itrf96,
+        UtmWgs84,
+        Cografi,
+        CografiEd50,
+    }
+}
