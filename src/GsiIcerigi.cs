@@ -110,7 +110,7 @@ namespace XmlToValnetix
 
         private static double? Ortalama(List<double> degerler)
         {
-            if (degerler.Count == 0)
+            if (degerler == null || degerler.Count == 0)
                 return null;
 
             double toplam = 0;

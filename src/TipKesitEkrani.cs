@@ -10,13 +10,6 @@ using XmlToValnetix.Cizim;
 
 namespace XmlToValnetix
 {
-    public struct PointD
-    {
-        public readonly double X;
-        public readonly double Y;
-        public PointD(double x, double y) { X = x; Y = y; }
-    }
-
     [System.ComponentModel.DesignerCategory("Code")]
     public class TipKesitEkrani : OlcekliForm
     {

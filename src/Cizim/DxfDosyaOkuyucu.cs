@@ -5,14 +5,6 @@ using System.Linq;
 
 namespace XmlToValnetix.Cizim
 {
-    /// <summary>Katman rolü: arazi veya platform.</summary>
-    public enum DxfKatmanRolu
-    {
-        Bilinmiyor = 0,
-        Arazi = 1,
-        Platform = 2
-    }
-
     /// <summary>Bir kesit katmanı ve onun çizgi parçaları.</summary>
     public class DxfKesitKatmani
     {

@@ -28,6 +28,12 @@ namespace XmlToValnetix
         /// </summary>
         public static void EkranDegisincePencereyiOlcekleme(Form form)
         {
+            // Mono'nun WinForms'unda DpiChanged olayı yoktur (orada pencere yeniden ölçeklenmez de).
+            if (typeof(Form).GetEvent("DpiChanged") != null) DpiDegisiminiIptalEt(form);
+        }
+
+        private static void DpiDegisiminiIptalEt(Form form)
+        {
             form.DpiChanged += delegate(object s, DpiChangedEventArgs e)
             {
                 e.Cancel = true;

@@ -20,7 +20,7 @@ namespace XmlToValnetix.Lisans
 
             try
             {
-                using (RSACng rsa = new RSACng())
+                using (RSA rsa = RSA.Create())
                 {
                     rsa.ImportParameters(new RSAParameters
                     {

@@ -7,10 +7,14 @@ using System.Linq;
 namespace XmlToValnetix.Cizim
 {
     /// <summary>Ölçü yazı konumu: ölçü çizgisinin ortasında (yeterli yer varsa) ya da üstünde.</summary>
-    public enum OlcuYaziKonumu { Ortada, Ustte }
+    public enum OlcuYaziKonumu { [Description("Ölçü çizgisinin ortasında")] Ortada, [Description("Ölçü çizgisinin üstünde")] Ustte }
 
     /// <summary>Ölçü çizgisi ucu tipi.</summary>
-    public enum OlcuOkTipi { KapaliDolu, Acik, EgikCizgi, Nokta, Yok }
+    public enum OlcuOkTipi
+    {
+        [Description("Kapalı dolu ok")] KapaliDolu, [Description("Açık ok")] Acik, [Description("Eğik çizgi")] EgikCizgi,
+        [Description("Nokta")] Nokta, [Description("Yok")] Yok
+    }
 
     /// <summary>Açısal ölçü birimi; yüz grad dışındakiler derece olarak yazılır.</summary>
     public enum OlcuAciBirimi { Derece = 1, Radyan = 2, YuzGrad = 0 }

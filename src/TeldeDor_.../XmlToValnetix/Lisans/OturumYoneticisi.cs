@@ -25,7 +25,7 @@ namespace XmlToValnetix.Lisans
             {
                 OturumBilgisi bilgi;
                 BelgeDurumu durum = KayitliyiDegerlendir(kayit, out bilgi);
-                if (durum == BelgeDurumu.Tamam)
+                if (durum == BelgeDurumu.Gecerli)
                 {
                     Aktif = bilgi;
                     SonGoruleniIlerlet(kayit);
@@ -150,7 +150,7 @@ namespace XmlToValnetix.Lisans
             OturumDeposu.Yaz(kayit);
 
             BelgeDurumu durum = OturumBelgesi.Kontrol(bilgi, DateTimeOffset.UtcNow, null);
-            if (durum != BelgeDurumu.Tamam)
+            if (durum != BelgeDurumu.Gecerli)
             {
                 return IslemCevabi.Yeni(IslemSonucu.YerelHata, DurumMesaji(durum));
             }

@@ -43,7 +43,7 @@ namespace XmlToValnetix.Lisans
             return new HttpClient
             {
                 Timeout = TimeSpan.FromSeconds(15),
-                DefaultRequestHeaders = { { "apikey", "YOUR_SUPABASE_PUBLISHABLE_KEY" } }
+                DefaultRequestHeaders = { { "apikey", LisansAyarlari.AnonKey } }
             };
         }
 
@@ -59,7 +59,7 @@ namespace XmlToValnetix.Lisans
 
         public static async Task<BelgeYaniti> OturumAlAsync(string accessToken, string makineId, string makineAdi, string surum)
         {
-            string gidilecek_adres = "https://auth-service.example/functions/v1/oturum-al";
+            string gidilecek_adres = LisansAyarlari.SupabaseUrl + "/functions/v1/" + LisansAyarlari.OturumFonksiyonu;
             string govde = JsonYardimci.Yaz(new OturumIstegi { MakineId = makineId, MakineAdi = makineAdi, UygulamaSurumu = surum });
             Tuple<int, string> cevap = await GonderAsync(gidilecek_adres, govde, accessToken).ConfigureAwait(false);
             if (cevap.Item1 == 200)
@@ -82,7 +82,7 @@ namespace XmlToValnetix.Lisans
 
         private static async Task<TokenYaniti> TokenIsteAsync(string grantType, string govde)
         {
-            Tuple<int, string> cevap = await GonderAsync("https://auth-service.example/auth/v1/token?grant_type=" + grantType, govde, null).ConfigureAwait(false);
+            Tuple<int, string> cevap = await GonderAsync(LisansAyarlari.SupabaseUrl + "/auth/v1/token?grant_type=" + grantType, govde, null).ConfigureAwait(false);
             int kod = cevap.Item1;
             if (kod == 200)
             {

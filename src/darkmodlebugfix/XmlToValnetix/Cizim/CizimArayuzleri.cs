@@ -17,11 +17,6 @@ namespace XmlToValnetix.Cizim
         string Aciklama { get; set; }
     }
 
-    public interface IOlcuStilli
-    {
-        OlcuStili Stil { get; set; }
-    }
-
     public interface IStilliNesne
     {
         void StilleriBagla(Func<CizimStili, CizimStili> bagla);

@@ -432,26 +432,6 @@ namespace XmlToValnetix.Cizim
         CizimdeHepsi,
     }
 
-    public enum OlcuAciBirimi
-    {
-        Grad,
-        Derece,
-    }
-
-    public enum OlcuOkTipi
-    {
-        [Description("Kapalı dolu ok")]
-        KapaliDolu,
-        [Description("Eğik çizgi")]
-        EgikCizgi,
-        [Description("Nokta")]
-        Nokta,
-        [Description("Açık ok")]
-        Acik,
-        [Description("Yok")]
-        Yok,
-    }
-
     public enum OlcuTuru
     {
         Dogrusal,
@@ -459,14 +439,6 @@ namespace XmlToValnetix.Cizim
         Acisal,
         Yaricap,
         Cap,
-    }
-
-    public enum OlcuYaziKonumu
-    {
-        [Description("Ölçü çizgisinin üstünde")]
-        Ustte,
-        [Description("Ölçü çizgisinin ortasında")]
-        Ortada,
     }
 
     public enum OtomatikSpiralModu

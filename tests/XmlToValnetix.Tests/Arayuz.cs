@@ -1,0 +1,31 @@
+using System;
+using System.Collections.Concurrent;
+using System.Threading;
+
+namespace XmlToValnetix.Tests
+{
+    // WinForms pencereleri tek bir STA iş parçacığında açılır (Mono'nun WinForms'u arayüzü ilk açan iş parçacığına
+    // bağlar); hata test iş parçacığına taşınır.
+    internal static class Arayuz
+    {
+        private static readonly BlockingCollection<Action> Isler = new BlockingCollection<Action>();
+
+        static Arayuz()
+        {
+            var is_ = new Thread(() => { foreach (Action islem in Isler.GetConsumingEnumerable()) islem(); }) { IsBackground = true };
+            is_.SetApartmentState(ApartmentState.STA);
+            is_.Start();
+        }
+
+        public static void Calistir(Action islem)
+        {
+            Exception hata = null;
+            using (var bitti = new ManualResetEventSlim())
+            {
+                Isler.Add(() => { try { islem(); } catch (Exception e) { hata = e; } finally { bitti.Set(); } });
+                bitti.Wait();
+            }
+            if (hata != null) throw new Exception("Arayüz iş parçacığında hata", hata);
+        }
+    }
+}
