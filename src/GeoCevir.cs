@@ -4,7 +4,6 @@ using ACadSharp.IO;
 using ACadSharp.Tables;
 using ACadSharp.XData;
 using Common;
-using Common.Helpers;
 using Common.Packages;
 using DXFLib;
 using Microsoft.SqlServer.Server;
@@ -51,9 +50,9 @@ namespace XmlToValnetix
 
                     string allefenRotString = "";
 
-                    if (dizi.GetValue(1) == "cw") allefenRotString = "-";
+                    if (Convert.ToString(dizi.GetValue(dizi.Length - 1)) == "cw") allefenRotString = "-";
 
-                    double rotation = Convert.ToDouble(dizi.GetValue(0));
+                    double rotation = Convert.ToDouble(dizi.GetValue(allefenRotString == "-" ? 0 : 1));
 
                     alignStart = CurveYazdirKmGuncelle(sb, curve1, alignStart, allefenRotString, rotation);
 
@@ -81,9 +80,9 @@ namespace XmlToValnetix
 
                 string allefenRotString = "";
 
-                if (dizi.GetValue(1) == "cw") allefenRotString = "-";
+                if (Convert.ToString(dizi.GetValue(dizi.Length - 1)) == "cw") allefenRotString = "-";
 
-                double rotation = Convert.ToDouble(dizi.GetValue(0));
+                double rotation = Convert.ToDouble(dizi.GetValue(allefenRotString == "-" ? 0 : 1));
 
                 alignStart = CurveYazdirKmGuncelle(sb, curve1, alignStart, allefenRotString, rotation);
 
@@ -162,7 +161,7 @@ namespace XmlToValnetix
                     {
                         decimal cIlkEg = (cKot - cOncesiKot) / (cKm - cOncesiKm);
                         decimal cIkilikKonumBaslangic = cKm - cBoyUz / 2;
-                        valnetix.AppendLine(Math.Round(cKm, 3) + " 0.00000e+000 0.00000e+000 " + cIlkEg.ToString("0.00000e+000") + " 480");
+                        valnetix.AppendLine(Math.Round(cOncesiKm, 3) + " 0.00000e+000 0.00000e+000 " + cIlkEg.ToString("0.00000e+000") + " 480");
                     }
                     if (oncesiyokmu == true)
                     {

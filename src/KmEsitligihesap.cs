@@ -12,7 +12,7 @@ namespace XmlToValnetix
         {
             List<Array> arrKayit = new List<Array>();
 
-            foreach (var staEquation in alignment.StaEquation)
+            foreach (var staEquation in alignment.StaEquation ?? [])
             {
                 object[] arr = { staEquation.staInternal, staEquation.staBack, staEquation.staAhead };
                 arrKayit.Add(arr);
@@ -26,7 +26,7 @@ namespace XmlToValnetix
             var pOgMl = pOg.Items.ToList();
 
 
-            decimal kilometreDonen = new decimal();
+            decimal kilometreDonen = kilometre;
             List<Array> arrProfileList = new List<Array>();
 
             for (int i = 0; i < arrKayit.Count - 1; i++)

@@ -46,7 +46,7 @@ namespace XmlToValnetix
                         int rotMultiplier = 1;
                         decimal bitisKm = 0;
                         var spiral = (LandXMLAlignmentsAlignmentCoordGeomSpiral)item!;
-                        sapmaKm = SpiralYazdirKmGuncelle(valnetix, (LandXMLAlignmentsAlignmentCoordGeomSpiral)item!, sapmaKm);
+                        SpiralYazdirKmGuncelle(valnetix, (LandXMLAlignmentsAlignmentCoordGeomSpiral)item!, sapmaKm);
                         if (spiral.rot == "ccw")
                             rotMultiplier = -1;
                         if (spiral.radiusStart.ToUpper() == "INF")
@@ -56,7 +56,6 @@ namespace XmlToValnetix
                             {
                                 Array eksenKaymaNokta = new object[4] { sapmaKm, sapmaKm + spiral.length, 0, 0 };
                                 eksenKaymaListesi.Add(eksenKaymaNokta);
-                                continue;
                             }
                             else if (Convert.ToDecimal(spiral.radiusEnd) < 700)
                             {
@@ -100,7 +99,6 @@ namespace XmlToValnetix
                             {
                                 Array eksenKaymaNokta = new object[4] { sapmaKm, sapmaKm + spiral.length, 0, 0 };
                                 eksenKaymaListesi.Add(eksenKaymaNokta);
-                                continue;
                             }
                             if (Convert.ToDecimal(spiral.radiusStart) < 400)
                             {
@@ -135,6 +133,7 @@ namespace XmlToValnetix
                                 bitisKm = bitisKmp - sapmaSabiti / 400;
                             }
                         }
+                        sapmaKm += spiral.length;
                     }
                 }
             }

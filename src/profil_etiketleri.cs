@@ -5,9 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
-using ACadSharp;
-using ACadSharp.Entities;
-using ACadSharp.Tables;
 using System.Drawing;
 
 namespace XmlToValnetix.Cizim

@@ -118,7 +118,7 @@ namespace XmlToValnetix
                 var b = Convert.ToDecimal(ltst1[i].GetValue(5));//(Y)
                 var r = Convert.ToDecimal(ltst1[i].GetValue(6));//Y
                 var ii = Convert.ToDecimal(ltst1[i + 1].GetValue(0));//Sonraki KM
-                if (kilometre > m && kilometre < ii)
+                if (kilometre >= m && kilometre < ii)
                 {
                     var metre = kilometre - m;
                     var a = c * metre;
@@ -129,7 +129,7 @@ namespace XmlToValnetix
                     }
                     else if (type == "parabola")
                     {
-                        var y1 = c - d / 2 / b * metre * metre;
+                        var y1 = (c - d) / 2 / b * metre * metre;
                         kot = n + a - y1;
                         break;
                     }
@@ -137,7 +137,7 @@ namespace XmlToValnetix
                     {
                         if (r == 0)
                         {
-                            var y1 = c - d / 2 / b * metre * metre;
+                            var y1 = (c - d) / 2 / b * metre * metre;
                             kot = n + a - y1;
                             break;
                         }

@@ -6,12 +6,6 @@ using System.Drawing.Design;
 using System.Linq;
 using System.Windows.Forms;
 using System.Windows.Forms.Design;
-using ACadSharp;
-using ACadSharp.Attributes;
-using ACadSharp.Entities;
-using ACadSharp.IO;
-using ACadSharp.Tables;
-using ACadSharp.Tables.Collections;
 
 namespace XmlToValnetix.Cizim
 {

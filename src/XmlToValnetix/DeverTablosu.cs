@@ -143,7 +143,7 @@ public class DeverTablosu
             DeverGetir(km, out double dever, out _);
             return Math.Abs(dever) / 2000.0;
         }
-        if (DonmeEkseni == DonmeEkseni.Dogal) return 0.0;
+        if (DonmeEkseni == DonmeEkseni.Eksen) return 0.0;
         if (!EgimGetir(km, out var egim, out string yon)) return 0.0;
         bool solIcte = yon != "ccw";
         double ikinciKotFarki = (DonmeEkseni == DonmeEkseni.IcKenar ? solIcte : !solIcte) ? egim.Sag : egim.Sol;

@@ -264,7 +264,7 @@ namespace XmlToValnetix
             foreach (var item in alignment.Profile.ProfAlign.Items)
             {
                 decimal km = Common.Yardimci.GetirProfilAlignDetaylar(item).KM;
-                double kot = Common.Yardimci.GetirProfilAlignDetaylar(item).Kot;
+                double kot = (double)Common.Yardimci.GetirProfilAlignDetaylar(item).Kot;
                 decimal length = Common.Yardimci.GetirProfilAlignDetaylar(item).Length;
                 string type="";
                 decimal enstasyon = new decimal ();
