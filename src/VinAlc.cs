@@ -72,7 +72,7 @@ namespace XmlToValnetix
                 switch (p.Tip)
                 {
                     case XmlToValnetix.Cizim.GuzergahParcaTipi.Kurp:
-                        int yon = p.Yon == XmlToValnetix.Cizim.KiryonTipi.Sol ? -1 : 1;
+                        int yon = p.Yon == XmlToValnetix.Cizim.DonusYonu.Sol ? -1 : 1;
                         double dever = 0;                       // karayolunda 0
                         if (!karayolu) g.Dever.DeverGetir((p.BaslangicKm + p.BitisKm) / 2, out dever, out _);
                         sb.AppendLine(YatayKayit(km, yon * p.YaricapBaslangic, yon * Math.Abs(dever), 450, 464));
@@ -101,7 +101,7 @@ namespace XmlToValnetix
             double teget(int i)
             {
                 var n = d[i];
-                if (n.Tip == XmlToValnetix.Cizim.DuseyKurpTipi.Dogrudan) return 0;
+                if (n.Tip == XmlToValnetix.Cizim.DuseyKurpTipi.Yok) return 0;
                 if (n.Tip == XmlToValnetix.Cizim.DuseyKurpTipi.Daire && n.Yaricap > 0)
                 {
                     double egimFark = Math.Abs(Math.Atan(Egim(i) / 1000) - Math.Atan(Egim(i - 1) / 1000));

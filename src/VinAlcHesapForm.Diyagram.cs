@@ -167,7 +167,7 @@ namespace XmlToValnetix
                     var nk = new List<PointF>();
                     foreach (var par in Guzergah.Parcalar)
                     {
-                        int sa = par.Yon == YonSeviyesi.Sag ? 1 : -1;
+                        int sa = par.Yon == DonusYonu.Sag ? 1 : -1;
                         double k0 = 0, k1 = 0;
                         if (par.Tip == GuzergahParcaTipi.Kurp) { k0 = k1 = 1.0 / par.YaricapBaslangic; }
                         else if (par.Tip == GuzergahParcaTipi.Spiral) { k0 = 1.0 / par.YaricapBaslangic; k1 = 1.0 / par.YaricapBitis; }

@@ -338,8 +338,8 @@ namespace XmlToValnetix
             _yTextBox = SatirEkle("Y (sağa):", y.ToString("0.###", CultureInfo.InvariantCulture), 42);
             _xTextBox = SatirEkle("X (yukarı):", x.ToString("0.###", CultureInfo.InvariantCulture), 72);
             _zTextBox = SatirEkle("Z (kot):", z.ToString("0.###", CultureInfo.InvariantCulture), 102);
-            Button tamam = new Button { Text = "Tamam", Location = new Point(112, 136), Size = new Size(75, 26) };
-            Button iptal = new Button { Text = "İptal", Location = new Point(193, 136), Size = new Size(75, 26), DialogResult = DialogResult.Cancel };
+            Button tamam = new Button { Text = "Tamam", Location = new System.Drawing.Point(112, 136), Size = new Size(75, 26) };
+            Button iptal = new Button { Text = "İptal", Location = new System.Drawing.Point(193, 136), Size = new Size(75, 26), DialogResult = DialogResult.Cancel };
             tamam.Click += TamamButton_Click;
             Controls.Add(tamam); Controls.Add(iptal);
             AcceptButton = tamam; CancelButton = iptal;
@@ -347,8 +347,8 @@ namespace XmlToValnetix
         }
         TextBox SatirEkle(string etiket, string deger, int ust)
         {
-            Controls.Add(new Label { Text = etiket, Location = new Point(12, ust + 3), AutoSize = true });
-            TextBox kutu = new TextBox { Text = deger, Location = new Point(100, ust), Size = new Size(168, 20) };
+            Controls.Add(new Label { Text = etiket, Location = new System.Drawing.Point(12, ust + 3), AutoSize = true });
+            TextBox kutu = new TextBox { Text = deger, Location = new System.Drawing.Point(100, ust), Size = new Size(168, 20) };
             Controls.Add(kutu);
             return kutu;
         }

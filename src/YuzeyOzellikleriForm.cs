@@ -326,7 +326,7 @@ namespace XmlToValnetix
             if (i < 0) return;
             var o = _tanim.Ogeler[i];
             if (MessageBox.Show(this, "\"" + o.TurAdi + (string.IsNullOrEmpty(o.Aciklama) ? "" : " - " + o.Aciklama) +
-                "\" işlemi tanımdan silinsin mi?" + (o.Tur == YuzeyTanimOgeTuru.BaslangicVerisi
+                "\" işlemi tanımdan silinsin mi?" + (o.Tur == YuzeyVeriTuru.BaslangicVerisi
                     ? "\n\nBaşlangıç verisi silinirse yüzeyin tanımdan önceki noktaları ve üçgenleri çıkar." : ""),
                 "Yüzey Tanımı", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
             _tanim.Ogeler.RemoveAt(i);

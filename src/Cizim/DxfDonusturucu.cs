@@ -54,9 +54,9 @@ namespace XmlToValnetix.Cizim
         public static void RolleriTahminEt(List<DxfKesitKatmani> katmanlar)
         {
             foreach (DxfKesitKatmani k in katmanlar)
-                k.Rol = KesitCizgisiMi(k) ? DxfKatmanRolu.AltTanim : DxfKatmanRolu.Yok;
+                k.Rol = KesitCizgisiMi(k) ? DxfKatmanRolu.AltTanim : DxfKatmanRolu.Kullanma;
 
-            var tanim = katmanlar.Where(k => k.Rol != DxfKatmanRolu.Yok).OrderByDescending(k => k.MaxX - k.MinX).FirstOrDefault()
+            var tanim = katmanlar.Where(k => k.Rol != DxfKatmanRolu.Kullanma).OrderByDescending(k => k.MaxX - k.MinX).FirstOrDefault()
                         ?? katmanlar.OrderByDescending(k => k.MaxX - k.MinX).FirstOrDefault();
             if (tanim != null) tanim.Rol = DxfKatmanRolu.AnaTanim;
         }
@@ -172,7 +172,7 @@ namespace XmlToValnetix.Cizim
         /// </summary>
         public static double EksenTahminEt(List<DxfKesitKatmani> katmanlar, double hassasiyet)
         {
-            List<DxfKesitKatmani> yapi = katmanlar.Where(k => k.Rol != DxfKatmanRolu.Yok).ToList();
+            List<DxfKesitKatmani> yapi = katmanlar.Where(k => k.Rol != DxfKatmanRolu.Kullanma).ToList();
             DxfKesitKatmani tanim = yapi.FirstOrDefault(k => k.Rol == DxfKatmanRolu.AnaTanim) ?? yapi.FirstOrDefault();
             if (tanim == null) return 0.0;
 

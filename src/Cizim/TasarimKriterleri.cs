@@ -143,7 +143,7 @@ namespace XmlToValnetix.Cizim
                         }
                     if (satir.EnBuyukGoreliEgim > 0)
                     {
-                        double da = g.Dever.DonenGenislik * (g.Dever.DonmeEkseni == DeverDonmeEkseni.Eksen ? 1 : 2);
+                        double da = g.Dever.DonenGenislik * (g.Dever.DonmeEkseni == DonmeEkseni.Eksen ? 1 : 2);
                         for (int i = 0; i < dsatirlari.Count - 1; i++)
                         {
                             double de = Math.Max(Math.Abs(dsatirlari[i + 1].SolEgim - dsatirlari[i].SolEgim),

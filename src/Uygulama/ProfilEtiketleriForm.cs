@@ -209,7 +209,7 @@ namespace XmlToValnetix
 
         static bool KmMi(ProfilEtiketTuru tur)
         {
-            return tur == ProfilEtiketTuru.Km || tur == ProfilEtiketTuru.AraKm;
+            return tur == ProfilEtiketTuru.AnaKm || tur == ProfilEtiketTuru.AraKm;
         }
 
         /// <summary>"a+bbb", "-a+bbb" ya da düz sayı biçimindeki kilometre değerini okur.</summary>

@@ -71,6 +71,10 @@ namespace XmlToValnetix.Cizim
         [Description("Boşsa etiket objesinin (tabakasının) rengi.")]
         public Color Renk { get; set; } = Color.Empty;
 
+        /// <summary>Şablondan gelen, yerinde düzenlenmeyen stil; kopyası düzenlenir.</summary>
+        [Browsable(false)]
+        public bool Salt { get; set; }
+
         public override string TurAdi => "Güzergah Etiket Stili";
         public override IEnumerable<StilSekmesi> Sekmeler => new[]
         {

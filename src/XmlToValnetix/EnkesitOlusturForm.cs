@@ -329,7 +329,7 @@ namespace XmlToValnetix
             if (ayarlar != null)
             {
                 ayarlar.Kaynak = _yuzeyRadio.Checked ? EnkesitKaynagi.Yuzey
-                               : _objeRadio.Checked ? EnkesitKaynagi.Objeler
+                               : _objeRadio.Checked ? EnkesitKaynagi.TabakaObjeleri
                                : EnkesitKaynagi.Noktalar;
                 ayarlar.Yuzey = _yuzeyKutu.SelectedIndex >= 0 ? _yuzeyler[_yuzeyKutu.SelectedIndex] : null;
                 ayarlar.Tabakalar = new HashSet<Tabaka>(_tabakaListesi.CheckedItems.Cast<TabakaSatiri>().Select(t => t.Tabaka));

@@ -273,8 +273,8 @@ namespace XmlToValnetix
             bool pk = Tip == NoktaGeometriTipi.ParcaKesisimi;
             switch (ad)
             {
-                case nameof(Dx): return Tip == NoktaGeometriTipi.Klasik || Tip == NoktaGeometriTipi.EgimDx || Tip == NoktaGeometriTipi.DxArazide;
-                case nameof(Dy): return Tip == NoktaGeometriTipi.Klasik || Tip == NoktaGeometriTipi.EgimDy || Tip == NoktaGeometriTipi.SevDy;
+                case nameof(Dx): return Tip == NoktaGeometriTipi.DxDy || Tip == NoktaGeometriTipi.EgimDx || Tip == NoktaGeometriTipi.DxArazide;
+                case nameof(Dy): return Tip == NoktaGeometriTipi.DxDy || Tip == NoktaGeometriTipi.EgimDy || Tip == NoktaGeometriTipi.SevDy;
                 case nameof(Egim): return Tip == NoktaGeometriTipi.EgimDx || Tip == NoktaGeometriTipi.EgimDy || Tip == NoktaGeometriTipi.EgimleAraziye || Tip == NoktaGeometriTipi.ParcayaUzat || (pk && Dogrultu1 == DogrultuTipi.Egim);
                 case nameof(DeverUygula): return Tip == NoktaGeometriTipi.EgimDx || Tip == NoktaGeometriTipi.EgimDy || Tip == NoktaGeometriTipi.EgimleAraziye || Tip == NoktaGeometriTipi.ParcayaUzat;
                 case nameof(Sev): return Tip == NoktaGeometriTipi.SevDy || (pk && SevMi(Dogrultu1));

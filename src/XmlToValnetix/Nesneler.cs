@@ -227,7 +227,7 @@ namespace XmlToValnetix.Cizim
             {
                 cizgi(jeo(m), kotY(dikenMin), jeo(m), kotY(dikenMax), izgaraRengi);
                 yaz(m.ToString("0.##", Inv), jeo(m), kotY(dikenMin) - yaziYuk * 0.8, yaziYuk,
-                    YatayHizalama.Orta, DikeyHizalama.Taban, 0, null);
+                    YatayHizalama.Orta, DikeyHizalama.Alt, 0, null);
             }
             if (toplamAralik % mesafeAdim > mesafeAdim * 0.05)
                 cizgi(jeo(toplamAralik), kotY(dikenMin), jeo(toplamAralik), kotY(dikenMax), izgaraRengi);
@@ -244,7 +244,7 @@ namespace XmlToValnetix.Cizim
             yaz("Kot (m)", kotEtiketX, (kotY(dikenMin) + kotY(dikenMax)) / 2.0, yaziYuk,
                 YatayHizalama.Orta, DikeyHizalama.Ust, 90, null);
             yaz("Mesafe (m)", jeo(toplamAralik / 2.0), kotY(dikenMin) - yaziYuk * 3.0, yaziYuk,
-                YatayHizalama.Orta, DikeyHizalama.Taban, 0, null);
+                YatayHizalama.Orta, DikeyHizalama.Alt, 0, null);
 
             // Başlık
             string baslik = string.IsNullOrWhiteSpace(Baslik)

@@ -318,7 +318,7 @@ namespace XmlToValnetix.Cizim
                         var baslangicIdx = new int[oge.NoktaSayisi];
                         for (int i = 0; i < baslangicIdx.Length; i++)
                             baslangicIdx[i] = Ekle(oge.X[i], oge.Y[i], oge.Z[i], oge.Nolar?[i], true);
-                        var ayrilanlar = new HashSet<long>(KenarKarsilastirici.Ornek);
+                        var ayrilanlar = new HashSet<long>(YuzeyNesnesi.KenarKarsilastirici);
                         for (int u = 0; oge.Ucgenler != null && u + 2 < oge.Ucgenler.Length; u += 3)
                         {
                             int a = baslangicIdx[oge.Ucgenler[u]];
@@ -548,13 +548,6 @@ namespace XmlToValnetix.Cizim
                     if ((Y[i] > y) != (Y[j] > y) && x < (X[j] - X[i]) * (y - Y[i]) / (Y[j] - Y[i]) + X[i]) icinde = !icinde;
                 return icinde;
             }
-        }
-
-        private sealed class KenarKarsilastirici : IEqualityComparer<long>
-        {
-            public static readonly KenarKarsilastirici Ornek = new KenarKarsilastirici();
-            public bool Equals(long a, long b) => a == b;
-            public int GetHashCode(long k) => (int)(unchecked((ulong)(k * unchecked((long)0x9E3779B97F4A7C15))) >> 32);
         }
 
         /// <summary>Bir noktanın üçgenlerden birinin içinde olup olmadığını hızlıca bulmak için ızgara.</summary>

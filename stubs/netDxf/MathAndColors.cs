@@ -89,7 +89,7 @@ namespace netDxf
         internal static AciColor ByLayer => new AciColor(256);
         internal static AciColor ByBlock => new AciColor(0);
 
-        public Color ToColor() => Color.FromArgb(TrueColor ?? Palette[Index > 0 && Index < 256 ? Index : 7]);
+        public Color ToColor() => Color.FromArgb(255, Color.FromArgb(TrueColor ?? Palette[Index > 0 && Index < 256 ? Index : 7]));
 
         private static double Distance(int rgb, Color c)
         {

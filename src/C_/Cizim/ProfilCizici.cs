@@ -100,7 +100,7 @@ namespace XmlToValnetix.Cizim
         private static bool AsagiDogru(ProfilEtiketi e)
         {
             return e.Konum == EtiketKonumTuru.IzgaraUstunden ||
-                   (e.Konum == EtiketKonumTuru.Goreli && e.KonumMm < 0);
+                   (e.Konum == EtiketKonumTuru.ProfilUzerinden && e.KonumMm < 0);
         }
 
         /// <summary>Etiket metninin taban çizgisinin dünya Y'si. Goreli konumda
@@ -242,7 +242,7 @@ namespace XmlToValnetix.Cizim
         {
             DuseyNokta n = dusey[i];
             double g2 = Math.Abs(DuseyGeometri.EgimFarki(dusey, i));
-            bool kurp = i > 0 && i < dusey.Count - 1 && n.Tip != DuseyKurpTipi.Don && n.Uzunluk > 0;
+            bool kurp = i > 0 && i < dusey.Count - 1 && n.Tip != DuseyKurpTipi.Yok && n.Uzunluk > 0;
             double uzunluk = kurp ? n.Uzunluk : 0;
             double yaricap = !kurp ? 0
                 : n.Tip == DuseyKurpTipi.Daire && n.Yaricap > 0 ? n.Yaricap
@@ -265,7 +265,7 @@ namespace XmlToValnetix.Cizim
 
         private static double KurpYariBoyu(IList<DuseyNokta> dusey, int i)
         {
-            return i > 0 && i < dusey.Count - 1 && dusey[i].Tip != DuseyKurpTipi.Don
+            return i > 0 && i < dusey.Count - 1 && dusey[i].Tip != DuseyKurpTipi.Yok
                 ? Math.Max(0, dusey[i].Uzunluk) / 2 : 0;
         }
 
@@ -291,7 +291,7 @@ namespace XmlToValnetix.Cizim
                 string metin = Doldur(s.Metin, d);
                 if (string.IsNullOrEmpty(metin)) { continue; }
                 double x = X(km), py = Y(Math.Max(_alt, Math.Min(_ust, kot)));
-                if (e.Konum == EtiketKonumTuru.Goreli)
+                if (e.Konum == EtiketKonumTuru.ProfilUzerinden)
                 {
                     double aci = Math.Atan2(egim * _abartma, 1);
                     double uzak = Mm(e.KonumMm) + (e.Kademeli && sira % 2 == 1
@@ -321,7 +321,7 @@ namespace XmlToValnetix.Cizim
             for (int i = 1; i + 1 < dusey.Count; i++)
             {
                 DuseyNokta n = dusey[i];
-                if (n.Tip == DuseyKurpTipi.Don || n.Uzunluk <= 0) { continue; }
+                if (n.Tip == DuseyKurpTipi.Yok || n.Uzunluk <= 0) { continue; }
                 if (n.Km < bas - 1e-6 || n.Km > bit + 1e-6) { continue; }
                 double fark = DuseyGeometri.EgimFarki(dusey, i);
                 if (Math.Abs(fark) < 1e-12 || (fark < 0) != tepe) { continue; }
@@ -741,7 +741,7 @@ namespace XmlToValnetix.Cizim
             for (int i = 0; i < dusey.Count; i++)
             {
                 km.Add(dusey[i].Km);
-                if (i > 0 && i < dusey.Count - 1 && dusey[i].Tip != DuseyKurpTipi.Don && dusey[i].Uzunluk > 0)
+                if (i > 0 && i < dusey.Count - 1 && dusey[i].Tip != DuseyKurpTipi.Yok && dusey[i].Uzunluk > 0)
                 {
                     double uzunluk = dusey[i].Uzunluk;
                     double a = Math.Max(0.5, Math.Min(2, uzunluk / 40));
@@ -829,7 +829,7 @@ namespace XmlToValnetix.Cizim
                 double ty = Y(_ust) - Mm(_s.YaziMm * 0.5);   // üstte
                 Cizgi(x, py, x, ty, stil);
                 string bilgi = "PVI " + GuzergahNesnesi.KmMetni(n.Km, 2) + "  " + S(n.Kot, _s.KotOndalik);
-                if (i > 0 && i < dusey.Count - 1 && n.Tip != DuseyKurpTipi.Don && n.Uzunluk > 0)
+                if (i > 0 && i < dusey.Count - 1 && n.Tip != DuseyKurpTipi.Yok && n.Uzunluk > 0)
                 {
                     bilgi += "  L=" + S(n.Uzunluk, 2) + (n.Tip == DuseyKurpTipi.Daire && n.Yaricap > 0 ? " R=" + S(n.Yaricap, 0) : "");
                 }
@@ -1048,7 +1048,7 @@ namespace XmlToValnetix.Cizim
         {
             double YariBoy(int i)
             {
-                return i > 0 && i < dusey.Count - 1 && dusey[i].Tip != DuseyKurpTipi.Don
+                return i > 0 && i < dusey.Count - 1 && dusey[i].Tip != DuseyKurpTipi.Yok
                     ? Math.Max(0, dusey[i].Uzunluk) / 2 : 0;
             }
             bool Icinde(double km) { return km >= _bas - 1e-6 && km <= _bit + 1e-6; }

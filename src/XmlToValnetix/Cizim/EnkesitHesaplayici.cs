@@ -94,7 +94,7 @@ namespace XmlToValnetix.Cizim
             var objeler = ayar.Kaynak == EnkesitKaynagi.TabakaObjeleri
                 ? nesneler.Where(n => !(n is NoktaNesnesi) && (ayar.Tabakalar == null || (n.Tabaka != null && ayar.Tabakalar.Contains(n.Tabaka))))
                     .Select(n => n is SplineNesnesi sp ? sp.CokluDogruyaCevir() : n)
-                    .SelectMany(n => n is CokluDogruNesnesi || n is BlokNesnesi ? GeometriIslemleri.Patlat(n, false) : new[] { n }).ToList()
+                    .SelectMany(n => n is CokluDogruNesnesi || n is BlokNesnesi ? GeometriIslemleri.Patlat(n, false) : (IEnumerable<CizimNesnesi>)new[] { n }).ToList()
                 : null;
             var noktaListesi = ayar.Kaynak == EnkesitKaynagi.Noktalar
                 ? nesneler.OfType<NoktaNesnesi>().Where(n => ayar.Tabakalar == null || (n.Tabaka != null && ayar.Tabakalar.Contains(n.Tabaka))).ToList() : null;

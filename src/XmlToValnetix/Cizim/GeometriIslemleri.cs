@@ -394,7 +394,7 @@ namespace XmlToValnetix.Cizim
                 if (p.Tabaka == null) p.Tabaka = nesne.Tabaka;
                 if (p.OzelRenk == null) p.OzelRenk = nesne.OzelRenk;
                 if (p.CizgiKalinligi <= 0) p.CizgiKalinligi = nesne.CizgiKalinligi;
-                if (p.CizgiTipi == ToplaControl.CizgiTipi.Surekli)
+                if (p.CizgiTipi == CizgiTipi.Surekli)
                 {
                     p.CizgiTipi = nesne.CizgiTipi;
                     p.CizgiTipiOlcegi = nesne.CizgiTipiOlcegi;

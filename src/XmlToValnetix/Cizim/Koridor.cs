@@ -47,7 +47,7 @@ namespace XmlToValnetix.Cizim
                 for (int i = 0; i < d.Count; i++)
                 {
                     km.Add(d[i].Km);
-                    if (d[i].Tip != DuseyNoktaTipi.Kirik && d[i].Uzunluk > 0)
+                    if (d[i].Tip != DuseyKurpTipi.Yok && d[i].Uzunluk > 0)
                     {
                         km.Add(d[i].Km - d[i].Uzunluk / 2);
                         km.Add(d[i].Km + d[i].Uzunluk / 2);

@@ -597,7 +597,7 @@ namespace XmlToValnetix.Cizim
                 Tabaka tab = g.Tabaka ?? ust;
                 foreach (GuzergahParcasi p in g.Parcalar)
                 {
-                    if (p.Tip == GuzergahParcaTipi.Cizgi)
+                    if (p.Tip == GuzergahParcaTipi.Dogru)
                         Cizgi(p.BaslangicX, p.BaslangicY, 0, p.BitisX, p.BitisY, 0, g, tab);
                     else if (p.Tip == GuzergahParcaTipi.Kurp)
                     {

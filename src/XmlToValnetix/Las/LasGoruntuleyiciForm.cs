@@ -535,7 +535,7 @@ namespace XmlToValnetix.Las
                     return;
                 }
                 a.Kaynak = k;
-                var md = a.Mod;
+                var md = a.Kaynak;
                 md.OtomatikDegerleriUygula(a);
                 zeminK.Checked = a.Zemin; bitkiK.Checked = a.Bitki; telK.Checked = a.Tel;
                 direkK.Checked = a.Direk; gurultuK.Checked = a.Gurultu; tunelK.Checked = a.Tunel;

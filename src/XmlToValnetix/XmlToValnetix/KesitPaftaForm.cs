@@ -353,7 +353,7 @@ namespace XmlToValnetix
         {
             KesitOgesi son = null;
             foreach (string ad in adlar)
-                son = Ayar.YuzeyEkle(ad, _koridor == null && !Ayar.Ogeler.Any(o => o.YuzeyMi) ? OgeGosterimi.ProjeHatti : OgeGosterimi.BantSatiri);
+                son = Ayar.YuzeyEkle(ad, _koridor == null && !Ayar.Ogeler.Any(o => o.YuzeyMi) ? OgeGosterimi.CizimdeHepsi : OgeGosterimi.Bant);
             OgeleriDoldur(son);
             Uret();
         }

@@ -113,7 +113,7 @@ namespace XmlToValnetix.Cizim
             s.Gorunur = s.Gorunur && Gorunur;
             if (!Renk.IsEmpty) s.Renk = Renk;
             if (Kalinlik > 0) s.Kalinlik = Kalinlik;
-            if (CizgiTipi != BoyKesitCizgiTipi.SablondanAl) s.CizgiTipi = (CizgiTipi)CizgiTipi - 1;
+            if (CizgiTipi != BoyKesitCizgiTipi.Sablondan) s.CizgiTipi = (CizgiTipi)CizgiTipi - 1;
             if (CizgiTipiOlcegi > 0) s.CizgiTipiOlcegi = CizgiTipiOlcegi;
             if (!string.IsNullOrWhiteSpace(Tabaka))
             {

@@ -74,7 +74,7 @@ namespace XmlToValnetix.Cizim
                         continue; // kapalı katmandaki parça atlanır
                     if (parca is YaziNesnesi y && !string.IsNullOrEmpty(y.Metin))
                     {
-                        TextAlignment hizalama = y.HizaDikey == DikeyHizalama.Ustte
+                        TextAlignment hizalama = y.HizaDikey == DikeyHizalama.Ust
                             ? y.HizaYatay == YatayHizalama.Orta
                                 ? TextAlignment.TopCenter
                                 : y.HizaYatay == YatayHizalama.Sag
@@ -206,7 +206,7 @@ namespace XmlToValnetix.Cizim
                         foreach (GuzergahParcasi parca in guzergah.Parcalar)
                             switch (parca.Tip)
                             {
-                                case GuzergahParcaTipi.Tanjant:
+                                case GuzergahParcaTipi.Dogru:
                                     VarligiEkle(TipliVarlik(new Line(
                                         new Vector3(parca.BaslangicX, parca.BaslangicY, 0),
                                         new Vector3(parca.BitisX, parca.BitisY, 0)), parca.Tip, guzergah), nesne);
@@ -352,7 +352,7 @@ namespace XmlToValnetix.Cizim
             stil.DimPrefix = olcuStili.OnEk ?? "";
             stil.DimSuffix = olcuStili.SonEk ?? "";
             stil.DecimalSeparator = olcuStili.OndalikAyraci;
-            stil.DimAngularUnits = olcuStili.AciBirimi == OlcuOran.Grad
+            stil.DimAngularUnits = olcuStili.AciBirimi == OlcuAciBirimi.YuzGrad
                 ? AngleUnitType.Gradians
                 : AngleUnitType.DecimalDegrees;
             stil.ArrowSize = olcuStili.OkBoyu;

@@ -416,7 +416,7 @@ namespace XmlToValnetix.Cizim
             double antUstSonu = a.Antet ? a.AltBosluk + a.AntetYukseklik : double.MinValue;
             List<List<Gorunum>> sonuc = new List<List<Gorunum>>();
             List<Gorunum> sayfa = new List<Gorunum>();
-            if (a.Dizilim == KesitDizilimi.Soldan)
+            if (a.Dizilim == KesitDizilimi.SutunlarAsagidanYukari)
             {
                 double x = sol, sutunX = 0, sutunG = 0, tepe = alt;
                 int sutun = 0; bool bos = true;
@@ -482,7 +482,7 @@ namespace XmlToValnetix.Cizim
             }
             if (sayfa.Count > 0)
             {
-                if (a.Dizilim == KesitDizilimi.Soldan) Ortala(sayfa, true);
+                if (a.Dizilim == KesitDizilimi.SutunlarAsagidanYukari) Ortala(sayfa, true);
                 sonuc.Add(sayfa);
             }
             return sonuc;

@@ -1,0 +1,234 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Text;
+using XmlToValnetix.Las;
+using Xunit;
+
+namespace XmlToValnetix.Tests
+{
+    public class LasTestleri : IDisposable
+    {
+        private readonly string _klasor = Path.Combine(Path.GetTempPath(), "las_" + Guid.NewGuid().ToString("N"));
+
+        public LasTestleri() { Directory.CreateDirectory(_klasor); }
+
+        public void Dispose() { Directory.Delete(_klasor, true); }
+
+        // LAS dosyası yazar (ölçek 0,001, öteleme 500000 / 4400000 / 0); nokta: x, y, z, sınıf, yoğunluk, r, g, b.
+        // Sürüm 1.2 → 227, 1.4 → 375 baytlık başlık; biçim 3 (34 bayt, GPS + RGB) ya da 6 (30 bayt).
+        private string LasYaz(int altSurum, int bicim, IList<double[]> noktalar, int kayitNo = 0, byte[] kayit = null)
+        {
+            int baslik = altSurum >= 4 ? 375 : 227, boy = bicim == 3 ? 34 : 30, ek = kayit == null ? 0 : 54 + kayit.Length;
+            var ms = new MemoryStream();
+            var w = new BinaryWriter(ms);
+            w.Write(Encoding.ASCII.GetBytes("LASF"));
+            w.Write(new byte[20]);
+            w.Write((byte)1); w.Write((byte)altSurum);
+            w.Write(new byte[32]);
+            w.Write(Encoding.ASCII.GetBytes("Deneme".PadRight(32, '\0')));
+            w.Write((ushort)1); w.Write((ushort)2024);
+            w.Write((ushort)baslik); w.Write((uint)(baslik + ek)); w.Write((uint)(kayit == null ? 0 : 1));
+            w.Write((byte)bicim); w.Write((ushort)boy);
+            w.Write((uint)(bicim < 6 ? noktalar.Count : 0)); w.Write(new byte[20]);
+            foreach (double d in new[] { 0.001, 0.001, 0.001, 500000, 4400000, 0 }) w.Write(d);
+            for (int e = 0; e < 3; e++) { w.Write(noktalar.Max(n => n[e])); w.Write(noktalar.Min(n => n[e])); }
+            if (altSurum >= 4) { w.Write(0L); w.Write(0L); w.Write(0u); w.Write((long)noktalar.Count); w.Write(new byte[120]); }
+            if (kayit != null)
+            {
+                w.Write((ushort)0); w.Write(Encoding.ASCII.GetBytes("LASF_Projection\0"));
+                w.Write((ushort)kayitNo); w.Write((ushort)kayit.Length); w.Write(new byte[32]); w.Write(kayit);
+            }
+            foreach (var n in noktalar)
+            {
+                w.Write((int)Math.Round((n[0] - 500000) * 1000)); w.Write((int)Math.Round((n[1] - 4400000) * 1000)); w.Write((int)Math.Round(n[2] * 1000));
+                w.Write((ushort)n[4]);
+                if (bicim == 3) { w.Write((byte)9); w.Write((byte)n[3]); w.Write((byte)0); w.Write((byte)0); w.Write((ushort)7); w.Write(12.5); }
+                else { w.Write((byte)0x11); w.Write((byte)0); w.Write((byte)n[3]); w.Write((byte)0); w.Write((short)0); w.Write((ushort)7); w.Write(12.5); }
+                if (bicim == 3) { w.Write((ushort)n[5]); w.Write((ushort)n[6]); w.Write((ushort)n[7]); }
+            }
+            string yol = Path.Combine(_klasor, Guid.NewGuid().ToString("N") + ".las");
+            File.WriteAllBytes(yol, ms.ToArray());
+            return yol;
+        }
+
+        // GeoKey dizini: 2 anahtar; 3072 (izdüşümlü sistem) = 5254 (ITRF96 / TM30).
+        private static readonly byte[] GeoKey = new ushort[] { 1, 1, 0, 2, 1024, 0, 1, 1, 3072, 0, 1, 5254 }.SelectMany(BitConverter.GetBytes).ToArray();
+
+        private static readonly double[][] UcNokta =
+        {
+            new double[] { 500000.00, 4400000.00, 100.00, 2, 100, 65535, 32768, 0 },
+            new double[] { 500010.25, 4400020.50, 101.75, 5, 200, 0, 0, 65280 },
+            new double[] { 500020.00, 4400040.00, 103.50, 6, 300, 0, 0, 0 },
+        };
+
+        // LAS 1.2 biçim 3: başlık, EPSG (GeoKey), orijin sınırların ortası (500010, 4400020), yerel koordinat, sınıf,
+        // 16 bitlik renk üst baytıyla (65535, 32768, 0 → FF8000).
+        [Fact]
+        public void Las12Bicim3BaslikNoktaSinifVeRenkOkunur()
+        {
+            var b = LasBulutu.Oku(LasYaz(2, 3, UcNokta, 34735, GeoKey), 1000, null);
+            Assert.Equal("1.2", b.Surum);
+            Assert.Equal(3, b.NoktaBicimi);
+            Assert.Equal("Deneme", b.UretenYazilim);
+            Assert.Equal(5254, b.Epsg);
+            Assert.Equal(3, b.ToplamNokta);
+            Assert.Equal(3, b.Sayi);
+            Assert.Equal(500010, b.OrijinX);
+            Assert.Equal(4400020, b.OrijinY);
+            Assert.Equal(0.25f, b.X[1]);
+            Assert.Equal(0.5f, b.Y[1]);
+            Assert.Equal(101.75, b.Z[1], 3);
+            Assert.Equal(500000, b.MinX, 3);
+            Assert.Equal(103.5, b.MaxZ, 3);
+            Assert.Equal(new byte[] { 2, 5, 6 }, b.Sinif);
+            Assert.Equal(1, b.SinifSayilari[5]);
+            Assert.Equal(0xFF8000, b.Rgb[0]);
+            Assert.Equal(0x0000FF, b.Rgb[1]);
+            Assert.Equal(100, b.MinYogunluk);
+            Assert.Equal(300, b.MaxYogunluk);
+        }
+
+        // LAS 1.4 biçim 6: 64 bitlik nokta sayısı, 8 bitlik sınıf (64), renk yok, EPSG ve ad WKT kaydından.
+        [Fact]
+        public void Las14Bicim6SekizBitlikSinifVeWktOkunur()
+        {
+            byte[] wkt = Encoding.ASCII.GetBytes("PROJCS[\"ITRF96 / TM30\",GEOGCS[\"ITRF96\",AUTHORITY[\"EPSG\",\"5252\"]],AUTHORITY[\"EPSG\",\"5254\"]]\0");
+            var noktalar = UcNokta.Select(n => n.ToArray()).ToList();
+            noktalar[2][3] = 64;
+            var b = LasBulutu.Oku(LasYaz(4, 6, noktalar, 2112, wkt), 1000, null);
+            Assert.Equal("1.4", b.Surum);
+            Assert.Equal(6, b.NoktaBicimi);
+            Assert.Equal(3, b.ToplamNokta);
+            Assert.Equal(5254, b.Epsg);
+            Assert.Equal("ITRF96 / TM30", b.KoordinatSistemiAdi);
+            Assert.Equal(new byte[] { 2, 5, 64 }, b.Sinif);
+            Assert.Null(b.Rgb);
+            Assert.Equal(20.0, b.X[2] - b.X[0], 3);
+            Assert.Empty(b.EskiBicimdeSaklanamayanSiniflar());
+        }
+
+        // 10 nokta, sınır 4: adım ⌈10/4⌉ = 3, 0, 3, 6, 9. noktalar alınır; ilerleme 1'e varır.
+        [Fact]
+        public void SiniriAsanDosyaAdimlaSeyreltilir()
+        {
+            var noktalar = Enumerable.Range(0, 10).Select(i => new double[] { 500000 + i, 4400000, 100, 2, 0, 0, 0, 0 }).ToList();
+            double son = 0;
+            var b = LasBulutu.Oku(LasYaz(2, 3, noktalar), 4, o => son = o);
+            Assert.Equal(10, b.ToplamNokta);
+            Assert.Equal(3, b.Adim);
+            Assert.Equal(4, b.Sayi);
+            Assert.Equal(new[] { 500000.0, 500003, 500006, 500009 }, b.X.Select(x => b.OrijinX + x));
+            Assert.Equal(1.0, son);
+        }
+
+        // Biçim 3'te 64 sığmaz: 1.4 biçim 7'ye yükseltilerek kaydedilir; sınıflar, renk, koordinat ve EPSG korunur.
+        // Dosya boyu 375 + (54 + 24) VLR + 3 × 36 = 561.
+        [Fact]
+        public void SiniflarYukseltilerekKaydedilipYenidenOkunur()
+        {
+            var b = LasBulutu.Oku(LasYaz(2, 3, UcNokta, 34735, GeoKey), 1000, null);
+            b.SinifiDegistir(1, 64);
+            b.SinifiDegistir(2, 3);
+            Assert.Equal(new List<int> { 64 }, b.EskiBicimdeSaklanamayanSiniflar());
+            string hedef = Path.Combine(_klasor, "sinifli.las");
+            b.SiniflariKaydet(hedef, null, true);
+
+            var k = LasBulutu.Oku(hedef, 1000, null);
+            Assert.Equal(561, new FileInfo(hedef).Length);
+            Assert.Equal("1.4", k.Surum);
+            Assert.Equal(7, k.NoktaBicimi);
+            Assert.Equal(3, k.ToplamNokta);
+            Assert.Equal(new byte[] { 2, 64, 3 }, k.Sinif);
+            Assert.Equal(0xFF8000, k.Rgb[0]);
+            Assert.Equal(0.25f, k.X[1]);
+            Assert.Equal(5254, k.Epsg);
+        }
+
+        // 20 × 20 m düz zemin (kot 100, 0,2 m aralık), ortasında 4 × 4 × 3 m kutu: zemin 2, kutunun dik yüzleri duvar (66),
+        // damı zemin olmayan düz yüzey olarak sınıflandırılmamış (1) kalır.
+        [Fact]
+        public void DuzZemindekiKutuZeminVeDuvarOlarakSiniflanir()
+        {
+            var noktalar = new List<double[]>();
+            void Ekle(double x, double y, double z) => noktalar.Add(new[] { 500000 + x, 4400000 + y, z, 1, 0, 0, 0, 0 });
+            for (int i = 0; i <= 100; i++)
+                for (int j = 0; j <= 100; j++)
+                    if (i * 0.2 < 8 || i * 0.2 > 12 || j * 0.2 < 8 || j * 0.2 > 12) Ekle(i * 0.2, j * 0.2, 100);
+            for (int i = 0; i <= 40; i++)
+                for (int j = 0; j <= 40; j++) Ekle(8 + i * 0.1, 8 + j * 0.1, 103);
+            for (int i = 0; i <= 40; i++)
+                for (int k = 1; k < 30; k++)
+                {
+                    double t = 8 + i * 0.1, z = 100 + k * 0.1;
+                    Ekle(t, 8, z); Ekle(t, 12, z); Ekle(8, t, z); Ekle(12, t, z);
+                }
+            var b = LasBulutu.Oku(LasYaz(2, 3, noktalar), 1000000, null);
+
+            int[] sayilar = LasSiniflandirici.Siniflandir(b, new LasSiniflandirmaAyarlari(), 10, null);
+
+            int Sinifi(double x, double y, double z) => b.Sinif[noktalar.FindIndex(n => Math.Abs(n[0] - 500000 - x) < 1e-6 && Math.Abs(n[1] - 4400000 - y) < 1e-6 && Math.Abs(n[2] - z) < 1e-6)];
+            Assert.Equal(2, Sinifi(2, 2, 100));
+            Assert.Equal(2, Sinifi(16, 6, 100));
+            Assert.Equal(66, Sinifi(8, 10, 101.5));
+            Assert.Equal(66, Sinifi(10, 12, 101.5));
+            Assert.Equal(1, Sinifi(10, 10, 103));
+            Assert.True(sayilar[2] > 9000);
+        }
+
+        // 6 m'lik hat: düz zemin (kot 0, 2 cm aralık) üstünde merkezleri 1,507 m aralıklı, 7 cm genişliğinde, 15 cm yüksek
+        // iki ray başı: ray başı noktaları ray sınıfına (10) girer, raylardan uzak zemin girmez.
+        [Fact]
+        public void IkiParalelRayBasiRayOlarakBulunur()
+        {
+            var noktalar = new List<double[]>();
+            for (int i = 0; i <= 300; i++)
+                for (int j = 0; j <= 150; j++) noktalar.Add(new double[] { 500000 + i * 0.02, 4400000 - 1.5 + j * 0.02, 0, 1, 0, 0, 0, 0 });
+            int zeminSayisi = noktalar.Count;
+            for (int i = 0; i <= 600; i++)
+                for (int j = 0; j < 8; j++)
+                    foreach (double merkez in new[] { -0.7535, 0.7535 })
+                        noktalar.Add(new double[] { 500000 + i * 0.01, 4400000 + merkez - 0.035 + j * 0.01, 0.15, 1, 0, 0, 0, 0 });
+            var b = LasBulutu.Oku(LasYaz(2, 3, noktalar), 1000000, null);
+
+            int sayi = LasRayBulucu.Siniflandir(b, new LasRayAyarlari(), null, null);
+
+            Assert.True(sayi >= noktalar.Count - zeminSayisi);
+            Assert.All(Enumerable.Range(zeminSayisi, noktalar.Count - zeminSayisi), i => Assert.Equal(10, b.Sinif[i]));
+            Assert.All(Enumerable.Range(0, zeminSayisi).Where(i => Math.Abs(Math.Abs(noktalar[i][1] - 4400000) - 0.7535) > 0.1),
+                i => Assert.Equal(1, b.Sinif[i]));
+        }
+
+        // Düz zeminde 2 m genişliğinde, 30 m boyunda yol (11) şeridi: iki yol kenarı çizgisi, her biri yaklaşık 30 m,
+        // kotu zeminden (50); DXF'e yazılıp okununca tabaka, köşeler ve tabaka rengi aynı kalır.
+        [Fact]
+        public void YolSeridininKenarlariCikarilipDxfeYazilir()
+        {
+            var noktalar = new List<double[]>();
+            for (int i = 0; i <= 150; i++)
+                for (int j = 0; j <= 50; j++)
+                    noktalar.Add(new double[] { 500000 + i * 0.2, 4400000 + j * 0.2, 50, Math.Abs(j * 0.2 - 5) <= 1 ? 11 : 2, 0, 0, 0, 0 });
+            var b = LasBulutu.Oku(LasYaz(2, 3, noktalar), 1000000, null);
+
+            var sonuc = LasHalihazir.Cikar(b, new LasHalihazirAyarlari { Sev = false, Bina = false, Ray = false }, null);
+
+            var kenarlar = sonuc.Cizgiler.Where(c => c.Tabaka == "YOL_KENARI").ToList();
+            Assert.Equal(2, kenarlar.Count);
+            Assert.All(kenarlar, c => Assert.InRange(c.Boy(), 28, 30.5));
+            Assert.All(kenarlar, c => Assert.Equal(50, c.Noktalar[0][2], 3));
+            Assert.Equal(new[] { 4.0, 6.0 }, kenarlar.Select(c => Math.Round(c.Noktalar[0][1] - 4400000)).OrderBy(y => y));
+
+            string dxf = Path.Combine(_klasor, "halihazir.dxf");
+            LasHalihazir.DxfKaydet(kenarlar, dxf, LasHalihazir.TabakaRengi);
+            var renkler = new Dictionary<string, Color>();
+            var okunan = LasHalihazir.DxfOku(dxf, renkler);
+            Assert.Equal(2, okunan.Count);
+            Assert.Equal("YOL_KENARI", okunan[0].Tabaka);
+            Assert.Equal(kenarlar[0].Noktalar.Count, okunan[0].Noktalar.Count);
+            Assert.Equal(kenarlar[0].Noktalar[1][0], okunan[0].Noktalar[1][0], 6);
+            Assert.Equal(Color.Yellow.ToArgb(), renkler["YOL_KENARI"].ToArgb());
+        }
+    }
+}
