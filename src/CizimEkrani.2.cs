@@ -146,14 +146,14 @@ namespace XmlToValnetix
                 void Tarama(Cizim.CizimStili onsec = null)
                 {
                     int ustIdx = liste.TopIndex;
-                    var onceki = onsec?.CreationTime ?? (liste.SelectedItem as stilSatiri)?.Stil.CreationTime;
+                    var onceki = onsec?.OlusturmaTarihi ?? (liste.SelectedItem as stilSatiri)?.Stil.OlusturmaTarihi;
                     liste.Items.Clear();
                     int sira = 0;
                     foreach (var st in stiller.OfType<Cizim.GuzergahStili>())
                     {
                         string ad = st.Ad + (Hazirlar.Contains(st) ? " (hazır, değiştirilmiş)" : "");
                         liste.Items.Add(new stilSatiri(st, ad, StilKullanimi(st)));
-                        if (onceki != null && st.CreationTime == onceki)
+                        if (onceki != null && st.OlusturmaTarihi == onceki)
                             liste.SelectedIndex = sira;
                         sira++;
                     }
@@ -174,7 +174,7 @@ namespace XmlToValnetix
                     else if (s != null)
                     {
                         int kullanan = StilKullanimi(s.Stil);
-                        bilgi.Text = "t=ST" + s.Stil.CreationTime.ToString("x16").ToUpperInvariant() + "  kullanan " + kullanan.ToString() + " nesne"
+                        bilgi.Text = "t=ST" + s.Stil.OlusturmaTarihi.Ticks.ToString("x16").ToUpperInvariant() + "  kullanan " + kullanan.ToString() + " nesne"
                             + (Hazirlar.Contains(s.Stil) ? "  Hazır HGM stili: silinirse yeniden otomatik eklenir." : "");
                     }
                     else

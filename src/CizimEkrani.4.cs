@@ -182,7 +182,7 @@ namespace XmlToValnetix
             uyduOgesi.Click += (s, e) =>
             {
                 XmlToValnetix.Cizim.UyduAltligi altlik = _uyduAltligi;
-                if (!altlik.Acik && _aktifSistem == XmlToValnetix.Projeksiyon.ProjeksiyonSistemi.Bilinmiyor)
+                if (!altlik.Acik && _aktifSistem == XmlToValnetix.Projeksiyon.ProjeksiyonSistemi.Tanimsiz)
                 {
                     MessageBox.Show(this,
                         "Uydu görüntüsü için önce çizimin koordinat sistemini tanımlayın " +

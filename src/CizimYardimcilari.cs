@@ -372,7 +372,7 @@ namespace XmlToValnetix.Cizim
                         new KNokta { Ad = "TB", Km = db + yon * c, Dis = nb, Ic = -nb },
                         new KNokta { Ad = "TD", Km = db + yon * boy, Dis = tamDever, Ic = -tamDever }
                     };
-                    return girisMi ? dizi : dizi.Reverse().ToArray();
+                    return girisMi ? dizi : Enumerable.Reverse(dizi).ToArray();
                 }
 
                 foreach (bool girisMi in new[] { true, false })

@@ -254,7 +254,7 @@ public partial class CizimEkrani : Form
             if (s == null) return;
             int no = 2;
             while (stiller.Any(x => string.Equals(x.Ad, s.Ad + " (" + no + ")", StringComparison.OrdinalIgnoreCase))) no++;
-            var kopya = (GuzergahEtiketStili)s.Kopyala();
+            var kopya = (GuzergahEtiketStili)s.Kopyala(s.Ad);
             kopya.Ad = s.Ad + " (" + no + ")";
             kopya.Salt = false;
             using var f = new GuzergahEtiketStiliForm(kopya);

@@ -545,7 +545,7 @@ namespace XmlToValnetix
         private void Panel_MouseClick(object sender, MouseEventArgs e)
         {
             if (_araziTiklamasiniYut) { _araziTiklamasiniYut = false; return; }
-            if (Secili == null || _panel.AktifArac != CizimAraci.Secim) return;
+            if (Secili == null || _panel.AktifArac != CizimAraci.Sec) return;
 
             if (_malzemeModu != MalzemeModu.Yok) { MalzemeTiklamasi(e); return; }
 

@@ -103,7 +103,7 @@ namespace XmlToValnetix.Cizim
                         break;
                     case YaziNesnesi yz when sec.Yazilar:
                         double kot = yz.KonumZ;
-                        if (sec.YaziKotu == YaziKotuKaynagi.Metinden)
+                        if (sec.YaziKotu == YaziKotuKaynagi.Metin)
                         {
                             var m = SayiDeseni.Match(yz.Metin ?? "");
                             if (!m.Success || !double.TryParse(m.Value.Replace(',', '.'),

@@ -121,7 +121,7 @@ namespace XmlToValnetix.Cizim
             {
                 case KotYontemi.Egim: return oncekiKot + (deger / 100.0) * yatayMesafe;
                 case KotYontemi.KotFarki: return oncekiKot + deger;
-                case KotYontemi.Yuzey: return yuzey != null ? yuzey.KotHesapla(x, y) : oncekiKot;
+                case KotYontemi.Yuzey: return yuzey != null ? yuzey.UcgenKotu(x, y) : oncekiKot;
                 default: return deger; // KotYontemi.Kot
             }
         }

@@ -1429,7 +1429,7 @@ public class CizimPaneli : Panel
             }
             case CizimAraci.YuzeyNoktaEkle:
             {
-                using var form = new YuzeyNoktaForm("Nokta Ekle", yuzey.SonrakiNoktaNo(), x, y, yuzey.KotHesapla(x, y));
+                using var form = new YuzeyNoktaForm("Nokta Ekle", yuzey.SonrakiNoktaNo(), x, y, yuzey.UcgenKotu(x, y));
                 if (form.ShowDialog(FindForm()) == DialogResult.OK)
                 {
                     yuzey.NoktaEkle(form.No, form.Y, form.X, form.Z);

@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+
+namespace XmlToValnetix.Cizim
+{
+    /// <summary>
+    /// Yazdırma sırasında nesnelerin kalem rengini ve kalınlığını kalem tablosuna göre veren bağlam.
+    /// CizimBaglami.YazdirmaKur ile kurulur; kurulu olduğu sürece nesneler ekran rengi ve
+    /// ekran kalınlığı yerine buradaki eşlemeyi kullanır.
+    /// </summary>
+    public sealed class YazdirmaBaglami
+    {
+        /// <summary>Kalem tablosunun bir satırı: kağıttaki renk (null = obje rengi) ve kalınlık (0 = obje kalınlığı).</summary>
+        private struct Kalem
+        {
+            public Color? Cikis;
+            public double KalinlikMm;
+        }
+
+        private readonly KalemRenkModu _mod;
+        private readonly Dictionary<int, Kalem> _kalemler = new Dictionary<int, Kalem>();
+        private readonly bool _nesneKalinliklari;
+        private readonly double _varsayilanKalinlikMm;
+        private readonly double _mmBasinaPiksel;
+
+        /// <param name="mod">Renkli, siyah-beyaz ya da gri tonlama.</param>
+        /// <param name="kalemler">Kalem tablosu satırları: çizim rengi (ARGB), kağıttaki renk, kalınlık (mm).</param>
+        /// <param name="nesneKalinliklari">Obje / tabaka çizgi kalınlıkları kullanılsın mı?</param>
+        /// <param name="varsayilanKalinlikMm">Kalınlığı belirsiz çizgilerin kalınlığı (mm).</param>
+        /// <param name="mmBasinaPiksel">Yazdırma yüzeyinde 1 mm'nin piksel karşılığı (ör. dpi / 25.4).</param>
+        public YazdirmaBaglami(KalemRenkModu mod, IEnumerable<(int Renk, Color? Cikis, double KalinlikMm)> kalemler,
+            bool nesneKalinliklari, double varsayilanKalinlikMm, double mmBasinaPiksel)
+        {
+            _mod = mod;
+            foreach (var k in kalemler)
+                _kalemler[Anahtar(Color.FromArgb(k.Renk))] = new Kalem { Cikis = k.Cikis, KalinlikMm = k.KalinlikMm };
+            _nesneKalinliklari = nesneKalinliklari;
+            _varsayilanKalinlikMm = varsayilanKalinlikMm;
+            _mmBasinaPiksel = mmBasinaPiksel;
+        }
+
+        /// <summary>Tablo, saydamlığı dikkate almadan rengin kendisine göre eşlenir.</summary>
+        private static int Anahtar(Color renk) => Color.FromArgb(255, renk).ToArgb();
+
+        private bool KalemBul(Color renk, out Kalem kalem)
+        {
+            kalem = default(Kalem);
+            return !renk.IsEmpty && _kalemler.TryGetValue(Anahtar(renk), out kalem);
+        }
+
+        /// <summary>Çizim renginin kağıttaki karşılığı: önce kalem tablosu, sonra renk modu.
+        /// Nesne renginin saydamlığı korunur.</summary>
+        public Color Renk(Color renk)
+        {
+            Color cikis = KalemBul(renk, out Kalem kalem) && kalem.Cikis.HasValue
+                ? Color.FromArgb(renk.A, kalem.Cikis.Value)
+                : renk;
+            switch (_mod)
+            {
+                case KalemRenkModu.SiyahBeyaz:
+                    return Color.FromArgb(cikis.A, 0, 0, 0);
+                case KalemRenkModu.GriTonlama:
+                    int gri = (cikis.R * 299 + cikis.G * 587 + cikis.B * 114) / 1000;
+                    return Color.FromArgb(cikis.A, gri, gri, gri);
+                default:
+                    return cikis;
+            }
+        }
+
+        /// <summary>
+        /// Kalem kalınlığı (yazdırma yüzeyinin pikseli). Sıra: kalem tablosundaki kalınlık; o yoksa,
+        /// istenmişse obje/tabaka kalınlığı (mm); o da yoksa varsayılan kalınlık. Varsayılan kalınlık
+        /// nesnenin ekrandaki sembolik kalınlığıyla (1 piksel = 1 kat) çarpılır.
+        /// </summary>
+        /// <param name="renk">Obje ya da tabaka rengi (kalem tablosu anahtarı).</param>
+        /// <param name="mm">Obje / tabaka çizgi kalınlığı (mm); 0 = tanımsız.</param>
+        /// <param name="varsayilan">Nesnenin ekrandaki kalem kalınlığı (piksel).</param>
+        public float Kalinlik(Color renk, double mm, float varsayilan)
+        {
+            double kalinlik;
+            if (KalemBul(renk, out Kalem kalem) && kalem.KalinlikMm > 0)
+                kalinlik = kalem.KalinlikMm;
+            else if (_nesneKalinliklari && mm > 0)
+                kalinlik = mm;
+            else
+                kalinlik = _varsayilanKalinlikMm * varsayilan;
+            return (float)(kalinlik * _mmBasinaPiksel);
+        }
+    }
+}
