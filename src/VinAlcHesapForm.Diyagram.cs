@@ -35,6 +35,8 @@ namespace XmlToValnetix
     [DesignerCategory("Code")]
     public class DeverDiyagrami : Control
     {
+        // Mono'nun WinForms'unda LogicalToDeviceUnits yoktur; pencereler sistem ölçeğinde kalır (OlcekliForm).
+        private new int LogicalToDeviceUnits(int deger) => (int)Math.Round(deger * OlcekliForm.SistemDpiOrani);
         public GuzergahNesnesi Guzergah;
         public List<DeverSatiri> Satirlar = new List<DeverSatiri>();
         public bool Karayolu;

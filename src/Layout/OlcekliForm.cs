@@ -40,6 +40,15 @@ namespace XmlToValnetix
             };
         }
 
+        /// <summary>
+        /// Mantıksal (96 DPI) boyutu sistem ölçeğine göre piksele çevirir. Pencere yeniden ölçeklenmediği için sonuç
+        /// Control.LogicalToDeviceUnits ile aynıdır; Mono'nun WinForms'unda o yöntem yoktur.
+        /// </summary>
+        public new int LogicalToDeviceUnits(int deger)
+        {
+            return (int)Math.Round(deger * SistemDpiOrani);
+        }
+
         public OlcekliForm()
         {
             EkranDegisincePencereyiOlcekleme(this);

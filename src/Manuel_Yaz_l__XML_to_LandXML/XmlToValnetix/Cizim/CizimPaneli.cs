@@ -14,6 +14,9 @@ namespace XmlToValnetix.Cizim;
 /// </summary>
 public class CizimPaneli : Panel
 {
+    // Mono'nun WinForms'unda DeviceDpi ve LogicalToDeviceUnits yoktur; pencereler sistem ölçeğinde kalır (OlcekliForm).
+    private new int DeviceDpi => (int)Math.Round(96 * OlcekliForm.SistemDpiOrani);
+    private new int LogicalToDeviceUnits(int deger) => (int)Math.Round(deger * OlcekliForm.SistemDpiOrani);
     public event EventHandler<CizimNesnesi?>? SecimDegisti;
     public event EventHandler<PointF>? FareKonumuDegisti;
     public event EventHandler<CizimAraci>? AracDegisti;
