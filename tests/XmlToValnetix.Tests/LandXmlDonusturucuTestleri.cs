@@ -297,6 +297,31 @@ namespace XmlToValnetix.Tests
             Assert.Equal(new[] { 1100.0, 1300.0, 100.0 }, new[] { tablo.LivreHizlari.Single().BaslangicKm, tablo.LivreHizlari[0].BitisKm, tablo.LivreHizlari[0].Hiz });
         }
 
+        // Nivelman sekmesi: MDT kaydı (başlık satırından sonra 6 alanlı satırlar) nivelman listesine (CSV) döner;
+        // ileri okumanın satırında bir sonraki geri okuma ve mesafesi yer alır.
+        [Fact]
+        public void NivelmanListesiMdttenYazilir()
+        {
+            string mdt = Path.GetTempFileName() + ".mdt", csv = Path.GetTempFileName();
+            File.WriteAllText(mdt, "Nokta No Bilgi Okuma Mesafe Kot Not\nA1 Geri 1.5000 20.00 100.000 -\nB2 ileri 1.2000 25.00 100.300 -\n"
+                + "B2 Geri 1.4000 22.00 100.300 -\nC3 ileri 1.1000 18.00 100.600 -\n");
+            try
+            {
+                string[] satirlar = null;
+                Arayuz.Calistir(() =>
+                {
+                    using (var form = new XmlToValnetixUI())
+                    {
+                        form.NivelmanYukle(mdt);
+                        form.CiktiyiYaz("Nivelman Listesi", csv);
+                        satirlar = File.ReadAllLines(csv);
+                    }
+                });
+                Assert.Equal(new[] { "A1, ,1.5000,,,20.00,,", "B2, ,1.4000, ,1.2000,22.00,25.00", "C3, , , ,1.1000, ,18.00" }, satirlar);
+            }
+            finally { File.Delete(mdt); File.Delete(csv); }
+        }
+
         // TKGM parsel GeoJSON'u: halkaların köşeleri (boylam, enlem) ile ada/parsel numarası okunur.
         [Fact]
         public void ParselJsonuOkunur()
