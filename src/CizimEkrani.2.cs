@@ -89,7 +89,7 @@ namespace XmlToValnetix
             yield return new AracAlaniKomutu("Koridor Kesitleri...", () => KoridorKesitleriniAc(koridor));
             yield return new AracAlaniKomutu("Enkesit Paftaları...", () => EnkesitPaftalariAc(koridor));
             yield return new AracAlaniKomutu("Koridor Yüzeyi Oluştur...", () => KoridorYuzeyiOlustur(koridor));
-            yield return new AracAlaniKomutu("Öznitelik Çizgilerini Çıkar", () => OznitelikCizgileriniCikar(koridor));
+            yield return new AracAlaniKomutu("Öznitelik Çizgilerini Çıkar", () => KoridordanFeatureLine(koridor));
             yield return new AracAlaniKomutu("Koridoru Yeniden Oluştur", () => KoridoruYenidenOlustur(koridor));
             yield return AracAlaniKomutu.Ayrac;
             yield return new AracAlaniKomutu("Tip Kesit Editörü", () => TipKesitEditorunuAc(koridor.Guzergah));

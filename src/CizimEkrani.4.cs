@@ -23,21 +23,21 @@ namespace XmlToValnetix
             {
                 ToolStripMenuItem og = new ToolStripMenuItem(ad);
                 og.Tag = tag; og.ToolTipText = ipucu;
-                og.Click += (s, e) => { cizimPaneli1.KomutGonder(islem); KomutHistloguKaydet(tag, ipucu); };
+                og.Click += (s, e) => { cizimPaneli1.KomutGonder(islem); SonKomutuKaydet(ad, islem); };
                 menu.DropDownItems.Add(og);
             }
-            GomuKomut("Tümünü Göster", "görünüm: tümünü göster", () => cizimPaneli1.TumunuGoster(),
+            GomuKomut("Tümünü Göster", "görünüm: tümünü göster", () => cizimPaneli1.TumObjeleriGoster(),
                 "Görünümü çizimdeki bütün objeleri (açık tabakalardakileri) kapsayacak şekilde ayarlar (orta tuşa çift tıklama).");
-            GomuKomut("Pencereyle Yakınlaş", "görünüm: pencere", () => cizimPaneli1.PencereyleYakinlas(),
+            GomuKomut("Pencereyle Yakınlaş", "görünüm: pencere", () => KomutBaslat(DuzenKomutu.PencereYakinlas),
                 "İki köşesi tıklanan dikdörtgeni ekrana sığdırır.");
-            GomuKomut("Seçilenlere Yakınlaş", "görünüm: seçilen", () => cizimPaneli1.SeciliyeYakinlas(),
+            GomuKomut("Seçilenlere Yakınlaş", "görünüm: seçilen", () => KomutBaslat(DuzenKomutu.SecilenlereYakinlas),
                 "Seçili objeleri ekrana sığdırır; seçim yoksa objeler seçtirilir.");
             menu.DropDownItems.Add(new ToolStripSeparator());
-            GomuKomut("Yakınlaş", "görünüm: yakınlaş", () => cizimPaneli1.KatYakinlas(1.25),
+            GomuKomut("Yakınlaş", "görünüm: yakınlaş", () => cizimPaneli1.MerkezdenYakinlastir(1.25),
                 "Ekranın ortası etrafında 2 kat yakınlaştırır.");
-            GomuKomut("Uzaklaş", "görünüm: uzaklaş", () => cizimPaneli1.KatUzaklas(1.25),
+            GomuKomut("Uzaklaş", "görünüm: uzaklaş", () => cizimPaneli1.MerkezdenYakinlastir(1 / 1.25),
                 "Ekranın ortası etrafında 2 kat uzaklaştırır.");
-            GomuKomut("Önceki Görünüm", "görünüm: önceki", () => cizimPaneli1.OncekiGorunum(),
+            GomuKomut("Önceki Görünüm", "görünüm: önceki", () => cizimPaneli1.OncekiGorunumeDon(),
                 "Bir önceki yakınlaştırma / kaydırma durumuna döner.");
             menu.DropDownItems.Add(new ToolStripSeparator());
             List<ToolStripMenuItem> pencereOgeleri = new List<ToolStripMenuItem>();
@@ -53,7 +53,7 @@ namespace XmlToValnetix
                 menu.DropDownItems.Add(og);
             }
             ToolStripMenuItem ozellikOgesi = new ToolStripMenuItem("Özellikler Penceresi", null, (s, e) => OzellikleriGoster());
-            menu.DropDownOpening += (s, e) => ozellikOgesi.Checked = ozelAcik;
+            menu.DropDownOpening += (s, e) => ozellikOgesi.Checked = OzelliklerAcik;
             menu.DropDownItems.Add(new ToolStripSeparator());
             menu.DropDownItems.Add(ozellikOgesi);
             menu.DropDownItems.Add(new ToolStripSeparator());
@@ -91,6 +91,31 @@ namespace XmlToValnetix
             ToolStripDropDownMenu etiketMenusu = (ToolStripDropDownMenu)etiket.DropDown;
             etiketMenusu.ShowCheckMargin = true;
             GorunumSecenekleri o = _gorunumSecenekleri;
+            void EtiketSecenegi(string metin, Func<bool> oku, Action<bool> yaz)
+            {
+                ToolStripMenuItem oge = new ToolStripMenuItem(metin) { CheckOnClick = true, Checked = oku() };
+                oge.CheckedChanged += (s, e) => { yaz(oge.Checked); GorunumAyarlariniKaydet(); TumPencereleriYenile(); };
+                etiket.DropDownItems.Add(oge);
+            }
+            void SayiSecenegi(string baslik, Func<float> oku, Action<float> yaz)
+            {
+                ToolStripMenuItem oge = new ToolStripMenuItem();
+                void Metin() { oge.Text = baslik + " (" + oku().ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " mm)..."; }
+                Metin();
+                oge.Click += (s, e) =>
+                {
+                    etiketMenusu.Close();
+                    using (OlcekFaktoruForm dlg = new OlcekFaktoruForm(baslik, "Kağıt üzerinde (mm):", oku()))
+                    {
+                        if (dlg.ShowDialog(this) != DialogResult.OK || dlg.Deger <= 0) return;
+                        yaz((float)Math.Min(dlg.Deger, 100));
+                    }
+                    Metin();
+                    GorunumAyarlariniKaydet();
+                    TumPencereleriYenile();
+                };
+                etiket.DropDownItems.Add(oge);
+            }
             EtiketSecenegi("Nokta Adları", () => o.NoktaAdlari, v => o.NoktaAdlari = v);
             EtiketSecenegi("Nokta Kotları", () => o.NoktaKotlari, v => o.NoktaKotlari = v);
             EtiketSecenegi("Nokta Kodları", () => o.NoktaKodlari, v => o.NoktaKodlari = v);

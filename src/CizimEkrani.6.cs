@@ -138,6 +138,7 @@ namespace XmlToValnetix
             public int Sira;
             public string Ad;
             public DateTime Zaman;
+            public object Etiket;
         }
 
         private static readonly Dictionary<DuzenKomutu, string> KomutAdlari = new Dictionary<DuzenKomutu, string>
@@ -231,17 +232,6 @@ namespace XmlToValnetix
             public List<CizimNesnesi> Nesneler;
             public string Ad; public double BazX, BazY;
             public bool Koru;
-        }
-
-        private sealed class CizimBelgesi
-        {
-            public string Ad, DosyaYolu; public bool Degisti;
-            public CizimPaneli.BelgeDurumu Durum;
-
-            public ProjeksiyonSistemi Sistem;
-            public DilimBilgisi? Dilim;
-            public bool UyduAltligi;
-            public int UyduOpaklik = 100;
         }
 
         private sealed class JeoitDonusumAyari

@@ -394,7 +394,7 @@ namespace XmlToValnetix
           IEnumerable<XmlToValnetix.Cizim.CizimNesnesi> nesneler = this.cizimPaneli1.Nesneler.AsEnumerable<XmlToValnetix.Cizim.CizimNesnesi>();
           if (this._blokDuzenlemesi != null)
               nesneler = nesneler.Concat<XmlToValnetix.Cizim.CizimNesnesi>((IEnumerable<XmlToValnetix.Cizim.CizimNesnesi>)this._blokDuzenlemesi.AnaNesneler);
-          return this.BloklariAyikla(nesneler);
+          return CizimEkrani.TumBloklar(nesneler);
       }
 
       private void BlokOlustur(List<XmlToValnetix.Cizim.CizimNesnesi> secili)

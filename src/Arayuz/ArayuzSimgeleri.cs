@@ -86,9 +86,10 @@ namespace XmlToValnetix.Arayuz
         }
     }
 
-    public sealed class AracAlaniKomutu
+    public class AracAlaniKomutu
     {
         public string Metin;
+        public string Grup;
         public Action Eylem;
         public bool? Isaretli;
         public bool Kalin;

@@ -32,25 +32,25 @@ namespace XmlToValnetix
             string baslik = !string.IsNullOrWhiteSpace(yuzey.Ad) ? yuzey.Ad : "Yüzey " + (sira + 1);
             string uyari = KoridorYuzeyiDurumu(yuzey) ?? HacimYuzeyiDurumu(yuzey)
                 ?? YuzeyTanimHesap.GuncelDegil(yuzey, cizimPaneli1.Nesneler);
-            KoridorKaynagi kaynak = yuzey.KoridorKaynagi;
-            YuzeyHacmi hacim = yuzey.HacimKaynagi;
+            KoridorYuzeyKaynagi kaynak = yuzey.KoridorKaynagi;
+            HacimYuzeyKaynagi hacim = yuzey.HacimKaynagi;
             AracAlaniKomutu[] guncelle = kaynak != null
                 ? new[]
                   {
-                      new AracAlaniKomutu("Güncelle", () => KoridorYuzeyiniGuncelle(kaynak),
+                      new AracAlaniKomutu("Güncelle", () => KoridorYuzeyiniGuncelle(yuzey),
                           kaynak.Koridor != null && cizimPaneli1.Nesneler.Contains(kaynak.Koridor)) { Kalin = uyari != null },
                       AracAlaniKomutu.Ayrac
                   }
                 : (hacim != null
                     ? new[]
                     {
-                        new AracAlaniKomutu("Güncelle", () => HacimYuzeyiniGuncelle(hacim),
+                        new AracAlaniKomutu("Güncelle", () => HacimYuzeyiniGuncelle(yuzey),
                             hacim.Hesap != null && cizimPaneli1.HacimHesaplari.Contains(hacim.Hesap)) { Kalin = uyari != null },
                         new AracAlaniKomutu("Hacim Paneli...", HacimPaneliniAc, true),
                         AracAlaniKomutu.Ayrac
                     }
                     : (yuzey.Tanim != null
-                        ? new[] { new AracAlaniKomutu("Yeniden Oluştur", () => YuzeyAgininiUret(yuzey), true) { Kalin = uyari != null }, AracAlaniKomutu.Ayrac }
+                        ? new[] { new AracAlaniKomutu("Yeniden Oluştur", () => YuzeyiYenidenOlustur(yuzey), true) { Kalin = uyari != null }, AracAlaniKomutu.Ayrac }
                         : new AracAlaniKomutu[0]));
 
             AracAlaniDugumu dugum = new AracAlaniDugumu(baslik, KomutSimgesi("Yüzey"))
@@ -59,21 +59,21 @@ namespace XmlToValnetix
                 Aciklama = yuzey.NoktaSayisi + " nokta, " + yuzey.UcgenSayisi + " üçgen\nStil: " + yuzey.StilAdi
                     + (yuzey.Kilitli ? " (kilitli)" : "")
                     + (kaynak != null ? "\nKaynak koridor: " + kaynak.KoridorAdi : "")
-                    + (hacim?.Hesap != null ? "\nHacim yüzeyi: " + yuzey.KaynakHacim : ""),
-                CiftTik = () => secim(yuzey),
-                Menu = () => guncelle.Concat(OzelliklerKomutu(new List<CizimNesnesi> { yuzey })).Concat(GorunumKomutlari(tek))
-                    .Concat(ParcalaraAyirKomutu(new[] { yuzey }))
+                    + (hacim?.Hesap != null ? "\nHacim yüzeyi: " + hacim.Hesap.Ad : ""),
+                CiftTik = () => AracAlaniSec(tek, true),
+                Menu = () => guncelle.Concat(NesneKomutlari(tek))
+                    .Concat(new[] { new AracAlaniKomutu("Parçalara Ayır", () => { AracAlaniSec(tek, false); KomutBaslat(DuzenKomutu.Patlat); }) })
             };
             AracAlaniDugumu tanim = dugum.Ekle(new AracAlaniDugumu("Tanım", KlasorSimgesi) { Anahtar = "tanim", Acik = true });
             AracAlaniDugumu noktalar = tanim.Ekle(new AracAlaniDugumu(Adetli("Noktalar", yuzey.NoktaSayisi), KomutSimgesi("Nokta"))
             {
                 Anahtar = "noktalar",
-                Sutunlar = new List<AracAlaniSutunu> { Sutun<int>("No", 70, s => (s + 1) + ".", false), Sutun<int>("X", 95, s => Sayi(yuzey.Noktalar[s].X, "0.000"), true),
-                             Sutun<int>("Y", 95, s => Sayi(yuzey.Noktalar[s].Y, "0.000"), true), Sutun<int>("Z", 70, s => Sayi(yuzey.Noktalar[s].Z, "0.000"), true) },
-                Satirlar = () => Dizin(yuzey.NoktaSayisi)
+                Sutunlar = new List<AracAlaniSutunu> { Sutun<int>("No", 70, s => (s + 1) + ".", false), Sutun<int>("X", 95, s => Sayi(yuzey.X[s], "0.000"), true),
+                             Sutun<int>("Y", 95, s => Sayi(yuzey.Y[s], "0.000"), true), Sutun<int>("Z", 70, s => Sayi(yuzey.Z[s], "0.000"), true) },
+                Satirlar = () => Enumerable.Range(0, yuzey.X.Count).Where(i => yuzey.Nolar[i] != null).ToList()
             });
-            noktalar.SatirCiftTik = satirlar => { if (satirlar.Count > 0) secim(yuzey.Noktalar[(int)satirlar[0]]); };
-            noktalar.SatirMenusu = _ => new[] { new AracAlaniKomutu("Nokta Editöründe Aç...", () => secim(tanim.Kaynak as CizimNesnesi), true) };
+            noktalar.SatirCiftTik = satirlar => KonumlaraYakinlas(satirlar.OfType<int>().Select(i => new[] { yuzey.X[i], yuzey.Y[i] }));
+            noktalar.SatirMenusu = _ => new[] { new AracAlaniKomutu("Nokta Editöründe Aç...", () => YuzeyAraciniBaslat(yuzey, CizimAraci.YuzeyNoktaDuzelt), true) };
             tanim.Ekle(new AracAlaniDugumu(Adetli("Üçgenler", yuzey.UcgenSayisi), KomutSimgesi("Üçgen"))
             {
                 Anahtar = "ucgenler", Aciklama = "Yüzeyin üçgen ağı."

@@ -346,13 +346,13 @@ namespace XmlToValnetix
                     Sutun<YuzeyTanimOgesi>("Tarih", 105, o => !(o.Tarih == default(DateTime)) ? o.Tarih.ToString("dd.MM.yyyy HH:mm", Inv) : "", false)
                 },
                 Satirlar = Kayitlar,
-                SatirCiftTik = secili => YuzeyTurDugumuCiftTik(yuzey, secili),
+                SatirCiftTik = secili => TanimOgelerineYakinlas(secili.OfType<YuzeyTanimOgesi>()),
                 SatirMenusu = secili => TanimOgesiKomutlari(yuzey, secili.OfType<YuzeyTanimOgesi>().ToList())
             };
             if (komut != null)
             {
-                dugum.CiftTik = () => TanimKomutuBaslat(komut, yuzey);
-                dugum.Menu = () => new List<AracAlaniKomutu> { new AracAlaniKomutu(komut.Dugum, () => TanimKomutuBaslat(komut, yuzey), true) { Kalin = true } };
+                dugum.CiftTik = () => TanimKomutunuCalistir(komut, yuzey);
+                dugum.Menu = () => new List<AracAlaniKomutu> { new AracAlaniKomutu(komut.Dugum, () => TanimKomutunuCalistir(komut, yuzey), true) { Kalin = true } };
             }
             return dugum;
         }

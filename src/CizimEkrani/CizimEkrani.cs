@@ -23,7 +23,7 @@ namespace XmlToValnetix
             public XmlToValnetix.Projeksiyon.ProjeksiyonSistemi Sistem;
             public XmlToValnetix.Projeksiyon.DilimBilgisi? Dilim;
             public bool UyduAltligi;
-            public int UyduOpaklik;
+            public int UyduOpaklik = 100;
         }
 
         private void SagTikMenusunuDoldur(Point konum)
@@ -45,13 +45,13 @@ namespace XmlToValnetix
             if (boy != null)
             {
                 BoykesitGorunumNesnesi b = boy;
-                ToolStripMenuItem ozBoy = bab("Profil Görünümü Özellikleri...", '\uE713', null, () => ProfilGorunumuOzellikleriniAc(b));
+                ToolStripMenuItem ozBoy = MenuOgesi("Profil Görünümü Özellikleri...", '\uE713', null, () => ProfilGorunumuOzellikleriniAc(b));
                 ozBoy.Font = new Font(ozBoy.Font, FontStyle.Bold);
                 menu.Items.Add(ozBoy);
-                menu.Items.Add(bab("Profil Etiketleri...", '\uE8EC', null, () => ProfilEtiketleriniAc(b)));
-                menu.Items.Add(bab("Profil Görünümü Stili...", '\uE771', null, () => ProfilGorunumuStiliniAc(b)));
-                menu.Items.Add(bab("Kırmızı Kot Çiz / Düzenle (Düşey Editörü)...", '\uE70F', null, () => BoykesitDuseyEditorunuAc(b)));
-                menu.Items.Add(bab("Profil Şablonları...", '\uE8A5', null, () => ProfilSablonlariniAc(b.SablonAdi)));
+                menu.Items.Add(MenuOgesi("Profil Etiketleri...", '\uE8EC', null, () => ProfilEtiketleriniAc(b)));
+                menu.Items.Add(MenuOgesi("Profil Görünümü Stili...", '\uE771', null, () => ProfilGorunumuStiliniAc(b)));
+                menu.Items.Add(MenuOgesi("Kırmızı Kot Çiz / Düzenle (Düşey Editörü)...", '\uE70F', null, () => BoykesitDuseyEditorunuAc(b)));
+                menu.Items.Add(MenuOgesi("Profil Şablonları...", '\uE8A5', null, () => ProfilSablonlariniAc(b.SablonAdi)));
                 menu.Items.Add(new ToolStripSeparator());
             }
             // Seçili koridor yoksa imlecin altındaki koridorun en yakın kesiti için Km'li öğe
@@ -155,45 +155,45 @@ namespace XmlToValnetix
 
             // Pano alanı — açılır simgeli düğme (Kes/Kopyala/Yapıştır)
             ToolStripMenuItem pano = new ToolStripMenuItem("Pano", Simge('\uE77F'));
-            pano.DropDownItems.Add(bab("Kes", '\uE8C6', "Ctrl+X", () => KomutBaslat(DuzenKomutu.PanoyaKes)));
-            pano.DropDownItems.Add(bab("Kopyala", '\uE8C8', "Ctrl+C", () => KomutBaslat(DuzenKomutu.PanoyaKopyala)));
-            pano.DropDownItems.Add(bab("Baz Noktasıyla Kopyala", '\uE707', "Ctrl+Shift+C", () => KomutBaslat(DuzenKomutu.ReferansKopyala)));
+            pano.DropDownItems.Add(MenuOgesi("Kes", '\uE8C6', "Ctrl+X", () => KomutBaslat(DuzenKomutu.PanoyaKes)));
+            pano.DropDownItems.Add(MenuOgesi("Kopyala", '\uE8C8', "Ctrl+C", () => KomutBaslat(DuzenKomutu.PanoyaKopyala)));
+            pano.DropDownItems.Add(MenuOgesi("Baz Noktasıyla Kopyala", '\uE707', "Ctrl+Shift+C", () => KomutBaslat(DuzenKomutu.ReferansKopyala)));
             pano.DropDownItems.Add(new ToolStripSeparator());
-            pano.DropDownItems.Add(bab("Yapıştır", '\uE77F', "Ctrl+V", () => KomutBaslat(DuzenKomutu.Yapistir), _pano.Count > 0));
-            pano.DropDownItems.Add(bab("Orijinal Yerine Yapıştır", '\uE7C1', "Ctrl+Shift+V", KoordinatliYapistir, _pano.Count > 0));
+            pano.DropDownItems.Add(MenuOgesi("Yapıştır", '\uE77F', "Ctrl+V", () => KomutBaslat(DuzenKomutu.Yapistir), _pano.Count > 0));
+            pano.DropDownItems.Add(MenuOgesi("Orijinal Yerine Yapıştır", '\uE7C1', "Ctrl+Shift+V", KoordinatliYapistir, _pano.Count > 0));
             menu.Items.Add(pano);
 
             menu.Items.Add(new ToolStripSeparator());
-            ToolStripMenuItem ozellikler = bab("Özellikler", '\uE8FD', null, OzellikleriAcKapat);
+            ToolStripMenuItem ozellikler = MenuOgesi("Özellikler", '\uE8FD', null, OzellikleriAcKapat);
             ozellikler.Checked = OzelliklerAcik;
             menu.Items.Add(ozellikler);
-            menu.Items.Add(bab("Hızlı Seçim...", '\uE71C', null, HizliSecim));
-            menu.Items.Add(bab("Bul / Değiştir...", '\uE721', "Ctrl+F", BulDegistir));
+            menu.Items.Add(MenuOgesi("Hızlı Seçim...", '\uE71C', null, HizliSecim));
+            menu.Items.Add(MenuOgesi("Bul / Değiştir...", '\uE721', "Ctrl+F", BulDegistir));
 
             menu.Items.Add(new ToolStripSeparator());
-            menu.Items.Add(bab("Geri Al", '\uE7A7', "Ctrl+Z", GeriAl, cizimPaneli1.GeriAlinabilir));
-            menu.Items.Add(bab("İleri Al", '\uE7A6', "Ctrl+Y", IleriAl, cizimPaneli1.Ilerlenebilir));
+            menu.Items.Add(MenuOgesi("Geri Al", '\uE7A7', "Ctrl+Z", GeriAl, cizimPaneli1.GeriAlinabilir));
+            menu.Items.Add(MenuOgesi("İleri Al", '\uE7A6', "Ctrl+Y", IleriAl, cizimPaneli1.Ilerlenebilir));
             menu.Items.Add(new ToolStripSeparator());
-            menu.Items.Add(bab("Tümünü Seç", '\uE8B3', "Ctrl+A", () => SecimiUygula(_ => true, SecimBirlesimi.Yeni)));
+            menu.Items.Add(MenuOgesi("Tümünü Seç", '\uE8B3', "Ctrl+A", () => SecimiUygula(_ => true, SecimBirlesimi.Yeni)));
             if (n > 0)
             {
-                ToolStripMenuItem benzerSecMn = bab("Benzerlerini Seç", '\uE8B3', null, BenzerleriniSec);
+                ToolStripMenuItem benzerSecMn = MenuOgesi("Benzerlerini Seç", '\uE8B3', null, BenzerleriniSec);
                 benzerSecMn.ToolTipText = "Seçili objelerle aynı " + BenzerSecim.Ozet(BenzerSecimAyari.Gecerli) + " olan objeleri seçer.";
                 menu.Items.Add(benzerSecMn);
-                menu.Items.Add(bab("Benzerlerini Seç Ayarları...", '\uE713', null, BenzerSecimAyarlari));
-                menu.Items.Add(bab("Seçimi Kaldır (" + n + ")", '\uE8E6', "Esc", () => SecimiUygula(_ => false, SecimBirlesimi.Yeni)));
-                menu.Items.Add(bab("Seçilenleri Sil", '\uE74D', "Del", () => { cizimPaneli1.SeciliNesneleriSil(); cizimPaneli1.DegisiklikKaydet(); }));
+                menu.Items.Add(MenuOgesi("Benzerlerini Seç Ayarları...", '\uE713', null, BenzerSecimAyarlari));
+                menu.Items.Add(MenuOgesi("Seçimi Kaldır (" + n + ")", '\uE8E6', "Esc", () => SecimiUygula(_ => false, SecimBirlesimi.Yeni)));
+                menu.Items.Add(MenuOgesi("Seçilenleri Sil", '\uE74D', "Del", () => { cizimPaneli1.SeciliNesneleriSil(); cizimPaneli1.DegisiklikKaydet(); }));
                 ToolStripMenuItem cizimSirasimn = new ToolStripMenuItem("Çizim Sırası");
                 cizimSirasimn.DropDownItems.AddRange(CizimSirasiOgeleri(false));
                 menu.Items.Add(cizimSirasimn);
             }
             menu.Items.Add(new ToolStripSeparator());
-            menu.Items.Add(bab("Tümünü Göster", '\uE740', null, () => { cizimPaneli1.TumObjeleriGoster(); cizimPaneli1.Invalidate(); }));
+            menu.Items.Add(MenuOgesi("Tümünü Göster", '\uE740', null, () => { cizimPaneli1.TumObjeleriGoster(); cizimPaneli1.Invalidate(); }));
             if (n == 0)
             {
                 menu.Items.Add(new ToolStripSeparator());
                 // Görünüm seçenekleri (akıllı ipucu) — sol araç çubuğu Görünüm alanının özeti (#376)
-                menu.Items.Add(bab("Görünüm Seçenekleri...", '\uE713', null, GorunumSecenekleriniAc));
+                menu.Items.Add(MenuOgesi("Görünüm Seçenekleri...", '\uE713', null, GorunumSecenekleriniAc));
             }
         }
 

@@ -126,7 +126,7 @@ namespace XmlToValnetix {
                     Sutun<PlatformAraligi>("Başlangıç Km", 80, delegate(PlatformAraligi a) { return GuzergahNesnesi.KmMetni(a.BaslangicKm, 3); }, true),
                     Sutun<PlatformAraligi>("Bitiş Km", 80, delegate(PlatformAraligi a) { return GuzergahNesnesi.KmMetni(a.BitisKm, 3); }, true),
                     Sutun<PlatformAraligi>("Platform", 150, delegate(PlatformAraligi a) { return a.TanimAdi; }),
-                    Sutun<PlatformAraligi>("Şev", 130, delegate(PlatformAraligi a) { SevAraligi s = guzergah.TipKesit.SevBul(a.BaslangicKm); return s == null ? "" : s.Ad; })
+                    Sutun<PlatformAraligi>("Şev", 130, delegate(PlatformAraligi a) { SevTanimi s = guzergah.TipKesit.SevBul(a.BaslangicKm); return s == null ? "" : s.Ad; })
                 },
                 Satirlar = delegate { return new List<PlatformAraligi>(guzergah.TipKesit.Platformlar); },
                 SatirCiftTik = delegate(System.Collections.Generic.IList<object> satirlar) { TipKesitEditorunuAc(guzergah); },

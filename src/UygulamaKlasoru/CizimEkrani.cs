@@ -229,7 +229,7 @@ public partial class CizimEkrani : Form
             //Düzenleme kaydet+kapa olur: listedeki bu nesne değişmiş olarak güncellenir
             using var f = s.Salt ? new GuzergahEtiketStiliForm(s, true) : new GuzergahEtiketStiliForm(s);
             f.Text = "Kilometre Etiketi Stilini Düzenle" + (s.Salt ? " — " + s.Ad : "");
-            if (f.ShowDialog(this) == DialogResult.OK) { StilleriDosyayaYaz(); OzetiGuncelle(); }
+            if (f.ShowDialog(this) == DialogResult.OK) { StillerDegisti(); OzetiGuncelle(); }
         };
         liste.DoubleClick += (_, __) =>
         {
@@ -243,7 +243,7 @@ public partial class CizimEkrani : Form
             {
                 var eklenen = cizimPaneli1.StilEkle(f.SonucStil);
                 StilListesi.Sirala(stiller, cizimPaneli1.Stiller);
-                StilleriDosyayaYaz();
+                StillerDegisti();
                 ListeyiDoldur(eklenen);
                 OzetiGuncelle();
             }
@@ -263,7 +263,7 @@ public partial class CizimEkrani : Form
             {
                 var eklenen = cizimPaneli1.StilEkle(f.SonucStil);
                 StilListesi.Sirala(stiller, cizimPaneli1.Stiller);
-                StilleriDosyayaYaz();
+                StillerDegisti();
                 ListeyiDoldur(eklenen);
                 OzetiGuncelle();
             }

@@ -20,7 +20,7 @@ namespace XmlToValnetix
                 Aciklama = "Yüzeyde elle yapılan, geri alınabilir düzenlemeler (Yüzey Düzenle komutları). Yüzey, tanımından yeniden oluşturulunca silinir.",
                 CiftTik = () => { },
                 Menu = () => new[] { new KomutSecenegi("Düzenleme Ekle...", DuzenlemeEklemeyiBaslat), new KomutSecenegi("Düzenleme Sil", DuzenlemeSilmeyiBaslat),
-                    new KomutSecenegi("Açıklama Ver...", () => { var d = SeciliDugum()?.Etiket as DuzenlemeSatiri; if (d != null) TanimAciklamaSor(yuzey, yuzey.Duzenlemeler, d.Sira); }),
+                    new KomutSecenegi("Açıklama Ver...", () => { var d = SeciliDugum()?.Etiket as YuzeyDuzenlemesi; if (d != null) TanimAciklamaSor(yuzey, yuzey.Duzenlemeler, d.Sira); }),
                     new KomutSecenegi("Sıralamayı Kontrol Et / Düzelt", () => TanimSirasiniDuzelt(yuzey, yuzey.Duzenlemeler), KomutAciklamasi("Düzenlemelere verilmiş sıra numaralarında yanlışlık varsa (Mükerrer ya da eksik sıra) numaraları 1'den başlayarak yeniden, liste sırasına göre dağıtır")) },
                 Sutunlar = new List<AracAlaniSutunu> {
                     Sutun<DuzenlemeSatiri>("Sıra", 40, d => d.Sira.ToString(), true),

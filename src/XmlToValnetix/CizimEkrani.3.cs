@@ -6,8 +6,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
-using ACadSharp;
-using ACadSharp.Entities;
 using XmlToValnetix.Arayuz;
 using XmlToValnetix.Cizim;
 
@@ -129,7 +127,7 @@ namespace XmlToValnetix
         {
             HashSet<CizimNesnesi> secilecek = new HashSet<CizimNesnesi>(nesneler);
             KomutuBitir();
-            SecimiUygula(secilecek.Contains, secimeEkle ? SecimBirlesimi.Ekle : SecimBirlesimi.Degistir);
+            SecimiUygula(secilecek.Contains, secimeEkle ? SecimBirlesimi.Ekle : SecimBirlesimi.Yeni);
             if (yakinlas && secilecek.Count > 0)
             {
                 cizimPaneli1.Yakinlastir(secilecek, 20d);

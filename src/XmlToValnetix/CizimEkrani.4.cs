@@ -217,11 +217,11 @@ public partial class CizimEkrani : Form
             Sutun("Y", 90, (BlokNesnesi b) => Sayi(b.KonumY, "0.000"), true),
             Sutun("Tabaka", 80, (BlokNesnesi b) => b.TabakaAdi, false)
         }));
-        List<CizimNesnesi> digerleri = nesneler.Where((CizimNesnesi n) => !OzelKategoride(n)).ToList();
+        List<CizimNesnesi> digerleri = nesneler.Where((CizimNesnesi n) => !UstDuzeyNesneMi(n)).ToList();
         AracAlaniDugumu digerKok = cizim.Ekle(NesneListesi(new AracAlaniDugumu(Adetli("Diğer Objeler", digerleri.Count), KlasorSimgesi)
         {
             Anahtar = "diger"
-        }, () => nesneler.Where((CizimNesnesi n) => !OzelKategoride(n)), new AracAlaniSutunu[2]
+        }, () => nesneler.Where((CizimNesnesi n) => !UstDuzeyNesneMi(n)), new AracAlaniSutunu[2]
         {
             Sutun("Tip", 100, (CizimNesnesi n) => n.Tip, false),
             Sutun("Tabaka", 120, (CizimNesnesi n) => n.TabakaAdi, false)
@@ -235,7 +235,7 @@ public partial class CizimEkrani : Form
             {
                 Anahtar = "tip:" + tip
             }, () => from n in nesneler
-                where n.Tip == tip && !OzelKategoride(n)
+                where n.Tip == tip && !UstDuzeyNesneMi(n)
                 select n, new AracAlaniSutunu[2]
             {
                 Sutun("Tip", 100, (CizimNesnesi n) => n.Tip, false),

@@ -57,7 +57,7 @@ namespace XmlToValnetix
                 },
                 Satirlar = () => koridor.Cizgiler().ToList(),
                 SatirCiftTik = satirlar => KonumlaraYakinlas(satirlar.OfType<KoridorCizgisi>().SelectMany(c => c.Noktalar))
-            }).Menu = () => new[] { new AracAlaniKomutu("Öznitelik Çizgilerini Çıkar", () => OznitelikCizgileriniCikar(koridor), true) { Kalin = true } };
+            }).Menu = () => new[] { new AracAlaniKomutu("Öznitelik Çizgilerini Çıkar", () => KoridordanFeatureLine(koridor), true) { Kalin = true } };
             dugum.Ekle(new AracAlaniDugumu("Hacim Tablosu", KomutSimgesi("Yüzey"))
             {
                 Anahtar = "hacim",

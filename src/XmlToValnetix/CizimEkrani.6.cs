@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using XmlToValnetix.Cizim;
-using XmlToValnetix.DXF;
 using XmlToValnetix.Projeksiyon;
 using KesitKoordinatDonusturucu = XmlToValnetix.Projeksiyon.KoordinatDonusturucu;
 
@@ -53,11 +52,11 @@ namespace XmlToValnetix
             {
                 CizimAraci arac = komut.Arac.Value;
                 YuzeyDuzenleDugmesiEkle(dugmeler, komut.Metin,
-                    (sender, e) => cizimPaneli1.AktifArac = arac);
+                    (sender, e) => { if (_seciliYuzey != null) YuzeyAraciniBaslat(_seciliYuzey, arac); });
             }
 
             YuzeyDuzenleDugmesiEkle(dugmeler, "Geri Al",
-                (sender, e) => cizimPaneli1.GeriAl());
+                (sender, e) => { if (_seciliYuzey != null) YuzeyDuzenlemesiniGeriAl(_seciliYuzey); });
 
             _yuzeyDuzenleIpucuLabel = new Label
             {

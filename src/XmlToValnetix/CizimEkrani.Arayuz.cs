@@ -20,18 +20,18 @@ namespace XmlToValnetix
             cizimBaslik.Ekle(new AracAlaniDugumu($"Proje Ölçeği: 1/{CizimAyarlari.ProjeOlcegi.ToString("0.###", Inv)}", AyarSimgesi)
             {
                 Anahtar = "olcek",
-                CiftTik = ProjeOlceginiDegistir,
+                CiftTik = () => olcekDurumLabel_Click(this, EventArgs.Empty),
                 Aciklama = "Kağıtta sabit boylu yazıların ölçeği. Değiştirmek için çift tıklayın."
             });
             cizimBaslik.Ekle(new AracAlaniDugumu($"Koordinat Sistemi: {koordinatSistemiLabel.Text}", AyarSimgesi)
             {
                 Anahtar = "koordinat",
-                CiftTik = KoordinatSistemiSec
+                CiftTik = () => koordinatSistemiLabel_Click(this, EventArgs.Empty)
             });
             cizimBaslik.Ekle(new AracAlaniDugumu("Görünüm Hassasiyeti", AyarSimgesi)
             {
                 Anahtar = "hassasiyet",
-                CiftTik = DetayDuzeyiniDegistir
+                CiftTik = () => gorunumHassasiyetiMenuItem_Click(this, EventArgs.Empty)
             });
             cizimBaslik.Ekle(new AracAlaniDugumu("Arka Plan Rengi", AyarSimgesi)
             {
@@ -41,13 +41,13 @@ namespace XmlToValnetix
             var gorunum = _gorunumSecenekleri;
             var secenekler = new List<KeyValuePair<string, Func<bool>>>
             {
-                new KeyValuePair<string, Func<bool>>("Nokta Adları", () => gorunum.ObjeNumaralariGoster),
-                new KeyValuePair<string, Func<bool>>("Nokta Kotları", () => gorunum.ObjeKotlariGoster),
-                new KeyValuePair<string, Func<bool>>("Nokta Kodları", () => gorunum.NoktaKodlariGoster),
-                new KeyValuePair<string, Func<bool>>("Alan Adları", () => gorunum.AlanEtiketleriGoster),
-                new KeyValuePair<string, Func<bool>>("Çizgi Kotları", () => gorunum.CizgiKotlariGoster),
-                new KeyValuePair<string, Func<bool>>("Kalın Obje Çizimleri", () => _aktifBelge?.GorunumKalinligiUygula == true),
-                new KeyValuePair<string, Func<bool>>("Yüzey Kotu İpucu", () => yuzeyKotIpucuToolStripMenuItem.Checked)
+                new KeyValuePair<string, Func<bool>>("Nokta Adları", () => gorunum.NoktaAdlari),
+                new KeyValuePair<string, Func<bool>>("Nokta Kotları", () => gorunum.NoktaKotlari),
+                new KeyValuePair<string, Func<bool>>("Nokta Kodları", () => gorunum.NoktaKodlari),
+                new KeyValuePair<string, Func<bool>>("Alan Adları", () => gorunum.AlanAdlari),
+                new KeyValuePair<string, Func<bool>>("Çizgi Kotları", () => gorunum.CizgiKotlari),
+                new KeyValuePair<string, Func<bool>>("Kalın Obje Çizimleri", () => gorunum.KalinCizim),
+                new KeyValuePair<string, Func<bool>>("Yüzey Kotu İpucu", () => gorunum.YuzeyKotIpucu)
             };
             cizimBaslik.Ekle(new AracAlaniDugumu("Etiket Ayarları", AyarSimgesi)
             {
@@ -69,7 +69,7 @@ namespace XmlToValnetix
             cizimDugumu.Ekle(new AracAlaniDugumu(Adetli("Tabakalar", tabakalar.Count), KomutSimgesi("Tabaka"))
             {
                 Anahtar = "tabakalar",
-                CiftTik = TabakaSecPenceresi,
+                CiftTik = () => tabakaAyarlariMenuItem_Click(this, EventArgs.Empty),
                 Menu = () => new List<AracAlaniKomutu>
                 {
                     KomutEvreni.TabakaEkleKomutu(),
@@ -82,8 +82,8 @@ namespace XmlToValnetix
                     Sutun<Tabaka>("Açık", 40, t => t.Gorunur ? "✓" : ""),
                     Sutun<Tabaka>("Kilitli", 45, t => t.Kilitli ? "✓" : ""),
                     Sutun<Tabaka>("Renk", 70, t => t.Renk.IsNamedColor ? t.Renk.Name : $"{t.Renk.R},{t.Renk.G},{t.Renk.B}"),
-                    Sutun<Tabaka>("Kalınlık", 55, t => t.CizgiKalinligi > 0 ? Sayi(t.CizgiKalinligi, "0.##") : "", ozel: true),
-                    Sutun<Tabaka>("Obje", 50, t => objeSayilari.TryGetValue(t, out var say) ? say.ToString() : "0", ozel: true)
+                    Sutun<Tabaka>("Kalınlık", 55, t => t.CizgiKalinligi > 0 ? Sayi(t.CizgiKalinligi, "0.##") : "", sagaYasli: true),
+                    Sutun<Tabaka>("Obje", 50, t => objeSayilari.TryGetValue(t, out var say) ? say.ToString() : "0", sagaYasli: true)
                 },
                 Satirlar = () =>
                 {
@@ -95,7 +95,7 @@ namespace XmlToValnetix
                     }
                     return tabakalar.ToList();
                 },
-                SatirCiftTik = s => TabakaAyariAc((Tabaka)s[0]),
+                SatirCiftTik = s => tabakaAyarlariMenuItem_Click(this, EventArgs.Empty),
                 SatirMenusu = s => KomutEvreni.TabakaKomutlari((Tabaka)s[0])
             });
 
@@ -107,10 +107,10 @@ namespace XmlToValnetix
                 Sutunlar = new List<AracAlaniSutunu>
                 {
                     Sutun<OlcuStili>("Ad", 110, s => s.Ad),
-                    Sutun<OlcuStili>("Yazı Yük.", 60, s => Sayi(s.YaziYuksekligi, "0.###"), ozel: true),
-                    Sutun<OlcuStili>("Ondalık", 50, s => s.OndalikBasamak.ToString(), ozel: true),
+                    Sutun<OlcuStili>("Yazı Yük.", 60, s => Sayi(s.YaziYuksekligi, "0.###"), sagaYasli: true),
+                    Sutun<OlcuStili>("Ondalık", 50, s => s.OndalikBasamak.ToString(), sagaYasli: true),
                     Sutun<OlcuStili>("Açı", 50, s => s.AciBirimi.ToString()),
-                    Sutun<OlcuStili>("Ölçek", 50, s => Sayi(s.GenelOlcek, "0.###"), ozel: true)
+                    Sutun<OlcuStili>("Ölçek", 50, s => Sayi(s.GenelOlcek, "0.###"), sagaYasli: true)
                 },
                 Satirlar = () => cizimPaneli1.OlcuStilleri.ToList(),
                 SatirCiftTik = s => OlcuStilleriniAc()
@@ -122,9 +122,9 @@ namespace XmlToValnetix
                 new AracAlaniSutunu[]
                 {
                     Sutun<NoktaStili>("Simge", 90, s => new TurkceEnumConverter(typeof(NoktaSimgesi)).ConvertToString(s.Simge)),
-                    Sutun<NoktaStili>("Boyut", 45, s => Sayi(s.Boyut, "0.#"), ozel: true)
+                    Sutun<NoktaStili>("Boyut", 45, s => Sayi(s.Boyut, "0.#"), sagaYasli: true)
                 },
-                s => KomutEvreni.NoktaStiliKomutlari(s as NoktaStili ?? cizimPaneli1.NoktaStili), secimendeyse: true));
+                s => KomutEvreni.NoktaStiliKomutlari(s as NoktaStili ?? cizimPaneli1.NoktaStili), kullanimSutunu: true));
             noktaDugumu.Ekle(StilDugumu<NoktaEtiketStili>("Nokta Etiket Stilleri", "noktaetiketstilleri", "Noktaların yanına yazılan numara, kot, kod ve pafta.",
                 new AracAlaniSutunu[]
                 {
@@ -133,14 +133,14 @@ namespace XmlToValnetix
                         s.AdGoster ? "No" : null, s.KotGoster ? "Kot" : null, s.KodGoster ? "Kod" : null, s.PaftaGoster ? "Pafta" : null
                     }.Where(x => x != null)))
                 },
-                s => KomutEvreni.NoktaEtiketStiliKomutlari(s as NoktaEtiketStili ?? cizimPaneli1.NoktaEtiketStili), secimendeyse: true));
+                s => KomutEvreni.NoktaEtiketStiliKomutlari(s as NoktaEtiketStili ?? cizimPaneli1.NoktaEtiketStili), kullanimSutunu: true));
             noktaDugumu.Ekle(StilDugumu<TanimAnahtariSeti>("Tanım Anahtarları", "tanimanahtarlari", "Nokta koduna göre nokta stili, etiket stili ve tabaka atama (Description Keys).",
                 new AracAlaniSutunu[]
                 {
-                    Sutun<TanimAnahtariSeti>("Anahtar", 50, s => s.Anahtarlar.Count.ToString(), ozel: true),
+                    Sutun<TanimAnahtariSeti>("Anahtar", 50, s => s.Anahtarlar.Count.ToString(), sagaYasli: true),
                     Sutun<TanimAnahtariSeti>("Otomatik", 55, s => s.Otomatik ? "Evet" : "Hayır")
                 },
-                s => KomutEvreni.TanimAnahtariKomutlari(s as TanimAnahtariSeti ?? cizimPaneli1.TanimAnahtarlari), secimendeyse: false));
+                s => KomutEvreni.TanimAnahtariKomutlari(s as TanimAnahtariSeti ?? cizimPaneli1.TanimAnahtarlari), kullanimSutunu: false));
 
             // ---------------- Yüzey ----------------
             var yuzeyDugumu = cizimDugumu.Ekle(new AracAlaniDugumu("Yüzey", KomutSimgesi("Yüzey")) { Anahtar = "s:yuzey" });
@@ -159,11 +159,11 @@ namespace XmlToValnetix
                 {
                     Sutun<YuzeyStili>("Ad", 150, s => s.Ad),
                     Sutun<YuzeyStili>("Ana / Ara (m)", 80, s => Sayi(s.MajorAralik, "0.###") + " / " + Sayi(s.MinorAralik, "0.###")),
-                    Sutun<YuzeyStili>("Yüzey", 45, s => yuzeyAyarlari.TryGetValue(s.Ad, out var ay) && ay.Gorunur ? "Açık" : "Kapalı", ozel: true),
+                    Sutun<YuzeyStili>("Yüzey", 45, s => s.UcgenGoster ? "Açık" : "Kapalı", sagaYasli: true),
                     Sutun<YuzeyStili>("Açıklama", 160, s => (s.Aciklama ?? "").Replace("\r\n", " · ").Replace("\n", " · "))
                 },
                 Satirlar = () => yuzeyStilleri.ToList(),
-                SatirCiftTik = s => YuzeyStiliDuzenle((YuzeyStili)s[0]),
+                SatirCiftTik = s => YuzeyStiliniDuzenle((YuzeyStili)s[0]),
                 SatirMenusu = s => KomutEvreni.YuzeyStiliKomutlari((YuzeyStili)s[0])
             });
             foreach (var s in yuzeyStilleri)
@@ -172,7 +172,7 @@ namespace XmlToValnetix
                 {
                     Anahtar = "ys:" + s.Ad,
                     Aciklama = s.Aciklama,
-                    CiftTik = () => YuzeyStiliDuzenle(s),
+                    CiftTik = () => YuzeyStiliniDuzenle(s),
                     Menu = () => KomutEvreni.YuzeyStiliKomutlari(s)
                 });
             }
@@ -184,7 +184,7 @@ namespace XmlToValnetix
                         s.AnaEgriKotlari ? "Ana eğri" : null, s.AraEgriKotlari ? "Ara eğri" : null, s.NoktaNumaralari ? "No" : null, s.NoktaKotlari ? "Kot" : null
                     }.Where(x => x != null)))
                 },
-                s => KomutEvreni.YuzeyEtiketStiliKomutlari(s as YuzeyEtiketStili ?? cizimPaneli1.YuzeyEtiketStili), secimendeyse: true));
+                s => KomutEvreni.YuzeyEtiketStiliKomutlari(s as YuzeyEtiketStili ?? cizimPaneli1.YuzeyEtiketStili), kullanimSutunu: true));
 
             // ---------------- Güzergah ----------------
             var guzergahDugumu = cizimDugumu.Ekle(new AracAlaniDugumu("Güzergah", KomutSimgesi("Güzergah")) { Anahtar = "s:guzergah" });
@@ -195,19 +195,19 @@ namespace XmlToValnetix
                 {
                     Sutun<GuzergahStili>("Doğru / Kurp / Spiral", 130, s => RenkAdi(s.DogruRenk) + " / " + RenkAdi(s.KurpRenk) + " / " + RenkAdi(s.SpiralRenk))
                 },
-                s => KomutEvreni.GuzergahStiliKomutlari(s as GuzergahStili ?? cizimPaneli1.VarsayilanGuzergahStili), secimendeyse: true));
+                s => KomutEvreni.GuzergahStiliKomutlari(s as GuzergahStili ?? cizimPaneli1.VarsayilanGuzergahStili), kullanimSutunu: true));
             guzergahDugumu.Ekle(StilDugumu<GuzergahEtiketStili>("Güzergah Etiket Stilleri", "guzergahetiketstilleri", "Kilometre çentikleri ve yazıları, geometri noktası etiketleri.",
                 new AracAlaniSutunu[]
                 {
                     Sutun<GuzergahEtiketStili>("Ana / Ara (m)", 80, s => Sayi(s.AnaAralik, "0.##") + " / " + Sayi(s.AraAralik, "0.##"))
                 },
-                s => KomutEvreni.GuzergahEtiketStiliKomutlari(s as GuzergahEtiketStili ?? cizimPaneli1.GuzergahEtiketStili), secimendeyse: true));
+                s => KomutEvreni.GuzergahEtiketStiliKomutlari(s as GuzergahEtiketStili ?? cizimPaneli1.GuzergahEtiketStili), kullanimSutunu: true));
             guzergahDugumu.Ekle(StilDugumu<TasarimKriterleri>("Tasarım Kriterleri", "tasarimkriterleri", "Hıza göre en küçük yarıçap, spiral ve doğru boyu, en büyük dever.",
                 new AracAlaniSutunu[]
                 {
                     Sutun<TasarimKriterleri>("Hızlar (km/sa)", 120, s => string.Join(", ", s.Satirlar.Select(r => Sayi(r.Hiz, "0"))))
                 },
-                s => KomutEvreni.TasarimKriterleriKomutlari(s as TasarimKriterleri ?? cizimPaneli1.TasarimKriterleri), secimendeyse: true));
+                s => KomutEvreni.TasarimKriterleriKomutlari(s as TasarimKriterleri ?? cizimPaneli1.TasarimKriterleri), kullanimSutunu: true));
 
             // ---------------- Boy Kesit ----------------
             var boyKesitDugumu = cizimDugumu.Ekle(new AracAlaniDugumu("Boy Kesit", KomutSimgesi("Kesit")) { Anahtar = "s:boykesit" });
@@ -215,24 +215,24 @@ namespace XmlToValnetix
             {
                 Anahtar = "profilsablonlari",
                 Acik = true,
-                CiftTik = ProfilSablonlariAc,
+                CiftTik = () => ProfilSablonlariniAc(),
                 Aciklama = "Profil görünümü şablonları (ölçek, ızgara, yazılar, bantlar). Düzenlemek için çift tıklayın.",
                 Menu = () => new List<AracAlaniKomutu>
                 {
                     new AracAlaniKomutu("Seçili Stile Göre Şablon Üret: Yüksek Görselleştirme", () => SecilenYuzeydenProfilSablonuUret("Yüksek Görselleştirme")),
                     new AracAlaniKomutu("Seçili Stile Göre Şablon Üret: Orta Görselleştirme", () => SecilenYuzeydenProfilSablonuUret("Orta Görselleştirme")),
-                    new AracAlaniKomutu("-"),
-                    new AracAlaniKomutu("Şablonlar…", ProfilSablonlariAc)
+                    AracAlaniKomutu.Ayrac,
+                    new AracAlaniKomutu("Şablonlar…", () => ProfilSablonlariniAc())
                 },
                 Sutunlar = new List<AracAlaniSutunu>
                 {
                     Sutun<ProfilSablonu>("Ad", 170, s => s.Ad),
                     Sutun<ProfilSablonu>("Ölçek", 85, s => "1/" + s.YatayOlcek.ToString("0", Inv) + " - 1/" + s.DuseyOlcek.ToString("0", Inv)),
-                    Sutun<ProfilSablonu>("Bant", 40, s => (s.Bantlar?.Count ?? 0).ToString(), ozel: true),
+                    Sutun<ProfilSablonu>("Bant", 40, s => (s.Bantlar?.Count ?? 0).ToString(), sagaYasli: true),
                     Sutun<ProfilSablonu>("Tür", 70, s => ProfilSablonlari.KullaniciSablonuMu(s.Ad) ? "Kullanıcı" : "Hazır")
                 },
                 Satirlar = () => ProfilSablonlari.Liste.ToList(),
-                SatirCiftTik = s => ProfilSablonlariAc()
+                SatirCiftTik = s => ProfilSablonlariniAc()
             });
             boyKesitDugumu.Ekle(StilDugumu<BoyKesitCizgiStili>("Boy Kesit Çizgi Stilleri", "boykesitcizgistilleri", "Profil görünümlerinde yüzey profillerinin ve proje hattının çizgisi (şablondakinin yerine).",
                 new AracAlaniSutunu[]
@@ -240,7 +240,7 @@ namespace XmlToValnetix
                     Sutun<BoyKesitCizgiStili>("Renk / Kalınlık", 110, s => RenkAdi(s.Renk) + " / " + (s.Kalinlik > 0 ? Sayi(s.Kalinlik, "0.##") : "şablon")),
                     Sutun<BoyKesitCizgiStili>("Çizgi Tipi", 90, s => new TurkceEnumConverter(typeof(BoyKesitCizgiTipi)).ConvertToString(s.CizgiTipi))
                 },
-                s => KomutEvreni.BoyKesitCizgiStiliKomutlari(s as BoyKesitCizgiStili ?? cizimPaneli1.BoyKesitCizgiStili), secimendeyse: true));
+                s => KomutEvreni.BoyKesitCizgiStiliKomutlari(s as BoyKesitCizgiStili ?? cizimPaneli1.BoyKesitCizgiStili), kullanimSutunu: true));
 
             // ---------------- Enkesit ----------------
             var enkesitDugumu = cizimDugumu.Ekle(new AracAlaniDugumu("Enkesit", KomutSimgesi("Enkesit")) { Anahtar = "s:enkesit" });
@@ -249,30 +249,30 @@ namespace XmlToValnetix
                 {
                     Sutun<KesitStili>("Arazi / Eksen", 110, s => RenkAdi(s.AraziRenk) + " / " + RenkAdi(s.EksenRenk))
                 },
-                s => KomutEvreni.KesitStiliKomutlari(s as KesitStili ?? cizimPaneli1.KesitStili), secimendeyse: true));
+                s => KomutEvreni.KesitStiliKomutlari(s as KesitStili ?? cizimPaneli1.KesitStili), kullanimSutunu: true));
             enkesitDugumu.Ekle(StilDugumu<KesitGorunumStili>("Kesit Görünüm Stilleri", "kesitgorunumstilleri", "Enkesit paftasındaki kesit görünümlerinin ölçeği, ızgarası, yazı boyu ve içeriği.",
                 new AracAlaniSutunu[]
                 {
                     Sutun<KesitGorunumStili>("Ölçek", 90, s => "1/" + Sayi(s.YatayOlcek, "0") + (Math.Abs(s.YatayOlcek - s.DuseyOlcek) > 1e-9 ? " - 1/" + Sayi(s.DuseyOlcek, "0") : ""))
                 },
-                s => KomutEvreni.KesitGorunumStiliKomutlari(s as KesitGorunumStili ?? cizimPaneli1.KesitGorunumStili), secimendeyse: true));
+                s => KomutEvreni.KesitGorunumStiliKomutlari(s as KesitGorunumStili ?? cizimPaneli1.KesitGorunumStili), kullanimSutunu: true));
             enkesitDugumu.Ekle(StilDugumu<HacimTablosuStili>("Hacim Tablosu Stilleri", "hacimtablosustilleri", "Hacim tablolarının yazı boyu, satır yüksekliği, ondalık ve renkleri.",
                 new AracAlaniSutunu[]
                 {
-                    Sutun<HacimTablosuStili>("Yazı (m)", 55, s => Sayi(s.YaziYuksekligi, "0.##"), ozel: true)
+                    Sutun<HacimTablosuStili>("Yazı (m)", 55, s => Sayi(s.YaziYuksekligi, "0.##"), sagaYasli: true)
                 },
-                s => KomutEvreni.HacimTablosuStiliKomutlari(s as HacimTablosuStili ?? cizimPaneli1.HacimTablosuStili), secimendeyse: true));
+                s => KomutEvreni.HacimTablosuStiliKomutlari(s as HacimTablosuStili ?? cizimPaneli1.HacimTablosuStili), kullanimSutunu: true));
 
             // ---------------- Koridor ve Kod Seti ----------------
             var koridorDugumu = cizimDugumu.Ekle(new AracAlaniDugumu("Koridor", KlasorSimgesi) { Anahtar = "s:koridor" });
             koridorDugumu.Ekle(StilDugumu<KoridorStili>("Koridor Stilleri", "koridorstilleri", "Koridorun plan görünüşü: kesit, öznitelik ve şev çizgileri.", null,
-                s => KomutEvreni.KoridorStiliKomutlari(s as KoridorStili ?? cizimPaneli1.KoridorStili), secimendeyse: true));
+                s => KomutEvreni.KoridorStiliKomutlari(s as KoridorStili ?? cizimPaneli1.KoridorStili), kullanimSutunu: true));
             koridorDugumu.Ekle(StilDugumu<KodSetiStili>("Kod Seti Stilleri", "kodsetistilleri", "Parça kodlarının planda, kesit gezgininde ve enkesit paftalarında rengi ve kalınlığı.",
                 new AracAlaniSutunu[]
                 {
-                    Sutun<KodSetiStili>("Kod", 40, s => s.Kodlar.Count.ToString(), ozel: true)
+                    Sutun<KodSetiStili>("Kod", 40, s => s.Kodlar.Count.ToString(), sagaYasli: true)
                 },
-                s => KomutEvreni.KodSetiStiliKomutlari(s as KodSetiStili ?? cizimPaneli1.KodSetiStili), secimendeyse: true));
+                s => KomutEvreni.KodSetiStiliKomutlari(s as KodSetiStili ?? cizimPaneli1.KodSetiStili), kullanimSutunu: true));
             yield return cizimDugumu;
         }
     }

@@ -7,55 +7,11 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using XmlToValnetix.Cizim;
-using XmlToValnetix.Gnss;
 
 namespace XmlToValnetix
 {
     public partial class CizimEkrani : Form
     {
-        /// <summary>Düzenle menüsünden başlatılan çalışma modu.</summary>
-        private enum DuzenKomutu
-        {
-            Yok,
-            ReferansKopyala,
-            Yapistir,
-            Aynala,
-            Dondur,
-            EksenKaydir,
-            NoktaAt,
-            YaziYaz,
-            Cit,
-            YayCiz,
-            CokluDogruCiz,
-            FeatureLineCiz,
-            Esitle,
-            Hizala,
-            KoordinatliYapistir,
-            OlcuEgriBoyu,
-            OlcuDogruBoyu,
-            OlcuDerece,
-            OlcuG3d,
-            OlcuNokta,
-            OlcuAcisal,
-            OlcuAlan,
-            OlcuYaricap,
-            OlcuCap,
-            KendizenKesit,
-            NoktaSenkronla,
-            CokluDogruyaDonustur,
-            PoligonHesabi,
-            OlcuNoktaKotu,
-            OlcuSingleG3d,
-            Kilavuz,
-            PlanDuzenle,
-            Uzat,
-            CizimLogosu,
-            Kamera,
-            PencereYakinlas,
-            YazdirmaPenceresi,
-            BulDegistir,
-        }
-
         // --- Nokta editörü kutusu ---
         // Nokta no + Y + X + kot. Tamam değişiklikleri noktaya uygular, İptal bırakır.
 
@@ -520,10 +476,6 @@ namespace XmlToValnetix
         {
             return !n.Kilitli && (n.Tabaka == null || (n.Tabaka.Gorunur && !n.Tabaka.Kilitli));
         }
-
-        /// <summary>Seçim birleşimleri: yeni seçim, seçime ekle, seçimden çıkar, seçim içinde
-        /// (önceki seçimle kesişim).</summary>
-        private enum SecimBirlesimi { Yeni, Ekle, Cikar, SecimIcinde }
 
         private void SecimiUygula(Func<CizimNesnesi, bool> kosul, SecimBirlesimi birlesim)
         {

@@ -29,7 +29,7 @@ namespace XmlToValnetix
 
             var kilavuz = new XmlToValnetix.Cizim.KilavuzNesnesi { Metin = metin, Stil = cizimPaneli1.AktifOlcuStili };
             kilavuz.Koseler.AddRange(noktalar);
-            Ekle(new List<XmlToValnetix.Cizim.CizimNesnesi> { kilavuz }, izleEkle: false);
+            Ekle(new List<XmlToValnetix.Cizim.CizimNesnesi> { kilavuz }, sec: false);
             KomutIpucu("Kılavuz çizgi eklendi. Yeni kılavuz için Boşluk.");
         }
 

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows.Forms;
 using XmlToValnetix.Arayuz;
 using XmlToValnetix.Cizim;
-using XmlToValnetix.Dwg;
 
 namespace XmlToValnetix
 {
@@ -257,6 +256,7 @@ namespace XmlToValnetix
         private void EsYukseklikPaneliniOlustur()
         {
             var panel = new Panel { Dock = DockStyle.Bottom, Height = 140, Visible = false };
+            _egriPaneli = panel;
             var baslik = new Label
             {
                 Text = "Yüzey Stili", Dock = DockStyle.Top, Height = 24,
@@ -281,7 +281,7 @@ namespace XmlToValnetix
             stilDuzenleButonu.Click += (s, a) =>
             {
                 if (_seciliYuzey == null) return;
-                EgriAyarlariForm.StilSecVeDuzenle(this, cizimPaneli1, _seciliYuzey);
+                YuzeyStiliniDuzenle(_seciliYuzey.Stil);
             };
             var yuzeyDuzenleButonu = new Button
             {
@@ -290,7 +290,7 @@ namespace XmlToValnetix
             yuzeyDuzenleButonu.Click += (s, a) =>
             {
                 if (_seciliYuzey == null) return;
-                YuzeyOzellikleriForm.StilSecVeDuzenle(this, cizimPaneli1, _seciliYuzey);
+                YuzeyOzellikleriniAc(_seciliYuzey, null);
                 ozellikGrid.Refresh();
             };
             panel.Controls.AddRange(new Control[] { _yuzeyStiliKutusu, stilDuzenleButonu, yuzeyDuzenleButonu });
@@ -303,7 +303,6 @@ namespace XmlToValnetix
             ozelliklerPaneli.Controls.Add(panel);
             // Düzenle satırının (Dock = Bottom) üstüne otursun diye sırayı düzenle panelinden bir önce kur.
             ozelliklerPaneli.Controls.SetChildIndex(panel, ozelliklerPaneli.Controls.GetChildIndex(_yuzeyDuzenlePaneli));
-            _egriPaneli = panel;
         }
 
         /// <summary>
@@ -312,7 +311,7 @@ namespace XmlToValnetix
         /// </summary>
         private void HesapArayuzunuEkle()
         {
-            var hesapMenu = new ToolStripMenuItem("Hesap");
+            var hesapMenu = new ToolStripMenuItem("Hesabım");
             hesapMenu.DropDownItems.Add("Hesabım...", null, (s, e) =>
             {
                 using (var hesabim = new Lisans.HesabimFormu()) hesabim.ShowDialog(this);

@@ -391,6 +391,13 @@ namespace XmlToValnetix.Arayuz
             catch { return ""; }
         }
 
+        /// <summary>Seçili sekmenin listesinde seçili satırlar.</summary>
+        public List<object> SeciliSatirlar()
+        {
+            Sekme sekme = SeciliSekme();
+            return sekme == null ? new List<object>() : SeciliSatirlar(sekme);
+        }
+
         private static List<object> SeciliSatirlar(Sekme sekme)
         {
             var sonuc = new List<object>();
@@ -513,6 +520,7 @@ namespace XmlToValnetix.Arayuz
                 var oge = new ToolStripMenuItem(komut.Metin)
                 {
                     Enabled = komut.Etkin, Checked = komut.Isaretli == true,
+                    ToolTipText = (komut as KomutSecenegi)?.Aciklama,
                 };
                 if (komut.Kalin)
                     oge.Font = new Font(oge.Font, FontStyle.Bold);

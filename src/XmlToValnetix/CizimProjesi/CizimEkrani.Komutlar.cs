@@ -77,9 +77,10 @@ namespace XmlToValnetix
         private void KomutuBitir()
         {
             bool secimlerDegisti = _duzenKomutu != DuzenKomutu.Yok || _boykesitProfiliBekleniyor ||
-                                   _tipKesitGuzergahiBekleniyor;
+                                   _tipKesitGuzergahiBekleniyor || _koridorBekleniyor;
             _boykesitProfiliBekleniyor = false;
             _tipKesitGuzergahiBekleniyor = false;
+            _koridorBekleniyor = false;
             // Açık tip kesit editörlerinin bekleyen seçim akışları da iptal edilir.
             foreach (var editor in _acikTipKesitEditorleri.Values.ToList())
                 secimlerDegisti |= editor.KomutuIptalEt();
@@ -161,7 +162,7 @@ namespace XmlToValnetix
                 var cit = new List<double[]>(_komutNoktalari);
                 double tolerans = (double)6 / cizimPaneli1.Gorunum.Olcek;
                 _duzenKomutu = DuzenKomutu.Yok;
-                SecimiUygula(n => GeometriIslemleri.CitiKesiyorMu(n, cit, tolerans), ModifierKeys.HasFlag(Keys.Shift) ? SecimBirlesimi.Ekle : SecimBirlesimi.ToggleEkle);
+                SecimiUygula(n => GeometriIslemleri.CitiKesiyorMu(n, cit, tolerans), ModifierKeys.HasFlag(Keys.Shift) ? SecimBirlesimi.Ekle : SecimBirlesimi.Yeni);
             }
             KomutuBitir();
         }
@@ -361,7 +362,7 @@ namespace XmlToValnetix
                         if (int.TryParse(n.NoktaAdi, out int no) && no > enBuyuk)
                             enBuyuk = no;
                     var nokta = new NoktaNesnesi { X = x, Y = y, Z = 0, NoktaAdi = (enBuyuk + 1).ToString(System.Globalization.CultureInfo.InvariantCulture) };
-                    NoktaBilgisiSor(nokta);
+                    if (!NoktaBilgisiSor(nokta)) break;
                     Ekle(new List<CizimNesnesi> { nokta }, false);
                     KomutIpucu("Nokta At: " + nokta.NoktaAdi + " numaralı nokta atıldı. Sıradaki noktayı tıklayın ya da sağ tıkla bitirin.");
                     break;

@@ -9,8 +9,6 @@ namespace XmlToValnetix
 {
     public partial class CizimEkrani : Form
     {
-        private ToolStripStatusLabel _olcekDurumLabel;
-
         private void DuzenlemeMenuleriniOlustur()
         {
             ToolStripMenuItem Oge(string metin, string kisayol, Action eylem)

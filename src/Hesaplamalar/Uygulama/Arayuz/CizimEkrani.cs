@@ -65,7 +65,7 @@ namespace XmlToValnetix
                     else if (n is YayNesnesi ya) { mx = ya.MerkezX; my = ya.MerkezY; r = ya.Yaricap; }
                     else { KomutIpucu(KomutAdlari[komut] + ": daire ya da yay bulunamadı; bir daire ya da yay tıklayın."); return; }
                     _komutNoktalari.Add(new[] { mx, my, r });
-                    cizimPaneli1.NoktaAlmayaBasla();
+                    cizimPaneli1.NoktaAlmayaBasla(false);
                     KomutIpucunuGuncelle();
                     cizimPaneli1.Invalidate();
                     return;
@@ -93,7 +93,7 @@ namespace XmlToValnetix
                 KomutIpucu("Ölçü oluşmadı: noktalar çakışıyor.");
                 return;
             }
-            Ekle(new List<CizimNesnesi> { o });
+            Ekle(new List<CizimNesnesi> { o }, false);
             KomutIpucu("Ölçü eklendi: " + o.YaziMetni() + ". Yeni ölçü için Boşluk.");
         }
 
@@ -217,45 +217,33 @@ namespace XmlToValnetix
         private void YuzeySekmesi(RibbonSekmesi sekme, YuzeyNesnesi yuzey)
         {
             RibbonGrubu ozellikler = sekme.GrupEkle("Yüzey");
-            ozellikler.DugmeEkle("Yüzey Özellikleri...", () => YuzeyOzellikleriPenceresi(yuzey),
+            ozellikler.DugmeEkle("Yüzey Özellikleri...", () => YuzeyOzellikleriniAc(yuzey, null),
                 DugmeBoyu.Buyuk);
-            ozellikler.DugmeEkle("Yüzey Stilini Düzenle...", () => YuzeyStiliniAc(yuzey),
+            ozellikler.DugmeEkle("Yüzey Stilini Düzenle...", () => YuzeyStiliniDuzenle(cizimPaneli1.YuzeyStiliBulVeyaEkle(yuzey.Stil)),
                 DugmeBoyu.Buyuk);
             ozellikler.DugmeEkle("Yüzeyi Düzenle", () => OzellikleriGoster(), DugmeBoyu.Buyuk,
                 null, "Yüzey Düzenle ve Eş Yükseklik bölümleri Özellikler panelinde açılır");
             if (yuzey.HacimKaynagi != null)
             {
-                ozellikler.DugmeEkle("Hacim Yüzeyini Güncelle", () =>
-                    SecimiYenile(() =>
-                    {
-                        KoridorNesnesi kor = yuzey.HacimKaynagi.Koridor;
-                        if (kor == null) return;
-                        double[,] cm, bm;
-                        kor.HacimYuzeyiniHesapla(out cm, out bm);
-                        if (yuzey.ZMetodu == ZMetodu.Orijinal)
-                            yuzey.ZMetodu = ZMetodu.EnYakinEnterpolant;   // orijinal noktaları yok artık
-                        YuzeyOlusturucu.Guncelle(yuzey, cm, bm);
-                        cizimPaneli1.Invalidate();
-                    }), DugmeBoyu.Buyuk, "Yüzey", "Hacim yüzeyini (karşılaştırma − taban) yüzeylerin şimdiki haline göre yeniden üretir",
-                    () => yuzey.HacimKaynagi.Koridor != null && yuzey.HacimKaynagi.Koridor.KesitleriVar);
+                ozellikler.DugmeEkle("Hacim Yüzeyini Güncelle", () => HacimYuzeyiniGuncelle(yuzey),
+                    DugmeBoyu.Buyuk, "Yüzey", "Hacim yüzeyini (karşılaştırma − taban) yüzeylerin şimdiki haline göre yeniden üretir",
+                    () => yuzey.HacimKaynagi.Hesap != null && cizimPaneli1.HacimHesaplari.Contains(yuzey.HacimKaynagi.Hesap));
                 ozellikler.DugmeEkle("Hacim Paneli...", () => HacimPaneliniAc(), DugmeBoyu.Buyuk, "Yüzey");
             }
             if (yuzey.KoridorKaynagi != null)
             {
-                ozellikler.DugmeEkle("Koridor Yüzeyini Güncelle", () =>
-                    SecimiYenile(() => YuzeyOlusturucu.Guncelle(yuzey, yuzey.KoridorKaynagi.Buyuksaniye, yuzey.KoridorKaynagi.Kucuksaniye)),
-                    DugmeBoyu.Buyuk, "Yüzey", null, () => yuzey.KoridorKaynagi != null && yuzey.KoridorKaynagi.KesitleriVar);
+                ozellikler.DugmeEkle("Koridor Yüzeyini Güncelle", () => KoridorYuzeyiniGuncelle(yuzey),
+                    DugmeBoyu.Buyuk, "Yüzey", null, () => yuzey.KoridorKaynagi?.Koridor != null && cizimPaneli1.Nesneler.Contains(yuzey.KoridorKaynagi.Koridor));
             }
             if (yuzey.KoridorKaynagi == null && yuzey.HacimKaynagi == null)
             {
                 RibbonGrubu tanim = sekme.GrupEkle("Yüzey Tanımı");
-                tanim.DugmeEkle(KomutMenusu("Tanıma Ekle", () => YuzeyTanimEkleKomutlari(yuzey)),
+                tanim.DugmeEkle(KomutMenusu("Tanıma Ekle", () => TanimMenuKomutlari(yuzey).Where(k => k.Metin != null && k.Metin.EndsWith("Ekle..."))),
                     DugmeBoyu.Buyuk, null, "yüzey: tanım");
-                tanim.DugmeEkle("Yeniden Oluştur", () =>
-                    SecimiYenile(() => YuzeyOlusturucu.Guncelle(yuzey, null, null)),
+                tanim.DugmeEkle("Yeniden Oluştur", () => YuzeyiYenidenOlustur(yuzey),
                     DugmeBoyu.Kucuk, "yüzey: yeniden oluştur", "Yüzeyi tanımındaki verilerden yeniden üçgenler",
-                    () => yuzey.TaradakiNoktalar != null && yuzey.TaradakiNoktalar.Count >= 3);
-                tanim.DugmeEkle("Tanımı Düzenle...", () => YuzeyTanimiPenceresi(yuzey),
+                    () => yuzey.Tanim != null);
+                tanim.DugmeEkle("Tanımı Düzenle...", () => YuzeyOzellikleriniAc(yuzey, "Tanım"),
                     DugmeBoyu.Kucuk, "yüzey: tanım");
             }
 
@@ -263,16 +251,16 @@ namespace XmlToValnetix
             foreach (YuzeyDuzenleKomutu komut in YuzeyDuzenleKomutlari)
             {
                 duzenle.DugmeEkle(komut.Metin,
-                    () => YuzeyDuzenleKomutuCalistir(yuzey, komut), DugmeBoyu.Kucuk,
+                    () => YuzeyDuzenleKomutunuCalistir(komut, yuzey), DugmeBoyu.Kucuk,
                     komut.Simge,
                     komut.Arac == null && komut.Simge == "geri al" ? "Bu yüzeyin son düzenlemesini geri alır" : null,
-                    komut.Arac == null && komut.Simge == "geri al" ? new Func<bool>(() => _duzenGecmisi.ContainsKey(yuzey)) : null);
+                    komut.Arac == null && komut.Simge == "geri al" ? new Func<bool>(() => yuzey.GeriAlinabilir) : null);
             }
             RibbonGrubu veri = sekme.GrupEkle("Veri");
             veri.DugmeEkle("Hacim Paneli...", () => HacimPaneliniAc(), DugmeBoyu.Kucuk, "Yüzey");
-            veri.DugmeEkle("LandXML Olarak Kaydet...", () => YuzeyLandXmlKaydet(yuzey), DugmeBoyu.Kucuk, "kaydet",
+            veri.DugmeEkle("LandXML Olarak Kaydet...", () => YuzeyleriLandXmlKaydet(new List<YuzeyNesnesi> { yuzey }), DugmeBoyu.Kucuk, "kaydet",
                 "Bu yüzeyi LandXML TIN yüzeyi olarak kaydeder");
-            veri.DugmeEkle("Noktalarını Farklı Kaydet...", () => YuzeyNoktaVerisiKaydet(yuzey), DugmeBoyu.Kucuk);
+            veri.DugmeEkle("Noktalarını Farklı Kaydet...", () => yuzeyNoktalariniKaydetMenuItem.PerformClick(), DugmeBoyu.Kucuk);
         }
 
         /// <summary>Seçili koridor için "koridor" (corridor) + "hacimler" sekmeleri.</summary>
