@@ -53,6 +53,8 @@ namespace XmlToValnetix
         {
             _guzergahlar = nesneler.OfType<GuzergahNesnesi>().Where(g => g.Parcalar.Count > 0).ToList();
             _yuzeyler = nesneler.OfType<YuzeyNesnesi>().Where(s => s.UcgenSayisi > 0).ToList();
+            // Koridorlar arazi yüzeyini (AraziYuzeyiAl) çizimin yüzeyleri arasında adıyla bulur.
+            KoridorNesnesi.Yuzeyler = () => nesneler.OfType<YuzeyNesnesi>();
 
             Text = "Koridor Oluştur"; FormBorderStyle = FormBorderStyle.FixedDialog; StartPosition = FormStartPosition.CenterParent;
             MaximizeBox = MinimizeBox = false; ShowInTaskbar = false; ClientSize = new Size(660, 470);
