@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Windows.Forms;
+using XmlToValnetix.Cizim;
+using Xunit;
+
+namespace XmlToValnetix.Tests
+{
+    public class KesitTestleri
+    {
+        private static YuzeyNesnesi Dikdortgen(string ad, double x0, double y0, double x1, double y1, Func<double, double, double> kot)
+        {
+            var x = new List<double> { x0, x1, x1, x0 };
+            var y = new List<double> { y0, y0, y1, y1 };
+            return new YuzeyNesnesi(ad, new List<string> { "1", "2", "3", "4" }, x, y,
+                x.Select((xi, i) => kot(xi, y[i])).ToList(), new List<int> { 0, 1, 2, 0, 2, 3 });
+        }
+
+        // (0; 0)'dan doğuya 100 m'lik doğru güzergah.
+        private static GuzergahNesnesi DogruGuzergah(string ad)
+        {
+            var g = new GuzergahNesnesi { Ad = ad, BaslangicKm = 0, BaslangicX = 0, BaslangicY = 0, BaslangicAcisi = 0 };
+            g.Parcalar.Add(new GuzergahParcasi { Tip = GuzergahParcaTipi.Dogru, Uzunluk = 100 });
+            g.Hesapla();
+            return g;
+        }
+
+        private static T Denetim<T>(Control kap, Func<T, bool> uygun = null) where T : Control
+        {
+            foreach (Control c in kap.Controls)
+            {
+                if (c is T t && (uygun == null || uygun(t))) return t;
+                T alt = Denetim(c, uygun);
+                if (alt != null) return alt;
+            }
+            return null;
+        }
+
+        private static string GeciciDosya(string uzanti) => Path.Combine(Path.GetTempPath(), "kesit_" + Guid.NewGuid().ToString("N") + uzanti);
+
+        // Düzlem z = 100 + 0.01x + 0.05y; güzergah doğuya gider, kesit solu (-) kuzeydir (y = −mesafe).
+        // Km 20, 40, 60'ta (aralık 20, sol/sağ 10 m) eksen kotu 100 + 0.01·km: 100.2, 100.4, 100.6;
+        // 10 m solda +0.5, 10 m sağda −0.5. Dosya yazılır ve Kesit Editörü'nün okuyucusuyla okunur.
+        [Fact]
+        public void EnkesitlerEgimliYuzeydenKseyeYazilipEditordeOkunur()
+        {
+            var g = DogruGuzergah("Eksen");
+            var nesneler = new List<CizimNesnesi> { g, Dikdortgen("Arazi", -10, -30, 110, 30, (x, y) => 100 + 0.01 * x + 0.05 * y) };
+            string yol = GeciciDosya(".kse");
+            try
+            {
+                Arayuz.Calistir(() =>
+                {
+                    EnkesitAyarlari ayar;
+                    using (var form = new EnkesitOlusturForm(nesneler, new List<Tabaka>(), g))
+                    {
+                        form.Show();
+                        var kutular = new List<TextBox>();
+                        void Topla(Control kap) { foreach (Control c in kap.Controls) { if (c is TextBox t) kutular.Add(t); Topla(c); } }
+                        Topla(form);
+                        kutular.Single(t => t.Text == "0.000").Text = "20";     // başlangıç
+                        kutular.Single(t => t.Text == "100.000").Text = "60";   // bitiş
+                        foreach (TextBox t in kutular.Where(t => t.Text == "30")) t.Text = "10";   // sol ve sağ genişlik
+                        Denetim<Button>(form, b => b.Text == "Oluştur ve Kaydet...").PerformClick();
+                        Assert.Equal(DialogResult.OK, form.DialogResult);
+                        ayar = form.Ayarlar;
+                    }
+                    KseDosyasi kse = EnkesitHesaplayici.Olustur(ayar, nesneler, null, out int atlanan, out _);
+                    Assert.Equal(0, atlanan);
+                    File.WriteAllText(yol, kse.Yaz(), Encoding.Default);
+
+                    using (var editor = new KesitEditoruEkrani())
+                    {
+                        editor.Show();
+                        editor.DosyalariAc(new[] { yol });
+                        Assert.Equal(1, Denetim<ListView>(editor).Items.Count);
+                    }
+                });
+
+                KseDosyasi okunan = KseDosyasi.Oku(yol);
+                Assert.Equal(new[] { 20.0, 40, 60 }, okunan.Kesitler.Select(k => k.Km));
+                foreach (KseKesit k in okunan.Kesitler)
+                    foreach (double mesafe in new[] { -10.0, 0, 10 })
+                        Assert.Equal(100 + 0.01 * k.Km - 0.05 * mesafe, k.Noktalar.Single(n => Math.Abs(n.Mesafe - mesafe) < 1e-6).Kot, 3);
+            }
+            finally { File.Delete(yol); }
+        }
+
+        // Düz arazi z = 100; proje kotu 98 (2 m kazı); platform 2 × 5 m yatay, kazı ve dolgu şevi 1/1, hendek yok.
+        // Km 40'ta kazı kesiti yamuk: taban 10 m, üst 10 + 2·2 = 14 m, yükseklik 2 m → (10 + 14) / 2 · 2 = 24 m².
+        // Koridor Oluştur penceresinde seçilen arazi yüzeyi koridor tarafından çizimde adıyla bulunur.
+        [Fact]
+        public void DuzAraziUzerindeKoridorunKaziAlaniElleHesaplananaEsittir()
+        {
+            var g = DogruGuzergah("Yol");
+            g.Dusey.Add(new DuseyNokta { Km = 0, Kot = 98 });
+            g.Dusey.Add(new DuseyNokta { Km = 100, Kot = 98 });
+            var p = new PlatformTanimi { Ad = "10 m" };
+            var eks = new KesitNoktasi { No = p.YeniNo(), Kod = "EKS", Tip = NoktaGeometriTipi.DxDy };
+            p.Noktalar.Add(eks);
+            foreach (int yon in new[] { 1, -1 })
+            {
+                var kenar = new KesitNoktasi { No = p.YeniNo(), OncekiNo = eks.No, Tip = NoktaGeometriTipi.EgimDx, Dx = 5 * yon, Egim = 0 };
+                p.Noktalar.Add(kenar);
+                p.Noktalar.Add(new KesitNoktasi { No = p.YeniNo(), OncekiNo = kenar.No, Tip = NoktaGeometriTipi.SevUygula, Sola = yon < 0 });
+            }
+            g.TipKesit.Platformlar.Add(new PlatformAraligi { BaslangicKm = 0, BitisKm = 100, Platform = p });
+            g.TipKesit.Sevler.Add(new SevAraligi { BaslangicKm = 0, BitisKm = 100, Sev = new SevTanimi { Kazi = { new SevKademesi { Egim = 1 } }, Dolgu = { new SevKademesi { Egim = 1 } } } });
+            var nesneler = new List<CizimNesnesi> { g, Dikdortgen("Zemin", -20, -40, 120, 40, (x, y) => 100) };
+
+            KoridorNesnesi koridor = null;
+            Arayuz.Calistir(() =>
+            {
+                using (var form = new KoridorOlusturForm(nesneler, g))
+                {
+                    form.Show();
+                    Denetim<Button>(form, b => b.Text == "Oluştur").PerformClick();
+                    Assert.Equal(DialogResult.OK, form.DialogResult);
+                    Assert.False(form.TipKesitEditoruIstendi);
+                    koridor = new KoridorNesnesi(form.Guzergah) { Ad = form.KoridorAdi };
+                }
+            });
+            koridor.Guncelle(true);
+
+            Assert.Equal("Zemin", koridor.AraziYuzeyi);
+            KoridorKesiti kesit = koridor.Kesitler().Single(k => Math.Abs(k.Km - 40) < 1e-6);
+            Assert.True(kesit.Gecerli, kesit.Hata);
+            Assert.Equal(24, kesit.KaziAlani, 3);
+            Assert.Equal(0, kesit.DolguAlani, 3);
+        }
+
+        // Taban z = 100 + 0.1x, karşılaştırma z = 98 + 0.1x (2 m aşağıda, paralel), ikisi de 20 × 10 m:
+        // kazı 2 · 200 = 400 m³, dolgu 0. Kazı faktörü 1.25 girilince kazı 500 m³ olur.
+        [Fact]
+        public void HacimPanelindeIkiParalelDuzlemArasindakiHacimBulunur()
+        {
+            var yuzeyler = new List<YuzeyNesnesi>
+            {
+                Dikdortgen("Mevcut", 0, 0, 20, 10, (x, y) => 100 + 0.1 * x),
+                Dikdortgen("Proje", 0, 0, 20, 10, (x, y) => 98 + 0.1 * x)
+            };
+            var hesaplar = new List<HacimHesabi>();
+            HacimHesabi.Yuzeyler = () => yuzeyler;
+            Arayuz.Calistir(() =>
+            {
+                using (var form = new HacimPaneliForm(() => hesaplar, () => yuzeyler, null, null))
+                {
+                    form.Show();
+                    Denetim<ToolStrip>(form).Items.Cast<ToolStripItem>().Single(i => i.Text == "Yeni Hacim Hesabı").PerformClick();
+                    DataGridView tablo = Denetim<DataGridView>(form);
+                    Assert.Equal(1, tablo.Rows.Count);
+                    Assert.Equal("Mevcut", tablo.Rows[0].Cells[1].Value);
+                    Assert.Equal("Proje", tablo.Rows[0].Cells[2].Value);
+                    Assert.Equal("400.00", tablo.Rows[0].Cells[8].Value);
+                    Assert.Equal("0.00", tablo.Rows[0].Cells[9].Value);
+                    Assert.Equal("200.00", tablo.Rows[0].Cells[6].Value);
+
+                    tablo.Rows[0].Cells[3].Value = "1.25";
+                    Application.DoEvents();
+                    Assert.Equal(500, hesaplar[0].Kazi, 6);
+                }
+            });
+        }
+    }
+}
