@@ -164,5 +164,42 @@ namespace XmlToValnetix.Tests
                 }
             });
         }
+    
+
+        // Güzergah 0-100 m, proje kotu 100, kesit aralığı 10 m → 11 kesit. Yalnız proje bandı (2 × 9.2 = 18.4 mm), ızgara
+        // 1 m: kot 98-101 → 3 m × 1000 / 100 = 30 mm, başlık 3 × 1.9 = 5.7 mm → görünüm 54.1 mm yüksek; eni 22 + 20 m ×
+        // 1000 / 100 + 4 = 226 mm. A3 yatay, antetsiz: kullanılır alan x 22-408, y 12-285; aralar 8 mm. Sütuna 4 görünüm
+        // sığar (12 + 4·54.1 + 3·8 = 252.4 ≤ 285, beşincisi 314.5'e taşar), ikinci sütun sığmaz (22 + 226 + 12 + 226 > 408).
+        // 11 kesit → 4 + 4 + 3 = 3 pafta. Paftalar PDF'e sayfa sayfa yazılır.
+        [Fact]
+        public void EnkesitPaftalariKesitSayisinaGorePaftalanipPdfeYazilir()
+        {
+            var g = DogruGuzergah("Eksen");
+            g.Dusey.Add(new DuseyNokta { Km = 0, Kot = 100 });
+            g.Dusey.Add(new DuseyNokta { Km = 100, Kot = 100 });
+            var paftalar = new KesitPaftalariNesnesi
+            {
+                Guzergah = g,
+                Ayar = new KesitPaftaAyari
+                {
+                    Kagit = KagitBoyutu.A3, Yatay = true, Antet = false, AlanYazilari = false, KesitAraligi = 10,
+                    SolGenislik = 10, SagGenislik = 10, IzgaraAraligi = 1, YatayOlcek = 100, DuseyOlcek = 100
+                }
+            };
+
+            Assert.Equal(new[] { 4, 4, 3 }, paftalar.Paftalar().Select(p => p.Kilometreler.Count));
+            Assert.Equal(3, paftalar.PaftaSayisi);
+            Assert.Equal(11, paftalar.KesitSayisi);
+
+            string yol = GeciciDosya(".pdf");
+            try
+            {
+                PdfYazici.Yaz(yol, paftalar.Paftalar(), paftalar.Ad);
+                string pdf = Encoding.ASCII.GetString(File.ReadAllBytes(yol));
+                Assert.StartsWith("%PDF", pdf);
+                Assert.Contains("/Count 3", pdf);
+            }
+            finally { File.Delete(yol); }
+        }
     }
 }

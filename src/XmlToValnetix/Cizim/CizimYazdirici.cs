@@ -72,7 +72,8 @@ namespace XmlToValnetix.Cizim
             var belge = new PrintDocument { DocumentName = belgeAdi };
             belge.PrinterSettings.PrinterName = _ayar.Yazici;
             belge.DefaultPageSettings.Landscape = _ayar.Yatay;
-            PaperSize kagit = belge.PrinterSettings.PaperSizes.Cast<PaperSize>().FirstOrDefault(p => p.PaperName == _ayar.Kagit);
+            PaperSize kagit = belge.PrinterSettings.IsValid
+                ? belge.PrinterSettings.PaperSizes.Cast<PaperSize>().FirstOrDefault(p => p.PaperName == _ayar.Kagit) : null;
             if (kagit != null) belge.DefaultPageSettings.PaperSize = kagit;
             belge.PrintPage += (s, e) =>
             {
