@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
+using Common;
 using XmlToValnetix.Cizim;
 using Xunit;
 
@@ -198,6 +199,66 @@ namespace XmlToValnetix.Tests
                 string pdf = Encoding.ASCII.GetString(File.ReadAllBytes(yol));
                 Assert.StartsWith("%PDF", pdf);
                 Assert.Contains("/Count 3", pdf);
+            }
+            finally { File.Delete(yol); }
+        }
+    
+
+        // Güzergah VALNETIX dosyasından okunur: doğuya 100 m'lik doğru, düşeyde km 0'da 99, km 100'de 101 (%2).
+        // Tip kesit (-5; -0.1)-(0; 0)-(5; -0.1). Km 20, 40, 60'taki referans kesitlere proje kesiti: eksen kotu
+        // 99.4, 99.8, 100.2; kenarlar 0.1 m aşağıda.
+        [Fact]
+        public void ProjeKesitiValnetixGuzergahinKotlariylaUretilir()
+        {
+            var landXml = new LandXML
+            {
+                Alignments = new LandXMLAlignments
+                {
+                    Alignment = new LandXMLAlignmentsAlignment
+                    {
+                        name = "Hat", staStart = 0,
+                        CoordGeom = new LandXMLAlignmentsAlignmentCoordGeom { Items = new object[] { new LandXMLAlignmentsAlignmentCoordGeomLine { Start = "0 0", End = "0 100", length = 100 } } },
+                        Profile = new LandXMLAlignmentsAlignmentProfile
+                        {
+                            ProfAlign = new LandXMLAlignmentsAlignmentProfileProfAlign
+                            {
+                                Items = new object[] { new LandXMLAlignmentsAlignmentProfileProfAlignPVI { Value = "0 99" }, new LandXMLAlignmentsAlignmentProfileProfAlignPVI { Value = "100 101" } }
+                            }
+                        }
+                    }
+                }
+            };
+            string yol = GeciciDosya(".valnetix");
+            File.WriteAllText(yol, VALNETIXIcerigi.Duzenleyici(landXml));
+            var referans = new KseDosyasi();
+            foreach (double km in new[] { 20.0, 40, 60 })
+                referans.Kesitler.Add(new KseKesit { No = km.ToString(), Kilometre = km.ToString("0.000"), Km = km, Noktalar = new List<KseNokta>() });
+            var ayar = new ProjeKesitiAyarlari
+            {
+                GuzergahYolu = yol,
+                TipKesitNesneleri = new List<CizimNesnesi>
+                {
+                    new CizgiNesnesi { BaslangicX = -5, BaslangicY = -0.1, BitisX = 0, BitisY = 0 },
+                    new CizgiNesnesi { BaslangicX = 0, BaslangicY = 0, BitisX = 5, BitisY = -0.1 }
+                }
+            };
+            try
+            {
+                KseDosyasi sonuc = null;
+                Arayuz.Calistir(() =>
+                {
+                    using (var form = new ProjeKesitiForm(referans, ayar))
+                    {
+                        form.Show();
+                        Denetim<Button>(form, b => b.Text == "Proje Enkesiti Oluştur").PerformClick();
+                        sonuc = form.Sonuc;
+                    }
+                });
+                Assert.Equal(yol, ayar.GuzergahYolu);
+                Assert.Equal(new[] { 20.0, 40, 60 }, sonuc.Kesitler.Select(k => k.Km));
+                Assert.Equal(new[] { 99.7, 99.8, 99.7 }, sonuc.Kesitler[1].Noktalar.Select(n => n.Kot));
+                Assert.Equal(new[] { 100.1, 100.2, 100.1 }, sonuc.Kesitler[2].Noktalar.Select(n => n.Kot));
+                Assert.Equal(new[] { -5.0, 0, 5 }, sonuc.Kesitler[0].Noktalar.Select(n => n.Mesafe));
             }
             finally { File.Delete(yol); }
         }
