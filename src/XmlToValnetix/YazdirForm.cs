@@ -92,7 +92,7 @@ namespace XmlToValnetix
         private static TableLayoutPanel Grup(Control ust, string baslik)
         {
             GroupBox gb = new GroupBox { Text = baslik, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(6, 4, 6, 4), MinimumSize = new Size(400, 0) };
-            TableLayoutPanel t = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Dock = DockStyle.Fill };
+            TableLayoutPanel t = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Location = new Point(6, 18) };
             t.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize)); t.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             gb.Controls.Add(t); ust.Controls.Add(gb); return t;
         }
