@@ -178,6 +178,32 @@ namespace XmlToValnetix
             _durumLabel.Text = _noktalar.Count + " nokta";
         }
 
+        private void Tablo_CellValueNeeded(object sender, DataGridViewCellValueEventArgs e)
+        {
+            if (e.RowIndex < 0 || e.RowIndex >= _noktalar.Count)
+                return;
+            NoktaKaydi nokta = _noktalar[e.RowIndex];
+            switch (e.ColumnIndex)
+            {
+                case SiraKolon: e.Value = e.RowIndex + 1; break;
+                case AdKolon: e.Value = nokta.Ad; break;
+                case YKolon: e.Value = Sayi(nokta.Y); break;
+                case XKolon: e.Value = Sayi(nokta.X); break;
+                case ZKolon: e.Value = Sayi(nokta.Z); break;
+                case KodKolon: e.Value = nokta.Kod; break;
+                case PaftaKolon: e.Value = nokta.Pafta; break;
+                case TabakaKolon: e.Value = nokta.Tabaka; break;
+                case YuzeyKotuKolon:
+                case FarkKolon:
+                    // Yüzeyin dışında kalan noktanın kotu (NaN) boş gösterilir.
+                    if (_yuzeyKotlari.TryGetValue(nokta, out double[] kotlar) && !double.IsNaN(kotlar[e.ColumnIndex == YuzeyKotuKolon ? 0 : 1]))
+                        e.Value = Sayi(kotlar[e.ColumnIndex == YuzeyKotuKolon ? 0 : 1]);
+                    else
+                        e.Value = "";
+                    break;
+            }
+        }
+
         private void Tablo_CellValuePushed(object sender, DataGridViewCellValueEventArgs e)
         {
             if (e.RowIndex < 0 || e.RowIndex >= _noktalar.Count)
