@@ -26,18 +26,18 @@ namespace XmlToValnetix
                 og.Click += (s, e) => { cizimPaneli1.KomutGonder(islem); KomutHistloguKaydet(tag, ipucu); };
                 menu.DropDownItems.Add(og);
             }
-            GomuKomut("Tümünü Göster", "görünüm: tümünü göster", () => cizimPaneli1.TumunuGoster(),
+            GomuKomut("Tümünü Göster", "görünüm: tümünü göster", () => cizimPaneli1.TumObjeleriGoster(),
                 "Görünümü çizimdeki bütün objeleri (açık tabakalardakileri) kapsayacak şekilde ayarlar (orta tuşa çift tıklama).");
-            GomuKomut("Pencereyle Yakınlaş", "görünüm: pencere", () => cizimPaneli1.PencereyleYakinlas(),
+            GomuKomut("Pencereyle Yakınlaş", "görünüm: pencere", () => KomutBaslat(DuzenKomutu.PencereYakinlas),
                 "İki köşesi tıklanan dikdörtgeni ekrana sığdırır.");
-            GomuKomut("Seçilenlere Yakınlaş", "görünüm: seçilen", () => cizimPaneli1.SeciliyeYakinlas(),
+            GomuKomut("Seçilenlere Yakınlaş", "görünüm: seçilen", () => KomutBaslat(DuzenKomutu.SecilenlereYakinlas),
                 "Seçili objeleri ekrana sığdırır; seçim yoksa objeler seçtirilir.");
             menu.DropDownItems.Add(new ToolStripSeparator());
-            GomuKomut("Yakınlaş", "görünüm: yakınlaş", () => cizimPaneli1.KatYakinlas(1.25),
+            GomuKomut("Yakınlaş", "görünüm: yakınlaş", () => cizimPaneli1.MerkezdenYakinlastir(1.25),
                 "Ekranın ortası etrafında 2 kat yakınlaştırır.");
-            GomuKomut("Uzaklaş", "görünüm: uzaklaş", () => cizimPaneli1.KatUzaklas(1.25),
+            GomuKomut("Uzaklaş", "görünüm: uzaklaş", () => cizimPaneli1.MerkezdenYakinlastir(1 / 1.25),
                 "Ekranın ortası etrafında 2 kat uzaklaştırır.");
-            GomuKomut("Önceki Görünüm", "görünüm: önceki", () => cizimPaneli1.OncekiGorunum(),
+            GomuKomut("Önceki Görünüm", "görünüm: önceki", () => cizimPaneli1.OncekiGorunumeDon(),
                 "Bir önceki yakınlaştırma / kaydırma durumuna döner.");
             menu.DropDownItems.Add(new ToolStripSeparator());
             List<ToolStripMenuItem> pencereOgeleri = new List<ToolStripMenuItem>();

@@ -288,11 +288,11 @@ namespace XmlToValnetix
                     Size = new System.Drawing.Size(356, 20)
                 });
 
-                bekleme.Shown += (s, a) =>
+                bekleme.Shown += async (s, a) =>
                 {
-                    DxfIceAktarici.Yukle(dosya,
-                        belge => { sonuc = belge; bekleme.Kapat(); },
-                        ex => { hata = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex); bekleme.Kapat(); });
+                    try { sonuc = await System.Threading.Tasks.Task.Run(() => DwgOkuyucu.Oku(dosya)); }
+                    catch (Exception ex) { hata = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex); }
+                    bekleme.Close();
                 };
                 bekleme.ShowDialog(this);
             }

@@ -73,7 +73,7 @@ namespace XmlToValnetix
                 Satirlar = () => Dizin(yuzey.NoktaSayisi)
             });
             noktalar.SatirCiftTik = satirlar => { if (satirlar.Count > 0) secim(yuzey.Noktalar[(int)satirlar[0]]); };
-            noktalar.SatirMenusu = _ => new[] { new AracAlaniKomutu("Nokta Editöründe Aç...", () => secim(tanim.Kaynak as CizimNesnesi), true) };
+            noktalar.SatirMenusu = _ => new[] { new AracAlaniKomutu("Nokta Editöründe Aç...", () => secim(tanim.Nesne as CizimNesnesi), true) };
             tanim.Ekle(new AracAlaniDugumu(Adetli("Üçgenler", yuzey.UcgenSayisi), KomutSimgesi("Üçgen"))
             {
                 Anahtar = "ucgenler", Aciklama = "Yüzeyin üçgen ağı."

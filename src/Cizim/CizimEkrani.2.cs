@@ -409,7 +409,7 @@ namespace XmlToValnetix
                 if (e.CloseReason == ToolStripDropDownCloseReason.ItemClicked)
                     e.Cancel = true;
             };
-            menu.Closed += (s, e) => cizimPaneli1.IsrarYakalama = false;
+            menu.Closed += (s, e) => { if (e.CloseReason == ToolStripDropDownCloseReason.AppClicked) cizimPaneli1.SiradakiTiklamayiYoksay(); };
             durumStrip.Items.Insert(
                 durumStrip.Items.IndexOf(_olcekDurumLabel), osec);
             menuIsaretleriniGuncelle();

@@ -106,6 +106,14 @@ namespace XmlToValnetix.Cizim
 			return aday;
 		}
 
+		/// <summary>Listeyi, stil listesindeki T türündeki stillerle ada göre sıralı olarak yeniden doldurur.</summary>
+		public static void Sirala<T>(List<T> liste, List<CizimStili> stiller) where T : CizimStili
+		{
+			var sirali = stiller.OfType<T>().OrderBy(s => s.Ad, StringComparer.Create(new System.Globalization.CultureInfo("tr-TR"), true)).ToList();
+			liste.Clear();
+			liste.AddRange(sirali);
+		}
+
 		/// <summary>Listenin her ögesini verilen işlevle kopyalar.</summary>
 		public static List<T> ListeKopyala<T>(List<T> liste, Func<T, T> kopyala)
 		{

@@ -139,9 +139,10 @@ public partial class CizimEkrani : Form
     {
         if (guzergah == null) return;
         KomutuBitir();
-        var stiller = cizimPaneli1.Stiller;
-        CizimStili.EtkinListe = stiller;
+        var stiller = new List<GuzergahEtiketStili>();
+        CizimStili.EtkinListe = cizimPaneli1.Stiller;
         var baslangic = VarsayilanKmEtiketStili();
+        StilListesi.Sirala(stiller, cizimPaneli1.Stiller);
 
         Button Dugme(string metin, int y) => new Button
         {

@@ -41,11 +41,11 @@ namespace XmlToValnetix
             var gorunum = _gorunumSecenekleri;
             var secenekler = new List<KeyValuePair<string, Func<bool>>>
             {
-                new KeyValuePair<string, Func<bool>>("Nokta Adları", () => gorunum.ObjeNumaralariGoster),
-                new KeyValuePair<string, Func<bool>>("Nokta Kotları", () => gorunum.ObjeKotlariGoster),
-                new KeyValuePair<string, Func<bool>>("Nokta Kodları", () => gorunum.NoktaKodlariGoster),
-                new KeyValuePair<string, Func<bool>>("Alan Adları", () => gorunum.AlanEtiketleriGoster),
-                new KeyValuePair<string, Func<bool>>("Çizgi Kotları", () => gorunum.CizgiKotlariGoster),
+                new KeyValuePair<string, Func<bool>>("Nokta Adları", () => gorunum.NoktaAdlari),
+                new KeyValuePair<string, Func<bool>>("Nokta Kotları", () => gorunum.NoktaKotlari),
+                new KeyValuePair<string, Func<bool>>("Nokta Kodları", () => gorunum.NoktaKodlari),
+                new KeyValuePair<string, Func<bool>>("Alan Adları", () => gorunum.AlanAdlari),
+                new KeyValuePair<string, Func<bool>>("Çizgi Kotları", () => gorunum.CizgiKotlari),
                 new KeyValuePair<string, Func<bool>>("Kalın Obje Çizimleri", () => _aktifBelge?.GorunumKalinligiUygula == true),
                 new KeyValuePair<string, Func<bool>>("Yüzey Kotu İpucu", () => yuzeyKotIpucuToolStripMenuItem.Checked)
             };
@@ -221,7 +221,7 @@ namespace XmlToValnetix
                 {
                     new AracAlaniKomutu("Seçili Stile Göre Şablon Üret: Yüksek Görselleştirme", () => SecilenYuzeydenProfilSablonuUret("Yüksek Görselleştirme")),
                     new AracAlaniKomutu("Seçili Stile Göre Şablon Üret: Orta Görselleştirme", () => SecilenYuzeydenProfilSablonuUret("Orta Görselleştirme")),
-                    new AracAlaniKomutu("-"),
+                    AracAlaniKomutu.Ayrac,
                     new AracAlaniKomutu("Şablonlar…", ProfilSablonlariAc)
                 },
                 Sutunlar = new List<AracAlaniSutunu>

@@ -272,7 +272,7 @@ namespace XmlToValnetix
             {
                 if (_egriPaneliDolduruluyor || _seciliYuzey == null || !(_yuzeyStiliKutusu.SelectedItem is YuzeyStili stil)) return;
                 _seciliYuzey.Stil = stil;
-                cizimPaneli1.ObjeDegisiklikOnaylandi(_seciliYuzey);
+                cizimPaneli1.OzellikDegisti(_seciliYuzey, "Stil", null);
             };
             var stilDuzenleButonu = new Button
             {

@@ -136,7 +136,7 @@ namespace XmlToValnetix
             {
                 // Resimler en alta, var olan resimlerin ardına eklenir; tabaka yönetimi açıksa
                 // RESIM katmanına konur
-                Tabaka tabaka = cizimPaneli1.TabakalarAcik ? cizimPaneli1.TabakaBulVeyaEkle("RESIM", Color.Gray, visible: true, locked: false) : null;
+                Tabaka tabaka = cizimPaneli1.TabakalarAcik ? cizimPaneli1.TabakaBulVeyaEkle("RESIM", Color.Gray, gorunur: true, kilitli: false) : null;
                 int ekle = 0;
                 while (ekle < cizimPaneli1.Nesneler.Count && cizimPaneli1.Nesneler[ekle] is RasterResimNesnesi)
                     ekle++;

@@ -1490,6 +1490,14 @@ public class CizimPaneli : Panel
     }
 
     public void SeciliNesneGuncellendi() => Invalidate();
+
+    /// <summary>Menüden ya da şeritten gelen görünüm komutunu çalıştırır; klavye odağı (Esc, Enter, F8) panele döner.</summary>
+    public void KomutGonder(Action komut)
+    {
+        komut();
+        Focus();
+    }
+
     public void TumObjeleriGoster()
     {
         if (Nesneler.Count == 0) return;
@@ -2986,6 +2994,31 @@ public class CizimPaneli : Panel
         if (kaynak == null || ReferenceEquals(kaynak.Liste, Stiller)) return kaynak!;
         return StilListesi.BulVeyaEkle(Stiller, kaynak);
     }
+
+    /// <summary>Yeni stili, türünde başka stilin kullanmadığı bir adla çizimin stil listesine ekler ve döndürür.</summary>
+    public T StilEkle<T>(T stil) where T : CizimStili
+    {
+        if (Stiller.Contains(stil)) return stil;
+        stil.Ad = StilListesi.BosAd(Stiller, stil.GetType(), stil.Ad);
+        stil.Liste = Stiller;
+        Stiller.Add(stil);
+        return stil;
+    }
+
+    // Türün varsayılan stili: listede yoksa hazır şablonlar eklenir, ilki döner.
+    public NoktaStili NoktaStili => StilListesi.Varsayilan<NoktaStili>(Stiller);
+    public NoktaEtiketStili NoktaEtiketStili => StilListesi.Varsayilan<NoktaEtiketStili>(Stiller);
+    public TanimAnahtariSeti TanimAnahtarlari => StilListesi.Varsayilan<TanimAnahtariSeti>(Stiller);
+    public YuzeyEtiketStili YuzeyEtiketStili => StilListesi.Varsayilan<YuzeyEtiketStili>(Stiller);
+    public GuzergahStili VarsayilanGuzergahStili => StilListesi.Varsayilan<GuzergahStili>(Stiller);
+    public GuzergahEtiketStili GuzergahEtiketStili => StilListesi.Varsayilan<GuzergahEtiketStili>(Stiller);
+    public TasarimKriterleri TasarimKriterleri => StilListesi.Varsayilan<TasarimKriterleri>(Stiller);
+    public BoyKesitCizgiStili BoyKesitCizgiStili => StilListesi.Varsayilan<BoyKesitCizgiStili>(Stiller);
+    public KesitStili KesitStili => StilListesi.Varsayilan<KesitStili>(Stiller);
+    public KesitGorunumStili KesitGorunumStili => StilListesi.Varsayilan<KesitGorunumStili>(Stiller);
+    public KoridorStili KoridorStili => StilListesi.Varsayilan<KoridorStili>(Stiller);
+    public HacimTablosuStili HacimTablosuStili => StilListesi.Varsayilan<HacimTablosuStili>(Stiller);
+    public KodSetiStili KodSetiStili => StilListesi.Varsayilan<KodSetiStili>(Stiller);
 
     public Tabaka TabakaBulVeyaEkle(string ad, Color renk, bool gorunur, bool kilitli)
     {
