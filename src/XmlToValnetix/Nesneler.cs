@@ -403,7 +403,8 @@ namespace XmlToValnetix.Cizim
 
         public override void Ciz(Graphics grafik, CizimGorunum gorunum, int panelGenislik, int panelYukseklik)
         {
-            RectangleF gorunenAlan = grafik.VisibleClipBounds;
+            // Mono'nun GDI+'ında Save/Restore'dan (döndürülmüş yazılar) sonra VisibleClipBounds kayık döner; görünen alan panelin kendisidir.
+            RectangleF gorunenAlan = new RectangleF(0, 0, panelGenislik, panelYukseklik);
             foreach (CizimNesnesi o in Ogeler)
             {
                 if (!o.EkranKutusundaOlabilir(gorunum, panelGenislik, panelYukseklik, gorunenAlan)) continue;

@@ -530,7 +530,7 @@ public class CizimPaneli : Panel
         base.OnPaint(e);
         if (Width <= 0 || Height <= 0) return;
         SahneyiHazirla(e.Graphics);
-        e.Graphics.CompositingMode = CompositingMode.SourceCopy;
+        // Sahne opaktır; pencereye SourceCopy ile çizmek Mono'nun GDI+'ında boyamanın tamamını siler.
         e.Graphics.DrawImageUnscaled(_sahne!, 0, 0);
         e.Graphics.CompositingMode = CompositingMode.SourceOver;
         e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
