@@ -39,7 +39,7 @@ namespace XmlToValnetix
             {
                 pencere.form = form;
                 pencere.yuzeyKutusu = new CheckBox { Text = "Ondülasyon yüzeyi (kotları N olan yüzey):", Location = new Point(12, 12), AutoSize = true, Enabled = yuzeyler.Count > 0 };
-                pencere.yuzeyListesi = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(32, 36), Size = new Size(360, 21) };
+                pencere.yuzeyListesi = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(32, 36), Size = new Size(360, 21), DisplayMember = "Ad" };
                 pencere.yuzeyListesi.Items.AddRange(yuzeyler.Cast<object>().ToArray());
                 if (yuzeyler.Count > 0) pencere.yuzeyListesi.SelectedIndex = 0;
                 pencere.disariKutusu = new CheckBox { Text = "Yüzeyin dışında jeoit modelini kullan", Location = new Point(32, 62), AutoSize = true, Checked = true };

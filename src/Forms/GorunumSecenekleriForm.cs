@@ -26,7 +26,6 @@ namespace XmlToValnetix
             StartPosition = FormStartPosition.CenterParent;
             MaximizeBox = MinimizeBox = false;
             ShowInTaskbar = false;
-            ClientSize = new Size(460, 402);
             GorunumSecenekleri o = _secenekler;
             int y = 12;
 
@@ -48,7 +47,7 @@ namespace XmlToValnetix
                 NumericUpDown kutu = new NumericUpDown
                 {
                     Minimum = enAz, Maximum = enCok, DecimalPlaces = ondalik, Increment = ondalik > 0 ? 0.5m : 1m,
-                    Value = Math.Max(enAz, Math.Min(enCok, deger)), Location = new Point(x + 140, y), Size = new Size(70, 20)
+                    Value = Math.Max(enAz, Math.Min(enCok, deger)), Location = new Point(x + 170, y), Size = new Size(70, 20)
                 };
                 kutu.ValueChanged += (s, e) => yaz(kutu.Value);
                 Controls.Add(kutu);
@@ -74,7 +73,7 @@ namespace XmlToValnetix
             y += 32;
             Baslik("İmleç ve Seçim");
             Controls.Add(new Label { Text = "İmleç:", Location = new Point(24, y + 3), AutoSize = true });
-            ComboBox imlec = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(164, y), Size = new Size(130, 21) };
+            ComboBox imlec = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(194, y), Size = new Size(130, 21) };
             imlec.Items.AddRange(new object[] { "Ok", "Kare", "Kare ve artı" });
             imlec.SelectedIndex = (int)o.ImlecStili;
             imlec.SelectedIndexChanged += (s, e) => o.ImlecStili = (ImlecStili)imlec.SelectedIndex;
@@ -89,17 +88,19 @@ namespace XmlToValnetix
             y += 6;
             Controls.Add(new Label { Text = "Arka plan rengi:", Location = new Point(12, y + 4), AutoSize = true, Font = new Font(Font, FontStyle.Bold) });
             _arkaPlan.BackColor = arkaPlan;
-            _arkaPlan.Location = new Point(164, y);
+            _arkaPlan.Location = new Point(194, y);
             _arkaPlan.Click += (s, e) =>
             {
                 using (ColorDialog renk = new ColorDialog { Color = _arkaPlan.BackColor, FullOpen = true })
                     if (renk.ShowDialog(this) == DialogResult.OK) _arkaPlan.BackColor = renk.Color;
             };
             Controls.Add(_arkaPlan);
+            y += 40;
+            ClientSize = new Size(460, y + 38);
 
-            Button tamam = new Button { Text = "Tamam", Location = new Point(212, 366), Size = new Size(75, 26), DialogResult = DialogResult.OK };
-            Button uygulaDugmesi = new Button { Text = "Uygula", Location = new Point(293, 366), Size = new Size(75, 26) };
-            Button iptal = new Button { Text = "İptal", Location = new Point(374, 366), Size = new Size(75, 26), DialogResult = DialogResult.Cancel };
+            Button tamam = new Button { Text = "Tamam", Location = new Point(212, y), Size = new Size(75, 26), DialogResult = DialogResult.OK };
+            Button uygulaDugmesi = new Button { Text = "Uygula", Location = new Point(293, y), Size = new Size(75, 26) };
+            Button iptal = new Button { Text = "İptal", Location = new Point(374, y), Size = new Size(75, 26), DialogResult = DialogResult.Cancel };
             tamam.Click += (s, e) => Uygula();
             uygulaDugmesi.Click += (s, e) => Uygula();
             Controls.AddRange(new Control[] { tamam, uygulaDugmesi, iptal });
