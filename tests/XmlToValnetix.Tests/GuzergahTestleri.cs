@@ -1,0 +1,100 @@
+using System;
+using System.IO;
+using System.Linq;
+using XmlToValnetix.Cizim;
+using Xunit;
+
+namespace XmlToValnetix.Tests
+{
+    // Güzergah (km 1+000, başlangıç N=1000 E=1000, kuzeye): doğru 100 m, sola spiral L=50 (A²=25000),
+    // sola daire R=500 L=100, spiral L=50, doğru 100 m → km 1400. Spiral sonu yerel x = 50 − 50⁵/(40·A⁴) = 49.9875,
+    // y = 50³/(6·A²) − 50⁷/(336·A⁶) = 0.8332 → (E 999.1668, N 1149.9875); son doğrunun sonu dosyadaki End.
+    // Düşey: PVI 1000/100, parabol 1200/104 L=100, PVI 1400/102 → km 1200'de 104 − 0.03·100/8 = 103.625.
+    public class GuzergahTestleri
+    {
+        private const string Hat = @"<?xml version=""1.0"" encoding=""utf-8""?>
+<LandXML xmlns=""http://www.landxml.org/schema/LandXML-1.2"" version=""1.2"">
+  <Alignments>
+    <Alignment name=""HAT1"" length=""400"" staStart=""1000"">
+      <CoordGeom>
+        <Line length=""100""><Start>1000 1000</Start><End>1100 1000</End></Line>
+        <Spiral length=""50"" radiusStart=""INF"" radiusEnd=""500"" rot=""ccw"" spiType=""clothoid""><Start>1100 1000</Start><PI>1133.3377 1000</PI><End>1149.9875 999.1668</End></Spiral>
+        <Curve rot=""ccw"" radius=""500"" length=""100""><Start>1149.9875 999.1668</Start><Center>1124.9979 499.7917</Center><End>1248.6999 984.2479</End></Curve>
+        <Spiral length=""50"" radiusStart=""500"" radiusEnd=""INF"" rot=""ccw"" spiType=""clothoid""><Start>1248.6999 984.2479</Start><PI>1264.8523 980.1235</PI><End>1296.7010 970.2716</End></Spiral>
+        <Line length=""100""><Start>1296.7010 970.2716</Start><End>1392.2347 940.7195</End></Line>
+      </CoordGeom>
+      <Profile name=""HAT1"">
+        <ProfSurf name=""Zemin""><PntList2D>1000 99 1200 103 1400 101</PntList2D></ProfSurf>
+        <ProfAlign name=""P1"">
+          <PVI>1000 100</PVI>
+          <ParaCurve length=""100"">1200 104</ParaCurve>
+          <PVI>1400 102</PVI>
+        </ProfAlign>
+      </Profile>
+      <Cant name=""HAT1"" gauge=""1.435"" rotationPoint=""insideRail"">
+        <CantStation station=""1100"" appliedCant=""0"" curvature=""ccw"" speed=""100""/>
+        <CantStation station=""1150"" appliedCant=""90"" curvature=""ccw"" speed=""100""/>
+        <CantStation station=""1250"" appliedCant=""90"" curvature=""ccw"" speed=""100""/>
+        <CantStation station=""1300"" appliedCant=""0"" curvature=""ccw""/>
+      </Cant>
+    </Alignment>
+  </Alignments>
+</LandXML>";
+
+        private static string GeciciDosya(string icerik)
+        {
+            string yol = Path.Combine(Path.GetTempPath(), "hat_" + Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllText(yol, icerik);
+            return yol;
+        }
+
+        private static GuzergahNesnesi LandXmlOku(string icerik)
+        {
+            string yol = GeciciDosya(icerik);
+            try
+            {
+                var okunan = LandXmlIceAktarici.Oku(yol, ad => new Tabaka { Ad = ad });
+                Assert.Empty(okunan.Hatalar);
+                return okunan.Guzergahlar.Single();
+            }
+            finally { File.Delete(yol); }
+        }
+
+        [Fact]
+        public void LandXmlGuzergahiYatayDuseyDeverVeZeminProfiliyleOkunur()
+        {
+            GuzergahNesnesi g = LandXmlOku(Hat);
+
+            Assert.Equal("HAT1", g.Ad);
+            Assert.Equal(new[] { GuzergahParcaTipi.Dogru, GuzergahParcaTipi.Spiral, GuzergahParcaTipi.Kurp, GuzergahParcaTipi.Spiral, GuzergahParcaTipi.Dogru },
+                g.Parcalar.Select(p => p.Tip).ToArray());
+            Assert.All(g.Parcalar, p => Assert.Equal(0, p.KirikAcisi));
+            Assert.All(g.Parcalar.Skip(1).Take(3), p => Assert.Equal(DonusYonu.Sol, p.Yon));
+            Assert.Equal(1000, g.BaslangicKm, 9);
+            Assert.Equal(1400, g.BitisKm, 6);
+            Assert.Equal(999.1668, g.Parcalar[1].BitisX, 3);
+            Assert.Equal(1149.9875, g.Parcalar[1].BitisY, 3);
+            Assert.Equal(940.7195, g.Parcalar[4].BitisX, 2);
+            Assert.Equal(1392.2347, g.Parcalar[4].BitisY, 2);
+
+            Assert.Equal(103.625, DuseyGeometri.KotAl(g.Dusey, 1200).Value, 9);
+            Assert.Equal(1.435, g.Dever.Ekartman, 9);
+            Assert.Equal(new[] { 0.0, 90, 90, 0 }, g.Dever.Satirlar.Select(s => s.Dever));
+            Assert.Equal(101, g.Boykesitler.Single().KotAl(1100), 9);
+        }
+
+        // İkinci doğru birincinin bittiği yerden 5 m doğuda başlıyor: parça dosyadaki yerinde sabitlenir.
+        [Fact]
+        public void KopukLandXmlOgesiDosyadakiYerindeBaslar()
+        {
+            GuzergahNesnesi g = LandXmlOku(Hat.Replace(
+                @"<Line length=""100""><Start>1296.7010 970.2716</Start><End>1392.2347 940.7195</End></Line>",
+                @"<Line length=""100""><Start>1296.7010 975.2716</Start><End>1392.2347 945.7195</End></Line>"));
+
+            GuzergahParcasi son = g.Parcalar[4];
+            Assert.True(son.Sabit && son.AraBaglanti);
+            Assert.Equal(975.2716, son.BaslangicX, 6);
+            Assert.Equal(945.7195, son.BitisX, 2);
+        }
+    }
+}
