@@ -96,5 +96,52 @@ namespace XmlToValnetix.Tests
             Assert.Equal(975.2716, son.BaslangicX, 6);
             Assert.Equal(945.7195, son.BitisX, 2);
         }
+
+        // Dosyadan okunan güzergah üç biçimde yazılıp geri okunur: yatay elemanlar, uçları ve düşey PVI'ler aynı kalır
+        // (ALN ve PRF milimetreye yuvarlar; klotoid yarıçapı A'dan geri hesaplanır).
+        [Theory]
+        [InlineData(GuzergahDosyaTuru.Xml, "hat.xml")]
+        [InlineData(GuzergahDosyaTuru.Valnetix, "hat.valnetix")]
+        [InlineData(GuzergahDosyaTuru.AlnPrf, "ALNhat.gsi")]
+        public void GuzergahYazilipGeriOkununcaElemanlariAyniKalir(GuzergahDosyaTuru tur, string dosyaAdi)
+        {
+            string klasor = Path.Combine(Path.GetTempPath(), "gzd_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(klasor);
+            try
+            {
+                string kaynak = Path.Combine(klasor, "kaynak.xml"), hedef = Path.Combine(klasor, dosyaAdi);
+                File.WriteAllText(kaynak, Hat);
+                GuzergahNesnesi ilk = GuzergahDosyasi.Oku(kaynak);
+                GuzergahDosyasi.Yaz(ilk, hedef, tur);
+                if (tur == GuzergahDosyaTuru.AlnPrf) Assert.True(File.Exists(Path.Combine(klasor, "PRFhat.gsi")));
+                GuzergahNesnesi okunan = GuzergahDosyasi.Oku(hedef);
+
+                Assert.Equal(ilk.Parcalar.Count, okunan.Parcalar.Count);
+                Assert.Equal(ilk.BaslangicKm, okunan.BaslangicKm, 3);
+                for (int i = 0; i < ilk.Parcalar.Count; i++)
+                {
+                    GuzergahParcasi a = ilk.Parcalar[i], b = okunan.Parcalar[i];
+                    Assert.Equal(a.Tip, b.Tip);
+                    Assert.Equal(a.Uzunluk, b.Uzunluk, 3);
+                    if (a.Tip != GuzergahParcaTipi.Dogru) Assert.Equal(a.Yon, b.Yon);
+                    Assert.Equal(1 / a.YaricapBaslangic, 1 / b.YaricapBaslangic, 7);
+                    Assert.Equal(1 / a.YaricapBitis, 1 / b.YaricapBitis, 7);
+                    Assert.Equal(0, b.KirikAcisi);
+                    Assert.Equal(a.BitisX, b.BitisX, 2);
+                    Assert.Equal(a.BitisY, b.BitisY, 2);
+                }
+                Assert.Equal(ilk.Dusey.Count, okunan.Dusey.Count);
+                for (int i = 0; i < ilk.Dusey.Count; i++)
+                {
+                    Assert.Equal(ilk.Dusey[i].Km, okunan.Dusey[i].Km, 3);
+                    Assert.Equal(ilk.Dusey[i].Kot, okunan.Dusey[i].Kot, 3);
+                    Assert.Equal(ilk.Dusey[i].Tip, okunan.Dusey[i].Tip);
+                    Assert.Equal(ilk.Dusey[i].Uzunluk, okunan.Dusey[i].Uzunluk, 3);
+                }
+                if (tur != GuzergahDosyaTuru.AlnPrf)
+                    Assert.Equal(ilk.Dever.Satirlar.Select(s => s.Km + "/" + s.Dever), okunan.Dever.Satirlar.Select(s => s.Km + "/" + s.Dever));
+            }
+            finally { Directory.Delete(klasor, true); }
+        }
     }
 }
