@@ -179,7 +179,7 @@ namespace XmlToValnetix
             if (t1 < -1e-6 || t2 < -1e-6)
             { hata = "Boşluğun iki yakasındaki doğrultular ileride kesişmiyor (some boşluğun gerisinde kalıyor); bu yöntemlerle bağlanamaz (ters kurp gerekir)."; return false; }
             tx = b.X0 + t1 * cos0; ty = b.Y0 + t1 * sin0;
-            yon = sapma > 0 ? DonusYonu.Saat : DonusYonu.SaatTersi;
+            yon = sapma > 0 ? DonusYonu.Sol : DonusYonu.Sag;
             double mUst = 4 * Math.Max(t1, t2) + 10;
             var hesap = new KopruHesabi { yontem = yontem, sapma = sapma, t1 = t1, t2 = t2, yon = yon };
 
@@ -409,7 +409,7 @@ namespace XmlToValnetix
                 {
                     Spiral = new GuzergahParcasi { Tip = GuzergahParcaTipi.Spiral, Uzunluk = boy,
                         YaricapBaslangic = double.PositiveInfinity, YaricapBitis = 1 / Math.Abs(kPsi),
-                        Yon = kPsi > 0 ? DonusYonu.Saat : DonusYonu.SaatTersi },
+                        Yon = kPsi > 0 ? DonusYonu.Sol : DonusYonu.Sag },
                     GeriYeniBoy = geriYeni, IleriYeniBoy = egriBoyu - u,
                     IleriYeniBaslangicYaricapi = sonraki.Tip == GuzergahParcaTipi.Spiral ? (double?)(1 / Math.Abs(kPsi)) : null,
                     IleriX = iX, IleriY = iY, IleriAci = iAci
@@ -430,7 +430,7 @@ namespace XmlToValnetix
                 {
                     Spiral = new GuzergahParcasi { Tip = GuzergahParcaTipi.Spiral, Uzunluk = boy,
                         YaricapBaslangic = 1 / Math.Abs(altK), YaricapBitis = double.PositiveInfinity,
-                        Yon = altK > 0 ? DonusYonu.Saat : DonusYonu.SaatTersi },
+                        Yon = altK > 0 ? DonusYonu.Sol : DonusYonu.Sag },
                     GeriYeniBoy = egriBoyu - u,
                     GeriYeniBitisYaricapi = onceki.Tip == GuzergahParcaTipi.Spiral ? (double?)(1 / Math.Abs(altK)) : null,
                     IleriYeniBoy = iYeni, IleriX = bX, IleriY = bY, IleriAci = sonraki.BaslangicAcisi

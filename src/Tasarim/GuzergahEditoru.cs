@@ -90,9 +90,9 @@ namespace XmlToValnetix
             Oge(dosya, "Yeni", "Yeni", YeniGuzergah).ShortcutKeys = Keys.Control | Keys.N;
             Oge(dosya, "Aç (XML, VALNETIX, ALN)...", "Ac", DosyaAc);
             dosya.DropDownItems.Add(new ToolStripSeparator());
-            Oge(dosya, "XML Olarak Kaydet...", "Kaydet", () => CizimEkrani.GuzergahiKaydet(this, _guzergah, GuzergahDosyaTuru.Xml));
-            Oge(dosya, "VALNETIX Olarak Kaydet...", "Kaydet", () => CizimEkrani.GuzergahiKaydet(this, _guzergah, GuzergahDosyaTuru.Valnetix));
-            Oge(dosya, "ALN + PRF Olarak Kaydet...", "Kaydet", () => CizimEkrani.GuzergahiKaydet(this, _guzergah, GuzergahDosyaTuru.AlnPrf));
+            Oge(dosya, "XML Olarak Kaydet...", "Kaydet", () => GuzergahDosyasi.GuzergahiKaydet(this, _guzergah, GuzergahDosyaTuru.Xml));
+            Oge(dosya, "VALNETIX Olarak Kaydet...", "Kaydet", () => GuzergahDosyasi.GuzergahiKaydet(this, _guzergah, GuzergahDosyaTuru.Valnetix));
+            Oge(dosya, "ALN + PRF Olarak Kaydet...", "Kaydet", () => GuzergahDosyasi.GuzergahiKaydet(this, _guzergah, GuzergahDosyaTuru.AlnPrf));
 
             var dogruMenu = new ToolStripMenuItem("Doğru");
             Oge(dogruMenu, "Some Noktalarıyla Çiz (ekrandan)", "SomeCiz", () => KomutuBaslat(EkranKomutu.SomeCiz));

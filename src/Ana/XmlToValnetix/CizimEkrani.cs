@@ -86,39 +86,7 @@ namespace XmlToValnetix
 
         private void GuzergahiFarkliKaydet(GuzergahNesnesi guzergah)
         {
-            GuzergahiKaydet(this, guzergah, null);
-        }
-
-        /// <param name="tur">Boşsa XML + VALNETIX + ALN/PRF olarak üçü de; doluysa yalnız o tür.</param>
-        internal static void GuzergahiKaydet(IWin32Window sahip, GuzergahNesnesi guzergah, GuzergahDosyaTuru? tur)
-        {
-            if (guzergah == null) return;
-            var baslik = tur == GuzergahDosyaTuru.Xml ? "XML Olarak Kaydet"
-                : tur == GuzergahDosyaTuru.Valnetix ? "VALNETIX Olarak Kaydet"
-                : tur == GuzergahDosyaTuru.AlnPrf ? "ALN + PRF Olarak Kaydet" : "Farklı Kaydet";
-            if (guzergah.Parcalar.Count == 0)
-            { MessageBox.Show("Güzergahta kaydedilecek parça yok.", baslik, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
-            var turler = tur.HasValue ? new[] { tur.Value }
-                : new[] { GuzergahDosyaTuru.Xml, GuzergahDosyaTuru.Valnetix, GuzergahDosyaTuru.AlnPrf };
-            string taban = string.IsNullOrWhiteSpace(guzergah.Ad) ? "guzergah" : string.Join("_", guzergah.Ad.Split(Path.GetInvalidFileNameChars()));
-            using (var dialog = new SaveFileDialog
-                   {
-                       Title = "Güzergahı " + baslik,
-                       Filter = string.Join("|", turler.Select(GuzergahDosyasi.Filtre)),
-                       FileName = tur == GuzergahDosyaTuru.AlnPrf ? "ALN" + taban : taban
-                   })
-            {
-                if (dialog.ShowDialog(sahip) != DialogResult.OK) return;
-                var secilen = turler[Math.Max(0, Math.Min(turler.Length - 1, dialog.FilterIndex - 1))];
-                if (secilen == GuzergahDosyaTuru.AlnPrf)
-                {
-                    string prfYolu = GuzergahDosyasi.PrfYolu(dialog.FileName);
-                    if (File.Exists(prfYolu) && MessageBox.Show(Path.GetFileName(prfYolu) + " zaten var. Üzerine yazılsın mı?", baslik, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
-                        return;
-                }
-                try { GuzergahDosyasi.Yaz(guzergah, dialog.FileName, secilen); }
-                catch (Exception hata) { MessageBox.Show("Güzergah kaydedilemedi: " + hata.Message, "Hata", MessageBoxButtons.OK, MessageBoxIcon.Error); }
-            }
+            GuzergahDosyasi.GuzergahiKaydet(this, guzergah, null);
         }
 
         private void guzergahEditoruMenuItem_Click(object sender, EventArgs e)

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using System.Xml.Serialization;
 using Common;
 
@@ -39,6 +40,38 @@ namespace XmlToValnetix.Cizim
             ad = "PRF" + (ad.StartsWith("ALN", StringComparison.OrdinalIgnoreCase) ? ad.Substring(3) : ad);
             if (uzanti.Equals(".aln", StringComparison.OrdinalIgnoreCase)) uzanti = ".prf";
             return Path.Combine(Path.GetDirectoryName(alnYolu) ?? "", ad + uzanti);
+        }
+
+        /// <param name="tur">Boşsa XML + VALNETIX + ALN/PRF olarak üçü de; doluysa yalnız o tür.</param>
+        internal static void GuzergahiKaydet(IWin32Window sahip, GuzergahNesnesi guzergah, GuzergahDosyaTuru? tur)
+        {
+            if (guzergah == null) return;
+            var baslik = tur == GuzergahDosyaTuru.Xml ? "XML Olarak Kaydet"
+                : tur == GuzergahDosyaTuru.Valnetix ? "VALNETIX Olarak Kaydet"
+                : tur == GuzergahDosyaTuru.AlnPrf ? "ALN + PRF Olarak Kaydet" : "Farklı Kaydet";
+            if (guzergah.Parcalar.Count == 0)
+            { MessageBox.Show("Güzergahta kaydedilecek parça yok.", baslik, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            var turler = tur.HasValue ? new[] { tur.Value }
+                : new[] { GuzergahDosyaTuru.Xml, GuzergahDosyaTuru.Valnetix, GuzergahDosyaTuru.AlnPrf };
+            string taban = string.IsNullOrWhiteSpace(guzergah.Ad) ? "guzergah" : string.Join("_", guzergah.Ad.Split(Path.GetInvalidFileNameChars()));
+            using (var dialog = new SaveFileDialog
+                   {
+                       Title = "Güzergahı " + baslik,
+                       Filter = string.Join("|", turler.Select(Filtre)),
+                       FileName = tur == GuzergahDosyaTuru.AlnPrf ? "ALN" + taban : taban
+                   })
+            {
+                if (dialog.ShowDialog(sahip) != DialogResult.OK) return;
+                var secilen = turler[Math.Max(0, Math.Min(turler.Length - 1, dialog.FilterIndex - 1))];
+                if (secilen == GuzergahDosyaTuru.AlnPrf)
+                {
+                    string prfYolu = PrfYolu(dialog.FileName);
+                    if (File.Exists(prfYolu) && MessageBox.Show(Path.GetFileName(prfYolu) + " zaten var. Üzerine yazılsın mı?", baslik, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                        return;
+                }
+                try { Yaz(guzergah, dialog.FileName, secilen); }
+                catch (Exception hata) { MessageBox.Show("Güzergah kaydedilemedi: " + hata.Message, "Hata", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+            }
         }
 
         public static GuzergahNesnesi Oku(string yol)

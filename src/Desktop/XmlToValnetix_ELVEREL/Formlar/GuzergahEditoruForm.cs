@@ -123,7 +123,7 @@ namespace XmlToValnetix
                                 Uzunluk = yar * 2.0 * Math.Abs(aciFarki),
                                 YaricapBaslangic = yar,
                                 YaricapBitis = yar,
-                                Yon = aciFarki > 0 ? DonusYonu.Saga : DonusYonu.Sola
+                                Yon = aciFarki > 0 ? DonusYonu.Sol : DonusYonu.Sag
                             });
                         }
                         else if (_komut == EkranKomutu.KurpYaricapNokta)
@@ -142,7 +142,7 @@ namespace XmlToValnetix
                                 Uzunluk = yar * aciFarki,
                                 YaricapBaslangic = yar,
                                 YaricapBitis = yar,
-                                Yon = saga ? DonusYonu.Saga : DonusYonu.Sola
+                                Yon = saga ? DonusYonu.Sol : DonusYonu.Sag
                             });
                         }
                         else
@@ -180,7 +180,7 @@ namespace XmlToValnetix
                                 Uzunluk = yarcap * aciFarki,
                                 YaricapBaslangic = yarcap,
                                 YaricapBitis = yarcap,
-                                Yon = saga ? DonusYonu.Saga : DonusYonu.Sola,
+                                Yon = saga ? DonusYonu.Sol : DonusYonu.Sag,
                                 KirikAcisi = AciFarki(objeAcisi - bAcisi)
                             });
                         }
@@ -449,7 +449,7 @@ namespace XmlToValnetix
                 Uzunluk = yarcap * aciFarki,
                 YaricapBaslangic = yarcap,
                 YaricapBitis = yarcap,
-                Yon = saga ? DonusYonu.Saga : DonusYonu.Sola
+                Yon = saga ? DonusYonu.Sol : DonusYonu.Sag
             };
         }
 

@@ -186,9 +186,9 @@ namespace XmlToValnetix
             RibbonGrubu dosya = sekme.GrupEkle("Dosya");
             dosya.DugmeEkle(KomutMenusu("Kaydet", () => new[]
             {
-                new AracAlaniKomutu("XML Olarak Kaydet...", () => GuzergahiKaydet(this, guzergah, GuzergahDosyaTuru.Xml), true),
-                new AracAlaniKomutu("VALNETIX Olarak Kaydet...", () => GuzergahiKaydet(this, guzergah, GuzergahDosyaTuru.Valnetix), true),
-                new AracAlaniKomutu("ALN + PRF Olarak Kaydet...", () => GuzergahiKaydet(this, guzergah, GuzergahDosyaTuru.AlnPrf), true),
+                new AracAlaniKomutu("XML Olarak Kaydet...", () => GuzergahDosyasi.GuzergahiKaydet(this, guzergah, GuzergahDosyaTuru.Xml), true),
+                new AracAlaniKomutu("VALNETIX Olarak Kaydet...", () => GuzergahDosyasi.GuzergahiKaydet(this, guzergah, GuzergahDosyaTuru.Valnetix), true),
+                new AracAlaniKomutu("ALN + PRF Olarak Kaydet...", () => GuzergahDosyasi.GuzergahiKaydet(this, guzergah, GuzergahDosyaTuru.AlnPrf), true),
                 new AracAlaniKomutu("Farklı Kaydet...", () => GuzergahiFarkliKaydet(guzergah), true)
             }), DugmeBoyu.Buyuk);
         }
