@@ -18,7 +18,7 @@ namespace XmlToValnetix.Cizim
 
         private static string S(double d, string bicim = "0.#") => d.ToString(bicim, Inv);
 
-        private static string YonMetni(DonusYonu y) => y == DonusYonu.Sol ? "cw" : "ccw";
+        private static string YonMetni(DonusYonu y) => y == DonusYonu.Sol ? "ccw" : "cw";
 
         /// <summary>Tek kurbun (yarıçap ⟨m⟩) deveri. <paramref name="elleDever"/> verilince o değer aynen kullanılır;
         /// izin dışındaysa <see cref="DeverKurpSonucu.Uyarilar"/>'a yazılır.</summary>
