@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Collections.Generic;
 using XmlToValnetix.Cizim;
 using Xunit;
@@ -143,6 +144,27 @@ namespace XmlToValnetix.Tests
             Assert.Equal(60.0, son[0], 6);
             Assert.Equal(100.4, son[1], 6);
             Assert.Equal(60.0, b.BitisKm, 6);
+        }
+
+        // Profil görünümünün "Proje Kotu" bandı (10 m aralık, 4 ondalık) kotları çizicinin proje hattından okur:
+        // kurp içinde km 90'da 101.7625, PVI'de 101.85; kurp dışında km 150'de 101.5.
+        [Fact]
+        public void ProfilGorunumuProjeKotuBandiKurpKotunuYazar()
+        {
+            var g = new GuzergahNesnesi { BaslangicKm = 0 };
+            g.Parcalar.Add(new GuzergahParcasi { Tip = GuzergahParcaTipi.Dogru, Uzunluk = 200 });
+            g.Hesapla();
+            g.Dusey.AddRange(Dusey());
+            var gorunum = new BoykesitGorunumNesnesi(g)
+            {
+                KonumX = 1000, KonumY = 500,
+                BantSeti = new List<BantTanimi> { new BantTanimi(BantTuru.ProjeKotu, "Proje Kotu", 15, 4) { Aralik = 10 } }
+            };
+            var yazilar = gorunum.Parcalar().OfType<YaziNesnesi>().Where(y => y.Donus == 90).ToList();
+            string Kot(double km) => yazilar.Single(y => System.Math.Abs(y.KonumX - (1000 + km)) < 1e-9).Metin;
+            Assert.Equal("101.7625", Kot(90));
+            Assert.Equal("101.8500", Kot(100));
+            Assert.Equal("101.5000", Kot(150));
         }
     }
 }
