@@ -6,7 +6,7 @@ using XmlToValnetix.Cizim;
 namespace XmlToValnetix
 {
     /// <summary>
-    /// Kilometre etiketi (güzergah etiket) stilinin penceresi: ad ve ayarlar bir kopyada düzenlenir, Tamam'la stile
+    /// Kilometre etiketi (güzergah etiket) stilinin penceresi: ad, açıklama ve ayarlar bir kopyada düzenlenir, Tamam'la stile
     /// yazılır; yeni stil penceresinde oluşturulan stil <see cref="SonucStil"/>'dir. Salt okunur açılan (şablondan gelen)
     /// stilin değerleri yalnızca gösterilir.
     /// </summary>
@@ -15,7 +15,6 @@ namespace XmlToValnetix
     {
         private readonly GuzergahEtiketStili _hedef;
         private readonly GuzergahEtiketStili _stil;
-        private readonly TextBox _ad = new TextBox { Width = 300 };
 
         /// <summary>Tamam'la kaydedilen stil (düzenlenen stilin kendisi ya da yeni stil).</summary>
         public GuzergahEtiketStili SonucStil { get; private set; }
@@ -36,11 +35,6 @@ namespace XmlToValnetix
             MaximizeBox = false;
             ShowInTaskbar = false;
 
-            var ust = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 34, Padding = new Padding(6, 6, 0, 0) };
-            ust.Controls.Add(new Label { Text = "Ad:", AutoSize = true, Margin = new Padding(3, 4, 3, 0) });
-            ust.Controls.Add(_ad);
-            _ad.Text = _stil.Ad;
-            _ad.ReadOnly = saltOkunur;
             var izgara = new PropertyGrid
             {
                 Dock = DockStyle.Fill, ToolbarVisible = false, PropertySort = PropertySort.Categorized,
@@ -56,14 +50,13 @@ namespace XmlToValnetix
             AcceptButton = tamam;
             CancelButton = iptal;
             Controls.Add(izgara);
-            Controls.Add(ust);
             Controls.Add(alt);
 
             tamam.Click += (s, e) =>
             {
                 if (!saltOkunur)
                 {
-                    string ad = _ad.Text.Trim();
+                    string ad = (_stil.Ad ?? "").Trim();
                     if (ad.Length == 0)
                     {
                         MessageBox.Show(this, "Stilin bir adı olmalı.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);

@@ -87,12 +87,15 @@ namespace XmlToValnetix
         private static PropertyGrid Izgara() =>
             new PropertyGrid { Dock = DockStyle.Fill, ToolbarVisible = false, PropertySort = PropertySort.NoSort };
 
-        private static SplitContainer Bolunmus(Control sol, Control sag)
+        /// <summary>Solda liste, sağda seçilenin ayarları.</summary>
+        private static Panel Bolunmus(ListBox liste, PropertyGrid izgara)
         {
-            var bolme = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 260 };
-            bolme.Panel1.Controls.Add(sol);
-            bolme.Panel2.Controls.Add(sag);
-            return bolme;
+            var panel = new Panel { Dock = DockStyle.Fill };
+            liste.Dock = DockStyle.Left;
+            liste.Width = 260;
+            panel.Controls.Add(izgara);
+            panel.Controls.Add(liste);
+            return panel;
         }
 
         private static FlowLayoutPanel DugmeSatiri(params (string Metin, Action Eylem)[] dugmeler)

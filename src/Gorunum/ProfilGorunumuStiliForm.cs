@@ -202,7 +202,7 @@ namespace XmlToValnetix
             else
                 kontrol.Margin = new Padding(3);
 
-            tablo.Controls.Add(kontrol, 1, satir);
+            tablo.Controls.Add(kontrol, etiket == null ? 0 : 1, satir);
             if (etiket == null) tablo.SetColumnSpan(kontrol, 2);
             foreach (Control c in new[] { kontrol }.Concat(kontrol.Controls.Cast<Control>()))
                 DegisiklikIzle(c);
@@ -563,6 +563,7 @@ namespace XmlToValnetix
         private void BilesenleriDoldur()
         {
             _bilesenListesi = _calisma.Bilesenler().Where(b => b.Value != null).ToList();
+            _bilesenler.CellValueChanged -= Bilesen_CellValueChanged;   // Mono'nun tablosu satır eklerken de bu olayı verir
             _bilesenler.Rows.Clear();
             foreach (var b in _bilesenListesi)
             {
@@ -578,6 +579,7 @@ namespace XmlToValnetix
                 if (ReferenceEquals(b.Value, _calisma.Baslik) || ReferenceEquals(b.Value, _calisma.Yazi) || ReferenceEquals(b.Value, _calisma.BantYazisi))
                     _bilesenler.Rows[i].Cells[6].ReadOnly = _bilesenler.Rows[i].Cells[7].ReadOnly = true;
             }
+            _bilesenler.CellValueChanged += Bilesen_CellValueChanged;
         }
 
         private void Bilesen_CellValueChanged(object sender, DataGridViewCellEventArgs e)
