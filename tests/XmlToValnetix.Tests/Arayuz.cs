@@ -4,7 +4,7 @@ using System.Threading;
 
 namespace XmlToValnetix.Tests
 {
-    // WinForms pencereleri tek bir STA iş parçacığında açılır (Mono'nun WinForms'u arayüzü ilk açan iş parçacığına
+    // WinForms pencereleri ve kontrolleri (CizimPaneli dahil) tek bir STA iş parçacığında açılır (Mono'nun WinForms'u arayüzü ilk açan iş parçacığına
     // bağlar); hata test iş parçacığına taşınır.
     internal static class Arayuz
     {

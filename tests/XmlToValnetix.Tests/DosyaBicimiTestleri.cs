@@ -100,37 +100,40 @@ namespace XmlToValnetix.Tests
         [Fact]
         public void CzmKaydedilipAcilincaCizimAyniKalir()
         {
-            var panel = new CizimPaneli();
-            panel.Nesneler.AddRange(OrnekCizim(panel));
-            panel.Gorunum.Olcek = 2.5; panel.Gorunum.OfsetX = 85; panel.Gorunum.OfsetY = 40;
-            string yol = Path.Combine(Path.GetTempPath(), "deneme_" + Guid.NewGuid().ToString("N") + ".czm");
-            try
+            Arayuz.Calistir(() =>
             {
-                CzmDosyasi.Kaydet(yol, new CzmIcerik
+                var panel = new CizimPaneli();
+                panel.Nesneler.AddRange(OrnekCizim(panel));
+                panel.Gorunum.Olcek = 2.5; panel.Gorunum.OfsetX = 85; panel.Gorunum.OfsetY = 40;
+                string yol = Path.Combine(Path.GetTempPath(), "deneme_" + Guid.NewGuid().ToString("N") + ".czm");
+                try
                 {
-                    Nesneler = panel.Nesneler, Tabakalar = panel.Tabakalar, AktifTabaka = panel.AktifTabaka,
-                    OlcuStilleri = panel.OlcuStilleri, AktifOlcuStili = panel.AktifOlcuStili,
-                    Olcek = panel.Gorunum.Olcek, OfsetX = panel.Gorunum.OfsetX, OfsetY = panel.Gorunum.OfsetY,
-                    Sistem = ProjeksiyonSistemi.Itrf96, Dilim = ProjeksiyonBilgisi.Itrf96Dilimleri[6], ProjeOlcegi = 500,
-                    YuzeyStilleri = panel.YuzeyStilleri, Stiller = panel.Stiller, HacimHesaplari = panel.HacimHesaplari,
-                    UyduAltligi = true, UyduOpaklik = 60
-                });
-                CzmIcerik icerik = CzmDosyasi.Ac(yol);
+                    CzmDosyasi.Kaydet(yol, new CzmIcerik
+                    {
+                        Nesneler = panel.Nesneler, Tabakalar = panel.Tabakalar, AktifTabaka = panel.AktifTabaka,
+                        OlcuStilleri = panel.OlcuStilleri, AktifOlcuStili = panel.AktifOlcuStili,
+                        Olcek = panel.Gorunum.Olcek, OfsetX = panel.Gorunum.OfsetX, OfsetY = panel.Gorunum.OfsetY,
+                        Sistem = ProjeksiyonSistemi.Itrf96, Dilim = ProjeksiyonBilgisi.Itrf96Dilimleri[6], ProjeOlcegi = 500,
+                        YuzeyStilleri = panel.YuzeyStilleri, Stiller = panel.Stiller, HacimHesaplari = panel.HacimHesaplari,
+                        UyduAltligi = true, UyduOpaklik = 60
+                    });
+                    CzmIcerik icerik = CzmDosyasi.Ac(yol);
 
-                var durum = new CizimPaneli.BelgeDurumu { AktifTabaka = icerik.AktifTabaka, Olcek = icerik.Olcek, OfsetX = icerik.OfsetX, OfsetY = icerik.OfsetY };
-                durum.Nesneler.AddRange(icerik.Nesneler);
-                durum.Tabakalar.AddRange(icerik.Tabakalar);
-                var acilan = new CizimPaneli();
-                acilan.BelgeDurumunuYukle(durum);
+                    var durum = new CizimPaneli.BelgeDurumu { AktifTabaka = icerik.AktifTabaka, Olcek = icerik.Olcek, OfsetX = icerik.OfsetX, OfsetY = icerik.OfsetY };
+                    durum.Nesneler.AddRange(icerik.Nesneler);
+                    durum.Tabakalar.AddRange(icerik.Tabakalar);
+                    var acilan = new CizimPaneli();
+                    acilan.BelgeDurumunuYukle(durum);
 
-                Assert.Equal(panel.Nesneler.Select(Ozet), acilan.Nesneler.Select(Ozet));
-                Assert.Equal(new[] { "YOL:ffff0000", "NOKTA:ff0000ff" }, acilan.Tabakalar.Select(t => t.Ad + ":" + t.Renk.ToArgb().ToString("x8")));
-                Assert.All(acilan.Nesneler, n => Assert.Contains(n.Tabaka, acilan.Tabakalar));
-                Assert.Equal(new[] { 2.5, 85, 40 }, new[] { acilan.Gorunum.Olcek, acilan.Gorunum.OfsetX, acilan.Gorunum.OfsetY });
-                Assert.Equal(ProjeksiyonBilgisi.Itrf96Dilimleri[6], icerik.Dilim);
-                Assert.Equal(new object[] { 500.0, true, 60 }, new object[] { icerik.ProjeOlcegi, icerik.UyduAltligi, icerik.UyduOpaklik });
-            }
-            finally { File.Delete(yol); }
+                    Assert.Equal(panel.Nesneler.Select(Ozet), acilan.Nesneler.Select(Ozet));
+                    Assert.Equal(new[] { "YOL:ffff0000", "NOKTA:ff0000ff" }, acilan.Tabakalar.Select(t => t.Ad + ":" + t.Renk.ToArgb().ToString("x8")));
+                    Assert.All(acilan.Nesneler, n => Assert.Contains(n.Tabaka, acilan.Tabakalar));
+                    Assert.Equal(new[] { 2.5, 85, 40 }, new[] { acilan.Gorunum.Olcek, acilan.Gorunum.OfsetX, acilan.Gorunum.OfsetY });
+                    Assert.Equal(ProjeksiyonBilgisi.Itrf96Dilimleri[6], icerik.Dilim);
+                    Assert.Equal(new object[] { 500.0, true, 60 }, new object[] { icerik.ProjeOlcegi, icerik.UyduAltligi, icerik.UyduOpaklik });
+                }
+                finally { File.Delete(yol); }
+            });
         }
 
         // DXF'e yazılıp yeniden okunan çizim: objeler ve tabakalar kalır. DXF noktasının adı yoktur; blok öğeleri tek tek
@@ -138,31 +141,34 @@ namespace XmlToValnetix.Tests
         [Fact]
         public void DxfeYazilipOkununcaObjelerVeTabakalarKalir()
         {
-            var panel = new CizimPaneli();
-            List<CizimNesnesi> cizim = OrnekCizim(panel);
-            string yol = Path.Combine(Path.GetTempPath(), "deneme_" + Guid.NewGuid().ToString("N") + ".dxf");
-            try
+            Arayuz.Calistir(() =>
             {
-                Assert.Empty(DxfDisaAktarici.Kaydet(cizim, yol));
-                var acilan = new CizimPaneli();
-                List<CizimNesnesi> okunan = DxfIceAktarici.Ayikla(DxfIceAktarici.Yukle(yol),
-                    katman => acilan.TabakaBulVeyaEkle(katman.Name, DxfIceAktarici.RenkCevir(katman.Color), katman.IsVisible && !katman.IsFrozen, katman.IsLocked),
-                    true, stil => acilan.OlcuStiliBulVeyaEkle(stil));
-
-                Assert.Equal(new[]
+                var panel = new CizimPaneli();
+                List<CizimNesnesi> cizim = OrnekCizim(panel);
+                string yol = Path.Combine(Path.GetTempPath(), "deneme_" + Guid.NewGuid().ToString("N") + ".dxf");
+                try
                 {
-                    "Çizgi YOL 0;0 100;50",
-                    "Çoklu Doğru YOL 10;60 40;80 70;60 açık",
-                    "Daire YOL 120;20 r15",
-                    "Yazı NOKTA 20;20 h5 Deneme yazısı",
-                    "Nokta NOKTA 80;10;12.5 0",
-                    "Ölçü YOL Hizali 111.803 ofset 8.944",
-                    "Çizgi NOKTA 150;60 170;60",
-                    "Çizgi NOKTA 170;60 170;80",
-                }, okunan.Select(Ozet));
-                Assert.Equal(new[] { "YOL:ffff0000", "NOKTA:ff0000ff" }, acilan.Tabakalar.Select(t => t.Ad + ":" + t.Renk.ToArgb().ToString("x8")));
-            }
-            finally { File.Delete(yol); }
+                    Assert.Empty(DxfDisaAktarici.Kaydet(cizim, yol));
+                    var acilan = new CizimPaneli();
+                    List<CizimNesnesi> okunan = DxfIceAktarici.Ayikla(DxfIceAktarici.Yukle(yol),
+                        katman => acilan.TabakaBulVeyaEkle(katman.Name, DxfIceAktarici.RenkCevir(katman.Color), katman.IsVisible && !katman.IsFrozen, katman.IsLocked),
+                        true, stil => acilan.OlcuStiliBulVeyaEkle(stil));
+
+                    Assert.Equal(new[]
+                    {
+                        "Çizgi YOL 0;0 100;50",
+                        "Çoklu Doğru YOL 10;60 40;80 70;60 açık",
+                        "Daire YOL 120;20 r15",
+                        "Yazı NOKTA 20;20 h5 Deneme yazısı",
+                        "Nokta NOKTA 80;10;12.5 0",
+                        "Ölçü YOL Hizali 111.803 ofset 8.944",
+                        "Çizgi NOKTA 150;60 170;60",
+                        "Çizgi NOKTA 170;60 170;80",
+                    }, okunan.Select(Ozet));
+                    Assert.Equal(new[] { "YOL:ffff0000", "NOKTA:ff0000ff" }, acilan.Tabakalar.Select(t => t.Ad + ":" + t.Renk.ToArgb().ToString("x8")));
+                }
+                finally { File.Delete(yol); }
+            });
         }
 
         // NetCAD NCZ: yazılıp okunan çizimde çizgi, çoklu doğru, daire, yazı ve (adı, kotuyla) nokta aynen kalır; NCZ'de
@@ -170,32 +176,35 @@ namespace XmlToValnetix.Tests
         [Fact]
         public void NczeYazilipOkununcaObjelerVeTabakalarKalir()
         {
-            var panel = new CizimPaneli();
-            List<CizimNesnesi> cizim = OrnekCizim(panel);
-            ((YaziNesnesi)cizim[3]).HizaDikey = DikeyHizalama.Alt;   // NCZ yazıyı sol alt köşesinden tutar
-            string yol = Path.Combine(Path.GetTempPath(), "deneme_" + Guid.NewGuid().ToString("N") + ".ncz");
-            try
+            Arayuz.Calistir(() =>
             {
-                NczYazici.Sonuc yazilan = NczYazici.Kaydet(cizim, yol);
-                Assert.Empty(yazilan.Yazilamayanlar);
-                NczOkuyucu.Sonuc okunan = NczOkuyucu.Oku(yol, (ad, renk) => panel.TabakaBulVeyaEkle(ad, renk, true, false));
-
-                Assert.Equal(0, okunan.AtlananToplam);
-                Assert.Equal(yazilan.ObjeSayisi, okunan.Nesneler.Count);
-                List<string> ozet = okunan.Nesneler.Select(Ozet).ToList();
-                Assert.Equal(new[]
+                var panel = new CizimPaneli();
+                List<CizimNesnesi> cizim = OrnekCizim(panel);
+                ((YaziNesnesi)cizim[3]).HizaDikey = DikeyHizalama.Alt;   // NCZ yazıyı sol alt köşesinden tutar
+                string yol = Path.Combine(Path.GetTempPath(), "deneme_" + Guid.NewGuid().ToString("N") + ".ncz");
+                try
                 {
-                    "Çizgi YOL 0;0 100;50",
-                    "Çoklu Doğru YOL 10;60 40;80 70;60 açık",
-                    "Daire YOL 120;20 r15",
-                    "Yazı NOKTA 20;20 h5 Deneme yazısı",
-                    "Nokta NOKTA 80;10;12.5 P1",
-                }, ozet.Take(5));
-                Assert.Contains("Yazı YOL", ozet.Single(o => o.EndsWith(" 111.80")));
-                Assert.Equal(new[] { "Çizgi NOKTA 150;60 170;60", "Çizgi NOKTA 170;60 170;80" }, ozet.Skip(ozet.Count - 2));
-                Assert.All(okunan.Nesneler, n => Assert.Contains(n.Tabaka, panel.Tabakalar));
-            }
-            finally { File.Delete(yol); }
+                    NczYazici.Sonuc yazilan = NczYazici.Kaydet(cizim, yol);
+                    Assert.Empty(yazilan.Yazilamayanlar);
+                    NczOkuyucu.Sonuc okunan = NczOkuyucu.Oku(yol, (ad, renk) => panel.TabakaBulVeyaEkle(ad, renk, true, false));
+
+                    Assert.Equal(0, okunan.AtlananToplam);
+                    Assert.Equal(yazilan.ObjeSayisi, okunan.Nesneler.Count);
+                    List<string> ozet = okunan.Nesneler.Select(Ozet).ToList();
+                    Assert.Equal(new[]
+                    {
+                        "Çizgi YOL 0;0 100;50",
+                        "Çoklu Doğru YOL 10;60 40;80 70;60 açık",
+                        "Daire YOL 120;20 r15",
+                        "Yazı NOKTA 20;20 h5 Deneme yazısı",
+                        "Nokta NOKTA 80;10;12.5 P1",
+                    }, ozet.Take(5));
+                    Assert.Contains("Yazı YOL", ozet.Single(o => o.EndsWith(" 111.80")));
+                    Assert.Equal(new[] { "Çizgi NOKTA 150;60 170;60", "Çizgi NOKTA 170;60 170;80" }, ozet.Skip(ozet.Count - 2));
+                    Assert.All(okunan.Nesneler, n => Assert.Contains(n.Tabaka, panel.Tabakalar));
+                }
+                finally { File.Delete(yol); }
+            });
         }
 
         // Google Earth: KML'e yazılan objeler aynı sisteme geri okununca yerinde durur, tabakalar klasörlerden gelir
@@ -204,31 +213,34 @@ namespace XmlToValnetix.Tests
         [Fact]
         public void KmlYazilipOkununcaObjelerYerindeKalir()
         {
-            var panel = new CizimPaneli();
-            Tabaka yol = panel.TabakaBulVeyaEkle("YOL", Color.Red, true, false);
-            var cizgi = new CizgiNesnesi { BaslangicX = 500000, BaslangicY = 4400000, BitisX = 500300, BitisY = 4400400, Tabaka = yol };
-            var alan = new CokluDogruNesnesi { Kapali = true, Tabaka = yol };
-            foreach (double[] k in new[] { new[] { 500100.0, 4400100 }, new[] { 500200.0, 4400100 }, new[] { 500200.0, 4400200 } })
-                alan.Koseler.Add(new CokluDogruKosesi { X = k[0], Y = k[1] });
-            var nokta = new NoktaNesnesi { X = 500050, Y = 4400020, Z = 812.4, NoktaAdi = "P1" };
-            DilimBilgisi dilim = ProjeksiyonBilgisi.Itrf96Dilimleri[6];
-
-            string kml = GoogleEarthAktarici.KmlOlustur(new CizimNesnesi[] { cizgi, alan, nokta }, ProjeksiyonSistemi.Itrf96, dilim);
-            Assert.Contains("<coordinates>45,", kml);
-            Assert.Null(GoogleEarthAktarici.KmlOlustur(new CizimNesnesi[] { cizgi }, ProjeksiyonSistemi.Tanimsiz, null));
-
-            var acilan = new CizimPaneli();
-            List<CizimNesnesi> okunan = GoogleEarthIceAktarici.KmlAyikla(XDocument.Parse(kml), ProjeksiyonSistemi.Itrf96, dilim,
-                (ad, renk) => acilan.TabakaBulVeyaEkle(ad, renk, true, false));
-
-            Assert.Equal(new[]
+            Arayuz.Calistir(() =>
             {
-                "Nokta - 500050;4400020;812.4 0",
-                "Yazı - 500050;4400020 h1.5 P1",
-                "Çizgi YOL 500000;4400000 500300;4400400",
-                "Çoklu Doğru YOL 500100;4400100 500200;4400100 500200;4400200 kapalı",
-            }, okunan.Select(Ozet));
-            Assert.Equal(new[] { "YOL:ffff0000" }, acilan.Tabakalar.Select(t => t.Ad + ":" + t.Renk.ToArgb().ToString("x8")));
+                var panel = new CizimPaneli();
+                Tabaka yol = panel.TabakaBulVeyaEkle("YOL", Color.Red, true, false);
+                var cizgi = new CizgiNesnesi { BaslangicX = 500000, BaslangicY = 4400000, BitisX = 500300, BitisY = 4400400, Tabaka = yol };
+                var alan = new CokluDogruNesnesi { Kapali = true, Tabaka = yol };
+                foreach (double[] k in new[] { new[] { 500100.0, 4400100 }, new[] { 500200.0, 4400100 }, new[] { 500200.0, 4400200 } })
+                    alan.Koseler.Add(new CokluDogruKosesi { X = k[0], Y = k[1] });
+                var nokta = new NoktaNesnesi { X = 500050, Y = 4400020, Z = 812.4, NoktaAdi = "P1" };
+                DilimBilgisi dilim = ProjeksiyonBilgisi.Itrf96Dilimleri[6];
+
+                string kml = GoogleEarthAktarici.KmlOlustur(new CizimNesnesi[] { cizgi, alan, nokta }, ProjeksiyonSistemi.Itrf96, dilim);
+                Assert.Contains("<coordinates>45,", kml);
+                Assert.Null(GoogleEarthAktarici.KmlOlustur(new CizimNesnesi[] { cizgi }, ProjeksiyonSistemi.Tanimsiz, null));
+
+                var acilan = new CizimPaneli();
+                List<CizimNesnesi> okunan = GoogleEarthIceAktarici.KmlAyikla(XDocument.Parse(kml), ProjeksiyonSistemi.Itrf96, dilim,
+                    (ad, renk) => acilan.TabakaBulVeyaEkle(ad, renk, true, false));
+
+                Assert.Equal(new[]
+                {
+                    "Nokta - 500050;4400020;812.4 0",
+                    "Yazı - 500050;4400020 h1.5 P1",
+                    "Çizgi YOL 500000;4400000 500300;4400400",
+                    "Çoklu Doğru YOL 500100;4400100 500200;4400100 500200;4400200 kapalı",
+                }, okunan.Select(Ozet));
+                Assert.Equal(new[] { "YOL:ffff0000" }, acilan.Tabakalar.Select(t => t.Ad + ":" + t.Renk.ToArgb().ToString("x8")));
+            });
         }
 
         private static List<CizimNesnesi> OrnekCizim(CizimPaneli panel)
