@@ -24,6 +24,17 @@ namespace XmlToValnetix.Las
             return _modelMenusu;
         }
 
+        /// <summary>Pencereye etiketli sayı kutusu ekler (etiket solda, kutu sağda) ve satırı ilerletir.</summary>
+        static NumericUpDown Sayi(Form dlg, string metin, double deger, ref int y)
+        {
+            dlg.Controls.Add(new Label { Text = metin, Location = new Point(12, y + 3), AutoSize = true });
+            NumericUpDown kutu = new NumericUpDown { DecimalPlaces = 2, Increment = 0.1m, Minimum = 0m, Maximum = 10000m, Location = new Point(318, y), Size = new Size(100, 21) };
+            kutu.Value = Math.Max(kutu.Minimum, Math.Min(kutu.Maximum, (decimal)deger));
+            dlg.Controls.Add(kutu);
+            y += 28;
+            return kutu;
+        }
+
         /// <summary>Üçgen model seçenekleri; onaylanırsa true ve <see cref="_modelAyarlari"/> güncellenir.</summary>
         bool ModelAyarlariniSor(int kaynak, int cizgiSayisi)
         {
@@ -423,7 +434,8 @@ namespace XmlToValnetix.Las
         long NoktaSiniriniHesapla()
         {
             BellekDurumu d = new BellekDurumu();
-            double bosBayt = GlobalMemoryStatusEx(d) ? d.BosFiziksel : 2e9;
+            // kernel32 yalnız Windows'ta var (Mono/Linux'ta çağrılmaz)
+            double bosBayt = Environment.OSVersion.Platform == PlatformID.Win32NT && GlobalMemoryStatusEx(d) ? d.BosFiziksel : 2e9;
             _bosBellekGb = bosBayt / (1024.0 * 1024 * 1024);
             long sinir = (long)(bosBayt * 0.6 / NoktaBasinaBayt);
             if (!Environment.Is64BitProcess)
@@ -503,5 +515,6 @@ namespace XmlToValnetix.Las
         ToolStripButton _ileriAlDugmesi;
         ToolStripTextBox _paralelMesafeKutusu;
         ContextMenuStrip _seciliMenusu;
+        readonly List<ToolStripItem> _seciliMenuOgeleri = new List<ToolStripItem>();
     }
 }

@@ -246,7 +246,7 @@ namespace XmlToValnetix.Las
             void Ekle(string baslik, string simgeAdi, Action eylem, string kisayol = null)
             {
                 ToolStripItem oge = duzen.DropDownItems.Add(baslik, Simge(simgeAdi), delegate { eylem(); });
-                if (!string.IsNullOrEmpty(kisayol)) oge.ShortcutKeyDisplayString = kisayol;
+                if (!string.IsNullOrEmpty(kisayol)) ((ToolStripMenuItem)oge).ShortcutKeyDisplayString = kisayol;
             }
             Ekle("Geri Al", "Geri Al", GeriAl, "Ctrl+Z");
             Ekle("İleri Al", "İleri Al", IleriAl, "Ctrl+Y");
@@ -376,7 +376,7 @@ namespace XmlToValnetix.Las
             Panel panel = new Panel { Dock = DockStyle.Right, Width = 270, Padding = new Padding(6) };
             Label baslik = new Label { Text = "Tabakalar (çift tık: aktif yap)", Dock = DockStyle.Top, Height = 22, Font = new Font(Font, FontStyle.Bold) };
             ToolStrip arac = new ToolStrip { Dock = DockStyle.Top, GripStyle = ToolStripGripStyle.Hidden, ImageScalingSize = new Size(16, 16) };
-            arac.Items.Add(new ToolStripButton("Tabaka Ekle", Simge("Tabaka Ekle"), delegate { TabakaAc(); }) { DisplayStyle = ToolStripItemDisplayStyle.ImageAndText, ToolTipText = "Yeni tabaka ekle (aktif tabaka olur)" });
+            arac.Items.Add(new ToolStripButton("Tabaka Ekle", Simge("Tabaka Ekle"), delegate { YeniTabaka(); }) { DisplayStyle = ToolStripItemDisplayStyle.ImageAndText, ToolTipText = "Yeni tabaka ekle (aktif tabaka olur)" });
             arac.Items.Add(new ToolStripSeparator());
             void AracDugmesi(string ipucu, string simge, Action eylem)
             {
@@ -384,24 +384,24 @@ namespace XmlToValnetix.Las
                 dugme.Click += delegate { eylem(); };
                 arac.Items.Add(dugme);
             }
-            AracDugmesi("Aktif Yap", "Aktif Tabaka", AktifTabakaSec);
+            AracDugmesi("Aktif Yap", "Aktif Tabaka", () => AktifYap(SeciliTabakaSatiri()?.Tabaka));
             AracDugmesi("Rengini Değiştir", "Renk", TabakaRenginiDegistir);
             AracDugmesi("Yeniden Adlandır", "Adlandır", TabakayiAdlandir);
             AracDugmesi("Tabakadaki Çizgileri Seç", "Tümünü Seç", TabakadakileriSec);
-            AracDugmesi("Seçili Çizgileri Bu Tabakaya Taşı", "Tabakaya Taşı", TabakayaTasi);
+            AracDugmesi("Seçili Çizgileri Bu Tabakaya Taşı", "Tabakaya Taşı", () => SeciliyiTabakayaTasi(SeciliTabakaSatiri()?.Tabaka));
             AracDugmesi("Tabakayı Sil (çizgileriyle)", "Sil", TabakayiSil);
-            _tabakaListesi.TikDegisti += delegate (ILejantSatiri satir) { (satir as Tabaka)?.Degistir(); DegisiklikVar("Tabaka tiki"); _alan.Invalidate(); if (Ipucu != null) Ipucu.Goster(satir as PerspektifTabakasi, null); };
-            _tabakaListesi.MouseDoubleClick += delegate { AktifTabakaSec(); };
+            _tabakaListesi.TikDegisti += delegate (ILejantSatiri satir) { _alan.Invalidate(); };
+            _tabakaListesi.MouseDoubleClick += delegate { AktifYap(SeciliTabakaSatiri()?.Tabaka); };
             ContextMenuStrip tabakaMenusu = new ContextMenuStrip();
-            tabakaMenusu.Items.Add("Tabaka Ekle...", Simge("Tabaka Ekle"), delegate { TabakaAc(); });
+            tabakaMenusu.Items.Add("Tabaka Ekle...", Simge("Tabaka Ekle"), delegate { YeniTabaka(); });
             tabakaMenusu.Items.Add(new ToolStripSeparator());
             ToolStripItem[] satirOgeleri = new ToolStripItem[]
             {
-                new ToolStripMenuItem("Aktif Yap", Simge("Aktif Tabaka"), delegate { AktifTabakaSec(); }),
+                new ToolStripMenuItem("Aktif Yap", Simge("Aktif Tabaka"), delegate { AktifYap(SeciliTabakaSatiri()?.Tabaka); }),
                 new ToolStripMenuItem("Rengini Değiştir...", Simge("Renk"), delegate { TabakaRenginiDegistir(); }),
                 new ToolStripMenuItem("Yeniden Adlandır...", Simge("Adlandır"), delegate { TabakayiAdlandir(); }),
                 new ToolStripMenuItem("Tabakadaki Çizgileri Seç", Simge("Tümünü Seç"), delegate { TabakadakileriSec(); }),
-                new ToolStripMenuItem("Seçili Çizgileri Bu Tabakaya Taşı", Simge("Tabakaya Taşı"), delegate { TabakayaTasi(); }),
+                new ToolStripMenuItem("Seçili Çizgileri Bu Tabakaya Taşı", Simge("Tabakaya Taşı"), delegate { SeciliyiTabakayaTasi(SeciliTabakaSatiri()?.Tabaka); }),
                 new ToolStripMenuItem("Tabakayı Sil", Simge("Sil"), delegate { TabakayiSil(); }),
             };
             tabakaMenusu.Items.AddRange(satirOgeleri);
@@ -442,7 +442,7 @@ namespace XmlToValnetix.Las
             SeciliOgesi("Kapat / Aç", "Kapat", KapatAc);
             SeciliOgesi("Paralel At", "Paralel", delegate { KomutuSec(DuzenKomutu.Paralel); });
             SeciliOgesi("Kotları Zemine Oturt", "Zemine Oturt", ZemineOturt);
-            SeciliOgesi("Aktif Tabakaya Taşı", "Tabakaya Taşı", TabakayaTasi);
+            SeciliOgesi("Aktif Tabakaya Taşı", "Tabakaya Taşı", () => SeciliyiTabakayaTasi(Tabaka(_aktifTabaka)));
             _seciliMenusu.Items.Add(new ToolStripSeparator());
             SeciliOgesi("Seçimi Kaldır", "Seçimi Kaldır", SecimiKaldir);
 

@@ -284,7 +284,7 @@ namespace XmlToValnetix.Las
                 _konumLabel.Text = "Kuzey işareti: tıklayınca üstten bakışa (plan) geçer.";
                 return;
             }
-            if (_alan.Cursor == Cursors.Hand) _alan.Cursor = _komut == DuzenKomutu.Yok ? Cursors.Default : Cursors.Cross;
+            if (_alan.Cursor == Cursors.Hand) _alan.Cursor = _komut == DuzenKomutu.Sec ? Cursors.Default : Cursors.Cross;
             if (DuzenFareHareket(e)) return;
             int n = PikseldekiNokta(e.X, e.Y);
             _konumLabel.Text = n < 0 ? Ipucu

@@ -8,8 +8,6 @@ namespace XmlToValnetix.Las
 {
     public partial class LasGoruntuleyiciForm
     {
-        private enum YakalamaTuru { Yok, Bulut, Kose, Serbest }
-
         #region Çizim / seçim (AutoCAD benzeri)
 
         private double[] Duzleme(Point e, double z)
@@ -439,6 +437,14 @@ namespace XmlToValnetix.Las
             string metin = _paralelMesafeKutusu?.Text.Trim().Replace(',', '.') ?? "";
             return metin.Length > 0 && double.TryParse(metin, System.Globalization.NumberStyles.Float,
                        System.Globalization.CultureInfo.InvariantCulture, out d) && Math.Abs(d) > 1e-6;
+        }
+
+        /// <summary>Paralel mesafesi kutusunda Enter: ipucu ve önizleme yeni mesafeyle yenilenir.</summary>
+        private void ParalelMesafeUygula()
+        {
+            if (_komut == DuzenKomutu.Paralel) _paralelOnizleme = ParalelHesapla(_imlecNoktasi);
+            _konumLabel.Text = KomutIpucu();
+            _alan.Invalidate();
         }
 
         private void ParalelKaynaginiBirak()

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
+using XmlToValnetix.Cizim;
 using XmlToValnetix.Las;
 using Xunit;
 
@@ -229,6 +230,100 @@ namespace XmlToValnetix.Tests
             Assert.Equal(kenarlar[0].Noktalar.Count, okunan[0].Noktalar.Count);
             Assert.Equal(kenarlar[0].Noktalar[1][0], okunan[0].Noktalar[1][0], 6);
             Assert.Equal(Color.Yellow.ToArgb(), renkler["YOL_KENARI"].ToArgb());
+        }
+            // Doğuya giden 40 m'lik güzergahın km 20'sinde zemin enkesiti: zemin kuzeye %10 yükselir (kot = 100 + 0,1·kuzey),
+        // 0,5 m aralıklı, eksenden ±0,25 m kaydırılmış noktalar; zeminden 2 m yukarıda bitki (5) ve 1 m aşağıda
+        // gizli sınıfta gürültü (7). Kesitte ±4,75 m arası 20 nokta, sağ (güney) +: kot = 100 - 0,1·mesafe; KSE'ye yazılıp okunur.
+        [Fact]
+        public void GuzergahKmsindeBuluttanZeminEnkesitiAlinir()
+        {
+            var noktalar = new List<double[]>();
+            for (int i = 0; i <= 80; i++)
+                for (int j = 0; j < 40; j++)
+                {
+                    double x = 500000 + i * 0.5, kuzey = -9.75 + j * 0.5;
+                    noktalar.Add(new[] { x, 4400000 + kuzey, 100 + 0.1 * kuzey, 2, 0, 0, 0, 0 });
+                    if (j % 3 == 0) noktalar.Add(new[] { x, 4400000 + kuzey, 102 + 0.1 * kuzey, 5, 0, 0, 0, 0 });
+                    if (j % 4 == 0) noktalar.Add(new[] { x, 4400000 + kuzey, 99 + 0.1 * kuzey, 7, 0, 0, 0, 0 });
+                }
+            var b = LasBulutu.Oku(LasYaz(2, 3, noktalar), 1000000, null);
+            var g = new GuzergahNesnesi { BaslangicKm = 0, BaslangicX = 500000, BaslangicY = 4400000, BaslangicAcisi = 0 };
+            g.Parcalar.Add(new GuzergahParcasi { Tip = GuzergahParcaTipi.Dogru, Uzunluk = 40 });
+            g.Hesapla();
+            var gorunur = new bool[256];
+            gorunur[2] = gorunur[5] = true;
+            var ayar = new LasEnkesitAyarlari { BaslangicKm = 20, BitisKm = 20, Genislik = 5, NoktaAraligi = 0.5, Tip = LasKesitTipi.Zemin };
+
+            KseDosyasi kse = LasEnkesit.Olustur(b, g, ayar, gorunur, null, out int bos);
+            string yol = Path.Combine(_klasor, "enkesit.kse");
+            File.WriteAllText(yol, kse.Yaz(), Encoding.Default);
+            var okunan = KseDosyasi.Oku(yol);
+
+            Assert.Equal(0, bos);
+            KseKesit kesit = Assert.Single(okunan.Kesitler);
+            Assert.Equal(20, kesit.Km);
+            Assert.Equal(Enumerable.Range(0, 20).Select(k => -4.75 + k * 0.5), kesit.Noktalar.Select(n => n.Mesafe));
+            Assert.All(kesit.Noktalar, n => Assert.Equal(100 - 0.1 * n.Mesafe, n.Kot, 3));
+            Assert.All(kesit.Noktalar, n => Assert.Equal("Zemin", n.Kod));
+        }
+
+        // 10 × 10 m'lik karenin köşelerinde kot 100, ortasında 101, (2,5; 5)'te 100,55 (zemin); ortada tikli gürültü (7,
+        // modele girmez) ve tiksiz bitki. Tolerans 0,1: köşeler sınırdan girer; ortası düzlemden 1 m saptığı için eklenir,
+        // sonra (2,5; 5)'in modeldeki kotu 100,5 olur (sapma 0,05): 5 nokta, 4 üçgen. LandXML'de 5 nokta, 4 yüz.
+        [Fact]
+        public void UcgenModelToleransaGoreKurulupLandXmleYazilir()
+        {
+            var noktalar = new List<double[]>
+            {
+                new double[] { 500000, 4400000, 100, 2, 0, 0, 0, 0 }, new double[] { 500010, 4400000, 100, 2, 0, 0, 0, 0 },
+                new double[] { 500000, 4400010, 100, 2, 0, 0, 0, 0 }, new double[] { 500010, 4400010, 100, 2, 0, 0, 0, 0 },
+                new double[] { 500005, 4400005, 101, 2, 0, 0, 0, 0 }, new double[] { 500002.5, 4400005, 100.55, 2, 0, 0, 0, 0 },
+                new double[] { 500007, 4400003, 130, 7, 0, 0, 0, 0 }, new double[] { 500007.5, 4400007, 110, 5, 0, 0, 0, 0 },
+            };
+            var b = LasBulutu.Oku(LasYaz(2, 3, noktalar), 1000000, null);
+            bool[] secili = b.Sinif.Select(s => s != 5).ToArray();
+
+            var s = LasModelYuzeyi.Olustur(b, secili, null, new List<LasHalihazirCizgisi>(),
+                new LasModelAyarlari { Hucre = 1, Tolerans = 0.1, KenarAciklik = 20 }, null);
+            string yol = Path.Combine(_klasor, "model.xml");
+            LasModelYuzeyi.LandXmlKaydet(s, yol, "model");
+
+            Assert.Equal(6, s.KaynakNokta);
+            Assert.Equal(6, s.AdayNokta);
+            Assert.Equal(5, s.X.Length);
+            Assert.Equal(4, s.Ucgenler.Length / 3);
+            Assert.Equal(0.05, s.EnBuyukSapma, 3);
+            var xml = System.Xml.Linq.XDocument.Load(yol);
+            var p = xml.Descendants().Where(e => e.Name.LocalName == "P").Select(e => e.Value).ToList();
+            Assert.Equal(5, p.Count);
+            Assert.Contains("4400005 500005 101", p);
+            Assert.Equal(4, xml.Descendants().Count(e => e.Name.LocalName == "F"));
+        }
+
+        // Aralarında 6 m boşluk olan 9 × 3 m'lik iki düz şerit (hücre ortalarında 1 m aralıklı noktalar): kenar açıklığı 4 m
+        // iken boşluk modelde kalır (alan 2 × 27 = 54 m²), 8 m iken üçgenlenir (9 × 13 = 117 m²).
+        [Fact]
+        public void KenarAcikligindanDarBosluklarUcgenlenir()
+        {
+            var noktalar = new List<double[]>();
+            for (int i = 0; i < 10; i++)
+                foreach (int j in new[] { 0, 1, 2, 3, 10, 11, 12, 13 })
+                    noktalar.Add(new double[] { 500000.5 + i, 4400000.5 + j, 100, 2, 0, 0, 0, 0 });
+            var b = LasBulutu.Oku(LasYaz(2, 3, noktalar), 1000000, null);
+            double Alan(double aciklik)
+            {
+                var s = LasModelYuzeyi.Olustur(b, new bool[b.Sayi].Select(_ => true).ToArray(), null, null,
+                    new LasModelAyarlari { Hucre = 1, Tolerans = 0.1, KenarAciklik = aciklik }, null);
+                double alan = 0;
+                for (int k = 0; k < s.Ucgenler.Length; k += 3)
+                {
+                    int p = s.Ucgenler[k], q = s.Ucgenler[k + 1], r = s.Ucgenler[k + 2];
+                    alan += Math.Abs((s.X[q] - s.X[p]) * (s.Y[r] - s.Y[p]) - (s.Y[q] - s.Y[p]) * (s.X[r] - s.X[p])) / 2;
+                }
+                return alan;
+            }
+            Assert.Equal(54, Alan(4), 6);
+            Assert.Equal(117, Alan(8), 6);
         }
     }
 }

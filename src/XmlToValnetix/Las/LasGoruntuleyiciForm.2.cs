@@ -382,6 +382,25 @@ namespace XmlToValnetix.Las
             CizimDegisti();
         }
 
+        /// <summary>Seçim panelindeki tabaka ve "Kapalı" kutusunu seçili çizgilere uygular.</summary>
+        private void SeciliCizgiyiDegistir()
+        {
+            if (_seciliPanelDolduruluyor || _secili.Count == 0) return;
+            string tabaka = _seciliTabaka.SelectedItem as string;
+            CheckState kapali = _seciliKapali.CheckState;
+            bool KapaliOlur(LasHalihazirCizgisi c) => kapali == CheckState.Checked && c.Noktalar.Count >= 3;
+            if (!_secili.Any(c => (tabaka != null && c.Tabaka != tabaka)
+                || (kapali != CheckState.Indeterminate && c.Kapali != KapaliOlur(c))))
+                return;
+            DegisiklikOncesi();
+            foreach (LasHalihazirCizgisi cizgi in _secili)
+            {
+                if (tabaka != null) cizgi.Tabaka = tabaka;
+                if (kapali != CheckState.Indeterminate) cizgi.Kapali = KapaliOlur(cizgi);
+            }
+            CizimDegisti();
+        }
+
         private void SeciliPaneliGuncelle()
         {
             _seciliPanelDolduruluyor = true;
@@ -506,5 +525,7 @@ namespace XmlToValnetix.Las
             return new PointF((float)((sx * x + sy * y) * _olcek + kaydirX),
                               (float)(kaydirY - (ux * x + uy * y + uz * p[2]) * _olcek));
         }
+
+        private PointF[] EkranNoktalari(IList<double[]> noktalar) => noktalar.Select(Ekrana).ToArray();
     }
 }

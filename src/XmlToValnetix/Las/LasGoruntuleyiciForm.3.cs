@@ -209,6 +209,13 @@ namespace XmlToValnetix.Las
             if (_bulut == null) return;
             g.SmoothingMode = SmoothingMode.AntiAlias;
             var kalemler = new Dictionary<string, Pen>();
+            // Çizgi kapalıysa çokgen, değilse açık çoklu doğru olarak çizilir
+            void CizgiyiCiz(Pen kalem, LasHalihazirCizgisi cizgi)
+            {
+                var ekran = EkranNoktalari(cizgi.Noktalar);
+                if (cizgi.Kapali && ekran.Length >= 3) g.DrawPolygon(kalem, ekran);
+                else if (ekran.Length >= 2) g.DrawLines(kalem, ekran);
+            }
             try
             {
                 // Önce sıradan çizgiler
@@ -296,6 +303,9 @@ namespace XmlToValnetix.Las
 
         private class CizimAlani : Panel
         {
+            // Mono'nun WinForms'unda DeviceDpi yoktur; pencereler sistem ölçeğinde kalır (OlcekliForm).
+            public new int DeviceDpi => (int)Math.Round(96 * OlcekliForm.SistemDpiOrani);
+
             public CizimAlani()
             {
                 DoubleBuffered = true;
@@ -393,6 +403,10 @@ namespace XmlToValnetix.Las
             public Color Renk { get { return Tabaka.Renk; } }
             public bool Tikli { get { return Tabaka.Gorunur; } set { Tabaka.Gorunur = value; } }
             public override string ToString() { return (Aktif ? "► " : "   ") + Tabaka.Ad + "  (" + Sayi + ")"; }
+        }
+        private sealed class SayiKutusu : NumericUpDown
+        {
+            public double Deger() { return (double)Value; }
         }
         private sealed class CizimDurumu
         {

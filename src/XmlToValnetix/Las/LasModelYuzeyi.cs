@@ -1,11 +1,225 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using XmlToValnetix.Cizim;
 
 namespace XmlToValnetix.Las
 {
     public static partial class LasModelYuzeyi
     {
+        /// <summary>
+        /// Seçili noktalardan (modele katkısı 0 olan sınıflar hariç) az noktalı üçgen model kurar. Noktalar
+        /// <see cref="LasModelAyarlari.Hucre"/> ızgarasına oturtulur, her hücreden kotu ortanca olan nokta aday olur.
+        /// Model önce sınırdaki adaylar ve kırık çizgilerle kurulur; sonra, iri bloklardan başlayıp küçülerek, her blokta modelden en çok
+        /// sapan aday eklenir ve hiçbir aday toleranstan fazla sapmayana kadar sürer. Sınır bulutun tamamıdır
+        /// (modele katkısı olan bütün sınıflar): kenardaki açıklık boyundan dar girintiler ve içerideki boşluklar
+        /// kapatılır; ağırlık merkezi sınırın dışında kalan üçgenler atılır. <paramref name="sinir"/> verilirse
+        /// model ayrıca bu kapalı çizginin içinde kalır. Kırık çizgiler ve sonuç mutlak koordinatlıdır.
+        /// </summary>
+        public static LasModelSonucu Olustur(LasBulutu b, bool[] secili, LasHalihazirCizgisi sinir,
+            List<LasHalihazirCizgisi> kirikCizgiler, LasModelAyarlari a, Action<double> ilerleme)
+        {
+            var sonuc = new LasModelSonucu { Hucre = a.Hucre };
+            double h = a.Hucre;
+            double x0 = b.MinX - b.OrijinX, y0 = b.MinY - b.OrijinY;
+            double genislik = b.MaxX - b.MinX, yukseklik = b.MaxY - b.MinY;
+            int nx = (int)(genislik / h) + 1, ny = (int)(yukseklik / h) + 1;
+            int HucreNo(double x, double y) =>
+                Math.Min(ny - 1, Math.Max(0, (int)((y - y0) / h))) * nx + Math.Min(nx - 1, Math.Max(0, (int)((x - x0) / h)));
+
+            var katki = new bool[256];
+            for (int c = 0; c < 256; c++) katki[c] = LasModelSiniflari.ModelePlanKatkisi((byte)c) != 0;
+
+            // Plan: katkısı olan bütün noktaların hücreleri; seçili noktalar hücrelerine dağıtılır
+            var plan = new bool[nx * ny];
+            var noktaHucresi = new int[b.Sayi];
+            var bas = new int[nx * ny + 1];
+            for (int i = 0; i < b.Sayi; i++)
+            {
+                noktaHucresi[i] = -1;
+                if (!katki[b.Sinif[i]]) continue;
+                int c = HucreNo(b.X[i], b.Y[i]);
+                plan[c] = true;
+                if (!secili[i]) continue;
+                noktaHucresi[i] = c;
+                bas[c + 1]++;
+                sonuc.KaynakNokta++;
+            }
+            for (int c = 0; c < nx * ny; c++) bas[c + 1] += bas[c];
+            var sirali = new int[sonuc.KaynakNokta];
+            var dolan = (int[])bas.Clone();
+            for (int i = 0; i < b.Sayi; i++)
+                if (noktaHucresi[i] >= 0) sirali[dolan[noktaHucresi[i]]++] = i;
+            ilerleme?.Invoke(0.1);
+
+            // Her hücreden kotu ortanca olan nokta
+            var ax = new List<double>(); var ay = new List<double>(); var az = new List<double>();
+            var aHucre = new List<int>();
+            var kotlar = new float[16]; var dizin = new int[16];
+            for (int c = 0; c < nx * ny; c++)
+            {
+                int k = bas[c + 1] - bas[c];
+                if (k == 0) continue;
+                if (kotlar.Length < k) { kotlar = new float[k]; dizin = new int[k]; }
+                for (int j = 0; j < k; j++) { dizin[j] = sirali[bas[c] + j]; kotlar[j] = b.Z[dizin[j]]; }
+                Array.Sort(kotlar, dizin, 0, k);
+                int o = dizin[(k - 1) / 2];
+                ax.Add(b.X[o]); ay.Add(b.Y[o]); az.Add(b.Z[o]); aHucre.Add(c);
+            }
+            int n = ax.Count;
+            sonuc.AdayNokta = n;
+
+            // Sınır: kenar açıklığının yarısı kadar genişletip daraltarak dar girintiler, ardından dışa bağlı
+            // olmayan iç boşluklar kapatılır
+            int r = (int)Math.Ceiling(a.KenarAciklik / 2 / h);
+            bool[] ic = r > 0
+                ? LasSiniflandirici.Yay(LasSiniflandirici.Yay(plan, nx, ny, r, true), nx, ny, r, false)
+                : plan;
+            var disarisi = new bool[nx * ny];
+            var kuyruk = new Queue<int>();
+            for (int c = 0; c < nx * ny; c++)
+            {
+                int cx = c % nx, cy = c / nx;
+                if (!ic[c] && (cx == 0 || cy == 0 || cx == nx - 1 || cy == ny - 1)) { disarisi[c] = true; kuyruk.Enqueue(c); }
+            }
+            while (kuyruk.Count > 0)
+            {
+                int c = kuyruk.Dequeue(), cx = c % nx, cy = c / nx;
+                foreach (int d in new[] { cx > 0 ? c - 1 : -1, cx < nx - 1 ? c + 1 : -1, cy > 0 ? c - nx : -1, cy < ny - 1 ? c + nx : -1 })
+                    if (d >= 0 && !ic[d] && !disarisi[d]) { disarisi[d] = true; kuyruk.Enqueue(d); }
+            }
+            bool Icinde(double x, double y)
+            {
+                if (x < x0 || y < y0 || x > x0 + nx * h || y > y0 + ny * h || disarisi[HucreNo(x, y)]) return false;
+                return sinir == null || CokgenIcinde(sinir.Noktalar, x + b.OrijinX, y + b.OrijinY);
+            }
+            ilerleme?.Invoke(0.2);
+
+            var tin = new Tin(new float[0], new float[0], new float[0], (x, y) => !Icinde(x, y), x0, y0, genislik, yukseklik, h / 10);
+
+            // Sınırı çizen adaylar (dışarıya ya da ızgara kenarına değen hücrelerdekiler) önce girer
+            var eklendi = new bool[n];
+            for (int k = 0; k < n; k++)
+            {
+                int c = aHucre[k], cx = c % nx, cy = c / nx;
+                if (cx == 0 || cy == 0 || cx == nx - 1 || cy == ny - 1
+                    || disarisi[c - 1] || disarisi[c + 1] || disarisi[c - nx] || disarisi[c + nx])
+                {
+                    tin.NoktaEkle(ax[k], ay[k], az[k]);
+                    eklendi[k] = true;
+                }
+            }
+
+            // Kırık çizgiler: köşeler kotlarıyla girer, ardışık köşeler kısıt kenarı olur
+            int disarida = 0;
+            foreach (LasHalihazirCizgisi cizgi in kirikCizgiler ?? new List<LasHalihazirCizgisi>())
+            {
+                var tepeler = cizgi.Noktalar.Select(p => tin.NoktaEkle(p[0] - b.OrijinX, p[1] - b.OrijinY, p[2])).ToList();
+                if (cizgi.Kapali && tepeler.Count > 2) tepeler.Add(tepeler[0]);
+                bool girdi = false;
+                for (int j = 1; j < tepeler.Count; j++)
+                {
+                    if (tepeler[j - 1] < 4 || tepeler[j] < 4 || tepeler[j - 1] == tepeler[j]) continue;
+                    tin.KisitEkle(tepeler[j - 1], tepeler[j]);
+                    girdi = true;
+                }
+                if (girdi) sonuc.KirikCizgiler.Add(cizgi);
+                else disarida++;
+            }
+
+            // Adaylar, modelden toleranstan çok sapan kalmayana kadar eklenir
+            for (int blok = 64; ; blok = Math.Max(1, blok / 2))
+            {
+                int bx = (nx + blok - 1) / blok, by = (ny + blok - 1) / blok, iyi = 0;
+                var secilen = new int[bx * by];
+                var enBuyuk = new double[bx * by];
+                for (int k = 0; k < secilen.Length; k++) secilen[k] = -1;
+                for (int k = 0; k < n; k++)
+                {
+                    if (eklendi[k]) { iyi++; continue; }
+                    double z = tin.KotAl(ax[k], ay[k]);
+                    double sapma = double.IsNaN(z) ? double.PositiveInfinity : Math.Abs(z - az[k]);
+                    if (sapma <= a.Tolerans) { iyi++; continue; }
+                    int bn = aHucre[k] / nx / blok * bx + aHucre[k] % nx / blok;
+                    if (secilen[bn] < 0 || sapma > enBuyuk[bn]) { secilen[bn] = k; enBuyuk[bn] = sapma; }
+                }
+                ilerleme?.Invoke(0.2 + 0.75 * iyi / Math.Max(1, n));
+                int eklenen = 0;
+                foreach (int k in secilen)
+                {
+                    if (k < 0) continue;
+                    tin.NoktaEkle(ax[k], ay[k], az[k]);
+                    eklendi[k] = true;
+                    eklenen++;
+                }
+                if (eklenen == 0) break;
+            }
+            for (int k = 0; k < n; k++)
+            {
+                double z = tin.KotAl(ax[k], ay[k]);
+                if (!double.IsNaN(z)) sonuc.EnBuyukSapma = Math.Max(sonuc.EnBuyukSapma, Math.Abs(z - az[k]));
+            }
+
+            // Sınır içindeki üçgenler ve kullandıkları tepeler
+            var yeni = Enumerable.Repeat(-1, tin.NV).ToArray();
+            var ucgenler = new List<int>();
+            var xs = new List<double>(); var ys = new List<double>(); var zs = new List<double>();
+            for (int t = 0; t < tin.NT; t++)
+            {
+                int p = tin.V[3 * t], q = tin.V[3 * t + 1], w = tin.V[3 * t + 2];
+                if (p < 4 || q < 4 || w < 4 || Math.Abs(tin.Yon(p, q, w)) < 1e-12) continue;
+                if (!Icinde((tin.VX[p] + tin.VX[q] + tin.VX[w]) / 3, (tin.VY[p] + tin.VY[q] + tin.VY[w]) / 3)) continue;
+                foreach (int v in new[] { p, q, w })
+                {
+                    if (yeni[v] < 0)
+                    {
+                        yeni[v] = xs.Count;
+                        xs.Add(tin.VX[v] + b.OrijinX); ys.Add(tin.VY[v] + b.OrijinY); zs.Add(tin.VZ[v]);
+                    }
+                    ucgenler.Add(yeni[v]);
+                }
+            }
+            sonuc.X = xs.ToArray(); sonuc.Y = ys.ToArray(); sonuc.Z = zs.ToArray();
+            sonuc.Ucgenler = ucgenler.ToArray();
+            if (disarida > 0)
+                sonuc.Notlar.Add(disarida + " kırık çizgi model sınırının dışında kaldığı için alınmadı.");
+            if (tin.KisitHatasi > 0)
+                sonuc.Notlar.Add(tin.KisitHatasi + " kırık çizgi parçası başka bir kırık çizgiyi kestiği için üçgen kenarı yapılamadı.");
+            ilerleme?.Invoke(1);
+            return sonuc;
+        }
+
+        /// <summary>Nokta, köşeleri verilen çokgenin içinde mi (çift-tek kuralı)?</summary>
+        private static bool CokgenIcinde(List<double[]> k, double x, double y)
+        {
+            bool icinde = false;
+            for (int i = 0, j = k.Count - 1; i < k.Count; j = i++)
+                if ((k[i][1] > y) != (k[j][1] > y) && x < k[j][0] + (y - k[j][1]) * (k[i][0] - k[j][0]) / (k[i][1] - k[j][1]))
+                    icinde = !icinde;
+            return icinde;
+        }
+
+        /// <summary>Model noktalarını NCN dosyasına yazar (ad sıra numarası; Y doğu, X kuzey).</summary>
+        public static void NcnKaydet(LasModelSonucu s, string yol)
+        {
+            NcnDosyasi.Yaz(Enumerable.Range(0, s.X.Length).Select(i => new NoktaKaydi
+            {
+                Ad = (i + 1).ToString(CultureInfo.InvariantCulture),
+                Y = s.X[i],
+                X = s.Y[i],
+                Z = s.Z[i]
+            }), yol);
+        }
+
+        /// <summary>Modeli noktaları ve üçgenleriyle LandXML yüzeyi olarak yazar.</summary>
+        public static void LandXmlKaydet(LasModelSonucu s, string yol, string ad)
+        {
+            var yuzey = new YuzeyNesnesi(ad, Enumerable.Repeat("", s.X.Length).ToList(), s.X.ToList(), s.Y.ToList(),
+                s.Z.ToList(), s.Ucgenler.ToList());
+            YuzeyLandXml.Kaydet(yol, new List<YuzeyNesnesi> { yuzey });
+        }
+
         /// <summary>
         /// Artımlı, kısıtlı Delaunay üçgen ağı. İlk dört tepe, verilen dikdörtgeni geniş bir payla saran
         /// kutunun köşeleridir; noktalar tek tek eklenir ve ağ Lawson çevirmeleriyle Delaunay tutulur.

@@ -6,7 +6,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Windows.Forms;
 using XmlToValnetix.Cizim;
-using XmlToValnetix.Ncn;
 
 namespace XmlToValnetix.Las
 {
@@ -81,7 +80,6 @@ namespace XmlToValnetix.Las
         readonly ComboBox _seciliTabaka = new ComboBox { Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList };
         readonly CheckBox _seciliKapali = new CheckBox { Dock = DockStyle.Top, Text = "Kapalı", ThreeState = true, Height = 24 };
         readonly Dictionary<DuzenKomutu, ToolStripButton> _komutDugmeleri = new Dictionary<DuzenKomutu, ToolStripButton>();
-        enum Renklendirme { Kot, Sinif, Yogunluk, Renk }
 
         public LasGoruntuleyiciForm()
         {
@@ -102,6 +100,12 @@ namespace XmlToValnetix.Las
             dosya.DropDownItems.Add(_sistemMenusu);
 
             var gorunum = new ToolStripMenuItem("Görünüm");
+            void Renklendir(string metin, Renklendirme tur)
+            {
+                var m = new ToolStripMenuItem(metin, null, (s, e) => RenklendirmeyiSec(tur)) { Tag = tur };
+                _renkMenuleri.Add(m);
+                gorunum.DropDownItems.Add(m);
+            }
             Renklendir("Kota Göre Renklendir", Renklendirme.Kot);
             Renklendir("Sınıfa Göre Renklendir", Renklendirme.Sinif);
             Renklendir("Yoğunluğa Göre Renklendir", Renklendirme.Yogunluk);
@@ -219,7 +223,7 @@ namespace XmlToValnetix.Las
                     Bakis(0, 90); // üstten bakış
                     return;
                 }
-                if (e.Clicks >= 2 && _komut == DuzenKomutu.Yok)
+                if (e.Clicks >= 2 && _komut == DuzenKomutu.Sec)
                 {
                     TumunuGoster();
                     return;
@@ -444,6 +448,19 @@ namespace XmlToValnetix.Las
                 Location = new Point(12, y), Size = new Size(406, 40)
             });
             y += 40;
+            SayiKutusu Alan(string metin, double deger, ref int sy)
+            {
+                dlg.Controls.Add(new Label { Text = metin, Location = new Point(12, sy + 3), AutoSize = true });
+                var kutu = new SayiKutusu
+                {
+                    DecimalPlaces = 2, Increment = 0.1m, Minimum = 0m, Maximum = 10000m,
+                    Location = new Point(318, sy), Size = new Size(100, 21)
+                };
+                kutu.Value = Math.Max(kutu.Minimum, Math.Min(kutu.Maximum, (decimal)deger));
+                dlg.Controls.Add(kutu);
+                sy += 28;
+                return kutu;
+            }
             var acikliK = Alan("Hat açıklığı (mm):", a.HatAcikligi * 1000, ref y);
             var yukseklikK = Alan("Ray yüksekliği, baştan aşağı (cm):", a.RayYuksekligi * 100, ref y);
             var yanK = Alan("Ray başının yanlardan en az yüksekliği (cm):", a.YanFarki * 100, ref y);
