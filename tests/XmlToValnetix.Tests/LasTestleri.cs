@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Windows.Forms;
 using XmlToValnetix.Cizim;
 using XmlToValnetix.Las;
 using Xunit;
@@ -324,6 +325,47 @@ namespace XmlToValnetix.Tests
             }
             Assert.Equal(54, Alan(4), 6);
             Assert.Equal(117, Alan(8), 6);
+        }
+            // Görüntüleyici, Dosya > Aç'ın yüklediği gibi, 10 × 10 m'lik 21 × 21 noktalı kırmızı (RGB) düz zemini açar: bilgi
+        // kutusunda 441 nokta, sınıf listesinde "2 - Zemin (441)"; bulut sığdırılarak çizilir, her nokta bir piksel:
+        // 441 kırmızı piksel, köşe siyah arka plan. Görünüm > Sınıfa Göre Renklendir ile 441 piksel zemin renginde (B07840).
+        [Fact]
+        public void GoruntuleyiciLasDosyasiniAcipGosterir()
+        {
+            var noktalar = new List<double[]>();
+            for (int i = 0; i <= 20; i++)
+                for (int j = 0; j <= 20; j++) noktalar.Add(new double[] { 500000 + i * 0.5, 4400000 + j * 0.5, 100, 2, 0, 65535, 0, 0 });
+            string yol = LasYaz(2, 3, noktalar);
+            Arayuz.Calistir(() =>
+            {
+                using (var f = new LasGoruntuleyiciForm())
+                {
+                    f.Show();
+                    f.DosyayiYukle(yol);
+                    Application.DoEvents();
+                    IEnumerable<Control> Hepsi(Control c) => c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Hepsi(k)));
+                    Assert.Contains("Toplam nokta: 441", Hepsi(f).OfType<TextBox>().Single(t => t.Multiline && t.ReadOnly).Text);
+                    Assert.Contains("2 - Zemin  (441)", Hepsi(f).OfType<ListBox>().SelectMany(l => l.Items.Cast<object>()).Select(o => o.ToString()));
+                    Control alan = Hepsi(f).Single(c => c.GetType().Name == "CizimAlani");
+                    int Piksel(Color renk)
+                    {
+                        using (var resim = new Bitmap(alan.Width, alan.Height))
+                        {
+                            alan.DrawToBitmap(resim, new Rectangle(0, 0, alan.Width, alan.Height));
+                            Assert.Equal(Color.Black.ToArgb(), resim.GetPixel(2, 2).ToArgb());
+                            int sayi = 0;
+                            for (int x = 0; x < resim.Width; x++)
+                                for (int y = 0; y < resim.Height; y++)
+                                    if (resim.GetPixel(x, y).ToArgb() == renk.ToArgb()) sayi++;
+                            return sayi;
+                        }
+                    }
+                    Assert.Equal(441, Piksel(Color.Red));
+                    f.MainMenuStrip.Items.Cast<ToolStripMenuItem>().SelectMany(m => m.DropDownItems.OfType<ToolStripMenuItem>())
+                        .Single(m => m.Text == "Sınıfa Göre Renklendir").PerformClick();
+                    Assert.Equal(441, Piksel(Color.FromArgb(0xB0, 0x78, 0x40)));
+                }
+            });
         }
     }
 }
