@@ -301,6 +301,41 @@ namespace XmlToValnetix.Tests
             Assert.Equal(4, xml.Descendants().Count(e => e.Name.LocalName == "F"));
         }
 
+        // 10 × 10 m'lik karenin köşeleri (100) ile (5; 4)'te 99, (5; 6)'da 101; kırık çizgi (1; 5; 100,2)-(9; 5; 100,2). Delaunay
+        // kısa (5;4)-(5;6) kenarını seçerdi; kırık çizgi kenar olur, köşeleri kotuyla girer: 8 nokta, 2·8 - 4 - 2 = 10 üçgen.
+        // Bulutun dışındaki ikinci kırık çizgi alınmaz ve notta söylenir.
+        [Fact]
+        public void KirikCizgiModeleKenarOlarakGirer()
+        {
+            var noktalar = new List<double[]>
+            {
+                new double[] { 500000, 4400000, 100, 2, 0, 0, 0, 0 }, new double[] { 500010, 4400000, 100, 2, 0, 0, 0, 0 },
+                new double[] { 500000, 4400010, 100, 2, 0, 0, 0, 0 }, new double[] { 500010, 4400010, 100, 2, 0, 0, 0, 0 },
+                new double[] { 500005, 4400004, 99, 2, 0, 0, 0, 0 }, new double[] { 500005, 4400006, 101, 2, 0, 0, 0, 0 },
+            };
+            var b = LasBulutu.Oku(LasYaz(2, 3, noktalar), 1000000, null);
+            var kirik = new LasHalihazirCizgisi { Tabaka = "YOL_KENARI" };
+            kirik.Noktalar.Add(new[] { 500001, 4400005, 100.2 });
+            kirik.Noktalar.Add(new[] { 500009, 4400005, 100.2 });
+            var disarida = new LasHalihazirCizgisi { Tabaka = "BINA" };
+            disarida.Noktalar.Add(new double[] { 500050, 4400050, 100 });
+            disarida.Noktalar.Add(new double[] { 500060, 4400060, 100 });
+
+            var s = LasModelYuzeyi.Olustur(b, new bool[6].Select(_ => true).ToArray(), null, new List<LasHalihazirCizgisi> { kirik, disarida },
+                new LasModelAyarlari { Hucre = 1, Tolerans = 0.1, KenarAciklik = 20 }, null);
+
+            Assert.Equal(8, s.X.Length);
+            Assert.Equal(10, s.Ucgenler.Length / 3);
+            int Nokta(double x, double y) => Enumerable.Range(0, s.X.Length).Single(i => s.X[i] == 500000 + x && s.Y[i] == 4400000 + y);
+            bool Kenar(int a, int c) => Enumerable.Range(0, s.Ucgenler.Length / 3)
+                .Any(t => s.Ucgenler.Skip(3 * t).Take(3).Contains(a) && s.Ucgenler.Skip(3 * t).Take(3).Contains(c));
+            Assert.True(Kenar(Nokta(1, 5), Nokta(9, 5)));
+            Assert.False(Kenar(Nokta(5, 4), Nokta(5, 6)));
+            Assert.Equal(100.2, s.Z[Nokta(9, 5)], 6);
+            Assert.Same(kirik, Assert.Single(s.KirikCizgiler));
+            Assert.Contains("1 kırık çizgi model sınırının dışında kaldığı için alınmadı.", s.Notlar);
+        }
+
         // Aralarında 6 m boşluk olan 9 × 3 m'lik iki düz şerit (hücre ortalarında 1 m aralıklı noktalar): kenar açıklığı 4 m
         // iken boşluk modelde kalır (alan 2 × 27 = 54 m²), 8 m iken üçgenlenir (9 × 13 = 117 m²).
         [Fact]
