@@ -28,7 +28,7 @@ namespace XmlToValnetix.Las
         static NumericUpDown Sayi(Form dlg, string metin, double deger, ref int y)
         {
             dlg.Controls.Add(new Label { Text = metin, Location = new Point(12, y + 3), AutoSize = true });
-            NumericUpDown kutu = new NumericUpDown { DecimalPlaces = 2, Increment = 0.1m, Minimum = 0m, Maximum = 10000m, Location = new Point(318, y), Size = new Size(100, 21) };
+            NumericUpDown kutu = new SayiKutusu { DecimalPlaces = 2, Increment = 0.1m, Minimum = 0m, Maximum = 10000m, Location = new Point(318, y), Size = new Size(100, 21) };
             kutu.Value = Math.Max(kutu.Minimum, Math.Min(kutu.Maximum, (decimal)deger));
             dlg.Controls.Add(kutu);
             y += 28;

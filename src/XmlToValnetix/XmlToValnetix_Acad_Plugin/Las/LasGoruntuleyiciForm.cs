@@ -448,19 +448,7 @@ namespace XmlToValnetix.Las
                 Location = new Point(12, y), Size = new Size(406, 40)
             });
             y += 40;
-            SayiKutusu Alan(string metin, double deger, ref int sy)
-            {
-                dlg.Controls.Add(new Label { Text = metin, Location = new Point(12, sy + 3), AutoSize = true });
-                var kutu = new SayiKutusu
-                {
-                    DecimalPlaces = 2, Increment = 0.1m, Minimum = 0m, Maximum = 10000m,
-                    Location = new Point(318, sy), Size = new Size(100, 21)
-                };
-                kutu.Value = Math.Max(kutu.Minimum, Math.Min(kutu.Maximum, (decimal)deger));
-                dlg.Controls.Add(kutu);
-                sy += 28;
-                return kutu;
-            }
+            SayiKutusu Alan(string metin, double deger, ref int sy) => (SayiKutusu)Sayi(dlg, metin, deger, ref sy);
             var acikliK = Alan("Hat açıklığı (mm):", a.HatAcikligi * 1000, ref y);
             var yukseklikK = Alan("Ray yüksekliği, baştan aşağı (cm):", a.RayYuksekligi * 100, ref y);
             var yanK = Alan("Ray başının yanlardan en az yüksekliği (cm):", a.YanFarki * 100, ref y);
