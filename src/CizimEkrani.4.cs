@@ -162,7 +162,7 @@ namespace XmlToValnetix
             cizimPaneli1.Paint += VurguCiz;
             _pencereYenileme.Tick += (s, e) => TumPencereleriYenile();
             _pencereYenileme.Start();
-            FormClosed += (s, e) => cizimPaneli1.Paint -= VurguCiz;
+            FormClosed += (s, e) => { cizimPaneli1.Paint -= VurguCiz; _pencereYenileme.Stop(); };
         }
 
         // Uydu görüntüsü altlığı (Esri World Imagery): ilk kullanımda kurulur; kaynak,

@@ -81,7 +81,7 @@ namespace XmlToValnetix.Tests
             public void Dispose() => _zamanlayici.Dispose();
         }
 
-        /// <summary>Ana pencereyi açar, işi yapar, açık kalan pencereleri kapatır.</summary>
+        /// <summary>Ana pencereyi açar, işi yapar, açık kalan pencereleri kapatır (kapanınca zamanlayıcıları durur).</summary>
         private static void PencereIle(Action<CizimEkrani, Yanitlayici> is_)
         {
             Arayuz.Calistir(() =>
@@ -94,9 +94,9 @@ namespace XmlToValnetix.Tests
                     try { is_(ekran, yanitlayici); }
                     finally
                     {
-                        foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != ekran).ToList()) f.Dispose();
-                        Alan<CizimPaneli>(ekran, "cizimPaneli1").Nesneler.Clear();
+                        foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != ekran).ToList()) f.Close();
                         foreach (object belge in Alan<System.Collections.IList>(ekran, "_belgeler")) belge.GetType().GetField("Degisti").SetValue(belge, false);
+                        ekran.Close();
                     }
                 }
             });

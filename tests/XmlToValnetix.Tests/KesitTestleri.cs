@@ -162,6 +162,7 @@ namespace XmlToValnetix.Tests
                     tablo.Rows[0].Cells[3].Value = "1.25";
                     Application.DoEvents();
                     Assert.Equal(500, hesaplar[0].Kazi, 6);
+                    form.Close();   // kapanınca yenileme zamanlayıcısı durur; yalnız Dispose onu sonraki testlere bırakır
                 }
             });
         }
