@@ -388,6 +388,7 @@ namespace XmlToValnetix
             koordinatSistemiLabel.Text = XmlToValnetix.Projeksiyon.ProjeksiyonBilgisi.TamAdGetir(_aktifSistem, _aktifDilim);
 
             cizimPaneli1.TumObjeleriGoster();
+            cizimPaneli1.DegisiklikKaydet();
             cizimPaneli1.Invalidate();
         }
 
@@ -520,6 +521,7 @@ namespace XmlToValnetix
             }
 
             cizimPaneli1.TumObjeleriGoster();
+            cizimPaneli1.DegisiklikKaydet();
             cizimPaneli1.Invalidate();
         }
     }

@@ -1748,8 +1748,8 @@ namespace XmlToValnetix
                     mevcut = new NoktaNesnesi { NoktaAdi = no };
                     _panel.Nesneler.Add(mevcut);
                 }
-                mevcut.X = x.Value;
-                mevcut.Y = y.Value;
+                mevcut.X = y.Value;
+                mevcut.Y = x.Value;
                 mevcut.OzelRenk = gercek ? (Color?)SabitNoktaRengi : null;
                 if (gercek) sabit++; else hesaplanan++;
             }

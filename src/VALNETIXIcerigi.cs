@@ -57,7 +57,7 @@ namespace XmlToValnetix
                                 Array eksenKaymaNokta = new object[4] { sapmaKm, sapmaKm + spiral.length, 0, 0 };
                                 eksenKaymaListesi.Add(eksenKaymaNokta);
                             }
-                            else if (Convert.ToDecimal(spiral.radiusEnd) < 700)
+                            else if (Convert.ToDecimal(spiral.radiusEnd) <= 700)
                             {
                                 Array eksenKaymaNokta = new object[4] { sapmaKm, sapmaKm + sapmaSabiti / 800, 0, 0 };
                                 eksenKaymaListesi.Add(eksenKaymaNokta);
@@ -66,13 +66,13 @@ namespace XmlToValnetix
                                 eksenKaymaListesi.Add(eksenKaymaNokta);
                                 bitisKm = sapmaKm + sapmaSabiti / 700;
                             }
-                            if (Convert.ToDecimal(spiral.radiusEnd) < 600)
+                            if (Convert.ToDecimal(spiral.radiusEnd) <= 600)
                             {
                                 Array eksenKaymaNokta = new object[4] { sapmaKm + sapmaSabiti / 700, sapmaKm + sapmaSabiti / 600, 0.0375 * rotMultiplier, 0.075 * rotMultiplier };
                                 eksenKaymaListesi.Add(eksenKaymaNokta);
                                 bitisKm = sapmaKm + sapmaSabiti / 600;
                             }
-                            if (Convert.ToDecimal(spiral.radiusEnd) < 500)
+                            if (Convert.ToDecimal(spiral.radiusEnd) <= 500)
                             {
                                 Array eksenKaymaNokta = new object[4] { sapmaKm + sapmaSabiti / 600, sapmaKm + sapmaSabiti / 500, 0.075 * rotMultiplier, 0.1125 * rotMultiplier };
                                 eksenKaymaListesi.Add(eksenKaymaNokta);
@@ -105,7 +105,7 @@ namespace XmlToValnetix
                                 Array eksenKaymaNokta = new object[4] { sapmaKm, bitisKmp - sapmaSabiti / 400, 0.15 * rotMultiplier, 0.15 * rotMultiplier };
                                 eksenKaymaListesi.Add(eksenKaymaNokta);
                             }
-                            if (Convert.ToDecimal(spiral.radiusStart) < 700)
+                            if (Convert.ToDecimal(spiral.radiusStart) <= 700)
                             {
                                 Array eksenKaymaNokta = new object[4] { bitisKmp - sapmaSabiti / 800, bitisKmp, 0, 0 };
                                 eksenKaymaListesi.Add(eksenKaymaNokta);
@@ -114,13 +114,13 @@ namespace XmlToValnetix
                                 eksenKaymaListesi.Add(eksenKaymaNokta);
                                 bitisKm = bitisKmp - sapmaSabiti / 700;
                             }
-                            if (Convert.ToDecimal(spiral.radiusStart) < 600)
+                            if (Convert.ToDecimal(spiral.radiusStart) <= 600)
                             {
                                 Array eksenKaymaNokta = new object[4] { bitisKmp - sapmaSabiti / 600, bitisKmp - sapmaSabiti / 700, 0.075 * rotMultiplier, 0.0375 * rotMultiplier };
                                 eksenKaymaListesi.Add(eksenKaymaNokta);
                                 bitisKm = bitisKmp - sapmaSabiti / 600;
                             }
-                            if (Convert.ToDecimal(spiral.radiusStart) < 500)
+                            if (Convert.ToDecimal(spiral.radiusStart) <= 500)
                             {
                                 Array eksenKaymaNokta = new object[4] { bitisKmp - sapmaSabiti / 500, bitisKmp - sapmaSabiti / 600, 0.1125 * rotMultiplier, 0.075 * rotMultiplier };
                                 eksenKaymaListesi.Add(eksenKaymaNokta);
@@ -634,20 +634,20 @@ namespace XmlToValnetix
 
             if (radius >= 700 && radius < 800)
             {
-                sapmaDegeri = 0.000375 * (Convert.ToDouble(radius) - 700);
+                sapmaDegeri = 0.000375 * (800 - Convert.ToDouble(radius));
 
             }
             if (radius >= 600 && radius < 700)
             {
-                sapmaDegeri =  0.000375 * (Convert.ToDouble(radius) - 600)+0.0375;
+                sapmaDegeri =  0.000375 * (700 - Convert.ToDouble(radius))+0.0375;
             }
             if (radius >= 500 && radius < 600)
             {
-                sapmaDegeri =  0.000375 * (Convert.ToDouble(radius) - 500) +0.075;
+                sapmaDegeri =  0.000375 * (600 - Convert.ToDouble(radius)) +0.075;
             }
             if (radius >= 400 && radius < 500)
             {
-                sapmaDegeri =  0.000375 * (Convert.ToDouble(radius) - 400) + 0.1125;
+                sapmaDegeri =  0.000375 * (500 - Convert.ToDouble(radius)) + 0.1125;
             }
             if (radius < 400)
             {

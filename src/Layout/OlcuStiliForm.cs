@@ -42,7 +42,7 @@ namespace XmlToValnetix
             FlowLayoutPanel dugmeler = new FlowLayoutPanel
             {
                 Dock = DockStyle.Bottom,
-                Height = 70,
+                Height = 130,
                 FlowDirection = FlowDirection.LeftToRight,
             };
             Dugme(dugmeler, "Aktif Yap", AktifYap);

@@ -118,7 +118,7 @@ namespace XmlToValnetix
                 var b = Convert.ToDecimal(ltst1[i].GetValue(5));//(Y)
                 var r = Convert.ToDecimal(ltst1[i].GetValue(6));//Y
                 var ii = Convert.ToDecimal(ltst1[i + 1].GetValue(0));//Sonraki KM
-                if (kilometre >= m && kilometre < ii)
+                if (kilometre >= m && (kilometre < ii || kilometre == ii && i == ltst1.Count - 2))
                 {
                     var metre = kilometre - m;
                     var a = c * metre;

@@ -251,7 +251,7 @@ namespace XmlToValnetix
             decimal ncnson = 0;
             var ncnaranokta = new List<Array>();
             var araNoktaListe = new List<Array>();
-            for (int i = 0; i < ncnkesit.Count - 1; i++)
+            for (int i = 0; i < ncnkesit.Count; i++)
             {
                 var ad3 = Convert.ToString(ncnkesit[i].GetValue(3));
                 var addkm = Convert.ToDecimal(ncnkesit[i].GetValue(0));
@@ -277,7 +277,7 @@ namespace XmlToValnetix
                     }
                     var gxgx = arat1 / araknt;
                     var dbnum = ncnaranokta.Count;
-                    var ncnara0 = new object[] { 1, dbnum - araknttotal, Math.Round(gxgx, 3), Math.Round(adddever, 3), ofsetspiral };
+                    var ncnara0 = new object[] { 1, dbnum - araknttotal, Math.Round(gxgx, 3), Math.Round(Convert.ToDecimal(ncnkesit[i - 1].GetValue(4)), 3), Convert.ToDouble(ncnkesit[i - 1].GetValue(5)) };
                     ncnaranokta[dbnum - araknttotal] = ncnara0;
 
                     var ncnara = new object[] { 1, ad3, Math.Round(addkm, 3), Math.Round(adddever, 3), ofsetspiral };
@@ -297,7 +297,7 @@ namespace XmlToValnetix
                 var araelement = new object[] { aciaraelemnt, addsapma, addkot, araknt, adddever };
                 araNoktaListe.Add(araelement);
                 ncnson = addkm;
-                if ((ncnkesit.Count - 2) == i)
+                if ((ncnkesit.Count - 1) == i)
                 {
                     GetirEkNokta(shortdizi(araNoktaListe));
                     foreach (Array ncnsatir in araNoktaListe)
@@ -505,13 +505,13 @@ namespace XmlToValnetix
             if (radius >= 800)
             {ofsetspiral = 0 * 1000;}
             if (radius >= 700 && radius < 800)
-            { ofsetspiral = 0.000375 * (Convert.ToDouble(radius) - 700); }
+            { ofsetspiral = 0.000375 * (800 - Convert.ToDouble(radius)); }
             if (radius >= 600 && radius < 700)
-            { ofsetspiral = 0.000375 * (Convert.ToDouble(radius) - 600) + 0.0375;}
+            { ofsetspiral = 0.000375 * (700 - Convert.ToDouble(radius)) + 0.0375;}
             if (radius >= 500 && radius < 600)
-            { ofsetspiral = 0.000375 * (Convert.ToDouble(radius) - 500) + (0.0375 * 2); }
+            { ofsetspiral = 0.000375 * (600 - Convert.ToDouble(radius)) + (0.0375 * 2); }
             if (radius >= 400 && radius < 500)
-            { ofsetspiral = 0.000375 * (Convert.ToDouble(radius) - 400) + (0.0375 * 3);}
+            { ofsetspiral = 0.000375 * (500 - Convert.ToDouble(radius)) + (0.0375 * 3);}
             if (radius < 400)
             { ofsetspiral = (0.0375 * 4);}
             return ofsetspiral;

@@ -437,5 +437,67 @@ namespace XmlToValnetix.Tests
                 Assert.Contains(Application.OpenForms.Cast<Form>(), f => f is XmlToValnetixUI && f.Visible);
             });
         }
+
+        // Hesap > Poligon Hesabı, Noktaları Çizime Aktar: tablonun Y (sağa) sütunu çizimin X'i (doğu), X (yukarı) sütunu
+        // çizimin Y'si (kuzey) olur.
+        [Fact]
+        public void PoligonNoktalariCizimeDoguKuzeyOlarakAktarilir()
+        {
+            PencereIle((ekran, yanit) =>
+            {
+                Menu(ekran, "Hesap", "Poligon Hesabı").PerformClick();
+                PoligonHesabiForm form = Application.OpenForms.OfType<PoligonHesabiForm>().Single();
+                Alan<DataGridView>(form, "_koordinatlar").Rows.Add("B", "1000", "1100");
+                Cagir(form, "CizimeAktar");
+                NoktaNesnesi b = Panel(ekran).Nesneler.OfType<NoktaNesnesi>().Single(n => n.NoktaAdi == "B");
+                Assert.Equal(new[] { 1000.0, 1100 }, new[] { b.X, b.Y });
+            });
+        }
+
+        // Çizim > Ölçülendirme > Ölçü Stilleri: dört düğmenin dördü de düğme şeridinin içinde kalır.
+        [Fact]
+        public void OlcuStiliPenceresiDugmelerininHepsiniGosterir()
+        {
+            List<string> gorunen = null;
+            PencereIle((ekran, yanit) =>
+            {
+                yanit.Ekle(f => f is OlcuStiliForm, f =>
+                {
+                    FlowLayoutPanel serit = f.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<FlowLayoutPanel>()).Single();
+                    gorunen = serit.Controls.OfType<Button>().Where(d => d.Bottom <= serit.ClientSize.Height).Select(d => d.Text).ToList();
+                    f.Close();
+                });
+                Menu(ekran, "Çizim", "Ölçülendirme", "Ölçü Stilleri").PerformClick();
+            });
+            Assert.Equal(new[] { "Aktif Yap", "Yeni...", "Yeniden Adlandır...", "Sil" }, gorunen);
+        }
+
+        // Dosya > İçe Aktar > Google Earth İçe Aktar ve JSON İçe Aktar: aktarılan objeler bir değişiklik olarak kaydedilir,
+        // Geri Al aktarmayı geri alır.
+        [Fact]
+        public void GoogleEarthVeJsonAktarmasiGeriAlinir()
+        {
+            string kml = GeciciDosya(".kml"), json = GeciciDosya(".json");
+            File.WriteAllText(kml, "<?xml version=\"1.0\" encoding=\"UTF-8\"?><kml xmlns=\"http://www.opengis.net/kml/2.2\"><Document><Placemark>"
+                + "<LineString><coordinates>32.85,39.92,0 32.851,39.921,0</coordinates></LineString></Placemark></Document></kml>");
+            File.WriteAllText(json, "{\"type\":\"FeatureCollection\",\"features\":[{\"type\":\"Feature\",\"geometry\":{\"type\":\"Polygon\",\"coordinates\":"
+                + "[[[32.85,39.92],[32.851,39.92],[32.851,39.921]]]},\"properties\":{\"adaNo\":\"123\",\"parselNo\":\"4\"}}]}");
+            try
+            {
+                PencereIle((ekran, yanit) =>
+                {
+                    CizimPaneli panel = Panel(ekran);
+                    foreach (string[] aktarma in new[] { new[] { kml, "Google Earth İçe Aktar" }, new[] { json, "JSON İçe Aktar" } })
+                    {
+                        yanit.Dosya(aktarma[0]);
+                        Menu(ekran, "Dosya", "İçe Aktar", aktarma[1]).PerformClick();
+                        Assert.NotEmpty(panel.Nesneler);
+                        Menu(ekran, "Düzenle", "Geri Al").PerformClick();
+                        Assert.Empty(panel.Nesneler);
+                    }
+                });
+            }
+            finally { File.Delete(kml); File.Delete(json); }
+        }
     }
 }

@@ -206,8 +206,8 @@ namespace XmlToValnetix.Tests
     
 
         // Güzergah VALNETIX dosyasından okunur: doğuya 100 m'lik doğru, düşeyde km 0'da 99, km 100'de 101 (%2).
-        // Tip kesit (-5; -0.1)-(0; 0)-(5; -0.1). Km 20, 40, 60'taki referans kesitlere proje kesiti: eksen kotu
-        // 99.4, 99.8, 100.2; kenarlar 0.1 m aşağıda.
+        // Tip kesit (-5; -0.1)-(0; 0)-(5; -0.1). Km 20, 40, 60 ve son km 100'deki referans kesitlere proje kesiti: eksen
+        // kotu 99.4, 99.8, 100.2, 101; kenarlar 0.1 m aşağıda.
         [Fact]
         public void ProjeKesitiValnetixGuzergahinKotlariylaUretilir()
         {
@@ -229,10 +229,11 @@ namespace XmlToValnetix.Tests
                     }
                 }
             };
+            Assert.Equal(101m, Prfhesap.Duzenleyici(landXml.Alignments.Alignment, 100m));
             string yol = GeciciDosya(".valnetix");
             File.WriteAllText(yol, VALNETIXIcerigi.Duzenleyici(landXml));
             var referans = new KseDosyasi();
-            foreach (double km in new[] { 20.0, 40, 60 })
+            foreach (double km in new[] { 20.0, 40, 60, 100 })
                 referans.Kesitler.Add(new KseKesit { No = km.ToString(), Kilometre = km.ToString("0.000"), Km = km, Noktalar = new List<KseNokta>() });
             var ayar = new ProjeKesitiAyarlari
             {
@@ -256,7 +257,7 @@ namespace XmlToValnetix.Tests
                     }
                 });
                 Assert.Equal(yol, ayar.GuzergahYolu);
-                Assert.Equal(new[] { 20.0, 40, 60 }, sonuc.Kesitler.Select(k => k.Km));
+                Assert.Equal(new[] { 20.0, 40, 60, 100 }, sonuc.Kesitler.Select(k => k.Km));
                 Assert.Equal(new[] { 99.7, 99.8, 99.7 }, sonuc.Kesitler[1].Noktalar.Select(n => n.Kot));
                 Assert.Equal(new[] { 100.1, 100.2, 100.1 }, sonuc.Kesitler[2].Noktalar.Select(n => n.Kot));
                 Assert.Equal(new[] { -5.0, 0, 5 }, sonuc.Kesitler[0].Noktalar.Select(n => n.Mesafe));

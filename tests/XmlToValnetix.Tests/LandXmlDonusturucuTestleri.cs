@@ -167,7 +167,8 @@ namespace XmlToValnetix.Tests
         }
 
         // VALNETIX: sola kurp −1 yönlü, düşey ve dever blokları; dever sola negatif (90/15 = 6); eksen kaydırması
-        // spiralde R=800'ün geldiği km 1100 + 25000/800 = 1131.25'ten başlar, R=500 dairede −0.075.
+        // spiralde R=800'ün geldiği km 1100 + 25000/800 = 1131.25'ten başlar, her yarıçap bandında 0.0375 artarak R=500'e
+        // (km 1150) −0.1125 ile varır; R=500 dairede de −0.1125.
         [Fact]
         public void ValnetixBloklari()
         {
@@ -177,7 +178,8 @@ namespace XmlToValnetix.Tests
             Assert.Contains("1200  104  100  0", satirlar);
             Assert.Contains("1150  1250 0 -6  -6", satirlar);
             Assert.Contains("1100  1131.25 0 0  0", satirlar);
-            Assert.Contains("1150  1250 0 -0.075  -0.075", satirlar);
+            Assert.Contains("1141.6666666666666666666666667  1150 0 -0.075  -0.1125", satirlar);
+            Assert.Contains("1150  1250 0 -0.1125  -0.1125", satirlar);
             Assert.Contains("1150  1250 0 0.045  0.045", satirlar);
         }
 
@@ -253,16 +255,17 @@ namespace XmlToValnetix.Tests
             Assert.EndsWith(" -3000 400 A3", satirlar[2]);
         }
 
-        // KSE: noktalardan enkesit (km 1050'deki kesit ve A1 noktası), enkesit listesi; tip kesit kırmızı kota
+        // KSE: noktalardan enkesit (km 1050'deki kesit, kendi proje kotu 101 ve A1 noktası), son nokta A3'ün kesidi de,
+        // enkesit listesi; tip kesit kırmızı kota
         // oturur (km 1200: 103.625 − 0.5); gabari kesidi sola deverde eksende +90/2000, sol ray alçak.
         [Fact]
         public void KseEnkesitleri()
         {
             string[][] cikti = Uret("KSE", "Enkesit Listesi", "Tip Kesitten KSE", "Gabari Kesitleri (KSE)");
             Assert.Equal("2  @=COLOR=SECTION=DISPLAY=-12796356", cikti[0][0]);
-            Assert.StartsWith("1  0  1050  ", cikti[0][1]);
+            Assert.Equal("1  0  1050  101", cikti[0][1]);
             Assert.Equal("0  2  101.5  NOK", cikti[0][2]);
-            Assert.Equal(new[] { "$ENKLIST", "1050  50  50 0.000", "1200  50  50 0.000", "$SON" }, cikti[1]);
+            Assert.Equal(new[] { "$ENKLIST", "1050  50  50 0.000", "1200  50  50 0.000", "1350  50  50 0.000", "$SON" }, cikti[1]);
             Assert.Equal(new[] { "1 1 1050", "0 -3 100.5 0", "0 0 101 1", "0 3 100.5 2", "1 2 1200", "0 -3 103.125 0" }, cikti[2].Take(6));
             Assert.Contains("1 1 1200 MOD", cikti[3]);
             Assert.Contains("0 0 103.67 EKS", cikti[3]);
@@ -281,13 +284,13 @@ namespace XmlToValnetix.Tests
             Assert.Equal(103.625, p[2], 3);
         }
 
-        // Eksen kaydırma: doğruda 0, R=500 sola dairede −0.075 m; dever tablosu Cant'tan yön ve hız aralığıyla okunur.
+        // Eksen kaydırma: doğruda 0, R=500 sola dairede −0.1125 m; dever tablosu Cant'tan yön ve hız aralığıyla okunur.
         [Fact]
         public void EksenKaydirmaVeDeverTablosu()
         {
             var landXml = Oku();
             Assert.Equal(0.0, EKSENkaydir.eksenkaydirGetir(landXml, 1050m));
-            Assert.Equal(-0.075, EKSENkaydir.eksenkaydirGetir(landXml, 1200m), 6);
+            Assert.Equal(-0.1125, EKSENkaydir.eksenkaydirGetir(landXml, 1200m), 6);
 
             var tablo = DeverTablosu.GuzergahtanOku(landXml.Alignments.Alignment);
             Assert.Equal(1.435, tablo.Ekartman, 6);

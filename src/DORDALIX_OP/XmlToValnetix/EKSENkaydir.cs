@@ -90,13 +90,13 @@ namespace XmlToValnetix
             if (radius >= 800)
             { deger = (0.0); }
             if (radius >= 700 && radius < 800)
-            { deger = ((0.000375) * (System.Convert.ToDouble(radius) - 700)); }
+            { deger = ((0.000375) * (800 - System.Convert.ToDouble(radius))); }
             if (radius >= 600 && radius < 700)
-            { deger = ((0.000375) * (System.Convert.ToDouble(radius) - 600) + 0.0375); }
+            { deger = ((0.000375) * (700 - System.Convert.ToDouble(radius)) + 0.0375); }
             if (radius >= 500 && radius < 600)
-            { deger = ((0.000375) * (System.Convert.ToDouble(radius) - 500) + (0.075)); }
+            { deger = ((0.000375) * (600 - System.Convert.ToDouble(radius)) + (0.075)); }
             if (radius >= 400 && radius < 500)
-            { deger = ((0.000375) * (System.Convert.ToDouble(radius) - 400) + (0.1125)); }
+            { deger = ((0.000375) * (500 - System.Convert.ToDouble(radius)) + (0.1125)); }
             if (radius < 400) { deger = (0.15); }
 
             return deger;
