@@ -234,11 +234,7 @@ namespace XmlToValnetix
             foreach (YuzeyNesnesi yuzey in eskiler)
                 KoridorHesap.YuzeyiGuncelle(yuzey);
             if (eskiler.Count == 0) return;
-            cizimPaneli1.YuzeyDegistiBildir();
-            cizimPaneli1.DegisiklikKaydet();
-            cizimPaneli1.Invalidate();
-            BelgeyiDegisti();
-            AracAlaniniGuncelle(true);
+            TanimSonrasi(eskiler[0]);
             KomutIpucu(eskiler.Count + " koridor yüzeyi güncellendi.");
         }
 

@@ -46,7 +46,6 @@ namespace XmlToValnetix
                         int rotMultiplier = 1;
                         decimal bitisKm = 0;
                         var spiral = (LandXMLAlignmentsAlignmentCoordGeomSpiral)item!;
-                        SpiralYazdirKmGuncelle(valnetix, (LandXMLAlignmentsAlignmentCoordGeomSpiral)item!, sapmaKm);
                         if (spiral.rot == "ccw")
                             rotMultiplier = -1;
                         if (spiral.radiusStart.ToUpper() == "INF")
@@ -133,7 +132,7 @@ namespace XmlToValnetix
                                 bitisKm = bitisKmp - sapmaSabiti / 400;
                             }
                         }
-                        sapmaKm += spiral.length;
+                        sapmaKm = SpiralYazdirKmGuncelle(valnetix, (LandXMLAlignmentsAlignmentCoordGeomSpiral)item!, sapmaKm);
                     }
                 }
             }

@@ -36,7 +36,7 @@ namespace XmlToValnetix
     public class DeverDiyagrami : Control
     {
         // Mono'nun WinForms'unda LogicalToDeviceUnits yoktur; pencereler sistem ölçeğinde kalır (OlcekliForm).
-        private new int LogicalToDeviceUnits(int deger) => (int)Math.Round(deger * OlcekliForm.SistemDpiOrani);
+        private new int LogicalToDeviceUnits(int deger) => OlcekliForm.LogicalToDeviceUnits(deger);
         public GuzergahNesnesi Guzergah;
         public List<DeverSatiri> Satirlar = new List<DeverSatiri>();
         public bool Karayolu;

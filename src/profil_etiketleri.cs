@@ -97,9 +97,9 @@ namespace XmlToValnetix.Cizim
         }
 
         // İşaret (PVI işareti, teğet uzantısı) renkleri: "#RRGGBB" metni, boşsa "".
-        private static string RenkYaz(Color renk) =>
+        internal static string RenkYaz(Color renk) =>
             renk.IsEmpty ? "" : ColorTranslator.ToHtml(Color.FromArgb(renk.R, renk.G, renk.B));
-        private static Color RenkOku(string metin) =>
+        internal static Color RenkOku(string metin) =>
             string.IsNullOrWhiteSpace(metin) ? Color.Empty : ColorTranslator.FromHtml(metin);
 
         [Category("4 Görünüm"), DisplayName("Görünüm"),

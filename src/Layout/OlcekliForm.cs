@@ -44,7 +44,7 @@ namespace XmlToValnetix
         /// Mantıksal (96 DPI) boyutu sistem ölçeğine göre piksele çevirir. Pencere yeniden ölçeklenmediği için sonuç
         /// Control.LogicalToDeviceUnits ile aynıdır; Mono'nun WinForms'unda o yöntem yoktur.
         /// </summary>
-        public new int LogicalToDeviceUnits(int deger)
+        public static new int LogicalToDeviceUnits(int deger)
         {
             return (int)Math.Round(deger * SistemDpiOrani);
         }

@@ -146,7 +146,7 @@ namespace XmlToValnetix
             return sb.ToString();
         }
 
-        private static LandXML GuzergahOku(string dosyaYolu)
+        internal static LandXML GuzergahOku(string dosyaYolu)
         {
             string dosyaTipi = Path.GetExtension(dosyaYolu);
             if (dosyaTipi != null && dosyaTipi.ToLower().Equals(".valnetix"))

@@ -24,7 +24,7 @@ namespace ACadSharp.IO
 
     /// <summary>
     /// Reads an ASCII DXF: layers (name, colour), block record names, dictionary entry names
-    /// (for the MLeader style names) and the MULTILEADER and SPLINE entities of the ENTITIES section.
+    /// (for the MLeader style names) and the MULTILEADER entities of the ENTITIES section.
     /// </summary>
     public static class DxfReader
     {
@@ -74,8 +74,6 @@ namespace ACadSharp.IO
                     stiller.Add((ml, stil, ok));
                     Ekle(doc, ml, kayit);
                 }
-                else if (bolum == "ENTITIES" && tur == "SPLINE")
-                    Ekle(doc, SplineOku(kayit), kayit);
                 tur = deger;
                 kayit.Clear();
             }
@@ -167,18 +165,6 @@ namespace ACadSharp.IO
                 else if (seviye == 3 && (k == 10 || k == 20 || k == 30)) Nokta(cizgi.Points, k, Sayi(d));
             }
             return ml;
-        }
-
-        private static Spline SplineOku(List<(int Kod, string Deger)> kayit)
-        {
-            var s = new Spline();
-            foreach (var (k, d) in kayit)
-                if (k == 71) s.Degree = int.Parse(d, CultureInfo.InvariantCulture);
-                else if (k == 40) s.Knots.Add(Sayi(d));
-                else if (k == 41) s.Weights.Add(Sayi(d));
-                else if (k == 10 || k == 20 || k == 30) Nokta(s.ControlPoints, k, Sayi(d));
-                else if (k == 11 || k == 21 || k == 31) Nokta(s.FitPoints, k, Sayi(d));
-            return s;
         }
     }
 

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 
 namespace XmlToValnetix.Tests
 {
@@ -27,5 +30,8 @@ namespace XmlToValnetix.Tests
             }
             if (hata != null) throw new Exception("Arayüz iş parçacığında hata", hata);
         }
+
+        /// <summary>Kabın bütün alt kontrolleri, iç içe olanlar da (her kontrol kendi alt kontrollerinden önce).</summary>
+        public static IEnumerable<Control> Hepsi(Control kap) => kap.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Hepsi(c)));
     }
 }

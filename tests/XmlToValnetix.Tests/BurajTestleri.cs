@@ -17,11 +17,9 @@ namespace XmlToValnetix.Tests
         [Fact]
         public void OlcumVeNivelmandanKaydirmaVeKaldirmaSatirlariHesaplanir()
         {
-            var g = new GuzergahNesnesi { BaslangicX = 1000, BaslangicY = 2000 };
-            g.Parcalar.Add(new GuzergahParcasi { Tip = GuzergahParcaTipi.Dogru, Uzunluk = 100 });
+            var g = KesitTestleri.DogruGuzergah("", 1000, 2000);
             g.Dusey.Add(new DuseyNokta { Km = 0, Kot = 100 });
             g.Dusey.Add(new DuseyNokta { Km = 100, Kot = 101 });
-            g.Hesapla();
             string ncn = Path.GetTempFileName(), mdt = Path.GetTempFileName() + ".mdt";
             try
             {

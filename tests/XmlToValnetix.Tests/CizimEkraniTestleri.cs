@@ -313,9 +313,7 @@ namespace XmlToValnetix.Tests
             PencereIle((ekran, yanit) =>
             {
                 CizimPaneli panel = Panel(ekran);
-                var g = new GuzergahNesnesi { Ad = "Yol", BaslangicKm = 0, BaslangicX = 0, BaslangicY = 0, BaslangicAcisi = 0 };
-                g.Parcalar.Add(new GuzergahParcasi { Tip = GuzergahParcaTipi.Dogru, Uzunluk = 100 });
-                g.Hesapla();
+                var g = KesitTestleri.DogruGuzergah("Yol");
                 g.Dusey.Add(new DuseyNokta { Km = 0, Kot = 98 });
                 g.Dusey.Add(new DuseyNokta { Km = 100, Kot = 98 });
                 var p = new PlatformTanimi { Ad = "10 m" };
@@ -329,18 +327,19 @@ namespace XmlToValnetix.Tests
                 }
                 g.TipKesit.Platformlar.Add(new PlatformAraligi { BaslangicKm = 0, BitisKm = 100, Platform = p });
                 g.TipKesit.Sevler.Add(new SevAraligi { BaslangicKm = 0, BitisKm = 100, Sev = new SevTanimi { Kazi = { new SevKademesi { Egim = 1 } }, Dolgu = { new SevKademesi { Egim = 1 } } } });
-                var x = new List<double> { -20, 120, 120, -20 };
-                var y = new List<double> { -40, -40, 40, 40 };
                 panel.Nesneler.Add(g);
-                panel.Nesneler.Add(new YuzeyNesnesi("Zemin", new List<string> { "1", "2", "3", "4" }, x, y, new List<double> { 100, 100, 100, 100 }, new List<int> { 0, 1, 2, 0, 2, 3 }));
+                panel.Nesneler.Add(KesitTestleri.Dikdortgen("Zemin", -20, -40, 120, 40, (x, y) => 100));
                 panel.DegisiklikKaydet();
 
                 yanit.Ekle(f => f is KoridorOlusturForm, f => ((Button)f.AcceptButton).PerformClick());
                 Menu(ekran, "Yol", "Koridor Oluştur").PerformClick();
                 KoridorNesnesi koridor = panel.Nesneler.OfType<KoridorNesnesi>().Single();
                 Assert.Equal("Yol Koridor", koridor.Ad);
+                Assert.Equal("Zemin", koridor.AraziYuzeyi);
                 KoridorKesiti kesit = koridor.Kesitler().Single(k => Math.Abs(k.Km - 40) < 1e-6);
+                Assert.True(kesit.Gecerli, kesit.Hata);
                 Assert.Equal(24, kesit.KaziAlani, 3);
+                Assert.Equal(0, kesit.DolguAlani, 3);
 
                 YuzeyNesnesi yuzey = (YuzeyNesnesi)Cagir(ekran, "KoridorYuzeyiEkle", ekran, koridor, "Üst", true, null, null);
                 Assert.Same(koridor, yuzey.KoridorKaynagi.Koridor);
@@ -388,8 +387,7 @@ namespace XmlToValnetix.Tests
             PencereIle((ekran, yanit) =>
             {
                 CizimPaneli panel = Panel(ekran);
-                var ondulasyon = new YuzeyNesnesi("N", new List<string> { "1", "2", "3", "4" }, new List<double> { 0, 100, 100, 0 },
-                    new List<double> { 0, 0, 100, 100 }, new List<double> { 36.5, 36.5, 36.5, 36.5 }, new List<int> { 0, 1, 2, 0, 2, 3 });
+                var ondulasyon = KesitTestleri.Dikdortgen("N", 0, 0, 100, 100, (x, y) => 36.5);
                 var icteki = new NoktaNesnesi { NoktaAdi = "1", X = 40, Y = 60, Z = 100 };
                 var distaki = new NoktaNesnesi { NoktaAdi = "2", X = 400, Y = 60, Z = 100 };
                 panel.Nesneler.AddRange(new CizimNesnesi[] { ondulasyon, icteki, distaki });
@@ -473,7 +471,7 @@ namespace XmlToValnetix.Tests
         }
 
         // Dosya > İçe Aktar > Google Earth İçe Aktar ve JSON İçe Aktar: aktarılan objeler bir değişiklik olarak kaydedilir,
-        // Geri Al aktarmayı geri alır.
+        // Geri Al aktarmayı geri alır. TKGM parsel GeoJSON'unun halka köşeleri (boylam, enlem) çizgi, ada/parsel no yazı olur.
         [Fact]
         public void GoogleEarthVeJsonAktarmasiGeriAlinir()
         {
@@ -481,7 +479,7 @@ namespace XmlToValnetix.Tests
             File.WriteAllText(kml, "<?xml version=\"1.0\" encoding=\"UTF-8\"?><kml xmlns=\"http://www.opengis.net/kml/2.2\"><Document><Placemark>"
                 + "<LineString><coordinates>32.85,39.92,0 32.851,39.921,0</coordinates></LineString></Placemark></Document></kml>");
             File.WriteAllText(json, "{\"type\":\"FeatureCollection\",\"features\":[{\"type\":\"Feature\",\"geometry\":{\"type\":\"Polygon\",\"coordinates\":"
-                + "[[[32.85,39.92],[32.851,39.92],[32.851,39.921]]]},\"properties\":{\"adaNo\":\"123\",\"parselNo\":\"4\"}}]}");
+                + "[[[32.85,39.92],[32.851,39.92],[32.851,39.921]]]},\"properties\":{\"adaNo\":\"123\",\"parselNo\":\"4\",\"alan\":\"1.000,00\"}}]}");
             try
             {
                 PencereIle((ekran, yanit) =>
@@ -492,6 +490,11 @@ namespace XmlToValnetix.Tests
                         yanit.Dosya(aktarma[0]);
                         Menu(ekran, "Dosya", "İçe Aktar", aktarma[1]).PerformClick();
                         Assert.NotEmpty(panel.Nesneler);
+                        if (aktarma[0] == json)
+                        {
+                            Assert.Equal("123/4", panel.Nesneler.OfType<YaziNesnesi>().Single().Metin);
+                            Assert.Contains(panel.Nesneler.OfType<CizgiNesnesi>(), c => Math.Abs(c.BitisX - 32.851) < 1e-5 && Math.Abs(c.BitisY - 39.921) < 1e-5);
+                        }
                         Menu(ekran, "Düzenle", "Geri Al").PerformClick();
                         Assert.Empty(panel.Nesneler);
                     }

@@ -12,34 +12,9 @@ namespace XmlToValnetix.Tests
     // Düşey: PVI 1000/100, parabol 1200/104 L=100, PVI 1400/102 → km 1200'de 104 − 0.03·100/8 = 103.625.
     public class GuzergahTestleri
     {
-        private const string Hat = @"<?xml version=""1.0"" encoding=""utf-8""?>
-<LandXML xmlns=""http://www.landxml.org/schema/LandXML-1.2"" version=""1.2"">
-  <Alignments>
-    <Alignment name=""HAT1"" length=""400"" staStart=""1000"">
-      <CoordGeom>
-        <Line length=""100""><Start>1000 1000</Start><End>1100 1000</End></Line>
-        <Spiral length=""50"" radiusStart=""INF"" radiusEnd=""500"" rot=""ccw"" spiType=""clothoid""><Start>1100 1000</Start><PI>1133.3377 1000</PI><End>1149.9875 999.1668</End></Spiral>
-        <Curve rot=""ccw"" radius=""500"" length=""100""><Start>1149.9875 999.1668</Start><Center>1124.9979 499.7917</Center><End>1248.6999 984.2479</End></Curve>
-        <Spiral length=""50"" radiusStart=""500"" radiusEnd=""INF"" rot=""ccw"" spiType=""clothoid""><Start>1248.6999 984.2479</Start><PI>1264.8523 980.1235</PI><End>1296.7010 970.2716</End></Spiral>
-        <Line length=""100""><Start>1296.7010 970.2716</Start><End>1392.2347 940.7195</End></Line>
-      </CoordGeom>
-      <Profile name=""HAT1"">
-        <ProfSurf name=""Zemin""><PntList2D>1000 99 1200 103 1400 101</PntList2D></ProfSurf>
-        <ProfAlign name=""P1"">
-          <PVI>1000 100</PVI>
-          <ParaCurve length=""100"">1200 104</ParaCurve>
-          <PVI>1400 102</PVI>
-        </ProfAlign>
-      </Profile>
-      <Cant name=""HAT1"" gauge=""1.435"" rotationPoint=""insideRail"">
-        <CantStation station=""1100"" appliedCant=""0"" curvature=""ccw"" speed=""100""/>
-        <CantStation station=""1150"" appliedCant=""90"" curvature=""ccw"" speed=""100""/>
-        <CantStation station=""1250"" appliedCant=""90"" curvature=""ccw"" speed=""100""/>
-        <CantStation station=""1300"" appliedCant=""0"" curvature=""ccw""/>
-      </Cant>
-    </Alignment>
-  </Alignments>
-</LandXML>";
+        // Giriş Ekranı testlerinin güzergahı, zemin boykesitiyle.
+        private static readonly string Hat = LandXmlDonusturucuTestleri.Hat.Replace(@"<Profile name=""HAT1"">", @"<Profile name=""HAT1"">
+        <ProfSurf name=""Zemin""><PntList2D>1000 99 1200 103 1400 101</PntList2D></ProfSurf>");
 
         private static string GeciciDosya(string icerik)
         {

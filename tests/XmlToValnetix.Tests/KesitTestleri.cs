@@ -12,7 +12,7 @@ namespace XmlToValnetix.Tests
 {
     public class KesitTestleri
     {
-        private static YuzeyNesnesi Dikdortgen(string ad, double x0, double y0, double x1, double y1, Func<double, double, double> kot)
+        internal static YuzeyNesnesi Dikdortgen(string ad, double x0, double y0, double x1, double y1, Func<double, double, double> kot)
         {
             var x = new List<double> { x0, x1, x1, x0 };
             var y = new List<double> { y0, y0, y1, y1 };
@@ -20,25 +20,17 @@ namespace XmlToValnetix.Tests
                 x.Select((xi, i) => kot(xi, y[i])).ToList(), new List<int> { 0, 1, 2, 0, 2, 3 });
         }
 
-        // (0; 0)'dan doğuya 100 m'lik doğru güzergah.
-        private static GuzergahNesnesi DogruGuzergah(string ad)
+        // (x; y)'den doğuya uzunluk kadar doğru güzergah.
+        internal static GuzergahNesnesi DogruGuzergah(string ad, double x = 0, double y = 0, double uzunluk = 100)
         {
-            var g = new GuzergahNesnesi { Ad = ad, BaslangicKm = 0, BaslangicX = 0, BaslangicY = 0, BaslangicAcisi = 0 };
-            g.Parcalar.Add(new GuzergahParcasi { Tip = GuzergahParcaTipi.Dogru, Uzunluk = 100 });
+            var g = new GuzergahNesnesi { Ad = ad, BaslangicKm = 0, BaslangicX = x, BaslangicY = y, BaslangicAcisi = 0 };
+            g.Parcalar.Add(new GuzergahParcasi { Tip = GuzergahParcaTipi.Dogru, Uzunluk = uzunluk });
             g.Hesapla();
             return g;
         }
 
-        private static T Denetim<T>(Control kap, Func<T, bool> uygun = null) where T : Control
-        {
-            foreach (Control c in kap.Controls)
-            {
-                if (c is T t && (uygun == null || uygun(t))) return t;
-                T alt = Denetim(c, uygun);
-                if (alt != null) return alt;
-            }
-            return null;
-        }
+        private static T Denetim<T>(Control kap, Func<T, bool> uygun = null) where T : Control =>
+            Arayuz.Hepsi(kap).OfType<T>().FirstOrDefault(t => uygun == null || uygun(t));
 
         private static string GeciciDosya(string uzanti) => Path.Combine(Path.GetTempPath(), "kesit_" + Guid.NewGuid().ToString("N") + uzanti);
 
@@ -59,9 +51,7 @@ namespace XmlToValnetix.Tests
                     using (var form = new EnkesitOlusturForm(nesneler, new List<Tabaka>(), g))
                     {
                         form.Show();
-                        var kutular = new List<TextBox>();
-                        void Topla(Control kap) { foreach (Control c in kap.Controls) { if (c is TextBox t) kutular.Add(t); Topla(c); } }
-                        Topla(form);
+                        var kutular = Arayuz.Hepsi(form).OfType<TextBox>().ToList();
                         kutular.Single(t => t.Text == "0.000").Text = "20";     // başlangıç
                         kutular.Single(t => t.Text == "100.000").Text = "60";   // bitiş
                         foreach (TextBox t in kutular.Where(t => t.Text == "30")) t.Text = "10";   // sol ve sağ genişlik
@@ -88,49 +78,6 @@ namespace XmlToValnetix.Tests
                         Assert.Equal(100 + 0.01 * k.Km - 0.05 * mesafe, k.Noktalar.Single(n => Math.Abs(n.Mesafe - mesafe) < 1e-6).Kot, 3);
             }
             finally { File.Delete(yol); }
-        }
-
-        // Düz arazi z = 100; proje kotu 98 (2 m kazı); platform 2 × 5 m yatay, kazı ve dolgu şevi 1/1, hendek yok.
-        // Km 40'ta kazı kesiti yamuk: taban 10 m, üst 10 + 2·2 = 14 m, yükseklik 2 m → (10 + 14) / 2 · 2 = 24 m².
-        // Koridor Oluştur penceresinde seçilen arazi yüzeyi koridor tarafından çizimde adıyla bulunur.
-        [Fact]
-        public void DuzAraziUzerindeKoridorunKaziAlaniElleHesaplananaEsittir()
-        {
-            var g = DogruGuzergah("Yol");
-            g.Dusey.Add(new DuseyNokta { Km = 0, Kot = 98 });
-            g.Dusey.Add(new DuseyNokta { Km = 100, Kot = 98 });
-            var p = new PlatformTanimi { Ad = "10 m" };
-            var eks = new KesitNoktasi { No = p.YeniNo(), Kod = "EKS", Tip = NoktaGeometriTipi.DxDy };
-            p.Noktalar.Add(eks);
-            foreach (int yon in new[] { 1, -1 })
-            {
-                var kenar = new KesitNoktasi { No = p.YeniNo(), OncekiNo = eks.No, Tip = NoktaGeometriTipi.EgimDx, Dx = 5 * yon, Egim = 0 };
-                p.Noktalar.Add(kenar);
-                p.Noktalar.Add(new KesitNoktasi { No = p.YeniNo(), OncekiNo = kenar.No, Tip = NoktaGeometriTipi.SevUygula, Sola = yon < 0 });
-            }
-            g.TipKesit.Platformlar.Add(new PlatformAraligi { BaslangicKm = 0, BitisKm = 100, Platform = p });
-            g.TipKesit.Sevler.Add(new SevAraligi { BaslangicKm = 0, BitisKm = 100, Sev = new SevTanimi { Kazi = { new SevKademesi { Egim = 1 } }, Dolgu = { new SevKademesi { Egim = 1 } } } });
-            var nesneler = new List<CizimNesnesi> { g, Dikdortgen("Zemin", -20, -40, 120, 40, (x, y) => 100) };
-
-            KoridorNesnesi koridor = null;
-            Arayuz.Calistir(() =>
-            {
-                using (var form = new KoridorOlusturForm(nesneler, g))
-                {
-                    form.Show();
-                    Denetim<Button>(form, b => b.Text == "Oluştur").PerformClick();
-                    Assert.Equal(DialogResult.OK, form.DialogResult);
-                    Assert.False(form.TipKesitEditoruIstendi);
-                    koridor = new KoridorNesnesi(form.Guzergah) { Ad = form.KoridorAdi };
-                }
-            });
-            koridor.Guncelle(true);
-
-            Assert.Equal("Zemin", koridor.AraziYuzeyi);
-            KoridorKesiti kesit = koridor.Kesitler().Single(k => Math.Abs(k.Km - 40) < 1e-6);
-            Assert.True(kesit.Gecerli, kesit.Hata);
-            Assert.Equal(24, kesit.KaziAlani, 3);
-            Assert.Equal(0, kesit.DolguAlani, 3);
         }
 
         // Taban z = 100 + 0.1x, karşılaştırma z = 98 + 0.1x (2 m aşağıda, paralel), ikisi de 20 × 10 m:

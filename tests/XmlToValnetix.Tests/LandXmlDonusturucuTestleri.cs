@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
 using System.Windows.Forms;
 using Common;
 using Xunit;
@@ -20,7 +19,7 @@ namespace XmlToValnetix.Tests
     //   (kot 104); A3 km 1350 son doğrunun 3 m solu (kot 102.9, proje 102.5).
     public class LandXmlDonusturucuTestleri
     {
-        private const string Hat = @"<?xml version=""1.0"" encoding=""utf-8""?>
+        internal const string Hat = @"<?xml version=""1.0"" encoding=""utf-8""?>
 <LandXML xmlns=""http://www.landxml.org/schema/LandXML-1.2"" version=""1.2"">
   <Units><Metric linearUnit=""meter"" areaUnit=""squareMeter"" volumeUnit=""cubicMeter""/></Units>
   <Alignments>
@@ -53,12 +52,6 @@ namespace XmlToValnetix.Tests
         private const string KmListesi = "$ENKLIST\n1050  50  50 0.000\n1200  50  50 0.000\n$SON\n";
         // Tip kesit: kırmızı kottan 0.5 m aşağıda ±3 m genişlikte üçgen çatı.
         private const string TipKesit = "0\nSECTION\n2\nENTITIES\n0\nLWPOLYLINE\n8\n0\n90\n3\n10\n-3\n20\n-0.5\n10\n0\n20\n0\n10\n3\n20\n-0.5\n0\nENDSEC\n0\nEOF\n";
-
-        private static readonly string[] Ciktilar =
-        {
-            "VALNETIX", "LIS", "ALN (Leica)", "PRF (Leica)", "GEO (SollGeom)", "GZG", "TCDD GZG Tablosu", "TCDD Dever Profili",
-            "Ofset ve Kot", "KSE", "Enkesit Listesi", "Tip Kesitten KSE", "Gabari Kesitleri (KSE)", "Km'den Koordinat",
-        };
 
         /// <summary>Giriş Ekranı girdileri yükleyip adı verilen çıktıyı (birkaçını) yazar; satırlar döner.</summary>
         private static string[][] Uret(params string[] ciktilar)
@@ -128,9 +121,9 @@ namespace XmlToValnetix.Tests
             Assert.IsType<System.Xml.XmlException>(hata.InnerException);
         }
 
-        // Giriş Ekranı açılır; çıktı düğmeleri güzergah okununca etkinleşir ve her biçim yazılır.
+        // Giriş Ekranı açılır; çıktı düğmeleri güzergah okununca etkinleşir (her biçim aşağıda kendi testinde yazılır).
         [Fact]
-        public void GirisEkraniLandXmlOkuyupHerBicimiYazar()
+        public void GirisEkraniLandXmlOkununcaCiktiDugmeleriEtkinlesir()
         {
             string klasor = Path.Combine(Path.GetTempPath(), "giris_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(klasor);
@@ -142,28 +135,15 @@ namespace XmlToValnetix.Tests
                     using (var form = new XmlToValnetixUI())
                     {
                         form.Show();
-                        Button valnetix = Dugmeler(form).First(d => d.Text == "VALNETIX");
+                        Button valnetix = Arayuz.Hepsi(form).OfType<Button>().First(d => d.Text == "VALNETIX");
                         Assert.False(valnetix.Enabled);
                         form.LandXmlYukle(Path.Combine(klasor, "hat.xml"));
                         Assert.True(valnetix.Enabled);
-                        Assert.False(Dugmeler(form).First(d => d.Text == "GZG").Enabled);
+                        Assert.False(Arayuz.Hepsi(form).OfType<Button>().First(d => d.Text == "GZG").Enabled);
                     }
                 });
             }
             finally { Directory.Delete(klasor, true); }
-
-            string[][] hepsi = Uret(Ciktilar);
-            for (int i = 0; i < Ciktilar.Length; i++)
-                Assert.True(hepsi[i].Length > 1, Ciktilar[i] + " boş");
-        }
-
-        private static IEnumerable<Button> Dugmeler(Control ust)
-        {
-            foreach (Control c in ust.Controls)
-            {
-                if (c is Button d) yield return d;
-                foreach (var alt in Dugmeler(c)) yield return alt;
-            }
         }
 
         // VALNETIX: sola kurp −1 yönlü, düşey ve dever blokları; dever sola negatif (90/15 = 6); eksen kaydırması
@@ -323,20 +303,6 @@ namespace XmlToValnetix.Tests
                 Assert.Equal(new[] { "A1, ,1.5000,,,20.00,,", "B2, ,1.4000, ,1.2000,22.00,25.00", "C3, , , ,1.1000, ,18.00" }, satirlar);
             }
             finally { File.Delete(mdt); File.Delete(csv); }
-        }
-
-        // TKGM parsel GeoJSON'u: halkaların köşeleri (boylam, enlem) ile ada/parsel numarası okunur.
-        [Fact]
-        public void ParselJsonuOkunur()
-        {
-            string json = "{\"type\":\"FeatureCollection\",\"features\":[{\"type\":\"Feature\",\"geometry\":{\"type\":\"Polygon\",\"coordinates\":"
-                + "[[[32.85,39.92],[32.851,39.92],[32.851,39.921],[32.85,39.92]]]},\"properties\":{\"adaNo\":\"123\",\"parselNo\":\"4\",\"alan\":\"1.000,00\"}}]}";
-            var veri = JsonSerializer.Deserialize<Common.Common.RootObject>(json);
-            var parsel = veri.Features.Single();
-            Assert.Equal("Polygon", parsel.Geometry.Type);
-            var kose = parsel.Geometry.Coordinates.Values.Single().Values[2];
-            Assert.Equal(new[] { 32.851, 39.921 }, new[] { kose.Longitude, kose.Latitude });
-            Assert.Equal("123/4", parsel.Properties.AdaNo + "/" + parsel.Properties.ParselNo);
         }
     }
 }

@@ -248,9 +248,7 @@ namespace XmlToValnetix.Tests
                     if (j % 4 == 0) noktalar.Add(new[] { x, 4400000 + kuzey, 99 + 0.1 * kuzey, 7, 0, 0, 0, 0 });
                 }
             var b = LasBulutu.Oku(LasYaz(2, 3, noktalar), 1000000, null);
-            var g = new GuzergahNesnesi { BaslangicKm = 0, BaslangicX = 500000, BaslangicY = 4400000, BaslangicAcisi = 0 };
-            g.Parcalar.Add(new GuzergahParcasi { Tip = GuzergahParcaTipi.Dogru, Uzunluk = 40 });
-            g.Hesapla();
+            var g = KesitTestleri.DogruGuzergah("", 500000, 4400000, 40);
             var gorunur = new bool[256];
             gorunur[2] = gorunur[5] = true;
             var ayar = new LasEnkesitAyarlari { BaslangicKm = 20, BitisKm = 20, Genislik = 5, NoktaAraligi = 0.5, Tip = LasKesitTipi.Zemin };
@@ -378,10 +376,9 @@ namespace XmlToValnetix.Tests
                     f.Show();
                     f.DosyayiYukle(yol);
                     Application.DoEvents();
-                    IEnumerable<Control> Hepsi(Control c) => c.Controls.Cast<Control>().SelectMany(k => new[] { k }.Concat(Hepsi(k)));
-                    Assert.Contains("Toplam nokta: 441", Hepsi(f).OfType<TextBox>().Single(t => t.Multiline && t.ReadOnly).Text);
-                    Assert.Contains("2 - Zemin  (441)", Hepsi(f).OfType<ListBox>().SelectMany(l => l.Items.Cast<object>()).Select(o => o.ToString()));
-                    Control alan = Hepsi(f).Single(c => c.GetType().Name == "CizimAlani");
+                    Assert.Contains("Toplam nokta: 441", Arayuz.Hepsi(f).OfType<TextBox>().Single(t => t.Multiline && t.ReadOnly).Text);
+                    Assert.Contains("2 - Zemin  (441)", Arayuz.Hepsi(f).OfType<ListBox>().SelectMany(l => l.Items.Cast<object>()).Select(o => o.ToString()));
+                    Control alan = Arayuz.Hepsi(f).Single(c => c.GetType().Name == "CizimAlani");
                     int Piksel(Color renk)
                     {
                         using (var resim = new Bitmap(alan.Width, alan.Height))

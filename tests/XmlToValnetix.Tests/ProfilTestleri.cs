@@ -15,25 +15,6 @@ namespace XmlToValnetix.Tests
             new DuseyNokta { Km = 200, Kot = 101 },
         };
 
-        // Kurp başı kotu 102 - 0.02·20 = 101.6. Km 90'da x = 10: 101.6 + 0.02·10 - 0.03·10²/(2·40) = 101.7625;
-        // PVI'de orta ordinat A·L/8 = 0.03·40/8 = 0.15 → 101.85.
-        [Fact]
-        public void ParabolKurptaKotHesaplanir()
-        {
-            var d = Dusey();
-            Assert.Equal(101.7625, DuseyGeometri.KotAl(d, 90).Value, 9);
-            Assert.Equal(101.85, DuseyGeometri.KotAl(d, 100).Value, 9);
-        }
-
-        // Kurbun dışında eğim doğrusu: km 150'de 102 - 0.01·50 = 101.5; km 50'de 100 + 0.02·50 = 101.
-        [Fact]
-        public void KurpDisindaEgimDogrusuKullanilir()
-        {
-            var d = Dusey();
-            Assert.Equal(101.5, DuseyGeometri.KotAl(d, 150).Value, 9);
-            Assert.Equal(101.0, DuseyGeometri.KotAl(d, 50).Value, 9);
-        }
-
         [Fact]
         public void DuseyAraligiDisindaKotYoktur()
         {
@@ -100,22 +81,9 @@ namespace XmlToValnetix.Tests
 
         // Düzlem z = 100 + 0.01x + 0.02y, 0 ≤ x ≤ 100, -20 ≤ y ≤ 20 (iki üçgen). Güzergah (-10; 0)'dan doğuya 120 m,
         // boykesit 5 m sağda (y = -5): km 10'da x = 0 → 99.9, km 60'ta x = 50 → 100.4, km 110'da x = 100 → 100.9.
-        private static YuzeyNesnesi Duzlem()
-        {
-            var x = new List<double> { 0, 100, 100, 0 };
-            var y = new List<double> { -20, -20, 20, 20 };
-            var z = new List<double>();
-            for (int i = 0; i < 4; i++) z.Add(100 + 0.01 * x[i] + 0.02 * y[i]);
-            return new YuzeyNesnesi("Düzlem", new List<string> { "1", "2", "3", "4" }, x, y, z, new List<int> { 0, 1, 2, 0, 2, 3 });
-        }
+        private static YuzeyNesnesi Duzlem() => KesitTestleri.Dikdortgen("Düzlem", 0, -20, 100, 20, (x, y) => 100 + 0.01 * x + 0.02 * y);
 
-        private static GuzergahNesnesi DogruGuzergah()
-        {
-            var g = new GuzergahNesnesi { BaslangicKm = 0, BaslangicX = -10, BaslangicY = 0, BaslangicAcisi = 0 };
-            g.Parcalar.Add(new GuzergahParcasi { Tip = GuzergahParcaTipi.Dogru, Uzunluk = 120 });
-            g.Hesapla();
-            return g;
-        }
+        private static GuzergahNesnesi DogruGuzergah() => KesitTestleri.DogruGuzergah("", -10, 0, 120);
 
         [Fact]
         public void YuzeyBoykesitiGuzergahBoyuncaHesaplanir()
@@ -146,8 +114,10 @@ namespace XmlToValnetix.Tests
             Assert.Equal(60.0, b.BitisKm, 6);
         }
 
-        // Profil görünümünün "Proje Kotu" bandı (10 m aralık, 4 ondalık) kotları çizicinin proje hattından okur:
-        // kurp içinde km 90'da 101.7625, PVI'de 101.85; kurp dışında km 150'de 101.5.
+        // Profil görünümünün "Proje Kotu" bandı (10 m aralık, 4 ondalık) kotları çizicinin proje hattından okur.
+        // Kurp başı kotu 102 - 0.02·20 = 101.6. Km 90'da x = 10: 101.6 + 0.02·10 - 0.03·10²/(2·40) = 101.7625;
+        // PVI'de orta ordinat A·L/8 = 0.03·40/8 = 0.15 → 101.85. Kurbun dışında eğim doğrusu: km 150'de
+        // 102 - 0.01·50 = 101.5; km 50'de 100 + 0.02·50 = 101.
         [Fact]
         public void ProfilGorunumuProjeKotuBandiKurpKotunuYazar()
         {
@@ -165,6 +135,7 @@ namespace XmlToValnetix.Tests
             Assert.Equal("101.7625", Kot(90));
             Assert.Equal("101.8500", Kot(100));
             Assert.Equal("101.5000", Kot(150));
+            Assert.Equal("101.0000", Kot(50));
         }
     }
 }

@@ -77,13 +77,7 @@ namespace XmlToValnetix.Tests
         [Fact]
         public void IkiYuzeyArasindakiHacimElleHesaplananaEsittir()
         {
-            YuzeyNesnesi Kare(string ad, Func<double, double, double> kot)
-            {
-                var x = new List<double> { 0, 10, 10, 0 };
-                var y = new List<double> { 0, 0, 10, 10 };
-                return new YuzeyNesnesi(ad, new List<string> { "1", "2", "3", "4" }, x, y,
-                    x.Select((xi, i) => kot(xi, y[i])).ToList(), new List<int> { 0, 1, 2, 0, 2, 3 });
-            }
+            YuzeyNesnesi Kare(string ad, Func<double, double, double> kot) => KesitTestleri.Dikdortgen(ad, 0, 0, 10, 10, kot);
 
             HacimSonucu s = YuzeyHacimHesap.Hesapla(Kare("Taban", (x, y) => 0), Kare("Proje", (x, y) => x - 5));
 

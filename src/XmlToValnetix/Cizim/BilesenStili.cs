@@ -48,16 +48,16 @@ namespace XmlToValnetix.Cizim
         [XmlElement("Renk")]
         public string RenkMetni
         {
-            get => RenkYaz(Renk);
-            set => Renk = RenkOku(value);
+            get => ProfilEtiketStili.RenkYaz(Renk);
+            set => Renk = ProfilEtiketStili.RenkOku(value);
         }
 
         [Browsable(false)]
         [XmlElement("TabakaRengi")]
         public string TabakaRengiMetni
         {
-            get => RenkYaz(TabakaRengi);
-            set => TabakaRengi = RenkOku(value);
+            get => ProfilEtiketStili.RenkYaz(TabakaRengi);
+            set => TabakaRengi = ProfilEtiketStili.RenkOku(value);
         }
 
         [DisplayName("Kalınlık (mm)"), Description("0: tabakanın kalınlığı.")]
@@ -70,11 +70,5 @@ namespace XmlToValnetix.Cizim
         public double CizgiTipiOlcegi { get; set; } = 1;
 
         public BilesenStili Kopyala() => (BilesenStili)MemberwiseClone();
-
-        // Renkler XML'de "#RRGGBB" metni olarak saklanır; boş renk "".
-        private static string RenkYaz(Color renk) =>
-            renk.IsEmpty ? "" : ColorTranslator.ToHtml(Color.FromArgb(renk.R, renk.G, renk.B));
-        private static Color RenkOku(string metin) =>
-            string.IsNullOrWhiteSpace(metin) ? Color.Empty : ColorTranslator.FromHtml(metin);
     }
 }

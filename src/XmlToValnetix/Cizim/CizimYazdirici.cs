@@ -114,9 +114,7 @@ namespace XmlToValnetix.Cizim
                     try { _uydu.Ciz(g, gorunum, genislik, yukseklik); }
                     finally { _uydu.Acik = acik; }
                 }
-                var baglam = new YazdirmaBaglami(_ayar.Tablo.Mod,
-                    _ayar.Tablo.Satirlar.Select(k => (k.Renk, k.Cikis, k.KalinlikMm)),
-                    _ayar.NesneKalinliklari, _ayar.VarsayilanKalinlikMm, pikselMm);
+                var baglam = new YazdirmaBaglami(_ayar.Tablo, _ayar.NesneKalinliklari, _ayar.VarsayilanKalinlikMm, pikselMm);
                 using (CizimBaglami.YazdirmaKur(baglam))
                     _ciz(g, gorunum, genislik, yukseklik);
             }

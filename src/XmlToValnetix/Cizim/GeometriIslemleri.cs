@@ -247,6 +247,21 @@ namespace XmlToValnetix.Cizim
             return false;
         }
 
+        /// <summary>Doğru parçası dikdörtgene değiyor mu (Liang-Barsky kırpması)?</summary>
+        public static bool KutuyuKesiyorMu(double x1, double y1, double x2, double y2, double minX, double minY, double maxX, double maxY)
+        {
+            double t0 = 0, t1 = 1, dx = x2 - x1, dy = y2 - y1;
+            bool Sinirla(double p, double q)
+            {
+                if (Math.Abs(p) < 1e-15) return q >= 0;
+                double r = q / p;
+                if (p < 0) { if (r > t1) return false; if (r > t0) t0 = r; }
+                else { if (r < t0) return false; if (r < t1) t1 = r; }
+                return true;
+            }
+            return Sinirla(-dx, x1 - minX) && Sinirla(dx, maxX - x1) && Sinirla(-dy, y1 - minY) && Sinirla(dy, maxY - y1);
+        }
+
         /// <summary>Nokta ile doğru parçası arasındaki en kısa mesafe.</summary>
         public static double NoktaParcaUzakligi(double x, double y, double ax, double ay, double bx, double by)
         {

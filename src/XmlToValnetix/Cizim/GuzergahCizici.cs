@@ -13,7 +13,7 @@ namespace XmlToValnetix.Cizim
     public static class GuzergahCizici
     {
         /// <summary>Ardışık iki öğe arasında bundan küçük doğrultu farkı koordinat yuvarlamasıdır: öğeler teğet sayılır (rad).</summary>
-        private const double TegetToleransi = 1e-4;
+        internal const double TegetToleransi = 1e-4;
 
         /// <summary>Bir öğenin başı önceki öğenin sonundan bundan fazla uzaksa güzergah orada kopuktur (m).</summary>
         private const double KopuklukToleransi = 0.01;
@@ -45,7 +45,7 @@ namespace XmlToValnetix.Cizim
                 }
                 else
                 {
-                    double kirik = AciyiSar(basAcisi - aci);
+                    double kirik = GuzergahNesnesi.AciyiSar(basAcisi - aci);
                     parca.KirikAcisi = Math.Abs(kirik) < TegetToleransi ? 0 : kirik;
                     basAcisi = aci + parca.KirikAcisi;
                 }
@@ -141,12 +141,5 @@ namespace XmlToValnetix.Cizim
         private static double[] Sayilar(string metin) =>
             (metin ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries)
                 .Select(p => double.Parse(p, NumberStyles.Float, CultureInfo.InvariantCulture)).ToArray();
-
-        private static double AciyiSar(double aci)
-        {
-            while (aci > Math.PI) aci -= 2 * Math.PI;
-            while (aci <= -Math.PI) aci += 2 * Math.PI;
-            return aci;
-        }
     }
 }

@@ -20,9 +20,6 @@ namespace XmlToValnetix.Cizim
     {
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-        /// <summary>Ardışık iki doğru arasında bundan küçük doğrultu farkı koordinat yuvarlamasıdır (rad).</summary>
-        private const double TegetToleransi = 1e-4;
-
         public static string Filtre(GuzergahDosyaTuru tur)
         {
             switch (tur)
@@ -84,12 +81,7 @@ namespace XmlToValnetix.Cizim
                 string prf = PrfYolu(yol);
                 if (File.Exists(prf)) guzergah.Dusey.AddRange(PrfOku(File.ReadAllLines(prf, Encoding.Default)));
             }
-            else if (uzanti == ".valnetix")
-            {
-                using (var okuyucu = new StreamReader(yol, Encoding.Default))
-                    guzergah = GuzergahCizici.GuzergahOlustur(KTBtoXML.LandXmlOlustur(Path.GetFileNameWithoutExtension(yol), KTBtoXML.GetirXmlData(okuyucu)));
-            }
-            else guzergah = GuzergahCizici.GuzergahOlustur(new DosyaDeserializer().XmlDeserializer<LandXML>(yol));
+            else guzergah = GuzergahCizici.GuzergahOlustur(ProjeKesitiForm.GuzergahOku(yol));
             if (guzergah != null && string.IsNullOrWhiteSpace(guzergah.Ad)) guzergah.Ad = Path.GetFileNameWithoutExtension(yol);
             return guzergah;
         }
@@ -268,7 +260,7 @@ namespace XmlToValnetix.Cizim
                 else if (parca.Tip == GuzergahParcaTipi.Dogru && guzergah.Parcalar[i - 1].Tip == GuzergahParcaTipi.Dogru)
                 {
                     double kirik = Math.IEEERemainder(kiris - oncekiKiris, 2 * Math.PI);
-                    parca.KirikAcisi = Math.Abs(kirik) < TegetToleransi ? 0 : kirik;
+                    parca.KirikAcisi = Math.Abs(kirik) < GuzergahCizici.TegetToleransi ? 0 : kirik;
                 }
                 oncekiKiris = kiris;
                 guzergah.Parcalar.Add(parca);

@@ -132,25 +132,8 @@ namespace XmlToValnetix.Cizim
         {
             var k = EkranKoseleri(gorunum, panelGenislik, panelYukseklik);
             for (int i = 0; i < 4; i++)
-                if (KutuyuKeser(k[i], k[(i + 1) % 4], kutu)) return true;
+                if (GeometriIslemleri.KutuyuKesiyorMu(k[i].X, k[i].Y, k[(i + 1) % 4].X, k[(i + 1) % 4].Y, kutu.Left, kutu.Top, kutu.Right, kutu.Bottom)) return true;
             return false;
-        }
-
-        /// <summary>Doğru parçası kutuya değiyor mu (Liang-Barsky kırpması).</summary>
-        private static bool KutuyuKeser(PointF a, PointF b, RectangleF kutu)
-        {
-            double t0 = 0, t1 = 1, dx = b.X - a.X, dy = b.Y - a.Y;
-            double[] p = { -dx, dx, -dy, dy };
-            double[] q = { a.X - kutu.Left, kutu.Right - a.X, a.Y - kutu.Top, kutu.Bottom - a.Y };
-            for (int i = 0; i < 4; i++)
-            {
-                if (p[i] == 0) { if (q[i] < 0) return false; continue; }
-                double t = q[i] / p[i];
-                if (p[i] < 0) t0 = Math.Max(t0, t);
-                else t1 = Math.Min(t1, t);
-                if (t0 > t1) return false;
-            }
-            return true;
         }
 
         /// <summary>Resim çerçevesinden seçilir.</summary>

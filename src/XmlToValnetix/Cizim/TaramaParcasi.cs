@@ -62,10 +62,7 @@ namespace XmlToValnetix.Cizim
             for (int i = 0, j = Koseler.Count - 1; i < Koseler.Count; j = i++)
             {
                 double[] a = Koseler[j], b = Koseler[i];
-                double dx = b[0] - a[0], dy = b[1] - a[1], uzunKare = dx * dx + dy * dy;
-                double t = uzunKare < 1e-12 ? 0 : Math.Max(0, Math.Min(1, ((dunyaNoktasi.X - a[0]) * dx + (dunyaNoktasi.Y - a[1]) * dy) / uzunKare));
-                double ux = a[0] + t * dx - dunyaNoktasi.X, uy = a[1] + t * dy - dunyaNoktasi.Y;
-                if (ux * ux + uy * uy <= toleransDunya * toleransDunya) return true;
+                if (GeometriIslemleri.NoktaParcaUzakligi(dunyaNoktasi.X, dunyaNoktasi.Y, a[0], a[1], b[0], b[1]) <= toleransDunya) return true;
             }
             return false;
         }

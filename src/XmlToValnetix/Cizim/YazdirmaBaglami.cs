@@ -11,30 +11,21 @@ namespace XmlToValnetix.Cizim
     /// </summary>
     public sealed class YazdirmaBaglami
     {
-        /// <summary>Kalem tablosunun bir satırı: kağıttaki renk (null = obje rengi) ve kalınlık (0 = obje kalınlığı).</summary>
-        private struct Kalem
-        {
-            public Color? Cikis;
-            public double KalinlikMm;
-        }
-
         private readonly KalemRenkModu _mod;
-        private readonly Dictionary<int, Kalem> _kalemler = new Dictionary<int, Kalem>();
+        private readonly Dictionary<int, KalemTablosuSatiri> _kalemler = new Dictionary<int, KalemTablosuSatiri>();
         private readonly bool _nesneKalinliklari;
         private readonly double _varsayilanKalinlikMm;
         private readonly double _mmBasinaPiksel;
 
-        /// <param name="mod">Renkli, siyah-beyaz ya da gri tonlama.</param>
-        /// <param name="kalemler">Kalem tablosu satırları: çizim rengi (ARGB), kağıttaki renk, kalınlık (mm).</param>
+        /// <param name="tablo">Kalem tablosu: renk modu (renkli, siyah-beyaz ya da gri tonlama) ve satırları.</param>
         /// <param name="nesneKalinliklari">Obje / tabaka çizgi kalınlıkları kullanılsın mı?</param>
         /// <param name="varsayilanKalinlikMm">Kalınlığı belirsiz çizgilerin kalınlığı (mm).</param>
         /// <param name="mmBasinaPiksel">Yazdırma yüzeyinde 1 mm'nin piksel karşılığı (ör. dpi / 25.4).</param>
-        public YazdirmaBaglami(KalemRenkModu mod, IEnumerable<(int Renk, Color? Cikis, double KalinlikMm)> kalemler,
-            bool nesneKalinliklari, double varsayilanKalinlikMm, double mmBasinaPiksel)
+        public YazdirmaBaglami(KalemTablosu tablo, bool nesneKalinliklari, double varsayilanKalinlikMm, double mmBasinaPiksel)
         {
-            _mod = mod;
-            foreach (var k in kalemler)
-                _kalemler[Anahtar(Color.FromArgb(k.Renk))] = new Kalem { Cikis = k.Cikis, KalinlikMm = k.KalinlikMm };
+            _mod = tablo.Mod;
+            foreach (KalemTablosuSatiri k in tablo.Satirlar)
+                _kalemler[Anahtar(Color.FromArgb(k.Renk))] = k;
             _nesneKalinliklari = nesneKalinliklari;
             _varsayilanKalinlikMm = varsayilanKalinlikMm;
             _mmBasinaPiksel = mmBasinaPiksel;
@@ -43,9 +34,9 @@ namespace XmlToValnetix.Cizim
         /// <summary>Tablo, saydamlığı dikkate almadan rengin kendisine göre eşlenir.</summary>
         private static int Anahtar(Color renk) => Color.FromArgb(255, renk).ToArgb();
 
-        private bool KalemBul(Color renk, out Kalem kalem)
+        private bool KalemBul(Color renk, out KalemTablosuSatiri kalem)
         {
-            kalem = default(Kalem);
+            kalem = null;
             return !renk.IsEmpty && _kalemler.TryGetValue(Anahtar(renk), out kalem);
         }
 
@@ -53,7 +44,7 @@ namespace XmlToValnetix.Cizim
         /// Nesne renginin saydamlığı korunur.</summary>
         public Color Renk(Color renk)
         {
-            Color cikis = KalemBul(renk, out Kalem kalem) && kalem.Cikis.HasValue
+            Color cikis = KalemBul(renk, out KalemTablosuSatiri kalem) && kalem.Cikis.HasValue
                 ? Color.FromArgb(renk.A, kalem.Cikis.Value)
                 : renk;
             switch (_mod)
@@ -79,7 +70,7 @@ namespace XmlToValnetix.Cizim
         public float Kalinlik(Color renk, double mm, float varsayilan)
         {
             double kalinlik;
-            if (KalemBul(renk, out Kalem kalem) && kalem.KalinlikMm > 0)
+            if (KalemBul(renk, out KalemTablosuSatiri kalem) && kalem.KalinlikMm > 0)
                 kalinlik = kalem.KalinlikMm;
             else if (_nesneKalinliklari && mm > 0)
                 kalinlik = mm;

@@ -89,7 +89,7 @@ namespace XmlToValnetix.Cizim
             double bas = Math.Max(BaslangicKm, guzergah.BaslangicKm), bit = Math.Min(BitisKm, guzergah.BitisKm);
             if (yuzey != null && bit > bas)
             {
-                var indeks = new EnkesitHesaplayici.UcgenIndeksi(yuzey);
+                var indeks = BoykesitHesaplayici.Indeks(yuzey);
                 // Kiriş uçları: parça başları; kurp ve spirallerde en çok 2 m'de bir ara nokta.
                 var kmler = new List<double> { bas, bit };
                 foreach (GuzergahParcasi p in guzergah.Parcalar)

@@ -388,7 +388,7 @@ namespace XmlToValnetix.Cizim
             var k = Kenarlar();
             for (int i = 0; i + 1 < k.Length; i += 2)
             {
-                double d = ParcaUzakligi(x, y, X[k[i]], Y[k[i]], X[k[i + 1]], Y[k[i + 1]]);
+                double d = GeometriIslemleri.NoktaParcaUzakligi(x, y, X[k[i]], Y[k[i]], X[k[i + 1]], Y[k[i + 1]]);
                 if (d <= enKucuk) { enKucuk = d; a = k[i]; b = k[i + 1]; }
             }
             return a >= 0;
@@ -402,14 +402,6 @@ namespace XmlToValnetix.Cizim
                 if (no != null && long.TryParse(no, NumberStyles.None, CultureInfo.InvariantCulture, out long n) && n > enBuyuk)
                     enBuyuk = n;
             return (enBuyuk + 1).ToString(CultureInfo.InvariantCulture);
-        }
-
-        private static double ParcaUzakligi(double px, double py, double x1, double y1, double x2, double y2)
-        {
-            double dx = x2 - x1, dy = y2 - y1, uz = dx * dx + dy * dy;
-            double t = uz < 1e-24 ? 0 : Math.Max(0, Math.Min(1, ((px - x1) * dx + (py - y1) * dy) / uz));
-            double ex = x1 + t * dx - px, ey = y1 + t * dy - py;
-            return Math.Sqrt(ex * ex + ey * ey);
         }
 
         /// <summary>t üçgeni (x, y) noktasını içeriyor mu (kenarlar dahil, kenar boyuna göre küçük payla)?</summary>
@@ -588,7 +580,7 @@ namespace XmlToValnetix.Cizim
             foreach (int v in kullanilan)
             {
                 if (v == a || v == b) continue;
-                if (ParcaUzakligi(X[v], Y[v], ax, ay, bx, by) < 1e-6 * Math.Max(1, boy))
+                if (GeometriIslemleri.NoktaParcaUzakligi(X[v], Y[v], ax, ay, bx, by) < 1e-6 * Math.Max(1, boy))
                 {
                     hata = "Çizgi " + Nolar[v] + " noktasının üzerinden geçiyor; iki parça hâlinde ekleyin.";
                     return false;
@@ -738,7 +730,7 @@ namespace XmlToValnetix.Cizim
             for (int i = 0; i + 1 < k.Length; i += 2)
             {
                 int a = k[i], b = k[i + 1];
-                bool al = gecis ? Icinde(a) || Icinde(b) || KutuyuKesiyor(X[a], Y[a], X[b], Y[b], minX, minY, maxX, maxY)
+                bool al = gecis ? Icinde(a) || Icinde(b) || GeometriIslemleri.KutuyuKesiyorMu(X[a], Y[a], X[b], Y[b], minX, minY, maxX, maxY)
                                 : Icinde(a) && Icinde(b);
                 if (al) secilen.Add(KenarY(a, b));
             }
@@ -752,20 +744,6 @@ namespace XmlToValnetix.Cizim
             }
             Bitir();
             return secilen.Count;
-        }
-
-        private static bool KutuyuKesiyor(double x1, double y1, double x2, double y2, double minX, double minY, double maxX, double maxY)
-        {
-            double t0 = 0, t1 = 1, dx = x2 - x1, dy = y2 - y1;
-            bool Sinirla(double p, double q)
-            {
-                if (Math.Abs(p) < 1e-15) return q >= 0;
-                double r = q / p;
-                if (p < 0) { if (r > t1) return false; if (r > t0) t0 = r; }
-                else { if (r < t0) return false; if (r < t1) t1 = r; }
-                return true;
-            }
-            return Sinirla(-dx, x1 - minX) && Sinirla(dx, maxX - x1) && Sinirla(-dy, y1 - minY) && Sinirla(dy, maxY - y1);
         }
 
         /// <summary>a-b kenarını paylaşan iki üçgenin ortak kenarını dörtgenin öbür köşegenine çevirir.</summary>
@@ -1403,19 +1381,19 @@ namespace XmlToValnetix.Cizim
             var stil = Stil ?? YuzeyStili.Varsayilan;
             foreach (var h in SinirHalkalari())
                 for (int j = 0, i = h.Noktalar.Count - 1; j < h.Noktalar.Count; i = j++)
-                    if (ParcaUzakligi(x, y, X[h.Noktalar[i]], Y[h.Noktalar[i]], X[h.Noktalar[j]], Y[h.Noktalar[j]]) <= tol) return true;
+                    if (GeometriIslemleri.NoktaParcaUzakligi(x, y, X[h.Noktalar[i]], Y[h.Noktalar[i]], X[h.Noktalar[j]], Y[h.Noktalar[j]]) <= tol) return true;
             if (stil.UcgenGoster || DuzenlemeGorunumu)
             {
                 var k = Kenarlar();
                 for (int i = 0; i + 1 < k.Length; i += 2)
-                    if (ParcaUzakligi(x, y, X[k[i]], Y[k[i]], X[k[i + 1]], Y[k[i + 1]]) <= tol) return true;
+                    if (GeometriIslemleri.NoktaParcaUzakligi(x, y, X[k[i]], Y[k[i]], X[k[i + 1]], Y[k[i + 1]]) <= tol) return true;
             }
             EgrileriHazirla(stil, out var anaEgriler, out var araEgriler);
             foreach (var e in anaEgriler.Concat(araEgriler))
             {
                 if (x < e.MinX - tol || x > e.MaxX + tol || y < e.MinY - tol || y > e.MaxY + tol) continue;
                 for (int j = 0; j + 3 < e.Xy.Length; j += 2)
-                    if (ParcaUzakligi(x, y, e.Xy[j], e.Xy[j + 1], e.Xy[j + 2], e.Xy[j + 3]) <= tol) return true;
+                    if (GeometriIslemleri.NoktaParcaUzakligi(x, y, e.Xy[j], e.Xy[j + 1], e.Xy[j + 2], e.Xy[j + 3]) <= tol) return true;
             }
             return (stil.NoktaGoster || oz.Ucgen == 0) && EnYakinNokta(x, y, tol) >= 0;
         }

@@ -147,13 +147,7 @@ namespace XmlToValnetix.Las
                 for (long bas = 0; bas < b.ToplamNokta && j < n; bas += Parca)
                 {
                     int adet = (int)Math.Min(Parca, b.ToplamNokta - bas);
-                    int okunan = 0;
-                    while (okunan < adet * b._kayitBoyu)
-                    {
-                        int o = fs.Read(tampon, okunan, adet * b._kayitBoyu - okunan);
-                        if (o == 0) throw new EndOfStreamException("Dosya nokta verisinin ortasında bitiyor.");
-                        okunan += o;
-                    }
+                    Oku(fs, tampon, adet * b._kayitBoyu);
                     if (rgbYeri >= 0 && kaydir < 0)
                     {
                         // Standart 16 bit renk; bütün değerleri 255'i aşmayan dosyalar 8 bit yazılmıştır

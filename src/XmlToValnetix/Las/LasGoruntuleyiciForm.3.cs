@@ -225,9 +225,7 @@ namespace XmlToValnetix.Las
                     Pen kalem;
                     if (!kalemler.TryGetValue(cizgi.Tabaka, out kalem))
                         kalemler[cizgi.Tabaka] = kalem = new Pen(TabakaRengi(cizgi.Tabaka), cizgi.Tabaka == "HAT_EKSENI" ? 1f : 1.6f);
-                    var ekran = EkranNoktalari(cizgi.Noktalar);
-                    if (cizgi.Kapali && ekran.Length >= 3) g.DrawPolygon(kalem, ekran);
-                    else if (ekran.Length >= 2) g.DrawLines(kalem, ekran);
+                    CizgiyiCiz(kalem, cizgi);
                 }
 
                 // Seçili çizgiler üstte, teşhis renginde

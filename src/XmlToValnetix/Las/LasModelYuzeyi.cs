@@ -25,8 +25,7 @@ namespace XmlToValnetix.Las
             double x0 = b.MinX - b.OrijinX, y0 = b.MinY - b.OrijinY;
             double genislik = b.MaxX - b.MinX, yukseklik = b.MaxY - b.MinY;
             int nx = (int)(genislik / h) + 1, ny = (int)(yukseklik / h) + 1;
-            int HucreNo(double x, double y) =>
-                Math.Min(ny - 1, Math.Max(0, (int)((y - y0) / h))) * nx + Math.Min(nx - 1, Math.Max(0, (int)((x - x0) / h)));
+            var izgara = new LasSiniflandirici.Izgara(x0, y0, h, nx, ny, null);
 
             var katki = new bool[256];
             for (int c = 0; c < 256; c++) katki[c] = LasModelSiniflari.ModelePlanKatkisi((byte)c) != 0;
@@ -39,7 +38,7 @@ namespace XmlToValnetix.Las
             {
                 noktaHucresi[i] = -1;
                 if (!katki[b.Sinif[i]]) continue;
-                int c = HucreNo(b.X[i], b.Y[i]);
+                int c = izgara.HucreNo(b.X[i], b.Y[i]);
                 plan[c] = true;
                 if (!secili[i]) continue;
                 noktaHucresi[i] = c;
@@ -91,7 +90,7 @@ namespace XmlToValnetix.Las
             }
             bool Icinde(double x, double y)
             {
-                if (x < x0 || y < y0 || x > x0 + nx * h || y > y0 + ny * h || disarisi[HucreNo(x, y)]) return false;
+                if (x < x0 || y < y0 || x > x0 + nx * h || y > y0 + ny * h || disarisi[izgara.HucreNo(x, y)]) return false;
                 return sinir == null || CokgenIcinde(sinir.Noktalar, x + b.OrijinX, y + b.OrijinY);
             }
             ilerleme?.Invoke(0.2);

@@ -16,7 +16,7 @@ public class CizimPaneli : Panel
 {
     // Mono'nun WinForms'unda DeviceDpi ve LogicalToDeviceUnits yoktur; pencereler sistem ölçeğinde kalır (OlcekliForm).
     private new int DeviceDpi => (int)Math.Round(96 * OlcekliForm.SistemDpiOrani);
-    private new int LogicalToDeviceUnits(int deger) => (int)Math.Round(deger * OlcekliForm.SistemDpiOrani);
+    private new int LogicalToDeviceUnits(int deger) => OlcekliForm.LogicalToDeviceUnits(deger);
     public event EventHandler<CizimNesnesi?>? SecimDegisti;
     public event EventHandler<PointF>? FareKonumuDegisti;
     public event EventHandler<CizimAraci>? AracDegisti;

@@ -672,7 +672,7 @@ namespace XmlToValnetix.Cizim
         /// <summary>Tutamaçlar yalnız seçiliyken ya da bir parça vurguluyken gösterilir.</summary>
         [Browsable(false)] public bool TutamaclarEtkin => Secili || VurguluParca >= 0;
 
-        static double AciyiSar(double aci)
+        internal static double AciyiSar(double aci)
         {
             while (aci > Math.PI) aci -= 2 * Math.PI;
             while (aci <= -Math.PI) aci += 2 * Math.PI;
