@@ -39,7 +39,7 @@ namespace TileServer
                     HttpListenerContext baglam;
                     try { baglam = dinleyici.GetContext(); }
                     catch (Exception) { return; }   // durduruldu
-                    ThreadPool.QueueUserWorkItem(_ => Yanitla(baglam));
+                    Yanitla(baglam);   // tek tek: Mono'nun GDI+ yazı çizimi iş parçacıkları arasında güvenli değil
                 }
             }) { IsBackground = true };
             is_.Start();
