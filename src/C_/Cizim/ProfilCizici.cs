@@ -367,7 +367,7 @@ namespace XmlToValnetix.Cizim
                         double tk = ey + Mm(s.UcKilavuzMm);
                         Cizgi(ex, ey, ex, tk, stil, null);
                         CokSatirliYazi(Doldur(basta ? s.BasMetni : s.SonMetni, degerler), ex, tk,
-                            s.YaziMm, stil, s.UcYaziDikey, s.UcKilavuzMm >= 0);
+                            s.YaziMm, stil, s.UcYaziDikey, s.UcKilavuzMm < 0);
                     }
                 }
 
