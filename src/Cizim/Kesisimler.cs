@@ -225,7 +225,8 @@ namespace XmlToValnetix.Cizim
                 }
             if (sListesi.Count == 0) return null;
 
-            double ts = Math.Max(0, Math.Min(b, AciParametresi(hedef, tx, ty)));
+            double tAci = AciParametresi(hedef, tx, ty);
+            double ts = tAci <= b ? tAci : (tAci - b < 360.0 - tAci ? b : 0);
             double alt = 0, ust = b;
             foreach (double s in sListesi)
             {
