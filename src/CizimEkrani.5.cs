@@ -485,12 +485,12 @@ namespace XmlToValnetix
                     continue;
                 }
 
-                List<PointF> koordinatlar = new List<PointF>();
+                List<(double X, double Y)> koordinatlar = new List<(double X, double Y)>();
                 foreach (var grup in feature.Geometry.Coordinates.Values)
                 {
                     foreach (var coordinate in grup.Values)
                     {
-                        koordinatlar.Add(new PointF((float)coordinate.Longitude, (float)coordinate.Latitude));
+                        koordinatlar.Add((coordinate.Longitude, coordinate.Latitude));
                     }
                 }
                 if (koordinatlar.Count < 2) {
