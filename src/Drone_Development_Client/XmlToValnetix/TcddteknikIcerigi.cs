@@ -218,7 +218,7 @@ namespace XmlToValnetix
                                 double OFSET_L = ofset_L_hesapla(Convert.ToDouble(spiral.radiusEnd), spilength, X1, Y_1);
 
                                 if (Donus_yonu == "cw") OFSET_L = ofset_L_hesapla(Convert.ToDouble(spiral.radiusEnd), spilength, X1, -Y_1);
-                                if (OFSET_L > spilength) break;
+                                if (OFSET_L > spilength) continue;
 
                                 double degisimR = TSMerkezR / OFSET_L;
                                 if (degisimR < Convert.ToDouble(spiral.radiusEnd)) continue;
@@ -269,7 +269,7 @@ namespace XmlToValnetix
                                 double OFSET_L = ofset_L_hesapla(Convert.ToDouble(spiral.radiusStart), spilength, X1, Y_1);
 
                                 if (Donus_yonu == "ccw") OFSET_L = ofset_L_hesapla(Convert.ToDouble(spiral.radiusStart), spilength, X1, -Y_1);
-                                if (OFSET_L > spilength) break;
+                                if (OFSET_L > spilength) continue;
 
                                 double degisimR = STMerkezR / OFSET_L;
 
@@ -489,7 +489,7 @@ namespace XmlToValnetix
                         }
                         else
                         {
-                            add = "R=" + ucle(Convert.ToDouble(length / (K - E)));
+                            add = (K - E) == 0 ? " " : "R=" + ucle(Convert.ToDouble(length / (K - E)));
                         }
                     }
                     else if (etap == "S1")
@@ -569,9 +569,9 @@ namespace XmlToValnetix
 
         public static Array GetirDeverVeYon(LandXMLAlignmentsAlignment alignment, decimal kilometre)
         {
-            if (alignment.Cant.CantStation == null)
+            if (alignment.Cant?.CantStation == null)
             {
-                return new object[] { 0, "cw" };
+                return new object[] { 0, 0, "cw" };
             }
             else
             {
