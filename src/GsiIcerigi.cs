@@ -8,8 +8,8 @@ namespace XmlToValnetix
     public static class GsiIcerigi
     {
         private const string NoktaKodu = "11";
-        private const string OkumaKodu = "32";
-        private const string MesafeKodu = "33";
+        private const string OkumaKodu = "33";
+        private const string MesafeKodu = "32";
         private const string KotKodu = "83";
 
         public static List<KeyValuePair<string, double>> NoktaKotlari(List<Array> gsiData)
@@ -69,9 +69,9 @@ namespace XmlToValnetix
                         case NoktaKodu:
                             nokta = noktaMetni; break;
                         case OkumaKodu:
-                            okuma = deger; break;
+                            okuma = deger; bilgiIlkKarakter = bilgiIlk; break;
                         case MesafeKodu:
-                            mesafe = deger; bilgiIlkKarakter = bilgiIlk; break;
+                            mesafe = deger; break;
                         case KotKodu:
                             kot = deger; kotVar = true; break;
                     }
