@@ -22,20 +22,20 @@ namespace XmlToValnetix
                 return 0;
             }
 
-            var pOg = alignment.Profile.ProfAlign;
-            var pOgMl = pOg.Items.ToList();
+            var pOg = alignment.Profile?.ProfAlign;
+            var pOgMl = pOg?.Items?.ToList();
 
 
             decimal kilometreDonen = kilometre;
             List<Array> arrProfileList = new List<Array>();
 
-            for (int i = 0; i < arrKayit.Count - 1; i++)
+            for (int i = 0; i < arrKayit.Count; i++)
             {
 
                 decimal startKayit = Convert.ToDecimal(arrKayit[i].GetValue(0));
                 decimal backKayit = Convert.ToDecimal(arrKayit[i].GetValue(1));
                 decimal aheadKayit = Convert.ToDecimal(arrKayit[i].GetValue(2));
-                decimal endKayit = Convert.ToDecimal(arrKayit[i + 1].GetValue(0));
+                decimal endKayit = i + 1 < arrKayit.Count ? Convert.ToDecimal(arrKayit[i + 1].GetValue(0)) : decimal.MaxValue;
 
                 if (kilometre > startKayit && kilometre < endKayit)
                 {
