@@ -49,7 +49,7 @@ namespace XmlToValnetix
                         if (dikKat < 0) dikKat = 2 * Math.PI + dikKat;
 
 
-                        if (Km > Convert.ToDouble(alignStart) && Km < Convert.ToDouble(alignStart + line1.length))
+                        if (Km >= Convert.ToDouble(alignStart) && Km < Convert.ToDouble(alignStart + line1.length))
                         {
                             double kad2 = Km - Convert.ToDouble(alignStart);
                             double sonucL = s1 + kad2 * Math.Sin(dikKat);
@@ -73,7 +73,7 @@ namespace XmlToValnetix
                         double d5 = Convert.ToDouble(curve1.Center.Split()[0]);
                         double yaricap1 = Convert.ToDouble(curve1.radius);
 
-                        if (Km > Convert.ToDouble(alignStart) && Km < Convert.ToDouble(alignStart + curve1.length))
+                        if (Km >= Convert.ToDouble(alignStart) && Km < Convert.ToDouble(alignStart + curve1.length))
                         {
                             double curveAci = (Km - Convert.ToDouble(alignStart)) / yaricap1;
                             double curveAciAc = 0;
