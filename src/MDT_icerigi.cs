@@ -45,16 +45,19 @@ namespace XmlToValnetix
                 char[] delimiters = { '#', ' ' };
                 string[] parcalar = Convert.ToString(item.GetValue(0)).Split(delimiters, StringSplitOptions.RemoveEmptyEntries);
 
-                if (Convert.ToString(parcalar.GetValue(0)) == "Nokta")
+                if (parcalar.Length > 0 && Convert.ToString(parcalar.GetValue(0)) == "Nokta")
                     ekle = true;
 
-                if (ekle && parcalar.Length == 6)
+                if (ekle && parcalar.Length == 6
+                    && decimal.TryParse(parcalar[2], out decimal okuma)
+                    && decimal.TryParse(parcalar[3], out decimal mesafe)
+                    && decimal.TryParse(parcalar[4], out decimal kot))
                 {
                     _nivelmanNokta.NokNo = Convert.ToString(parcalar.GetValue(0));
                     _nivelmanNokta.NokBilgi = Convert.ToString(parcalar.GetValue(1));
-                    _nivelmanNokta.Okuma = Convert.ToDecimal(parcalar.GetValue(2));
-                    _nivelmanNokta.Mesafe = Convert.ToDecimal(parcalar.GetValue(3));
-                    _nivelmanNokta.Kot = Convert.ToDecimal(parcalar.GetValue(4));
+                    _nivelmanNokta.Okuma = okuma;
+                    _nivelmanNokta.Mesafe = mesafe;
+                    _nivelmanNokta.Kot = kot;
                     _nivelmanNokta.Not = Convert.ToString(parcalar.GetValue(5));
                     Array dizi = new object[] { _nivelmanNokta.NokNo, _nivelmanNokta.NokBilgi, _nivelmanNokta.Okuma, _nivelmanNokta.Mesafe, _nivelmanNokta.Kot, _nivelmanNokta.Not };
                     mdt.Add(dizi);
