@@ -1084,6 +1084,7 @@ public class CizimPaneli : Panel
             _sonFareEkranKonumu = Gorunum.DunyadanEkrana(_dikeyTam[0], _dikeyTam[1], Width, Height);
             return new((float)_dikeyTam[0], (float)_dikeyTam[1]);
         }
+        _sonFareEkranKonumu = ekranNoktasi;
         return Gorunum.EkrandanDunyaya(ekranNoktasi, Width, Height);
     }
 
@@ -1253,8 +1254,12 @@ public class CizimPaneli : Panel
                 { x = cizgi.BitisX; y = cizgi.BitisY; return; }
             }
         }
-        x = dunyaNoktasi.X;
-        y = dunyaNoktasi.Y;
+        if (_yakalananDunyaNoktasi.HasValue)
+        {
+            x = dunyaNoktasi.X;
+            y = dunyaNoktasi.Y;
+        }
+        else Gorunum.EkrandanDunyayaHassas(Point.Round(_sonFareEkranKonumu), Width, Height, out x, out y);
         if (YeniNoktalariMilimetreyeYuvarla)
         {
             x = Math.Round(x, 3);
@@ -2392,7 +2397,9 @@ public class CizimPaneli : Panel
         var enYakinY = Math.Max(kutu.Top, Math.Min(merkezY, kutu.Bottom));
         var dx = merkezX - enYakinX;
         var dy = merkezY - enYakinY;
-        return dx * dx + dy * dy <= yaricap * yaricap;
+        var uzakX = Math.Max(Math.Abs(merkezX - kutu.Left), Math.Abs(merkezX - kutu.Right));
+        var uzakY = Math.Max(Math.Abs(merkezY - kutu.Top), Math.Abs(merkezY - kutu.Bottom));
+        return dx * dx + dy * dy <= yaricap * yaricap && uzakX * uzakX + uzakY * uzakY >= yaricap * yaricap;
     }
 
     protected override void OnMouseWheel(MouseEventArgs e)
