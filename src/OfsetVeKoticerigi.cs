@@ -156,7 +156,7 @@ namespace XmlToValnetix
 
                                     if (dir == "cw") l_test = ofset_L_hesapla(Convert.ToDouble(item2.radiusEnd), L, sol, -sag);
 
-                                    if (l_test > L) break;
+                                    if (l_test > L) continue;
 
                                     if ((r1 / l_test) >= Convert.ToDouble(item2.radiusEnd))
                                     {
@@ -203,7 +203,7 @@ namespace XmlToValnetix
 
                                     if (dir == "ccw") l_test = ofset_L_hesapla(Convert.ToDouble(item2.radiusStart), L, sol2, -sag2);
 
-                                    if (l_test > L) break;
+                                    if (l_test > L) continue;
 
                                     if ((r1 / l_test) >= Convert.ToDouble(item2.radiusStart))
                                     {
