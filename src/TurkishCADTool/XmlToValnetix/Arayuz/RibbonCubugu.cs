@@ -26,7 +26,7 @@ namespace XmlToValnetix.Arayuz
         internal static readonly Font Yazi = new Font("Segoe UI", 8.25f);
 
         private static readonly MethodInfo AcilisOlayi =
-            typeof(ToolStripDropDownItem).GetMethod("OnDropDownOpening",
+            typeof(ToolStripDropDownItem).GetMethod("OnDropDownShow",
                 BindingFlags.Instance | BindingFlags.NonPublic);
 
         private readonly Panel _baslik = new Panel { Dock = DockStyle.Top, Height = BaslikYuksekligi, BackColor = BaslikRengi };
@@ -140,6 +140,7 @@ namespace XmlToValnetix.Arayuz
             _baglamsal.Icerik.Visible = false;
             _sekmeler.Add(_baglamsal);
             _govde.Controls.Add(_baglamsal.Icerik);
+            if (_aktif == null) SekmeSec(_baglamsal);
             _basliklar.Invalidate();
             return _baglamsal;
         }
