@@ -586,7 +586,7 @@ namespace XmlToValnetix.Cizim
                 double x, y, aci;
                 if (KonumAl(p.BaslangicKm + p.Uzunluk / 2, out x, out y, out aci)) yield return new[] { x, y };
             }
-            foreach (GuzergahParcasi p in KopukParcalar) { double x, y; ParcaSonu(p, p.Uzunluk / 2, out x, out y); yield return new[] { x, y }; }
+            foreach (GuzergahParcasi p in KopukParcalar) { double x, y, aci, egrilik; ParcaKonumu(p, p.Uzunluk / 2, out x, out y, out aci, out egrilik); yield return new[] { x, y }; }
         }
 
         /// <summary>Yakalama noktası adayları: parçaların başlangıç/bitiş uçları.</summary>
