@@ -56,6 +56,14 @@ namespace XmlToValnetix
                                 Array eksenKaymaNokta = new object[4] { sapmaKm, sapmaKm + spiral.length, 0, 0 };
                                 eksenKaymaListesi.Add(eksenKaymaNokta);
                             }
+                            else if (Convert.ToDecimal(spiral.radiusEnd) > 700)
+                            {
+                                Array eksenKaymaNokta = new object[4] { sapmaKm, sapmaKm + sapmaSabiti / 800, 0, 0 };
+                                eksenKaymaListesi.Add(eksenKaymaNokta);
+
+                                eksenKaymaNokta = new object[4] { sapmaKm + sapmaSabiti / 800, sapmaKm + spiral.length, 0, sapmaHesabi(Convert.ToDouble(spiral.radiusEnd)) * rotMultiplier };
+                                eksenKaymaListesi.Add(eksenKaymaNokta);
+                            }
                             else if (Convert.ToDecimal(spiral.radiusEnd) <= 700)
                             {
                                 Array eksenKaymaNokta = new object[4] { sapmaKm, sapmaKm + sapmaSabiti / 800, 0, 0 };
@@ -97,6 +105,14 @@ namespace XmlToValnetix
                             if (Convert.ToDecimal(spiral.radiusStart) > 800)
                             {
                                 Array eksenKaymaNokta = new object[4] { sapmaKm, sapmaKm + spiral.length, 0, 0 };
+                                eksenKaymaListesi.Add(eksenKaymaNokta);
+                            }
+                            if (Convert.ToDecimal(spiral.radiusStart) > 700 && Convert.ToDecimal(spiral.radiusStart) <= 800)
+                            {
+                                Array eksenKaymaNokta = new object[4] { bitisKmp - sapmaSabiti / 800, bitisKmp, 0, 0 };
+                                eksenKaymaListesi.Add(eksenKaymaNokta);
+
+                                eksenKaymaNokta = new object[4] { sapmaKm, bitisKmp - sapmaSabiti / 800, sapmaHesabi(Convert.ToDouble(spiral.radiusStart)) * rotMultiplier, 0 };
                                 eksenKaymaListesi.Add(eksenKaymaNokta);
                             }
                             if (Convert.ToDecimal(spiral.radiusStart) < 400)
@@ -388,7 +404,7 @@ namespace XmlToValnetix
             }
             var cant = alignment.Cant;
             List<LandXMLAlignmentsAlignmentCantCantStation> cantStations = new();
-            if (alignment.Cant.gauge != 0)
+            if (alignment.Cant.gauge != 0 && alignment.Cant.CantStation is not null)
             {
                 cantStations = alignment.Cant.CantStation.ToList();
             }
@@ -483,7 +499,7 @@ namespace XmlToValnetix
             }
             var cant = alignment.Cant;
             List<LandXMLAlignmentsAlignmentCantCantStation> cantStations = new();
-            if (alignment.Cant.gauge != 0)
+            if (alignment.Cant.gauge != 0 && alignment.Cant.CantStation is not null)
             {
                 cantStations = alignment.Cant.CantStation.ToList();
             }
@@ -528,7 +544,7 @@ namespace XmlToValnetix
             }
             var cant = alignment.Cant;
             List<LandXMLAlignmentsAlignmentCantCantStation> cantStations = new();
-            if (alignment.Cant.gauge != 0)
+            if (alignment.Cant.gauge != 0 && alignment.Cant.CantStation is not null)
             {
                 cantStations = alignment.Cant.CantStation.ToList();
             }
@@ -573,7 +589,7 @@ namespace XmlToValnetix
         }
             var cant = alignment.Cant;
             List<LandXMLAlignmentsAlignmentCantCantStation> cantStations = new();
-            if (alignment.Cant.gauge != 0)
+            if (alignment.Cant.gauge != 0 && alignment.Cant.CantStation is not null)
             {
                 cantStations = alignment.Cant.CantStation.ToList();
             }
@@ -603,7 +619,7 @@ namespace XmlToValnetix
         private static void EksenKaymaBilgileriDoldur(List<Array> liste, StringBuilder sb)
         {
             liste = liste.OrderBy(x => x.GetValue(0)).ToList();
-            for (int i = 0; i < liste.Count - 1; i++)
+            for (int i = 0; i < liste.Count; i++)
             {
                 sb.AppendLine(liste[i].GetValue(0) + "  " + liste[i].GetValue(1) + " 0 " + liste[i].GetValue(2) + "  " + liste[i].GetValue(3));
             }
