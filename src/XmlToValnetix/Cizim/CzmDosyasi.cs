@@ -268,7 +268,7 @@ namespace XmlToValnetix.Cizim
                             var dizi = (Array)o;
                             var eleman = t.GetElementType();
                             if (o is double[] kdizi) { foreach (var v in kdizi) _ic.Write(v); break; }
-                            if (o is int[] kidizi) { foreach (var v in kidizi) _ic.Write(v); break; }
+                            if (t == typeof(int[]) && o is int[] kidizi) { foreach (var v in kidizi) _ic.Write(v); break; }
                             ElemanlariYaz(dizi, eleman);
                             break;
                         }
