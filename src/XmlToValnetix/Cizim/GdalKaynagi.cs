@@ -153,7 +153,7 @@ namespace XmlToValnetix.Cizim
                         for (int xx = 0; xx < bu; xx++)
                         {
                             float v = tampon[yy * bu + xx];
-                            veri[yy * KaroBoyu + xx] = (v == _veriYok || float.IsInfinity(v)) ? float.NaN : v;
+                            veri[yy * KaroBoyu + xx] = (v == (float)_veriYok || float.IsInfinity(v)) ? float.NaN : v;
                         }
                     k.Deger = veri;
                 }
