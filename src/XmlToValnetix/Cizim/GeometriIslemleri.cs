@@ -451,17 +451,21 @@ namespace XmlToValnetix.Cizim
                 double basMesafe = double.MaxValue, sonMesafe = double.MaxValue;
 
                 bool basDuz = Math.Abs(bas.Bulge) < 1e-9;
-                if (basDuz && UzatmaBul(basSiradaki.X, basSiradaki.Y, bas.X, bas.Y, sinir, out bool basGeri, out double t1) && !basGeri)
+                double? t1 = null;
+                if (basDuz) UcAdaylari(basSiradaki.X, basSiradaki.Y, bas.X, bas.Y, sinir, out _, out t1);
+                if (t1.HasValue)
                 {
-                    basT = t1;
+                    basT = t1.Value;
                     // Uzatma mesafesi: kenar uzunluğu × (t - 1)
-                    basMesafe = (t1 - 1) * Math.Sqrt(Math.Pow(bas.X - basSiradaki.X, 2) + Math.Pow(bas.Y - basSiradaki.Y, 2));
+                    basMesafe = (t1.Value - 1) * Math.Sqrt(Math.Pow(bas.X - basSiradaki.X, 2) + Math.Pow(bas.Y - basSiradaki.Y, 2));
                 }
                 bool sonDuz = Math.Abs(sonOnceki.Bulge) < 1e-9;
-                if (sonDuz && UzatmaBul(sonOnceki.X, sonOnceki.Y, son.X, son.Y, sinir, out bool sonGeri, out double t2) && !sonGeri)
+                double? t2 = null;
+                if (sonDuz) UcAdaylari(sonOnceki.X, sonOnceki.Y, son.X, son.Y, sinir, out _, out t2);
+                if (t2.HasValue)
                 {
-                    sonT = t2;
-                    sonMesafe = (t2 - 1) * Math.Sqrt(Math.Pow(son.X - sonOnceki.X, 2) + Math.Pow(son.Y - sonOnceki.Y, 2));
+                    sonT = t2.Value;
+                    sonMesafe = (t2.Value - 1) * Math.Sqrt(Math.Pow(son.X - sonOnceki.X, 2) + Math.Pow(son.Y - sonOnceki.Y, 2));
                 }
 
                 if (basMesafe == double.MaxValue && sonMesafe == double.MaxValue) return false;
