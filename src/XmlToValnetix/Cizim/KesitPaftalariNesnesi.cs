@@ -101,7 +101,10 @@ namespace XmlToValnetix.Cizim
         public List<Pafta> Paftalar()
         {
             if (Koridor == null && Guzergah == null)
+            {
+                _paftaImza = null;
                 return new List<Pafta>();
+            }
             Koridor?.Guncelle(false);
             // Önbellek imzası: kaynağın imzası + enkesit nesnesi ayarları.
             var imza = KesitPaftaUretici.KaynakImzasi(Koridor, Guzergah, Ayar) + "|" + Ayar.Imza();
