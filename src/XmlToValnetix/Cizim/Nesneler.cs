@@ -397,13 +397,13 @@ namespace XmlToValnetix.Cizim
             yield return new PointF((float)MerkezX, (float)MerkezY);
             yield return AcidaNokta(BaslangicAcisi);
             yield return AcidaNokta(BitisAcisi);
-            yield return AcidaNokta((BaslangicAcisi + BitisAcisi) / 2.0);
+            yield return AcidaNokta(BaslangicAcisi + NormalizeSupurme(BitisAcisi - BaslangicAcisi) / 2.0);
         }
 
         public override IEnumerable<double[]> UcNoktalariTam()
         {
             yield return new[] { MerkezX, MerkezY };
-            foreach (double aci in new[] { BaslangicAcisi, BitisAcisi, (BaslangicAcisi + BitisAcisi) / 2.0 })
+            foreach (double aci in new[] { BaslangicAcisi, BitisAcisi, BaslangicAcisi + NormalizeSupurme(BitisAcisi - BaslangicAcisi) / 2.0 })
             {
                 double rad = aci * Math.PI / 180.0;
                 yield return new[] { MerkezX + Yaricap * Math.Cos(rad), MerkezY + Yaricap * Math.Sin(rad) };
