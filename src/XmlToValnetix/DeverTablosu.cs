@@ -220,6 +220,7 @@ public class DeverTablosu
             alignment.AppendChild(cant);
             alignment.AppendChild(doc.CreateWhitespace(Environment.NewLine + "\t\t"));
         }
+        else cant.SetAttribute("gauge", Ekartman.ToString("R", CultureInfo.InvariantCulture));
 
         var satirlar = new List<XmlElement>();
         var digerCocuklar = new List<XmlElement>();
