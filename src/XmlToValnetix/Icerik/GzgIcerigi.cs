@@ -185,7 +185,7 @@ namespace XmlToValnetix
                                 }
                                 if (LOffset > L)
                                 {
-                                    break;
+                                    continue;
                                 }
                                 if (LocalL / LOffset >= Convert.ToDouble(spiral.radiusEnd))
                                 {
@@ -234,7 +234,7 @@ namespace XmlToValnetix
                                 }
                                 if (LOffset > L)
                                 {
-                                    break;
+                                    continue;
                                 }
                                 if (LocalL / LOffset >= Convert.ToDouble(spiral.radiusStart))
                                 {
@@ -386,7 +386,7 @@ namespace XmlToValnetix
 
         private static Array GetirDeverVeYon(LandXMLAlignmentsAlignment alignment,decimal kilometre)
         {
-            if (alignment.Cant.CantStation == null)
+            if (alignment.Cant == null || alignment.Cant.CantStation == null)
             {             
                 return new object[] { 0, "cw" };
             }
