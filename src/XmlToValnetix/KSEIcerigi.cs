@@ -162,7 +162,7 @@ namespace XmlToValnetix
                                     LSPIRAL1 = ofset_L_hesapla(Convert.ToDouble(spralItem.radiusEnd), length, Dx, Dy * -1);
                                 }
                                 if (LSPIRAL1 > length)
-                                    break;
+                                    continue;
                                 var spiralend = spiralen / LSPIRAL1;
                                 if (spiralend >= Convert.ToDouble(spralItem.radiusEnd))
                                 {
@@ -212,7 +212,7 @@ namespace XmlToValnetix
                                     LSPIRAL0 = ofset_L_hesapla(Convert.ToDouble(spralItem.radiusStart), length, dend, dendy * -1);
                                 }
                                 if (LSPIRAL0 > length)
-                                    break;
+                                    continue;
                                 var spiralstartr = spiralstart / LSPIRAL0;
                                 if (spiralstartr >= Convert.ToDouble(spralItem.radiusStart))
                                 {
@@ -518,7 +518,7 @@ namespace XmlToValnetix
         }
         private static Array GetirDeverVeYon(LandXMLAlignmentsAlignment alignment, decimal kilometre)
         {
-            if (alignment.Cant.CantStation == null)
+            if (alignment.Cant?.CantStation == null)
             {
                 return new object[] { 0, "cw" };
             }
@@ -616,7 +616,7 @@ namespace XmlToValnetix
         {
             StringBuilder stringEnkesitler = new StringBuilder();
             LandXMLAlignmentsAlignment alignment = landXml.Alignments.Alignment;
-            if (landXml.Alignments.Alignment.Cant.CantStation == null)
+            if (landXml.Alignments.Alignment.Cant?.CantStation == null)
                 MessageBox.Show("Güzergah Dosyasında Dever Tanımlı Değil !!! \n Dever Değeri '0' Olarak Çizilecek", "Devam", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 
             foreach (Array item_dizi in kmList)
