@@ -430,7 +430,11 @@ namespace XmlToValnetix.Las
             var tahmin = LasSiniflandirici.KaynagiTahminEt(_bulut!);
             if (!ReferenceEquals(_kaynakBulutu, _bulut))
             {
-                a.Kaynak = tahmin;
+                if (a.Kaynak != tahmin)
+                {
+                    a.Kaynak = tahmin;
+                    tahmin.OtomatikDegerleriUygula(a);
+                }
                 _kaynakBulutu = _bulut;
             }
             using var dlg = new OlcekliForm
