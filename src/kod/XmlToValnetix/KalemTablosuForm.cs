@@ -44,9 +44,9 @@ namespace XmlToValnetix
             ClientSize = new Size(620, 420);
             MinimumSize = new Size(500, 300);
 
-            _tablo.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Çizim Rengi", Width = 130, ReadOnly = true });
-            _tablo.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Kullanan Tabakalar", Width = 210, ReadOnly = true });
-            _tablo.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Kağıttaki Renk (tıklayın)", Width = 150, ReadOnly = true });
+            _tablo.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Çizim Rengi", Width = 130, ReadOnly = true, SortMode = DataGridViewColumnSortMode.NotSortable });
+            _tablo.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Kullanan Tabakalar", Width = 210, ReadOnly = true, SortMode = DataGridViewColumnSortMode.NotSortable });
+            _tablo.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "Kağıttaki Renk (tıklayın)", Width = 150, ReadOnly = true, SortMode = DataGridViewColumnSortMode.NotSortable });
             var kalinlikSutunu = new DataGridViewComboBoxColumn
             {
                 HeaderText = "Kalınlık",
