@@ -289,13 +289,14 @@ namespace XmlToValnetix.Cizim
                     Ocs yayOcs = Ocs.Olustur(yay.Normal);
                     double baslangic = yayOcs.Ayna ? yayOcs.Aci(yay.EndAngle) : yayOcs.Aci(yay.StartAngle);
                     double bitis = yayOcs.Ayna ? yayOcs.Aci(yay.StartAngle) : yayOcs.Aci(yay.EndAngle);
+                    bool yayTers = donusum.OlcekX * donusum.OlcekY < 0;
                     sonuc.Add(new YayNesnesi
                     {
                         MerkezX = mx, MerkezY = my,
                         MerkezZ = donusum.UygulaZ(yay.Center.Z),
                         Yaricap = yay.Radius * donusum.OlcekOrtalama,
-                        BaslangicAcisi = baslangic + donusum.DonusDerece,
-                        BitisAcisi = bitis + donusum.DonusDerece
+                        BaslangicAcisi = yayTers ? DonusumAcisi(donusum, bitis) : baslangic + donusum.DonusDerece,
+                        BitisAcisi = yayTers ? DonusumAcisi(donusum, baslangic) : bitis + donusum.DonusDerece
                     });
                     break;
                 }
@@ -420,6 +421,14 @@ namespace XmlToValnetix.Cizim
                 default:
                     break;
             }
+        }
+
+        /// <summary>Aciyi donusumun olcegi (aynalama dahil) ve donusuyle cevirir.</summary>
+        private static double DonusumAcisi(Donusum donusum, double derece)
+        {
+            double rad = derece * Math.PI / 180.0;
+            return Math.Atan2(Math.Sin(rad) * donusum.OlcekY, Math.Cos(rad) * donusum.OlcekX) * 180.0 / Math.PI
+                   + donusum.DonusDerece;
         }
 
         /// <summary>
@@ -744,13 +753,14 @@ namespace XmlToValnetix.Cizim
                     double arcBaslangic = ocs.Aci(arc.StartAngle), arcBitis = ocs.Aci(arc.EndAngle);
                     double arcBas = arcTersim ? arcBaslangic : arcBitis;
                     double arcSon = arcTersim ? arcBitis : arcBaslangic;
+                    bool arcAyna = donusum.OlcekX * donusum.OlcekY < 0;
                     sonuc.Add(new YayNesnesi
                     {
                         MerkezX = mx, MerkezY = my,
                         MerkezZ = donusum.UygulaZ(arcP.z),
                         Yaricap = arc.Radius * donusum.OlcekOrtalama,
-                        BaslangicAcisi = arcBas + donusum.DonusDerece,
-                        BitisAcisi = arcSon + donusum.DonusDerece
+                        BaslangicAcisi = arcAyna ? DonusumAcisi(donusum, arcSon) : arcBas + donusum.DonusDerece,
+                        BitisAcisi = arcAyna ? DonusumAcisi(donusum, arcBas) : arcSon + donusum.DonusDerece
                     });
                     break;
             }
@@ -842,7 +852,7 @@ namespace XmlToValnetix.Cizim
         private static string MTextDuzMetin(string mtextDegeri)
         {
             if (string.IsNullOrEmpty(mtextDegeri)) return mtextDegeri;
-            string metin = mtextDegeri.Replace("\\P", "\n").Replace("\\p", "\n");
+            string metin = mtextDegeri.Replace("\\P", "\n");
             metin = System.Text.RegularExpressions.Regex.Replace(metin, @"\\[A-Za-z][^\\{}\n;]*;", "");
             metin = System.Text.RegularExpressions.Regex.Replace(metin, @"\\[A-Za-z]", "");
             return metin.Replace("{", "").Replace("}", "").Trim();
@@ -883,7 +893,7 @@ namespace XmlToValnetix.Cizim
 
             public double UygulaZ(double z) => z * OlcekZ + OfsetZ;
 
-            public double OlcekOrtalama => (OlcekX + OlcekY) / 2.0;
+            public double OlcekOrtalama => (Math.Abs(OlcekX) + Math.Abs(OlcekY)) / 2.0;
 
             /// <summary>Ic ice ekleme: ic dunyadaki nokta once olceklenir, sonra ust donusum uygulanir.</summary>
             public Donusum IceIceEkle(GeoPoint pozisyon, GeoPoint olcek, double donusDerece)
