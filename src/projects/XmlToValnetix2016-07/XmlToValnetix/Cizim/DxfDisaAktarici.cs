@@ -91,7 +91,8 @@ namespace XmlToValnetix.Cizim
                                     : y.HizaYatay == YatayHizalama.Sag
                                         ? TextAlignment.BottomRight
                                         : TextAlignment.BottomLeft;
-                        VarligiEkle(new Text(y.Metin, new Vector3(y.KonumX, y.KonumY, 0), y.Yukseklik)
+                        VarligiEkle(new Text(y.Metin.Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' '),
+                            new Vector3(y.KonumX, y.KonumY, y.KonumZ), y.Yukseklik)
                         {
                             Rotation = y.Donus,
                             Alignment = hizalama,
