@@ -208,7 +208,7 @@ namespace XmlToValnetix
             if (_degisti && _calisma != null && MessageBox.Show(this, "\"" + _calisma.Ad + "\" şablonundaki değişiklikler kaydedilsin mi?", Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
             {
                 string ad = ProfilSablonlari.Liste[_liste.SelectedIndex].Ad;
-                Kaydet();
+                if (!Kaydet()) return;
                 ListeyiDoldur(ad);
                 return;
             }
