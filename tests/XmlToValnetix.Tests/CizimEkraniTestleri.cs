@@ -231,6 +231,8 @@ namespace XmlToValnetix.Tests
                 typeof(Control).GetMethod("OnClick", Gizli).Invoke(cizgiDugmesi, new object[] { EventArgs.Empty });
                 Assert.Equal(CizimAraci.Cizgi, panel.AktifArac);
 
+                // Ölçme koordinatlarında tıklanan nokta tam (double) duyarlıkla alınır.
+                panel.Gorunum.OfsetX = 512345.678; panel.Gorunum.OfsetY = 4412345.678;
                 PointF a = new PointF(100, 100), b = new PointF(300, 200);
                 Tikla(panel, a);
                 Tikla(panel, b);

@@ -166,6 +166,15 @@ namespace XmlToValnetix.Tests
                         "Çizgi NOKTA 170;60 170;80",
                     }, okunan.Select(Ozet));
                     Assert.Equal(new[] { "YOL:ffff0000", "NOKTA:ff0000ff" }, acilan.Tabakalar.Select(t => t.Ad + ":" + t.Renk.ToArgb().ToString("x8")));
+
+                    // X ölçeği −1 ile (aynalı) eklenen bloğun dairesi yarıçapını korur, 0–90° yayı 90–180° olur.
+                    File.WriteAllText(yol, "0\nSECTION\n2\nBLOCKS\n0\nBLOCK\n2\nB\n0\nCIRCLE\n8\n0\n10\n0\n20\n0\n40\n2\n0\nARC\n8\n0\n10\n0\n20\n0\n40\n3\n50\n0\n51\n90\n"
+                        + "0\nENDBLK\n0\nENDSEC\n0\nSECTION\n2\nENTITIES\n0\nINSERT\n8\n0\n2\nB\n10\n10\n20\n0\n41\n-1\n0\nENDSEC\n0\nEOF\n");
+                    okunan = DxfIceAktarici.Ayikla(DxfIceAktarici.Yukle(yol),
+                        katman => acilan.TabakaBulVeyaEkle(katman.Name, DxfIceAktarici.RenkCevir(katman.Color), true, false), false, stil => acilan.OlcuStiliBulVeyaEkle(stil));
+                    Assert.Equal("Daire 0 10;0 r2", Ozet(okunan.OfType<DaireNesnesi>().Single()));
+                    YayNesnesi yay = okunan.OfType<YayNesnesi>().Single();
+                    Assert.Equal(new[] { 90.0, 180.0 }, new[] { Math.Round(yay.BaslangicAcisi, 6), Math.Round(yay.BitisAcisi, 6) });
                 }
                 finally { File.Delete(yol); }
             });

@@ -53,15 +53,17 @@ namespace XmlToValnetix.Tests
         // Tip kesit: kırmızı kottan 0.5 m aşağıda ±3 m genişlikte üçgen çatı.
         private const string TipKesit = "0\nSECTION\n2\nENTITIES\n0\nLWPOLYLINE\n8\n0\n90\n3\n10\n-3\n20\n-0.5\n10\n0\n20\n0\n10\n3\n20\n-0.5\n0\nENDSEC\n0\nEOF\n";
 
+        private static string[][] Uret(params string[] ciktilar) => HattanUret(Hat, Noktalar, ciktilar);
+
         /// <summary>Giriş Ekranı girdileri yükleyip adı verilen çıktıyı (birkaçını) yazar; satırlar döner.</summary>
-        private static string[][] Uret(params string[] ciktilar)
+        private static string[][] HattanUret(string hat, string noktalar, params string[] ciktilar)
         {
             string klasor = Path.Combine(Path.GetTempPath(), "giris_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(klasor);
             try
             {
-                File.WriteAllText(Path.Combine(klasor, "hat.xml"), Hat);
-                File.WriteAllText(Path.Combine(klasor, "noktalar.ncn"), Noktalar);
+                File.WriteAllText(Path.Combine(klasor, "hat.xml"), hat);
+                File.WriteAllText(Path.Combine(klasor, "noktalar.ncn"), noktalar);
                 File.WriteAllText(Path.Combine(klasor, "enk.txt"), KmListesi);
                 File.WriteAllText(Path.Combine(klasor, "tip.dxf"), TipKesit);
                 var sonuc = new string[ciktilar.Length][];
@@ -161,6 +163,7 @@ namespace XmlToValnetix.Tests
             Assert.Contains("1141.6666666666666666666666667  1150 0 -0.075  -0.1125", satirlar);
             Assert.Contains("1150  1250 0 -0.1125  -0.1125", satirlar);
             Assert.Contains("1150  1250 0 0.045  0.045", satirlar);
+            Assert.Contains("1300  1400 0 0  0", satirlar);
         }
 
         // LIS: daire kaydı başlangıç km/Y/X, yarıçap, SOL yön ve bitiş km/Y/X.
@@ -204,6 +207,10 @@ namespace XmlToValnetix.Tests
             Assert.Contains("1050,A1, ,NOKTA,2,500,0", satirlar);
             Assert.Contains("1200.000,A2, ,NOKTA,1.5,375,90", satirlar);
             Assert.Contains("1150, ,PF/DF, , , ,90", satirlar);
+
+            // Dever öğesi olmayan güzergahta dever 0.
+            string deversiz = System.Text.RegularExpressions.Regex.Replace(Hat, "<Cant[\\s\\S]*</Cant>", "");
+            Assert.Contains("1200.000,A2, ,NOKTA,1.5,375,0", HattanUret(deversiz, Noktalar, "GZG")[0]);
         }
 
         // TCDD: A2 satırında proje kotu, sola deverin ccw sütunu (9.), kot farkı ve ofset; PB kotu 100;
@@ -223,6 +230,14 @@ namespace XmlToValnetix.Tests
             Assert.Equal("1199.9411 995.6604 104", landXml.CgPoints.CgPoint[1].value);
             var deverler = landXml.Alignments.Alignment.Profile.ProfSurf.First(p => p.name == "deverlistesi").PntList2D;
             Assert.Contains("1200.000 90", deverler);
+
+            // Kurpsuz PVI'den sonra eğimi sıfır olan düşey doğru (1200–1400) ve istasyonsuz dever öğesi: tablo ve
+            // dever profili yine yazılır.
+            string duz = System.Text.RegularExpressions.Regex.Replace(Hat.Replace("<ParaCurve length=\"100\">1200 104</ParaCurve>", "<PVI>1200 104</PVI>")
+                .Replace("<PVI>1400 102</PVI>", "<PVI>1400 104</PVI>"), "<CantStation[^>]*>", "");
+            cikti = HattanUret(duz, Noktalar, "TCDD GZG Tablosu", "TCDD Dever Profili");
+            Assert.Equal(new[] { "0", "0" }, cikti[0].First(s => s.Contains(",A2,")).Split(',').Skip(8).Take(2));
+            Assert.Contains(cikti[1], s => s.Contains("deverlistesi"));
         }
 
         // Ofset ve kot: km/1000, ofset (mm, sağ +) ve proje kotundan fark (mm).
@@ -250,6 +265,10 @@ namespace XmlToValnetix.Tests
             Assert.Contains("1 1 1200 MOD", cikti[3]);
             Assert.Contains("0 0 103.67 EKS", cikti[3]);
             Assert.Contains("0 -1.354 103.589 1", cikti[3]);
+
+            // Tek km eşitliği (1020 → 2020) kendisinden sonraki kesitlere uygulanır.
+            string esitlikli = Hat.Replace("</CoordGeom>", "</CoordGeom><StaEquation staInternal=\"1020\" staBack=\"1020\" staAhead=\"2020\"/>");
+            Assert.Equal("1  0  2050  101", HattanUret(esitlikli, Noktalar, "KSE")[0][1]);
         }
 
         // Km'den koordinat: km 1050 doğruda (E 1000, N 1050), km 1200 dairede merkezden 500 m (E 994.1772, N 1199.7170).

@@ -33,6 +33,11 @@ namespace XmlToValnetix.Tests
                     oge.Enabled = false;
                     dugme.DurumuDenetle();
                     Assert.False(dugme.Enabled);
+
+                    // Açılırken doldurulan menünün kopyası o öğeleri de taşır.
+                    var tembel = new ToolStripMenuItem("Ölçü Stili");
+                    tembel.DropDownOpening += (s, e) => { tembel.DropDownItems.Clear(); tembel.DropDownItems.Add("Standart"); };
+                    Assert.Equal("Standart", ribbon.MenuKopyasi(tembel).Items[0].Text);
                 }
             });
         }
