@@ -1,272 +1,496 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Printing;
+using System.Globalization;
 using System.Linq;
+using System.Windows.Forms;
 using XmlToValnetix.Cizim;
 
 namespace XmlToValnetix
 {
-    partial class CizimEkrani
+    public partial class CizimEkrani : Form
     {
-        /// <summary>Çizimdeki <paramref name="hedef"/> yüzeyine, seçilen yüzeyin kapladığı yerde üçgen olarak yapıştırılır.</summary>
-        private void YuzeyYapistir(YuzeyNesnesi hedef)
+        private readonly Dictionary<GuzergahNesnesi, TipKesitEditoruForm> _acikTipKesitEditorleri =
+            new Dictionary<GuzergahNesnesi, TipKesitEditoruForm>();
+        private readonly Dictionary<KoridorNesnesi, KoridorKesitleriForm> _acikKoridorKesitleri =
+            new Dictionary<KoridorNesnesi, KoridorKesitleriForm>();
+        private KesitPaftaAyari _sonPaftaAyari = new KesitPaftaAyari();
+
+        private readonly System.Windows.Forms.Timer _aracAlaniZamanlayici = new System.Windows.Forms.Timer { Interval = 700 };
+        private string _sonKilavuzYazisi = "";
+
+        private readonly ContextMenuStrip _sagTikMenusu = new ContextMenuStrip { ShowImageMargin = true };
+
+        private readonly List<CizimBelgesi> _belgeler = new List<CizimBelgesi>();
+        private readonly GorunumSecenekleri _gorunumSecenekleri = new GorunumSecenekleri();
+        private readonly List<GorunumPenceresi> _ikincilPencereler = new List<GorunumPenceresi>();
+        private readonly System.Windows.Forms.Timer _pencereYenileme = new System.Windows.Forms.Timer { Interval = 300 };
+
+        private int _pencereSayisi = 1;
+
+        private readonly List<double[]> _komutNoktalari = new List<double[]>();
+        private List<CizimNesnesi> _komutNesneleri = new List<CizimNesnesi>();
+        private double _paralelMesafe = 1.0;
+        private readonly List<CizimNesnesi> _pano = new List<CizimNesnesi>();
+        private List<CizimNesnesi> _sonSecim = new List<CizimNesnesi>();
+        private List<CizimNesnesi> _oncekiSecim = new List<CizimNesnesi>();
+
+        private readonly List<KeyValuePair<string, Action>> _sonKomutlar = new List<KeyValuePair<string, Action>>();
+        private string _sonYaziMetni = "";
+
+        private readonly Dictionary<KotYontemi, double> _flDegerler = new Dictionary<KotYontemi, double>();
+        private KotYontemi _flIlkYontem = KotYontemi.Kot;
+        private readonly Dictionary<XmlToValnetix.Cizim.FeatureLineNesnesi, FeatureLineYukseklikEditoruForm> _acikYukseklikEditorleri =
+            new Dictionary<XmlToValnetix.Cizim.FeatureLineNesnesi, FeatureLineYukseklikEditoruForm>();
+
+        private double _flGuzergahAraligi = 10.0;
+
+        private readonly ToolStripStatusLabel oturumDurumLabel = new ToolStripStatusLabel();
+        private readonly ContextMenuStrip _guzergahMenusu = new ContextMenuStrip();
+        private readonly Dictionary<XmlToValnetix.Cizim.GuzergahNesnesi, GuzergahEditoruForm> _acikGuzergahEditorleri =
+            new Dictionary<XmlToValnetix.Cizim.GuzergahNesnesi, GuzergahEditoruForm>();
+        private readonly Dictionary<XmlToValnetix.Cizim.GuzergahNesnesi, DuseyEditoruForm> _acikDuseyEditorleri =
+            new Dictionary<XmlToValnetix.Cizim.GuzergahNesnesi, DuseyEditoruForm>();
+
+        private readonly List<Action<YuzeyStili>> _egriSatirlari = new List<Action<YuzeyStili>>();
+
+        private void YazdirmaPenceresiniAc()
         {
             KomutuBitir();
-            if (hedef.Kilitli)
+            if (_yazdirmaAyari == null)
+                _yazdirmaAyari = YazdirmaAyari.Yukle();
+            YazdirmaAyari ayar = _yazdirmaAyari;
+            if (PrinterSettingsYok())
             {
-                System.Windows.Forms.MessageBox.Show(this, "\"" + hedef.Ad + "\" yüzeyi kilitli; yapıştırmak için Yüzey Özellikleri'nden kilidi açın.",
-                    "Yüzey Yapıştır", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+                MessageBox.Show(this, "Bilgisayarda yüklü yazıcı bulunamadı.", "Yazdır",
+                    MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 return;
             }
-            List<YuzeyNesnesi> diger = cizimPaneli1.Nesneler.OfType<YuzeyNesnesi>()
-                .Where(y => y != hedef && y.UcgenSayisi > 0).ToList();
-            if (diger.Count == 0)
+
+            DialogResult sonuc;
+            using (YazdirForm form = new YazdirForm(ayar, YazdirmaAlaniniBul, a => YazdiriciOlustur(a),
+                _uyduAltligi.SistemTanimli, CizimRenkleri(), _aktifBelge?.Ad ?? "Çizim"))
             {
-                System.Windows.Forms.MessageBox.Show(this, "Çizimde \"" + hedef.Ad + "\" yüzeyine yapıştırılabilecek (üçgenli) başka bir yüzey yok.",
-                    "Yüzey Yapıştır", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+                sonuc = form.ShowDialog(this);
+            }
+            ayar.Kaydet();
+            if (sonuc == DialogResult.Retry)
+            {
+                KomutBaslat(DuzenKomutu.YazdirmaPenceresi);
                 return;
             }
-            YuzeyNesnesi ust;
-            using (var dlg = new OlcekliForm { Text = "Yüzey Yapıştır", FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog,
-                StartPosition = System.Windows.Forms.FormStartPosition.CenterParent, MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false,
-                ClientSize = new System.Drawing.Size(420, 320) })
+            if (sonuc != DialogResult.OK)
+                return;
+
+            Cursor eskiImlec = Cursor.Current;
+            Cursor.Current = Cursors.WaitCursor;
+            try
             {
-                var aciklama = new System.Windows.Forms.Label { Text = "\"" + hedef.Ad + "\" yüzeyine yapıştırılacak yüzeyi seçin. Seçilen yüzeyin kapladığı yerde \""
-                    + hedef.Ad + "\" yüzeyinin üçgenleri onunkilerle değişir; seçilen yüzey çizimde olduğu gibi kalır.",
-                    Location = new System.Drawing.Point(12, 10), Size = new System.Drawing.Size(396, 48) };
-                var liste = new System.Windows.Forms.ListBox { Location = new System.Drawing.Point(12, 62), Size = new System.Drawing.Size(396, 210), HorizontalScrollbar = true };
-                foreach (YuzeyNesnesi y in diger) liste.Items.Add(y.Ad + "   (" + y.NoktaSayisi.ToString("N0") + " nokta, " + y.UcgenSayisi.ToString("N0") + " üçgen)");
-                liste.SelectedIndex = 0;
-                var tamam = new System.Windows.Forms.Button { Text = "Yapıştır", Location = new System.Drawing.Point(252, 284), Size = new System.Drawing.Size(75, 26), DialogResult = System.Windows.Forms.DialogResult.OK };
-                var iptal = new System.Windows.Forms.Button { Text = "İptal", Location = new System.Drawing.Point(333, 284), Size = new System.Drawing.Size(75, 26), DialogResult = System.Windows.Forms.DialogResult.Cancel };
-                liste.DoubleClick += (s, e) => { dlg.DialogResult = System.Windows.Forms.DialogResult.OK; };
-                dlg.Controls.AddRange(new System.Windows.Forms.Control[] { aciklama, liste, tamam, iptal });
-                dlg.AcceptButton = tamam; dlg.CancelButton = iptal;
-                if (dlg.ShowDialog(this) != System.Windows.Forms.DialogResult.OK || liste.SelectedIndex < 0) return;
-                ust = diger[liste.SelectedIndex];
+                using (PrintDocument belge = YazdiriciOlustur(ayar).BelgeOlustur(_aktifBelge?.Ad ?? "Çizim"))
+                {
+                    belge.Print();
+                }
+                KomutIpucu("Yazdır: çizim " + ayar.Yazici + " yazıcısına gönderildi.");
             }
-            var imlec = System.Windows.Forms.Cursor.Current;
-            System.Windows.Forms.Cursor.Current = System.Windows.Forms.Cursors.WaitCursor;
-            YuzeyYapistirmaSonucu sonuc;
-            try { sonuc = hedef.YuzeyYapistir(ust); }
             catch (Exception ex)
             {
-                System.Windows.Forms.Cursor.Current = imlec;
-                System.Windows.Forms.MessageBox.Show(this, "Yapıştırılamadı: " + ex.Message, "Yüzey Yapıştır",
-                    System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
-                return;
+                MessageBox.Show(this, "Yazdırılamadı: " + ex.Message, "Yazdır",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
-            finally { System.Windows.Forms.Cursor.Current = imlec; }
-            cizimPaneli1.YuzeyDegistiBildir();
-            ozellikGrid.Refresh();
-            cizimPaneli1.Invalidate();
-            string mesaj = "\"" + ust.Ad + "\" yüzeyi \"" + hedef.Ad + "\" yüzeyine yapıştırıldı."
-                + "\n\nSilinen üçgen: " + sonuc.SilinenUcgen.ToString("N0")
-                + "\nEklenen üçgen (" + ust.Ad + "): " + sonuc.EklenenUcgen.ToString("N0")
-                + "\nDikiş üçgeni: " + sonuc.DikisUcgeni.ToString("N0")
-                + "\nSilinen nokta: " + sonuc.SilinenNokta.ToString("N0")
-                + ", eklenen nokta: " + sonuc.EklenenNokta.ToString("N0");
-            if (sonuc.KesisimNoktasi > 0) mesaj += "\nSınır kesişimine eklenen nokta: " + sonuc.KesisimNoktasi;
-            if (sonuc.YeniNumaraliNokta > 0) mesaj += "\nNumarası \"" + hedef.Ad + "\" yüzeyinde zaten olan " + sonuc.YeniNumaraliNokta + " noktaya yeni numara verildi.";
-            if (sonuc.Ortusmedi) mesaj += "\n\nİki yüzey örtüşmüyor; \"" + ust.Ad + "\" yalnızca eklendi, dikiş yapılmadı.";
-            if (sonuc.KisitHatasi > 0) mesaj += "\n\nUyarı: " + sonuc.KisitHatasi + " sınır parçası dikişte kenar yapılamadı; sınırı kontrol edin.";
-            mesaj += "\n\nGeri almak için: Yüzey Düzenle > Düzenlemeyi Geri Al.";
-            System.Windows.Forms.MessageBox.Show(this, mesaj, "Yüzey Yapıştır",
-                System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
-        }
-
-        /// <summary>Yüzey stili düzenleme penceresini açar; pencere açık kalırken değişiklikler canlı yansıtılır.</summary>
-        private void YuzeyStiliniDuzenle(YuzeyStili stil)
-        {
-            if (stil == null) return;
-            KomutuBitir();
-            using (var dlg = new YuzeyStiliForm(stil, cizimPaneli1.YuzeyStilleri,
-                _ => YuzeyStilleriDegisti(), OrnekYuzey(stil)))
-                dlg.ShowDialog(this);
-        }
-
-        /// <summary>Önizleme için çizimdeki bir yüzey: tercihen seçili olan, yoksa sınıfı bu stil olan.</summary>
-        private YuzeyNesnesi OrnekYuzey(YuzeyStili stil)
-        {
-            var yuzeyler = cizimPaneli1.Nesneler.OfType<YuzeyNesnesi>().Where(y => y.NoktaSayisi > 0).ToList();
-            return yuzeyler.FirstOrDefault(y => y.Secili) ?? yuzeyler.FirstOrDefault(y => y.Stil == stil) ?? yuzeyler.FirstOrDefault();
-        }
-
-        /// <summary>Verili bir stilden (ya da sıfırdan) yeni stil oluşturur; açılan pencerede değiştirilip Tamam denince listeye eklenir.</summary>
-        private void YeniYuzeyStili(YuzeyStili kaynak)
-        {
-            KomutuBitir();
-            string tabanAd = kaynak == null ? "Yeni Yüzey Stili" : kaynak.Ad + " [Kopya]";
-            string ad = tabanAd;
-            int n = 2;
-            while (cizimPaneli1.YuzeyStilleri.Any(s => string.Equals(s.Ad, ad, StringComparison.OrdinalIgnoreCase)))
-            { ad = tabanAd + " (" + n + ")"; n++; }
-            YuzeyStili yeni = kaynak != null ? kaynak.Kopyala(ad)
-                : new YuzeyStili { Ad = ad };
-            yeni.Liste = null;
-            yeni.Olusturan = yeni.Degistiren = Environment.UserName;
-            yeni.OlusturmaTarihi = yeni.DegistirmeTarihi = DateTime.Now;
-            using (var dlg = new YuzeyStiliForm(yeni, cizimPaneli1.YuzeyStilleri,
-                _ => YuzeyStilleriDegisti(), OrnekYuzey(kaynak)))
-                dlg.ShowDialog(this);
-        }
-
-        /// <summary>Stili listeden siler; kullanan yüzeyler listede kalan ilk stile geçer.</summary>
-        private void YuzeyStiliniSil(YuzeyStili stil)
-        {
-            var stiller = cizimPaneli1.YuzeyStilleri;
-            if (stil == null || !stiller.Contains(stil)) return;
-            if (stiller.Count <= 1)
+            finally
             {
-                System.Windows.Forms.MessageBox.Show(this, "Çizimde en az bir yüzey stili kalmalı.", "Yüzey Stili",
-                    System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
-                return;
+                Cursor.Current = eskiImlec;
             }
-            List<YuzeyNesnesi> kullananlar = cizimPaneli1.Nesneler.OfType<YuzeyNesnesi>().Where(y => y.Stil == stil).ToList();
-            YuzeyStili yeni = stiller.First(s => !ReferenceEquals(s, stil));
-            string onay = "\"" + stil.Ad + "\" yüzey stili silinsin mi?"
-                + (kullananlar.Count > 0 ? "\n\nBu stili kullanan " + kullananlar.Count + " yüzey \"" + yeni.Ad + "\" stiline geçecek." : "");
-            if (System.Windows.Forms.MessageBox.Show(this, onay, "Yüzey Stili", System.Windows.Forms.MessageBoxButtons.YesNo,
-                System.Windows.Forms.MessageBoxIcon.Question) != System.Windows.Forms.DialogResult.Yes) return;
-            foreach (YuzeyNesnesi item in kullananlar) item.Stil = yeni;
-            stiller.Remove(stil);
-            YuzeyStilleriDegisti();
         }
 
-        /// <summary>Yüzey stili listesi değişince eğri paneli, özellik tablosu ve görünüm tazelenir;
-        /// açık belge değişmiş olarak işaretlenir.</summary>
-        private void YuzeyStilleriDegisti()
+        private static bool PrinterSettingsYok()
         {
-            EgriPaneliniDoldur();
-            ozellikGrid.Refresh();
-            cizimPaneli1.Invalidate();
-            if (_aktifBelge != null && !_aktifBelge.Degisti)
-            { _aktifBelge.Degisti = true; SekmeMetniniGuncelle(_aktifBelge); }
+            return PrinterSettings.InstalledPrinters.Count == 0;
         }
 
-        // ---------------- Yüzey Tanımı komutları: veri ekleme, yeniden oluşturma, tanımı düzenleme ----------------
-
-        /// <summary>Yüzey oluşturma menüsüne çizim objelerinden ve boş yüzey oluşturma girdilerini, Yüzey menüsüne de
-        /// Yüzey Tanımı alt menüsünü (veri ekleme, yeniden oluşturma, tanımı düzenleme) ekler.</summary>
-        private void YuzeyTanimMenusunuKur()
+        private CizimYazdirici YazdiriciOlustur(YazdirmaAyari ayar)
         {
-            yuzeyOlusturMenuItem.DropDownItems.Add(new System.Windows.Forms.ToolStripSeparator());
-            yuzeyOlusturMenuItem.DropDownItems.Add(new System.Windows.Forms.ToolStripMenuItem("Çizim Objelerinden Üçgenle ve Çiz...",
-                XmlToValnetix.Arayuz.RibbonSimgeleri.Al("", 16), (s, e) => YuzeyTanimiObjeSec(null, YuzeyVeriTuru.CizimObjeleri))
-            { Tag = "yüzey: çizim objeleri", ToolTipText = "Seçilen kotlu objelerden (nokta, yazı, çizgi, çoklu doğru, 3B polyline, feature line, blok) yeni yüzey oluşturur" });
-            yuzeyOlusturMenuItem.DropDownItems.Add(new System.Windows.Forms.ToolStripMenuItem("Boş Yüzey Oluştur...",
-                XmlToValnetix.Arayuz.RibbonSimgeleri.Al("", 16), (s, e) => BosYuzeyOlustur())
-            { Tag = "yüzey", ToolTipText = "Verisi olmayan yüzey oluşturur; veri Yüzey Tanımı komutlarıyla ya da Araç Alanı'ndan eklenir (Civil 3D Create Surface)" });
-            var madde = new System.Windows.Forms.ToolStripMenuItem("Yüzey Tanımı") { Image = XmlToValnetix.Arayuz.RibbonSimgeleri.Al("", 16) };
-            foreach (TanimKomutu tk in TanimKomutlari)
+            double[] alan = YazdirmaAlaniniBul(ayar.Alan);
+            if (alan == null)
+                throw new InvalidOperationException("Yazdırılacak alan yok.");
+            return new CizimYazdirici(ayar, cizimPaneli1.YazdirmaIcinNesneleriCiz, _uyduAltligi,
+                alan[0], alan[1], alan[2], alan[3]);
+        }
+
+        private double[] YazdirmaAlaniniBul(YazdirmaAlani alan)
+        {
+            switch (alan)
             {
-                TanimKomutu k = tk;
-                madde.DropDownItems.Add(new System.Windows.Forms.ToolStripMenuItem(k.Metin, XmlToValnetix.Arayuz.RibbonSimgeleri.Al(k.Simge, 16),
-                    (s, e) => TanimKomutunuCalistir(k, null)) { Tag = k.Simge, ToolTipText = k.Ipucu });
-            }
-            madde.DropDownItems.Add(new System.Windows.Forms.ToolStripSeparator());
-            madde.DropDownItems.Add(new System.Windows.Forms.ToolStripMenuItem("Yüzeyi Yeniden Oluştur",
-                XmlToValnetix.Arayuz.RibbonSimgeleri.Al("", 16), (s, e) => YuzeyiYenidenOlustur(KomutYuzeyi("Yeniden Oluştur")))
-            { Tag = "yüzey: yeniden oluştur", ToolTipText = "Yüzeyi tanımındaki verilerden yeniden üçgenler (Civil 3D Rebuild)" });
-            madde.DropDownItems.Add(new System.Windows.Forms.ToolStripMenuItem("Tanımı Düzenle...",
-                XmlToValnetix.Arayuz.RibbonSimgeleri.Al("", 16), (s, e) =>
+                case YazdirmaAlani.Ekran:
                 {
-                    var y0 = KomutYuzeyi("Tanımı Düzenle");
-                    if (y0 != null) YuzeyOzellikleriniAc(y0, "Tanım");
-                })
-            { Tag = "yüzey: tanım", ToolTipText = "Yüzey Özellikleri > Tanım: işlemlerin sırası, etkinliği ve oluşturma seçenekleri" });
-            yuzeyMenuItem.DropDownItems.Add(new System.Windows.Forms.ToolStripSeparator());
-            yuzeyMenuItem.DropDownItems.Add(madde);
-        }
-
-        /// <summary>Verili yüzey için tanım komutları; ayraç, metni null olan girdidir.</summary>
-        private System.Collections.Generic.IEnumerable<XmlToValnetix.Arayuz.AracAlaniKomutu> TanimMenuKomutlari(YuzeyNesnesi yuzey)
-        {
-            foreach (TanimKomutu tk in TanimKomutlari) { TanimKomutu k = tk; yield return new XmlToValnetix.Arayuz.AracAlaniKomutu(k.Metin, () => TanimKomutunuCalistir(k, yuzey), true); }
-            yield return XmlToValnetix.Arayuz.AracAlaniKomutu.Ayrac;
-            yield return new XmlToValnetix.Arayuz.AracAlaniKomutu("Yüzeyi Yeniden Oluştur", () => YuzeyiYenidenOlustur(yuzey), yuzey.Tanim != null);
-            yield return new XmlToValnetix.Arayuz.AracAlaniKomutu("Tanımı Düzenle...", () => YuzeyOzellikleriniAc(yuzey, "Tanım"), true);
-        }
-
-
-        /// <summary>Çizim satırındaki yüzey için "Yüzey Tanımı" alt menüsü.</summary>
-        private System.Windows.Forms.ToolStripMenuItem TanimAltMenusu(YuzeyNesnesi yuzey)
-        {
-            System.Windows.Forms.ToolStripMenuItem ust = new System.Windows.Forms.ToolStripMenuItem("Yüzey Tanımı") { Image = XmlToValnetix.Arayuz.RibbonSimgeleri.Al("", 16) };
-            foreach (XmlToValnetix.Arayuz.AracAlaniKomutu k in TanimMenuKomutlari(yuzey))
-            {
-                if (k.Metin == null) { ust.DropDownItems.Add(new System.Windows.Forms.ToolStripSeparator()); continue; }
-                TanimKomutu tk = TanimKomutlari.FirstOrDefault(t => t.Metin == k.Metin);
-                ust.DropDownItems.Add(new System.Windows.Forms.ToolStripMenuItem(k.Metin, XmlToValnetix.Arayuz.RibbonSimgeleri.Al(tk?.Simge ?? k.Metin, 16),
-                    (s, e) => k.Eylem()) { Enabled = k.Etkin });
-            }
-            return ust;
-        }
-
-        /// <summary>Tanım komutunu verili (yoksa komut için seçilen) yüzeyde çalıştırır: dosya ve nokta grubu türleri
-        /// kendi ekleme işlemine, diğerleri obje seçimine gider.</summary>
-        private void TanimKomutunuCalistir(TanimKomutu komut, YuzeyNesnesi yuzey)
-        {
-            string baslik = KisaKomutAdi(komut.Metin);
-            yuzey = yuzey ?? KomutYuzeyi(baslik);
-            if (yuzey == null || !TanimDuzenlenebilir(yuzey, baslik)) return;
-            switch (komut.Tur)
-            {
-                case YuzeyVeriTuru.DemDosyasi: DemDosyasiEkle(yuzey); break;
-                case YuzeyVeriTuru.NoktaDosyasi: NoktaDosyasiEkle(yuzey); break;
-                case YuzeyVeriTuru.NoktaGrubu: NoktaGrubuEkle(yuzey); break;
-                default: YuzeyTanimiObjeSec(yuzey, komut.Tur); break;
+                    CizimGorunum gorunum = cizimPaneli1.Gorunum;
+                    double yariGenislik = cizimPaneli1.Width / 2.0 / gorunum.Olcek;
+                    double yariYukseklik = cizimPaneli1.Height / 2.0 / gorunum.Olcek;
+                    if (!(yariGenislik > 0) || !(yariYukseklik > 0))
+                        return null;
+                    return new double[]
+                    {
+                        gorunum.OfsetX - yariGenislik, gorunum.OfsetY - yariYukseklik,
+                        gorunum.OfsetX + yariGenislik, gorunum.OfsetY + yariYukseklik
+                    };
+                }
+                case YazdirmaAlani.Pencere:
+                {
+                    YazdirmaAyari ayar = _yazdirmaAyari;
+                    if (ayar == null || !ayar.PencereVar)
+                        return null;
+                    return new double[] { ayar.PencereSol, ayar.PencereAlt, ayar.PencereSag, ayar.PencereUst };
+                }
+                default:
+                {
+                    double minX = double.MaxValue;
+                    double minY = double.MaxValue;
+                    double maxX = double.MinValue;
+                    double maxY = double.MinValue;
+                    foreach (CizimNesnesi nesne in cizimPaneli1.Nesneler.Where(n => n.Tabaka == null || n.Tabaka.Gorunur))
+                    {
+                        foreach (PointF nokta in nesne.UcNoktalariAl())
+                        {
+                            minX = Math.Min(minX, nokta.X);
+                            maxX = Math.Max(maxX, nokta.X);
+                            minY = Math.Min(minY, nokta.Y);
+                            maxY = Math.Max(maxY, nokta.Y);
+                        }
+                    }
+                    if (minX > maxX)
+                        return null;
+                    double pay = Math.Max(Math.Max(maxX - minX, maxY - minY) * 0.02, 0.001);
+                    return new double[] { minX - pay, minY - pay, maxX + pay, maxY + pay };
+                }
             }
         }
 
-        /// <summary>Koridor, hacim ya da kilitli yüzeyin tanımı değiştirilemez; bu durumda uyarı gösterilip false döner.</summary>
-        private bool TanimDuzenlenebilir(YuzeyNesnesi yuzey, string baslik)
+        private List<KeyValuePair<Color, string>> CizimRenkleri()
         {
-            string neden = null;
-            if (yuzey.KoridorKaynagi != null) neden = "\"" + yuzey.Ad + "\" bir koridor yüzeyi; koridoruna göre güncellenir, tanımı değiştirilemez.";
-            else if (yuzey.HacimKaynagi != null) neden = "\"" + yuzey.Ad + "\" bir hacim yüzeyi; hacim hesabına göre güncellenir, tanımı değiştirilemez.";
-            else if (yuzey.Kilitli) neden = "\"" + yuzey.Ad + "\" yüzeyi kilitli; tanımını değiştirmek için Yüzey Özellikleri'nden kilidi açın.";
-            if (neden == null) return true;
-            System.Windows.Forms.MessageBox.Show(this, neden, baslik, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
-            return false;
-        }
+            Dictionary<int, List<string>> adlar = new Dictionary<int, List<string>>();
+            Dictionary<int, Color> renkler = new Dictionary<int, Color>();
 
-        /// <summary>Nesnenin verili tanım veri türüne girip giremeyeceği.</summary>
-        private static bool TanimaUygun(CizimNesnesi n, YuzeyVeriTuru tur)
-        {
-            switch (tur)
+            void renkEkle(Color renk, string ad)
             {
-                case YuzeyVeriTuru.Sinir: return n is CokluDogruNesnesi || n is DaireNesnesi || n is SplineNesnesi || n is BlokNesnesi;
-                case YuzeyVeriTuru.CizimObjeleri: return YuzeyTanimHesap.NoktaOlabilir(n);
-                default: return YuzeyTanimHesap.HatOlabilir(n);
+                int anahtar = renk.ToArgb();
+                renkler[anahtar] = renk;
+                if (!adlar.TryGetValue(anahtar, out List<string> liste))
+                {
+                    liste = new List<string>();
+                    adlar[anahtar] = liste;
+                }
+                if (!liste.Contains(ad))
+                    liste.Add(ad);
             }
-        }
 
-        /// <summary>Seçim isteminde verili tür için seçilecek nesnelerin tarifi.</summary>
-        private static string TanimSecimIpucu(YuzeyVeriTuru tur)
-        {
-            switch (tur)
+            foreach (Tabaka tabaka in cizimPaneli1.Tabakalar)
+                renkEkle(tabaka.Renk, tabaka.Ad ?? "");
+            foreach (CizimNesnesi nesne in cizimPaneli1.Nesneler)
             {
-                case YuzeyVeriTuru.Sinir: return "sınır olacak kapalı çoklu doğru ya da daireleri";
-                case YuzeyVeriTuru.KirikHat: return "kırıklı hat olacak 3B çizgi, çoklu doğru ya da feature line'ları";
-                case YuzeyVeriTuru.EsYukseklik: return "kotlu eş yükseklik eğrilerini";
-                default: return "kotlu nokta, yazı, çizgi, çoklu doğru ya da blokları";
+                if (nesne.OzelRenk.HasValue)
+                    renkEkle(nesne.OzelRenk.Value, "(obje rengi)");
             }
+            return adlar
+                .Select(k => new KeyValuePair<Color, string>(renkler[k.Key], string.Join(", ", k.Value)))
+                .OrderBy(k => k.Key.GetHue())
+                .ThenBy(k => k.Key.GetBrightness())
+                .ToList();
         }
 
-        /// <summary>Seçili ya da sonradan seçilen kotlu objelerden (nokta, yazı, çizgi, çoklu doğru, 3B polyline,
-        /// feature line, blok) yeni yüzey ya da verili yüzeye tanım ekleme komutunu başlatır.</summary>
-        private void YuzeyTanimiObjeSec(YuzeyNesnesi yuzey, YuzeyVeriTuru tur)
+        private void YazdirmaPenceresiTiklandi(double x, double y)
         {
+            if (_komutNoktalari.Count == 0)
+            {
+                _komutNoktalari.Add(new double[] { x, y });
+                KomutIpucunuGuncelle();
+                cizimPaneli1.Invalidate();
+                return;
+            }
+            double[] ilk = _komutNoktalari[0];
+            if (Math.Abs(ilk[0] - x) < 1e-9 || Math.Abs(ilk[1] - y) < 1e-9)
+                return;
             KomutuBitir();
-            _tanimHedefi = yuzey; _tanimTuru = tur;
-            if (!SeciliNesneler().Any(n => TanimaUygun(n, tur)))
-                SecimiUygula(_ => false, SecimBirlesimi.Yeni);
-            KomutBaslat(DuzenKomutu.YuzeyTanimiEkle);
-            if (_secimBekleyenKomut == DuzenKomutu.YuzeyTanimiEkle)
+            YazdirmaAyari ayar = _yazdirmaAyari ?? (_yazdirmaAyari = YazdirmaAyari.Yukle());
+            ayar.PencereSol = Math.Min(ilk[0], x);
+            ayar.PencereSag = Math.Max(ilk[0], x);
+            ayar.PencereAlt = Math.Min(ilk[1], y);
+            ayar.PencereUst = Math.Max(ilk[1], y);
+            ayar.PencereVar = true;
+            ayar.Alan = YazdirmaAlani.Pencere;
+            BeginInvoke(new Action(YazdirmaPenceresiniAc));
+        }
+
+        public CizimEkrani()
+        {
+            InitializeComponent();
+            OlcekliForm.EkranDegisincePencereyiOlcekleme(this);
+            cizimPaneli1.SecimDegisti += CizimPaneli1_SecimDegisti;
+            cizimPaneli1.FareKonumuDegisti += CizimPaneli1_FareKonumuDegisti;
+            cizimPaneli1.NesnelerGuncellendi += (s, e) =>
             {
-                string ad = yuzey == null ? "Çizim Objelerinden Yüzey" : YuzeyTanimOgesi.TurAdiAl(tur, SinirTuru.Dis) + " Ekle (" + yuzey.Ad + ")";
-                KomutIpucu(ad + ": " + TanimSecimIpucu(tur) + " seçin, bitirince Enter ya da sağ tık. Vazgeçmek için Esc.");
+                ozellikGrid.Refresh();
+            };
+            cizimPaneli1.AracDegisti += (s, arac) =>
+            {
+                YuzeyDuzenleIpucunuGuncelle(arac);
+            };
+            YuzeyDuzenlePaneliniOlustur();
+            YuzeyDuzenleMenusunuKur();
+            YuzeyTanimMenusunuKur();
+            EsYukseklikPaneliniOlustur();
+            cizimPaneli1.TabakalarAcik = true;
+            // Boykesitlerde yüzey, adıyla bulunur.
+            YuzeyBoykesiti.YuzeyBulucu = ad =>
+                cizimPaneli1.Nesneler.OfType<YuzeyNesnesi>()
+                    .FirstOrDefault(y => YuzeyBoykesiti.YuzeyAdiAl(y) == ad);
+
+            yolMenuItem.DropDownItems.Insert(yolMenuItem.DropDownItems.IndexOf(guzergahEditoruMenuItem) + 1,
+                new ToolStripMenuItem("Güzergah Stilleri...", null,
+                    (s, e) => GuzergahStilleriPenceresi())
+                {
+                    ToolTipText = "Güzergah stillerini düzenler (renk, kalınlık, çizgi tipi) ve seçili güzergahlara atar"
+                });
+
+            // Yol menüsünün sonuna Boykesit ve Enkesit Oluştur eklenir.
+            ToolStripMenuItem enkesitMenuItem = new ToolStripMenuItem("Enkesit Oluştur...", null,
+                (s, e) => EnkesitOlustur());
+            yolMenuItem.DropDownItems.Add(new ToolStripSeparator());
+            yolMenuItem.DropDownItems.Add(new ToolStripMenuItem("Yüzeyden Boykesit Oluştur...", null,
+                (s, e) => BoykesitOlustur(SeciliGuzergah()))
+            {
+                ToolTipText = "Seçilen güzergahın ekseninden ya da ofsetinden yüzeylerin boykesitlerini alır ve güzergahta saklar"
+            });
+            yolMenuItem.DropDownItems.Add(enkesitMenuItem);
+
+            // Tabaka Ayarları alt menüye dönüşür; eski "Tabaka Ayarları..." giriş
+            // noktası bu alt menüye taşınır.
+            tabakaAyarlariMenuItem.Click -= tabakaAyarlariMenuItem_Click;
+            tabakaAyarlariMenuItem.Text = "Tabaka Ayarları";
+            tabakaAyarlariMenuItem.DropDownItems.Add("Tabaka Ayarları Penceresi...", null, tabakaAyarlariMenuItem_Click);
+            tabakaAyarlariMenuItem.DropDownItems.Add("Tıklanan Objenin Tabakasını Kapat (ekrandan)", null, (s, e) =>
+            {
+                TabakaKapatmayiBaslat();
+            });
+            tabakaAyarlariMenuItem.DropDownItems.Add("Bütün Tabakaları Aç", null, (s, e) =>
+            {
+                ButunTabakalariAc();
+            });
+            cizimPaneli1.NoktaTiklandi += TabakaKapatTiklandi;
+            cizimPaneli1.NoktaAlmaBitti += (s, e) => { _tabakaKapatiliyor = false; };
+
+            // Nokta bulutu (LAS) görüntüleyici — ana menüde Kesit Editörü'nün arkasına.
+            ToolStripMenuItem lasMenuItem = new ToolStripMenuItem("Nokta Bulutu (LAS)");
+            lasMenuItem.Click += (s, e) => new XmlToValnetix.Las.LasGoruntuleyiciForm().Show();
+            anaMenuStrip.Items.Insert(anaMenuStrip.Items.IndexOf(kesitEditoruMenuItem) + 1,
+                lasMenuItem);
+
+            ToolStripMenuItem bylMenuItem = new ToolStripMenuItem("Buraj Hesapları") { ToolTipText = "Buraj makinesi: proje GEO dosyası ve buraj öncesi ölçümlerden kaydırma/kaldırma tablosu" };
+            bylMenuItem.Click += (s, e) => VinAlcAc();
+            anaMenuStrip.Items.Insert(anaMenuStrip.Items.IndexOf(lasMenuItem) + 1, bylMenuItem);
+
+            // Kesit Editörü ana menüden Yol menüsünün en altına alınır:
+            // Boykesit, Enkesit Oluştur, Kesit Editörü sırasıyla listelenir.
+            anaMenuStrip.Items.Remove(kesitEditoruMenuItem);
+            kesitEditoruMenuItem.Text = "Kesit Editörü...";
+            yolMenuItem.DropDownItems.Add(kesitEditoruMenuItem);
+
+            _olcekDurumLabel = new ToolStripStatusLabel
+            {
+                Alignment = ToolStripItemAlignment.Right,
+                IsLink = true,
+                ToolTipText = "Proje ölçeği: kilometre yazıları gibi kağıtta sabit boyda olan yazıların boyunu belirler. Değiştirmek için tıklayın."
+            };
+            _olcekDurumLabel.Click += olcekDurumLabel_Click;
+            durumStrip.Items.Add(_olcekDurumLabel);
+            OsecMenusunuOlustur();
+            DuzenlemeMenuleriniOlustur();
+            OlcuMenusunuOlustur();
+            GorunumMenusunuOlustur();
+            OzellikleriKur();
+            BelgeleriKur();
+            ProfilKomutlariniKur();
+            TipKesitKomutlariniKur();
+            KoridorKomutlariniKur();
+            HacimKomutlariniKur();
+            PaftaKomutlariniKur();
+            RasterKomutlariniKur();
+            CizimSirasiMenusunuKur();
+            AracAlaniniKur();
+            HesapArayuzunuEkle();
+            RibbonKur();
+            OlcekEtiketiniGuncelle();
+
+            konumDurumLabel.Spring = true;
+            konumDurumLabel.TextAlign = ContentAlignment.MiddleLeft;
+
+            _guzergahMenusu.Items.Add("Güzergah Editörü", null, (s, e) => GuzergahEditorunuAc(SeciliGuzergah()));
+            _guzergahMenusu.Items.Add("Düşey Editörü", null, (s, e) => DuseyEditorunuAc(SeciliGuzergah(), null));
+            _guzergahMenusu.Items.Add("Dever Editörü", null, (s, e) => DeverEditorunuAc(SeciliGuzergah()));
+            _guzergahMenusu.Items.Add("Dever Hesapla...", null, (s, e) => DeverHesapla(SeciliGuzergah()));
+            _guzergahMenusu.Items.Add("Tip Kesit Editörü", null, (s, e) => TipKesitEditorunuAc(SeciliGuzergah()));
+            _guzergahMenusu.Items.Add("Koridor Oluştur...", null, (s, e) => KoridorOlustur());
+            _guzergahMenusu.Items.Add("Yüzeyden Boykesit Oluştur...", null, (s, e) => BoykesitOlustur(SeciliGuzergah()));
+            _guzergahMenusu.Items.Add("Profil Görünümü Çiz...", null, (s, e) => ProfilGorunumuCiz(SeciliGuzergah()));
+            _guzergahMenusu.Items.Add("Güzergah Stilleri...", null, (s, e) => GuzergahStilleriPenceresi());
+            _guzergahMenusu.Items.Add(new ToolStripSeparator());
+            _guzergahMenusu.Items.Add("Farklı Kaydet...", null, (s, e) => GuzergahiFarkliKaydet(SeciliGuzergah()));
+            _guzergahMenusu.Items.Add("Kilometre Etiketi Ekle...", null, (s, e) => KmEtiketiEkle(SeciliGuzergah()));
+        }
+
+        private void OsecMenusunuOlustur()
+        {
+            ToolStripButton[] dugmeler = null;
+            _kesisimYakalaButton = new ToolStripButton("Kesişim")
+            {
+                CheckOnClick = true,
+                Visible = false,
+                Alignment = System.Windows.Forms.ToolStripItemAlignment.Right
+            };
+            _kesisimYakalaButton.CheckedChanged += yakalamaButonu_CheckedChanged;
+            toolStrip1.Items.Add(_kesisimYakalaButton);
+            dugmeler = new ToolStripButton[]
+                { ucYakalaButton, ortaYakalaButton, merkezYakalaButton,
+                  dikYakalaButton, noktaYakalaButton, _kesisimYakalaButton };
+            yakalamaAyraci.Visible = false;
+            foreach (ToolStripButton dugme in dugmeler)
+            {
+                dugme.Visible = false;
             }
+
+            ToolStripDropDownButton osec = new ToolStripDropDownButton("OSEC")
+            {
+                DropDownDirection = ToolStripDropDownDirection.AboveLeft,
+                ShowDropDownArrow = true
+            };
+            ToolStripDropDownMenu menu = (ToolStripDropDownMenu)osec.DropDown;
+            menu.ShowCheckMargin = true;
+            menu.ShowImageMargin = true;
+
+            void menuyeEkle(ToolStripButton dugme, YakalamaModu mod, string aciklama)
+            {
+                ToolStripMenuItem madde = new ToolStripMenuItem(aciklama, null,
+                    (s, e) => dugme.Checked = !dugme.Checked)
+                { ToolTipText = aciklama };
+                menu.Items.Add(madde);
+                dugme.Tag = madde;
+                dugme.ToolTipText = aciklama;
+                KilavuzEkle(dugme, aciklama);
+                dugme.CheckedChanged += (s, e) =>
+                {
+                    madde.Checked = dugme.Checked;
+                };
+            }
+
+            void menuIsaretleriniGuncelle()
+            {
+                foreach (ToolStripButton d in dugmeler)
+                {
+                    if (d.Tag is ToolStripMenuItem madde)
+                        madde.Checked = d.Checked;
+                }
+            }
+
+            menuyeEkle(ucYakalaButton, YakalamaModu.Uc, "Uç  —  çizgi, yay ve güzergah parçalarının uçları");
+            menuyeEkle(ortaYakalaButton, YakalamaModu.Orta, "Orta  —  çizgilerin orta noktası");
+            menuyeEkle(merkezYakalaButton, YakalamaModu.Merkez, "Merkez  —  daire ve yayların merkezi");
+            menuyeEkle(dikYakalaButton, YakalamaModu.Dik, "Dik  —  objeye dik inilen nokta");
+            menuyeEkle(noktaYakalaButton, YakalamaModu.Nokta, "Nokta  —  nokta objeleri ve yüzey noktaları");
+            menuyeEkle(_kesisimYakalaButton, YakalamaModu.Kesisim, "Kesişim  —  iki objenin kesiştiği nokta");
+
+            menu.Items.Add(new ToolStripSeparator());
+            menu.Items.Add("Tümünü Aç", null,
+                delegate { foreach (ToolStripButton d in dugmeler) d.Checked = true; });
+            menu.Items.Add("Tümünü Kapat", null,
+                delegate { foreach (ToolStripButton d in dugmeler) d.Checked = false; });
+            // Menü maddesine tıklayınca kapanmasın (çoklu seçim).
+            menu.Closing += (s, e) =>
+            {
+                if (e.CloseReason == ToolStripDropDownCloseReason.ItemClicked)
+                    e.Cancel = true;
+            };
+            menu.Closed += (s, e) => { if (e.CloseReason == ToolStripDropDownCloseReason.AppClicked) cizimPaneli1.SiradakiTiklamayiYoksay(); };
+            durumStrip.Items.Insert(
+                durumStrip.Items.IndexOf(_olcekDurumLabel), osec);
+            menuIsaretleriniGuncelle();
+            DikeyDugmesiniOlustur();
+        }
+
+        private void DikeyDugmesiniOlustur()
+        {
+            ToolStripButton dik = new ToolStripButton("DİK")
+            {
+                CheckOnClick = true,
+                Checked = Cizim.CizimPaneli.DikeyMod,
+                ToolTipText = "Dikey mod (F8): noktalar son noktadan yalnızca yatay ya da düşey verilir; nesne yakalama önceliklidir."
+            };
+            dik.CheckedChanged += (s, e) => Cizim.CizimPaneli.DikeyMod = dik.Checked;
+            // Form dışı değişimler (komut satırı) da takibe düşsün.
+            EventHandler degisti = (s, e) =>
+            {
+                if (dik.Checked != Cizim.CizimPaneli.DikeyMod)
+                    dik.Checked = Cizim.CizimPaneli.DikeyMod;
+            };
+            Cizim.CizimPaneli.DikeyModDegisti += degisti;
+            FormClosed += (s, e) => Cizim.CizimPaneli.DikeyModDegisti -= degisti;
+            durumStrip.Items.Insert(
+                durumStrip.Items.IndexOf(_olcekDurumLabel), dik);
+            KilavuzEkle(dik, "F8");
+        }
+
+        private void OlcekEtiketiniGuncelle()
+        {
+            _olcekDurumLabel.Text = "Ölçek: 1/" +
+                CizimAyarlari.ProjeOlcegi.ToString("0.###", CultureInfo.InvariantCulture);
+        }
+
+        private void olcekDurumLabel_Click(object sender, EventArgs e)
+        {
+            using (OlcekFaktoruForm form = new OlcekFaktoruForm("Proje Ölçeği", "Ölçek  1 /", CizimAyarlari.ProjeOlcegi))
+            {
+                if (form.ShowDialog(this) != DialogResult.OK)
+                    return;
+                CizimAyarlari.ProjeOlcegi = form.Deger;
+                OlcekEtiketiniGuncelle();
+                TumPencereleriYenile();
+            }
+        }
+
+        private GuzergahNesnesi SeciliGuzergah()
+        {
+            List<CizimNesnesi> secili = cizimPaneli1.Nesneler.Where(n => n.Secili).Take(2).ToList();
+            if (secili.Count != 1)
+                return null;
+            return secili[0] as GuzergahNesnesi;
+        }
+
+        private void GuzergahEditorunuAc(GuzergahNesnesi guzergah)
+        {
+            if (guzergah == null)
+                return;
+            if (_acikGuzergahEditorleri.TryGetValue(guzergah, out GuzergahEditoruForm acik))
+            {
+                acik.Activate();
+                return;
+            }
+            GuzergahEditoruForm editor = new GuzergahEditoruForm(cizimPaneli1, guzergah);
+            editor.Location = new Point(
+                Math.Max(Left, Left + (Width - editor.Width) / 2),
+                Math.Max(Top, Bottom - editor.Height - YapismaMesafesi));
+            _acikGuzergahEditorleri[guzergah] = editor;
+            editor.YeniGuzergahIstendi += (s, e) =>
+            {
+                BeginInvoke(new Action(YeniGuzergahCiz));
+            };
+            editor.FormClosed += (s, e) =>
+            {
+                _acikGuzergahEditorleri.Remove(guzergah);
+                if (guzergah.Parcalar.Count == 0)
+                    cizimPaneli1.Nesneler.Remove(guzergah);
+                ozellikGrid.Refresh();
+                cizimPaneli1.Invalidate();
+            };
+            editor.Show(this);
         }
     }
 }

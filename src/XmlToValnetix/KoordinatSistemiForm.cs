@@ -1,219 +1,103 @@
+using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
-using System.Globalization;
+using System.Linq;
 using System.Windows.Forms;
+using XmlToValnetix.Projeksiyon;
 
-namespace XmlToValnetix.Las
+namespace XmlToValnetix
 {
+    /// <summary>
+    /// Çizimin koordinat sistemi (durum çubuğundaki koordinat sistemi etiketi): projeksiyon sistemi ve
+    /// dilimi seçilir; dilimin orta meridyeni Dilim Haritası'ndan da bulunabilir.
+    /// </summary>
     [DesignerCategory("Code")]
     public class KoordinatSistemiForm : OlcekliForm
     {
-        private const string Tanimsiz = "(Tanımsız / yerel koordinat)";
+        private readonly ComboBox _sistemKutu = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(110, 12), Size = new Size(330, 21) };
+        private readonly ComboBox _dilimKutu = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(110, 44), Size = new Size(330, 21) };
+        private readonly Button _haritaDugmesi = new Button { Text = "Dilim Haritası (DOM Bul)...", Location = new Point(110, 74), Size = new Size(180, 26) };
+        private readonly ProjeksiyonSistemi[] _sistemler = (ProjeksiyonSistemi[])Enum.GetValues(typeof(ProjeksiyonSistemi));
 
-        private readonly DatumParametreleri _datum;
-        private readonly TextBox[] _datumKutulari = new TextBox[7];
-        private readonly ComboBox _kaynakKutu;
-        private readonly ComboBox _hedefKutu;
-        private readonly CheckBox _donusturKutu;
+        public ProjeksiyonSistemi SecilenSistem => _sistemler[Math.Max(0, _sistemKutu.SelectedIndex)];
 
-        public KoordinatSistemi Kaynak
+        public DilimBilgisi? SecilenDilim
         {
-            get;
-            private set;
+            get
+            {
+                IReadOnlyList<DilimBilgisi> dilimler = ProjeksiyonBilgisi.DilimleriGetir(SecilenSistem);
+                return _dilimKutu.SelectedIndex >= 0 && _dilimKutu.SelectedIndex < dilimler.Count ? dilimler[_dilimKutu.SelectedIndex] : (DilimBilgisi?)null;
+            }
         }
 
-        public KoordinatSistemi Hedef
+        public KoordinatSistemiForm(ProjeksiyonSistemi sistem, DilimBilgisi? dilim)
         {
-            get;
-            private set;
-        }
-
-        public KoordinatSistemiForm(KoordinatSistemi mevcut, string dosyadanOkunan, DatumParametreleri datum)
-        {
-            _datum = datum;
             Text = "Koordinat Sistemi";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterParent;
-            MaximizeBox = false;
-            MinimizeBox = false;
+            MaximizeBox = MinimizeBox = false;
             ShowInTaskbar = false;
-            ClientSize = new Size(470, 372);
-
-            Controls.Add(new Label
+            ClientSize = new Size(452, 150);
+            foreach (ProjeksiyonSistemi s in _sistemler) _sistemKutu.Items.Add(ProjeksiyonBilgisi.GoruntuAdiGetir(s));
+            Button tamam = new Button { Text = "Tamam", Location = new Point(284, 114), Size = new Size(75, 26), DialogResult = DialogResult.OK };
+            Button iptal = new Button { Text = "İptal", Location = new Point(365, 114), Size = new Size(75, 26), DialogResult = DialogResult.Cancel };
+            Controls.AddRange(new Control[]
             {
-                Text = "Dosyadan okunan: " + dosyadanOkunan,
-                Location = new Point(12, 12),
-                Size = new Size(446, 18),
-                ForeColor = SystemColors.GrayText
+                new Label { Text = "Sistem:", Location = new Point(12, 15), AutoSize = true }, _sistemKutu,
+                new Label { Text = "Dilim:", Location = new Point(12, 47), AutoSize = true }, _dilimKutu, _haritaDugmesi, tamam, iptal
             });
-            Controls.Add(new Label { Text = "Bulutun mevcut sistemi:", Location = new Point(12, 41), AutoSize = true });
-            _kaynakKutu = new ComboBox
-            {
-                DropDownStyle = ComboBoxStyle.DropDownList,
-                Location = new Point(150, 38),
-                Size = new Size(308, 21),
-                DropDownHeight = 320
-            };
-            _kaynakKutu.Items.Add(Tanimsiz);
-            foreach (KoordinatSistemi s in KoordinatSistemi.Liste)
-            {
-                _kaynakKutu.Items.Add(s);
-            }
-            _kaynakKutu.SelectedItem = mevcut == null ? (object)Tanimsiz : mevcut;
-            Controls.Add(_kaynakKutu);
-
-            _donusturKutu = new CheckBox { Text = "Şu sisteme dönüştür:", Location = new Point(12, 72), AutoSize = true };
-            _hedefKutu = new ComboBox
-            {
-                DropDownStyle = ComboBoxStyle.DropDownList,
-                Location = new Point(150, 70),
-                Size = new Size(308, 21),
-                DropDownHeight = 320,
-                Enabled = false
-            };
-            foreach (KoordinatSistemi s in KoordinatSistemi.Liste)
-            {
-                _hedefKutu.Items.Add(s);
-            }
-            _hedefKutu.SelectedIndex = 0;
-            Controls.Add(_donusturKutu);
-            Controls.Add(_hedefKutu);
-
-            GroupBox grup = new GroupBox
-            {
-                Text = "ED50 ↔ ITRF96 datum dönüşümü (7 parametre, ED50'den ITRF96'ya)",
-                Location = new Point(12, 104),
-                Size = new Size(446, 138),
-                Enabled = false
-            };
-            string[] etiketler = { "dX (m):", "dY (m):", "dZ (m):", "rX (\"):", "rY (\"):", "rZ (\"):", "Ölçek (ppm):" };
-            double[] degerler = { datum.Dx, datum.Dy, datum.Dz, datum.Rx, datum.Ry, datum.Rz, datum.Ppm };
-            for (int i = 0; i < 7; i++)
-            {
-                int sutun = (i < 6) ? i % 3 : 0;
-                int satir = (i < 6) ? i / 3 : 2;
-                grup.Controls.Add(new Label
-                {
-                    Text = etiketler[i],
-                    Location = new Point(12 + sutun * 145, 25 + satir * 28),
-                    Size = new Size((i == 6) ? 76 : 46, 16)
-                });
-                _datumKutulari[i] = new TextBox
-                {
-                    Text = degerler[i].ToString("0.#####", CultureInfo.InvariantCulture),
-                    Location = new Point(((i == 6) ? 90 : 58) + sutun * 145, 22 + satir * 28),
-                    Size = new Size(70, 20)
-                };
-                grup.Controls.Add(_datumKutulari[i]);
-            }
-            grup.Controls.Add(new Label
-            {
-                Text = "Varsayılan: EPSG:1784 (Türkiye geneli, yaklaşık 2 m doğruluk).",
-                Location = new Point(12, 112),
-                Size = new Size(425, 16),
-                ForeColor = SystemColors.GrayText
-            });
-            Controls.Add(grup);
-
-            Controls.Add(new Label
-            {
-                Text =
-                    "Yalnızca yatay koordinatlar dönüştürülür, kotlar değişmez. Dönüşüm bellekteki noktalara " +
-                    "uygulanır; LAS dosyası değiştirilmez. ED50 ile ITRF96 arasındaki ülke geneli parametreler " +
-                    "metre düzeyinde doğrudur; hassas iş için bölgeye ait parametreleri girin ve sonucu koordinatı " +
-                    "bilinen bir noktayla denetleyin.",
-                Location = new Point(12, 250),
-                Size = new Size(446, 70)
-            });
-
-            Button tamam = new Button { Text = "Tamam", Location = new Point(302, 334), Size = new Size(75, 26) };
-            Button iptal = new Button
-            {
-                Text = "İptal",
-                Location = new Point(383, 334),
-                Size = new Size(75, 26),
-                DialogResult = DialogResult.Cancel
-            };
-            Controls.Add(tamam);
-            Controls.Add(iptal);
             AcceptButton = tamam;
             CancelButton = iptal;
 
-            _donusturKutu.CheckedChanged += delegate
+            _sistemKutu.SelectedIndexChanged += (s, e) => DilimleriDoldur(null);
+            _haritaDugmesi.Click += (s, e) => HaritadanSec();
+            FormClosing += (s, e) =>
             {
-                KoordinatSistemiFormuGuncelle(grup);
+                if (DialogResult != DialogResult.OK || !ProjeksiyonBilgisi.DilimGereklidir(SecilenSistem) || SecilenDilim != null) return;
+                MessageBox.Show(this, "Bu sistem için bir dilim seçin.", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                e.Cancel = true;
             };
-            _kaynakKutu.SelectedIndexChanged += delegate
-            {
-                KoordinatSistemiFormuGuncelle(grup);
-            };
-            _hedefKutu.SelectedIndexChanged += delegate
-            {
-                KoordinatSistemiFormuGuncelle(grup);
-            };
-            tamam.Click += delegate
-            {
-                if (Onayla())
-                {
-                    DialogResult = DialogResult.OK;
-                }
-            };
+            _sistemKutu.SelectedIndex = Array.IndexOf(_sistemler, sistem);
+            DilimleriDoldur(dilim);
         }
 
-        private void KoordinatSistemiFormuGuncelle(GroupBox grup)
+        private void DilimleriDoldur(DilimBilgisi? secilecek)
         {
-            _hedefKutu.Enabled = _donusturKutu.Checked;
-            KoordinatSistemi k = _kaynakKutu.SelectedItem as KoordinatSistemi;
-            KoordinatSistemi h = _hedefKutu.SelectedItem as KoordinatSistemi;
-            grup.Enabled = _donusturKutu.Checked
-                && k != null
-                && h != null
-                && ((k.Datum == KoordinatDatumu.Ed50) != (h.Datum == KoordinatDatumu.Ed50));
+            IReadOnlyList<DilimBilgisi> dilimler = ProjeksiyonBilgisi.DilimleriGetir(SecilenSistem);
+            _dilimKutu.Items.Clear();
+            foreach (DilimBilgisi d in dilimler) _dilimKutu.Items.Add(d.Etiket);
+            _dilimKutu.Enabled = _haritaDugmesi.Enabled = dilimler.Count > 0;
+            int sira = secilecek.HasValue ? dilimler.ToList().FindIndex(d => d.Etiket == secilecek.Value.Etiket) : -1;
+            _dilimKutu.SelectedIndex = sira >= 0 ? sira : (dilimler.Count > 0 ? 0 : -1);
         }
 
-        private bool Onayla()
+        /// <summary>Dilim Haritası'nda tıklanan boylamın orta meridyenindeki dilimi seçer.</summary>
+        private void HaritadanSec()
         {
-            KoordinatSistemi kaynak = _kaynakKutu.SelectedItem as KoordinatSistemi;
-            KoordinatSistemi hedef = null;
-            string hata = null;
-            double[] deger = new double[7];
-
-            if (_donusturKutu.Checked)
+            DilimBilgisi? simdiki = SecilenDilim;
+            bool altiDerece = SecilenSistem == ProjeksiyonSistemi.UtmWgs84 || (simdiki.HasValue && simdiki.Value.OlcekFaktoru < 1.0);
+            using (DilimHaritasiForm harita = new DilimHaritasiForm(altiDerece, simdiki?.MerkeziMeridyenDerece))
             {
-                hedef = _hedefKutu.SelectedItem as KoordinatSistemi;
-                if (kaynak == null)
+                if (harita.ShowDialog(this) != DialogResult.OK || double.IsNaN(harita.SecilenBoylam)) return;
+                int dom = harita.AltiDerece ? AltiDereceDom(harita.SecilenBoylam) : UcDereceDom(harita.SecilenBoylam);
+                double olcek = harita.AltiDerece ? 0.9996 : 1.0;
+                List<DilimBilgisi> dilimler = ProjeksiyonBilgisi.DilimleriGetir(SecilenSistem).ToList();
+                int sira = dilimler.FindIndex(d => Math.Abs(d.MerkeziMeridyenDerece - dom) < 1e-9 && Math.Abs(d.OlcekFaktoru - olcek) < 1e-9);
+                if (sira < 0)
                 {
-                    hata = "Dönüşüm için önce bulutun mevcut koordinat sistemini seçin. Yerel (tanımsız) koordinatlar EPSG sistemleri arasında dönüştürülemez.";
+                    MessageBox.Show(this, "Bu sistemde DOM " + dom + " (" + (harita.AltiDerece ? "6°" : "3°") + ") dilimi yok.", Text,
+                        MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    return;
                 }
-                else if (hedef == null || hedef.Epsg == kaynak.Epsg)
-                {
-                    hata = "Mevcut sistemden farklı bir hedef sistem seçin.";
-                }
+                _dilimKutu.SelectedIndex = sira;
             }
-            for (int i = 0; i < 7 && hata == null; i++)
-            {
-                if (!NcnDosyasi.SayiOku(_datumKutulari[i].Text, out deger[i]))
-                {
-                    hata = "Datum dönüşüm parametreleri sayı olmalıdır.";
-                }
-            }
-
-            if (hata != null)
-            {
-                MessageBox.Show(hata, "Koordinat Sistemi", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return false;
-            }
-
-            _datum.Dx = deger[0];
-            _datum.Dy = deger[1];
-            _datum.Dz = deger[2];
-            _datum.Rx = deger[3];
-            _datum.Ry = deger[4];
-            _datum.Rz = deger[5];
-            _datum.Ppm = deger[6];
-            Kaynak = kaynak;
-            Hedef = hedef;
-            return true;
         }
+
+        /// <summary>Boylamın düştüğü 3° dilimin orta meridyeni (27, 30, ... 45).</summary>
+        public static int UcDereceDom(double boylam) => (int)(Math.Floor((boylam + 1.5) / 3.0) * 3);
+
+        /// <summary>Boylamın düştüğü 6° UTM diliminin orta meridyeni (27, 33, 39, 45).</summary>
+        public static int AltiDereceDom(double boylam) => (int)(Math.Floor(boylam / 6.0) * 6 + 3);
     }
 }

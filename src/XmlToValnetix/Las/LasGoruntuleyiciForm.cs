@@ -1,667 +1,495 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
 using System.IO;
-using System.Linq;
 using System.Windows.Forms;
+using XmlToValnetix.Cizim;
 
 namespace XmlToValnetix.Las
 {
+    /// <summary>Nokta bulutunu (LAS) gösterir; güzergah varsa enkesit alınmasını sağlar.</summary>
     public partial class LasGoruntuleyiciForm : OlcekliForm
     {
-        private async void RaylariBul()
+        static void Paralel(int sayi, Action<int, int> aralik)
         {
-            if (_bulut == null || _isleniyor || !RayAyarlariniSor())
+            if (sayi < 200000)
             {
+                aralik(0, sayi);
                 return;
             }
-            var bulut = _bulut;
-            var ayar = _rayAyarlari;
-            var dogrulama = (bool[])_sinifGorunur.Clone();
-            dogrulama[ayar.RaySinifi] = true;
-            bool[]? siniflar = _yalnizGorunenSiniflarda ? dogrulama : null;
-            IslemBasladi("Raylar aranıyor...");
-            var saat = System.Diagnostics.Stopwatch.StartNew();
-            var eksenAyar = _rayEksenAyarlari;
-            Func<double, double, double[]?> yon = GuzergahYonu;
-            int sayi;
+            System.Threading.Tasks.Parallel.ForEach(
+                Partitioner.Create(0, sayi, Math.Max(65536, sayi / (Environment.ProcessorCount * 8))),
+                r => aralik(r.Item1, r.Item2));
+        }
+
+        readonly LasModelAyarlari _modelAyarlari = new LasModelAyarlari();
+        readonly List<int> _seciliNoktalar = new List<int>();
+        readonly bool[] _sinifGorunur = new bool[256];
+
+        int _noktaBoyutu = 1;
+        double _olcek = 1, _azimut = -Math.PI / 4, _egim = Math.PI / 6;
+        readonly List<float[]> _parcaDerinlikleri = new List<float[]>();
+        readonly List<int[]> _parcaNoktalari = new List<int[]>();
+        readonly CizimAlani _alan = new CizimAlani { Dock = DockStyle.Fill, BackColor = Color.Black };
+        readonly TextBox _bilgiKutusu = new TextBox
+        {
+            Multiline = true, ReadOnly = true, Dock = DockStyle.Top,
+            Height = 240, BorderStyle = BorderStyle.None,
+            BackColor = SystemColors.Control, ScrollBars = ScrollBars.Vertical
+        };
+        readonly LejantliListe _sinifListesi = new LejantliListe { Dock = DockStyle.Fill };
+        readonly ToolStripStatusLabel _konumLabel = new ToolStripStatusLabel("Bir LAS dosyası açın (Dosya > Aç).")
+        {
+            Spring = true, TextAlign = ContentAlignment.MiddleLeft
+        };
+        readonly ToolStripProgressBar _ilerleme = new ToolStripProgressBar { Visible = false, Width = 160 };
+        readonly List<ToolStripMenuItem> _renkMenuleri = new List<ToolStripMenuItem>();
+        readonly List<ToolStripMenuItem> _boyutMenuleri = new List<ToolStripMenuItem>();
+
+        readonly LasSiniflandirmaAyarlari _siniflandirmaAyarlari = new LasSiniflandirmaAyarlari();
+        bool _raylariDaBul = true;
+        readonly LasRayEksenAyarlari _rayEksenAyarlari = new LasRayEksenAyarlari();
+        bool _rayEkseniDeYaz = true;
+        readonly LasRayAyarlari _rayAyarlari = new LasRayAyarlari();
+        readonly LasHalihazirAyarlari _halihazirAyarlari = new LasHalihazirAyarlari();
+        readonly DatumParametreleri _datum = new DatumParametreleri();
+        readonly ToolStripStatusLabel _sistemLabel = new ToolStripStatusLabel("")
+        {
+            IsLink = true,
+            ToolTipText = "Koordinat sistemini tanımlamak ya da dönüştürmek için tıklayın"
+        };
+        readonly LasEnkesitAyarlari _enkesitAyarlari = new LasEnkesitAyarlari();
+
+        bool _yalnizGorunenSiniflarda = true;
+        int _sonIlerleme = -1;
+
+        readonly List<LasHalihazirCizgisi> _cizgiler = new List<LasHalihazirCizgisi>();
+        readonly List<LasTabaka> _tabakalar = new List<LasTabaka> { new LasTabaka { Ad = "0", Renk = Color.White } };
+        string _aktifTabaka = "0";
+        readonly HashSet<LasHalihazirCizgisi> _secili = new HashSet<LasHalihazirCizgisi>();
+        readonly List<double[]> _yeniCizgi = new List<double[]>();
+        bool _koseYakala = true, _bulutYakala = true;
+        readonly Stack<CizimDurumu> _geriAlYigini = new Stack<CizimDurumu>();
+        readonly Stack<CizimDurumu> _ileriAlYigini = new Stack<CizimDurumu>();
+        int _tutamacSirasi = -1;
+
+        readonly LejantliListe _tabakaListesi = new LejantliListe { Dock = DockStyle.Fill, TikYalnizKutuda = true };
+        readonly Label _seciliBilgi = new Label { Dock = DockStyle.Top, Height = 48, Padding = new Padding(0, 4, 0, 0) };
+        readonly ComboBox _seciliTabaka = new ComboBox { Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList };
+        readonly CheckBox _seciliKapali = new CheckBox { Dock = DockStyle.Top, Text = "Kapalı", ThreeState = true, Height = 24 };
+        readonly Dictionary<DuzenKomutu, ToolStripButton> _komutDugmeleri = new Dictionary<DuzenKomutu, ToolStripButton>();
+
+        public LasGoruntuleyiciForm()
+        {
+            Text = "Nokta Bulutu (LAS)";
+            StartPosition = FormStartPosition.CenterScreen;
+            ClientSize = new Size(1200, 760);
+            MinimumSize = new Size(760, 480);
+
+            var menu = new MenuStrip();
+            var dosya = new ToolStripMenuItem("Dosya");
+            dosya.DropDownItems.Add("Aç (LAS)...", null, (s, e) => DosyaAc());
+            _disaAktarMenusu = new ToolStripMenuItem("Görünen Noktaları Dışa Aktar (NCN)...", null, (s, e) => DisaAktar())
+            { Enabled = false };
+            dosya.DropDownItems.Add(_disaAktarMenusu);
+            dosya.DropDownItems.Add(ModelMenusunuKur());
+            _sistemMenusu = new ToolStripMenuItem("Koordinat Sistemi / Dönüşüm...", null,
+                (s, e) => KoordinatSisteminiAyarla()) { Enabled = false };
+            dosya.DropDownItems.Add(_sistemMenusu);
+
+            var gorunum = new ToolStripMenuItem("Görünüm");
+            void Renklendir(string metin, Renklendirme tur)
+            {
+                var m = new ToolStripMenuItem(metin, null, (s, e) => RenklendirmeyiSec(tur)) { Tag = tur };
+                _renkMenuleri.Add(m);
+                gorunum.DropDownItems.Add(m);
+            }
+            Renklendir("Kota Göre Renklendir", Renklendirme.Kot);
+            Renklendir("Sınıfa Göre Renklendir", Renklendirme.Sinif);
+            Renklendir("Yoğunluğa Göre Renklendir", Renklendirme.Yogunluk);
+            Renklendir("Dosyadaki Renklerle (RGB)", Renklendirme.Renk);
+            gorunum.DropDownItems.Add(new ToolStripSeparator());
+            foreach (int boyut in new[] { 1, 2, 3 })
+            {
+                var m = new ToolStripMenuItem("Nokta Boyutu: " + boyut, null,
+                    (s, e) => { _noktaBoyutu = boyut; MenuleriGuncelle(); Yenile(); }) { Tag = boyut };
+                _boyutMenuleri.Add(m);
+                gorunum.DropDownItems.Add(m);
+            }
+            gorunum.DropDownItems.Add(new ToolStripSeparator());
+            gorunum.DropDownItems.Add("İzometrik Bakış", null, (s, e) => Bakis(-45, 30));
+            gorunum.DropDownItems.Add("Üstten Bakış (Plan)", null, (s, e) => Bakis(0, 90));
+            gorunum.DropDownItems.Add("Önden Bakış (Güneyden)", null, (s, e) => Bakis(0, 0));
+            gorunum.DropDownItems.Add("Yandan Bakış (Doğudan)", null, (s, e) => Bakis(90, 0));
+            gorunum.DropDownItems.Add(new ToolStripSeparator());
+            gorunum.DropDownItems.Add("Tümünü Göster", null, (s, e) => TumunuGoster());
+
+            menu.Items.Add(dosya);
+            menu.Items.Add(gorunum);
+
+            // Sınıflandırma menüsü
+            var sinifMenu = new ToolStripMenuItem("Sınıflandırma");
+            _siniflandirMenusu = new ToolStripMenuItem("Otomatik Sınıflandır (Zemin, Bitki, Tel, Direk)...",
+                null, (s, e) => OtomatikSiniflandir()) { Enabled = false };
+            _geriAlMenusu = new ToolStripMenuItem("Dosyadaki Sınıflara Dön", null, (s, e) => DosyaSiniflarinaDon())
+            { Enabled = false };
+            _rayBulMenusu = new ToolStripMenuItem("Rayları Otomatik Bul (Ray sınıfı)...",
+                null, (s, e) => RaylariBul()) { Enabled = false };
+            _rayTemizleMenusu = new ToolStripMenuItem("Ray Sınıfını Temizle", null,
+                (s, e) => RaySinifiniTemizle()) { Enabled = false };
+            _sinifKaydetMenusu = new ToolStripMenuItem("Sınıflandırılmış Bulutu Kaydet (LAS)...", null,
+                (s, e) => SiniflariKaydet()) { Enabled = false };
+            _rayCizgileriMenusu = new ToolStripMenuItem("Ray Çizgileri: Eksenden ±75 cm 3B Çoklu Doğru (DXF)...", null,
+                (s, e) => RayCizgileriniCikar()) { Enabled = false };
+
+            sinifMenu.DropDownItems.AddRange(new ToolStripItem[]
+            {
+                _siniflandirMenusu, new ToolStripSeparator(),
+                _rayBulMenusu, _rayTemizleMenusu,
+                new ToolStripSeparator(),
+                _rayCizgileriMenusu,
+                new ToolStripSeparator(), _geriAlMenusu, _sinifKaydetMenusu
+            });
+            menu.Items.Add(sinifMenu);
+
+            // Halihazır menüsü
+            var hhMenu = new ToolStripMenuItem("Halihazır");
+            _halihazirMenusu = new ToolStripMenuItem("Halihazır Çizgilerini Çıkar (Yol, Şev, Bina, Ray)...",
+                null, (s, e) => HalihazirCikar()) { Enabled = false };
+            _halihazirKaydetMenusu = new ToolStripMenuItem("Çizimi Kaydet (DXF)...", null,
+                (s, e) => CizimiKaydet()) { Enabled = false };
+            _halihazirTemizleMenusu = new ToolStripMenuItem("Çizimi Temizle", null,
+                (s, e) => CizimiTemizle()) { Enabled = false };
+            hhMenu.DropDownItems.AddRange(new ToolStripItem[]
+            {
+                _halihazirMenusu, _halihazirKaydetMenusu, _halihazirTemizleMenusu
+            });
+            menu.Items.Add(hhMenu);
+
+            // Güzergah / Enkesit
+            var guz = new ToolStripMenuItem("Güzergah");
+            guz.DropDownItems.Add("XML'den Güzergah Yükle...", null, (s, e) => GuzergahSec());
+            _enkesitMenusu = new ToolStripMenuItem("Enkesit Al (KSE)...", null, (s, e) => EnkesitAl())
+            { Enabled = false };
+            guz.DropDownItems.Add(_enkesitMenusu);
+            menu.Items.Add(guz);
+
+            // Sınıf listesi paneli (sol)
+            var panel = new Panel { Dock = DockStyle.Left, Width = 280, Padding = new Padding(6) };
+            var etiket = new Label
+            {
+                Text = "Sınıflar (tikli olanlar gösterilir)", Dock = DockStyle.Top, Height = 22,
+                Font = new Font(Font, FontStyle.Bold)
+            };
+            panel.Controls.Add(_sinifListesi);
+            panel.Controls.Add(etiket);
+            panel.Controls.Add(_bilgiKutusu);
+
+            var durum = new StatusStrip();
+            durum.Items.Add(_konumLabel);
+            durum.Items.Add(_ilerleme);
+            durum.Items.Add(_sistemLabel);
+            durum.ShowItemToolTips = true;
+            _sistemLabel.Click += (s, e) => KoordinatSisteminiAyarla();
+
+            menu.Items.Insert(menu.Items.IndexOf(gorunum) + 1, DuzenMenusunuKur());
+
+            Controls.Add(_alan);
+            Controls.Add(DuzenPaneliniKur());
+            Controls.Add(panel);
+            Controls.Add(DuzenCubugunuKur());
+            Controls.Add(durum);
+            Controls.Add(menu);
+            MainMenuStrip = menu;
+
+            _sinifListesi.TikDegisti += satir =>
+            {
+                _sinifGorunur[((SinifSatiri)satir).Sinif] = satir.Tikli;
+                Yenile();
+            };
+
+            _alan.Paint += Alan_Paint;
+            _alan.Resize += (s, e) => _resimGecerli = false;
+            _alan.MouseEnter += (s, e) => _alan.Focus();
+            _alan.MouseWheel += Alan_MouseWheel;
+            _alan.MouseDown += (s, e) =>
+            {
+                if (_bulut == null)
+                    return;
+                if (e.Button == MouseButtons.Left && KuzeyIsaretinde(e.Location))
+                {
+                    Bakis(0, 90); // üstten bakış
+                    return;
+                }
+                if (e.Clicks >= 2 && _komut == DuzenKomutu.Sec)
+                {
+                    TumunuGoster();
+                    return;
+                }
+                _surukDugme = e.Button;
+                _surukSon = e.Location;
+                if (DuzenFareBasildi(e))
+                    return;
+                // sol tık: o noktanın etrafında dönsün
+                int n = e.Button == MouseButtons.Left ? PikseldekiNokta(e.X, e.Y, 3) : -1;
+                if (n >= 0)
+                {
+                    _pivotX = _bulut.X[n]; _pivotY = _bulut.Y[n]; _pivotZ = _bulut.Z[n];
+                    _kayX = e.X - _alan.Width / 2.0; _kayY = e.Y - _alan.Height / 2.0;
+                }
+            };
+            _alan.MouseUp += (s, e) =>
+            {
+                bool suruklendi = _surukDugme != MouseButtons.None;
+                _surukDugme = MouseButtons.None;
+                if (suruklendi && _bulut != null)
+                    DuzenFareBirakildi(e);
+                if (_hizliCizim)
+                {
+                    _hizliCizim = false;
+                    Yenile();
+                }
+            };
+            _alan.MouseMove += Alan_MouseMove;
+
+            MenuleriGuncelle();
+            FormClosed += (s, e) => _resim?.Dispose();
+        }
+
+        void DosyaAc()
+        {
+            using (var dialog = new OpenFileDialog
+            {
+                Title = "LAS Dosyası Seçin",
+                Filter = "LAS nokta bulutu (*.las)|*.las|Tüm dosyalar (*.*)|*.*"
+            })
+            {
+                if (dialog.ShowDialog(this) != DialogResult.OK)
+                    return;
+                DosyayiYukle(dialog.FileName);
+            }
+        }
+
+        /// <summary>LAS dosyasını açar (ayrıca dışarıdan, ör. başka bir arayüzden de çağrılabilir).</summary>
+        public void DosyayiYukle(string dosyaYolu)
+        {
+            Cursor = Cursors.WaitCursor;
+            _ilerleme.Value = 0;
+            _ilerleme.Visible = true;
+            _konumLabel.Text = Path.GetFileName(dosyaYolu) + " okunuyor...";
+            Refresh();
+            LasBulutu bulut;
             try
             {
-                _sonIlerleme = -1;
-                var hatlar = await System.Threading.Tasks.Task.Run(() =>
+                int sonYuzde = -1;
+                // Bellek sınırı
+                _noktaSiniri = NoktaSiniriniHesapla();
+                bulut = LasBulutu.Oku(dosyaYolu, (int)_noktaSiniri, oran =>
                 {
-                    LasRayBulucu.Siniflandir(bulut, ayar, siniflar, IlerlemeBildir);
-                    return LasRayEksenleri.Hesapla(bulut, ayar.RaySinifi, eksenAyar, yon);
+                    var y = (int)(oran * 100);
+                    if (y == sonYuzde)
+                        return;
+                    sonYuzde = y;
+                    _ilerleme.Value = Math.Max(0, Math.Min(100, y));
+                    _ilerleme.GetCurrentParent()?.Refresh();
                 });
-                _rayHatlari = hatlar.Count > 0 ? hatlar : null;
-                sayi = bulut.SinifSayilari[ayar.RaySinifi];
             }
             catch (Exception ex)
             {
-                IslemBitti();
-                MessageBox.Show("Raylar bulunamadı: " + ex.Message, "Nokta Bulutu",
+                MessageBox.Show("LAS dosyası okunamadı: " + ex.Message, "Nokta Bulutu",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
+                _konumLabel.Text = "";
                 return;
-            }
-            IslemBitti();
-            _sinifGorunur[ayar.RaySinifi] = true;
-            SinifListesiniDoldur();
-            _renklendirme = Renklendirme.Sinif;
-            MenuleriGuncelle();
-            RenkleriHesapla();
-            Yenile();
-            _konumLabel.Text = sayi > 0
-                ? sayi.ToString("N0") + " nokta " + LasBulutu.SinifAdi(ayar.RaySinifi) +
-                    " sınıfına alındı (" + saat.Elapsed.TotalSeconds.ToString("0.0") +
-                    " sn). " + (_rayHatlari != null
-                        ? HatOzeti(_rayHatlari) + " " : "") +
-                    "Ray çizgileri için Sınıflandırma > Ray Çizgileri."
-                : "Ray bulunamadı. Hat açıklığını ve ayarları kontrol edin; tek ray aranıyorsa \"Yalnızca eşi olan raylar\" seçeneğini kaldırın.";
-        }
-
-        private void RayCizgileriniCikar()
-        {
-            var bulut = _bulut;
-            if (bulut == null || _isleniyor)
-            {
-                return;
-            }
-            var ayar = _rayEksenAyarlari;
-            using var dlg = new OlcekliForm
-            {
-                Text = "Ray Çizgileri",
-                FormBorderStyle = FormBorderStyle.FixedDialog,
-                StartPosition = FormStartPosition.CenterParent,
-                MaximizeBox = false,
-                MinimizeBox = false,
-                ShowInTaskbar = false,
-                ClientSize = new Size(430, 200)
-            };
-            dlg.Controls.Add(new Label
-            {
-                Text = "Her kesitte iki rayın mantar ortası bulunur, hat ekseni ikisinin ortasıdır. " +
-                    "Çizgiler eksenden verilen mesafe kadar sağda ve solda, kendi rayının üstü (yuvarlanma yüzeyi) kotundadır.",
-                Location = new Point(12, 10),
-                Size = new Size(406, 44)
-            });
-            int y = 60;
-            NumericUpDown Gp(string metin, double deger)
-            {
-                dlg.Controls.Add(new Label { Text = metin, Location = new Point(12, y + 3), AutoSize = true });
-                var kutu = new NumericUpDown
-                {
-                    DecimalPlaces = 3,
-                    Increment = 0.01m,
-                    Minimum = 0m,
-                    Maximum = 10000m,
-                    Location = new Point(318, y),
-                    Size = new Size(100, 21)
-                };
-                kutu.Value = Math.Max(kutu.Minimum, Math.Min(kutu.Maximum, (decimal)deger));
-                dlg.Controls.Add(kutu);
-                y += 28;
-                return kutu;
-            }
-            NumericUpDown mesafeK = Gp("Eksenden mesafe (m) (1500 mm için 0.75):", ayar.EksenMesafesi);
-            NumericUpDown aralikK = Gp("Nokta aralığı (m):", ayar.Aralik);
-            var eksenK = new CheckBox { Text = "Hat eksenini de yaz (HAT_EKSENI tabakası)",
-                Checked = _rayEkseniDeYaz, Location = new Point(12, y), AutoSize = true };
-            dlg.Controls.Add(eksenK);
-            var tamam = new Button { Text = "Çıkar", Location = new Point(262, 164),
-                Size = new Size(75, 26) };
-            var iptal = new Button { Text = "İptal", Location = new Point(343, 164),
-                Size = new Size(75, 26), DialogResult = DialogResult.Cancel };
-            tamam.Click += delegate
-            {
-                ayar.EksenMesafesi = (double)mesafeK.Value;
-                ayar.Aralik = (double)aralikK.Value;
-                _rayEkseniDeYaz = eksenK.Checked;
-                dlg.DialogResult = DialogResult.OK;
-                dlg.Close();
-            };
-            dlg.Controls.AddRange(new Control[] { tamam, iptal });
-            dlg.AcceptButton = tamam;
-            dlg.CancelButton = iptal;
-            if (dlg.ShowDialog(this) != DialogResult.OK)
-            {
-                return;
-            }
-            Cursor = Cursors.WaitCursor;
-            List<LasRayHatti> hatlar;
-            try
-            {
-                hatlar = LasRayEksenleri.Hesapla(bulut, _rayAyarlari.RaySinifi, ayar,
-                    GuzergahYonu);
             }
             finally
             {
+                _ilerleme.Visible = false;
                 Cursor = Cursors.Default;
             }
-            if (hatlar.Count == 0)
-            {
-                MessageBox.Show("Ray sınıfındaki noktalardan eşleşen iki ray bulunamadı. " +
-                    "Önce Rayları Otomatik Bul'u çalıştırın.", "Ray Çizgileri",
-                    MessageBoxButtons.OK, MessageBoxIcon.Information);
-                return;
-            }
-            _rayHatlari = hatlar;
+
+            _bulut = bulut;
+            _seciliNoktalar.Clear();
+            _rayHatlari = null;
+            _renkler = new int[bulut.Sayi];
+            Text = "Nokta Bulutu (LAS) - " + Path.GetFileName(dosyaYolu);
+            _disaAktarMenusu.Enabled = true;
+            _sistemMenusu.Enabled = true;
+            _sistem = KoordinatSistemi.Bul(bulut.Epsg);
+            _sistemKaynagi = _sistem != null ? "dosyadan" : null;
+            SistemEtiketiniGuncelle();
+            _konumLabel.Text = Ipucu;
+            _renklendirme = bulut.Rgb != null ? Renklendirme.Renk : Renklendirme.Kot;
+            for (int i = 0; i < 256; i++)
+                _sinifGorunur[i] = true;
             SinifListesiniDoldur();
+            GuzergahCizgisiniHazirla();
+            BilgiyiYaz();
             MenuleriGuncelle();
             RenkleriHesapla();
-            Yenile();
-            var ozet = HatOzeti(hatlar) + " Çizgiler arası " +
-                (ayar.EksenMesafesi * 2.0 * 1000.0).ToString("0") + " mm.";
-            _konumLabel.Text = ozet;
-            using var sfd = new SaveFileDialog
-            {
-                Title = "Ray Çizgilerini Kaydet (DXF)",
-                Filter = "DXF çizimi (*.dxf)|*.dxf",
-                InitialDirectory = Path.GetDirectoryName(bulut.DosyaYolu),
-                FileName = Path.GetFileNameWithoutExtension(bulut.DosyaYolu) + "_ray.dxf"
-            };
-            if (sfd.ShowDialog(this) != DialogResult.OK)
-            {
-                return;
-            }
-            try
-            {
-                LasRayEksenleri.DxfKaydet(hatlar, sfd.FileName, _rayEkseniDeYaz);
-                _konumLabel.Text = ozet + " Kaydedildi: " + sfd.FileName;
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show("Kaydedilemedi: " + ex.Message, "Ray Çizgileri",
-                    MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
+            TumunuGoster();
         }
 
-        private static string HatOzeti(List<LasRayHatti> hatlar)
+        void SinifListesiniDoldur()
         {
-            return hatlar.Count.ToString() + " hat (" +
-                hatlar.Sum(h => h.Boy).ToString("0.0") + " m); hat açıklığı (iç yüz, üstten 14 mm) " +
-                string.Join(", ", hatlar.Select(h =>
-                    (h.OrtalamaHatAcikligi * 1000.0).ToString("0") + " mm (" +
-                    (h.EnAzHatAcikligi * 1000.0).ToString("0") + "-" +
-                    (h.EnFazlaHatAcikligi * 1000.0).ToString("0") + ")")) +
-                "; mantar ortaları arası " + string.Join(", ",
-                hatlar.Select(h => (h.OrtalamaRayAraligi * 1000.0).ToString("0") + " mm")) + ".";
+            _sinifListesi.BeginUpdate();
+            _sinifListesi.Items.Clear();
+            for (int c = 0; c < 256; c++)
+            {
+                if (_bulut.SinifSayilari[c] <= 0)
+                    continue;
+                _sinifListesi.Items.Add(new SinifSatiri { Sinif = c, Sayi = _bulut.SinifSayilari[c], Tikli = _sinifGorunur[c] });
+            }
+            _sinifListesi.EndUpdate();
         }
 
-        /// <summary>Verilen noktaya en yakın güzergâh noktasındaki birim yatay yön (güzergâh yoksa null).</summary>
-        private double[]? GuzergahYonu(double x, double y)
-        {
-            if (_gzX == null || _gzX.Length < 2)
-            {
-                return null;
-            }
-            int enIyi = 0;
-            double enAz = double.MaxValue;
-            for (int i = 0; i < _gzX.Length; i++)
-            {
-                double d = (_gzX[i] - x) * (_gzX[i] - x) + (_gzY[i] - y) * (_gzY[i] - y);
-                if (d < enAz)
-                {
-                    enAz = d;
-                    enIyi = i;
-                }
-            }
-            int a = Math.Max(0, enIyi - 1);
-            int b = Math.Min(_gzX.Length - 1, enIyi + 1);
-            double dx = _gzX[b] - _gzX[a];
-            double dy = _gzY[b] - _gzY[a];
-            double uz = Math.Sqrt(dx * dx + dy * dy);
-            return uz < 1e-9 ? null : new[] { dx / uz, dy / uz };
-        }
+        static string Sayi(double deger, string bicim = "0.000")
+            => deger.ToString(bicim, System.Globalization.CultureInfo.InvariantCulture);
 
-        private void RayHatlariniCiz(Graphics grafik)
-        {
-            if (_rayHatlari == null || _bulut == null)
-            {
-                return;
-            }
-            Eksenler(out double sx, out double sy, out double ux, out double uy, out double uz,
-                out _, out _, out _);
-            double kaydirX = _alan.Width / 2.0 + _kayX - (sx * _pivotX + sy * _pivotY) * _olcek;
-            double kaydirY = _alan.Height / 2.0 + _kayY + (ux * _pivotX + uy * _pivotY + uz * _pivotZ) * _olcek;
-            void Ciz(List<double[]> noktalar, Pen kalem)
-            {
-                var noktaListesi = new List<PointF>();
-                foreach (var p in noktalar)
-                {
-                    double xr = p[0] - _bulut.OrijinX, yr = p[1] - _bulut.OrijinY;
-                    double xe = (sx * xr + sy * yr) * _olcek + kaydirX;
-                    double ye = kaydirY - (ux * xr + uy * yr + uz * p[2]) * _olcek;
-                    if (Math.Abs(xe) > 20000 || Math.Abs(ye) > 20000)
-                    {
-                        continue;
-                    }
-                    noktaListesi.Add(new PointF((float)xe, (float)ye));
-                }
-                if (noktaListesi.Count >= 2)
-                {
-                    grafik.DrawLines(kalem, noktaListesi.ToArray());
-                }
-            }
-            grafik.SmoothingMode = SmoothingMode.AntiAlias;
-            using var solKalem = new Pen(Color.OrangeRed, 2f);
-            using var sagKalem = new Pen(Color.DeepSkyBlue, 2f);
-            using var eksenKalem = new Pen(Color.LimeGreen, 1.5f) { DashStyle = DashStyle.Dash };
-            foreach (var hat in _rayHatlari)
-            {
-                Ciz(hat.Sol, solKalem);
-                Ciz(hat.Sag, sagKalem);
-                if (_rayEkseniDeYaz)
-                {
-                    Ciz(hat.Eksen, eksenKalem);
-                }
-            }
-        }
-
-        private bool HalihazirAyarlariniSor()
-        {
-            var a = _halihazirAyarlari;
-            using var dlg = new OlcekliForm
-            {
-                Text = "Halihazır Çizgileri",
-                FormBorderStyle = FormBorderStyle.FixedDialog,
-                StartPosition = FormStartPosition.CenterParent,
-                MaximizeBox = false,
-                MinimizeBox = false,
-                ShowInTaskbar = false,
-                ClientSize = new Size(430, 380)
-            };
-            int y = 10;
-            CheckBox Gp(string metin, bool secili)
-            {
-                var kutu = new CheckBox { Text = metin, Checked = secili, Location = new Point(12, y), AutoSize = true };
-                dlg.Controls.Add(kutu);
-                y += 24;
-                return kutu;
-            }
-            NumericUpDown Gp2(string metin, double deger)
-            {
-                dlg.Controls.Add(new Label { Text = metin, Location = new Point(12, y + 3), AutoSize = true });
-                var kutu = new NumericUpDown
-                {
-                    DecimalPlaces = 2,
-                    Increment = 0.1m,
-                    Minimum = 0m,
-                    Maximum = 10000m,
-                    Location = new Point(318, y),
-                    Size = new Size(100, 21)
-                };
-                kutu.Value = Math.Max(kutu.Minimum, Math.Min(kutu.Maximum, (decimal)deger));
-                dlg.Controls.Add(kutu);
-                y += 28;
-                return kutu;
-            }
-            dlg.Controls.Add(new Label
-            {
-                Text = "Yol kenarı ve bina, dosyadaki yol (11) ve bina (6) sınıflarının sınırından; şev üstü ve altı zemin modelindeki dik bölgelerin kırık çizgilerinden; raylar 1,5 m arayla iki paralel ray başı sırtından bulunur. Çizgiler 3B'dir (kot zeminden, raylarda ray üstünden).",
-                Location = new Point(12, y),
-                Size = new Size(406, 58)
-            });
-            y += 64;
-            var yolK = Gp("Yol kenarı (YOL_KENARI)", a.Yol);
-            var sevK = Gp("Şev üstü ve şev altı (SEV_UST, SEV_ALT)", a.Sev);
-            var binaK = Gp("Bina (BINA)", a.Bina);
-            var rayK = Gp("Ray ve hat ekseni (RAY, HAT_EKSENI)", a.Ray);
-            y += 6;
-            var hucreK = Gp2("Zemin ızgarası hücresi (m):", a.Hucre);
-            var egimK = Gp2("Şev en az eğimi (derece):",
-                Math.Round(Math.Atan(a.SevEgimi) * 180.0 / Math.PI, 1));
-            var sevYukK = Gp2("Şevin en az yüksekliği (m):", a.SevYuksekligi);
-            var boyK = Gp2("En kısa çizgi (m):", a.EnAzBoy);
-            var sadeK = Gp2("Sadeleştirme toleransı (cm):", a.Sadelestirme * 100.0);
-            y += 6;
-            var tamam = new Button
-            {
-                Text = "Çıkar",
-                Location = new Point(262, y),
-                Size = new Size(75, 26)
-            };
-            var iptal = new Button
-            {
-                Text = "İptal",
-                Location = new Point(343, y),
-                Size = new Size(75, 26),
-                DialogResult = DialogResult.Cancel
-            };
-            dlg.ClientSize = new Size(430, y + 38);
-            tamam.Click += delegate
-            {
-                a.Yol = yolK.Checked; a.Sev = sevK.Checked; a.Bina = binaK.Checked; a.Ray = rayK.Checked;
-                a.Hucre = (double)hucreK.Value;
-                a.SevEgimi = Math.Tan((double)egimK.Value * Math.PI / 180.0);
-                a.SevYuksekligi = (double)sevYukK.Value;
-                a.EnAzBoy = (double)boyK.Value;
-                a.Sadelestirme = (double)sadeK.Value / 100.0;
-                dlg.DialogResult = DialogResult.OK;
-                dlg.Close();
-            };
-            dlg.Controls.AddRange(new Control[] { tamam, iptal });
-            dlg.AcceptButton = tamam;
-            dlg.CancelButton = iptal;
-            return dlg.ShowDialog(this) == DialogResult.OK;
-        }
-
-        private async void HalihazirCikar()
-        {
-            if (_bulut == null || _isleniyor || !HalihazirAyarlariniSor())
-            {
-                return;
-            }
-            var bulut = _bulut;
-            var ayar = _halihazirAyarlari;
-            IslemBasladi("Halihazır çizgileri çıkarılıyor...");
-            var saat = System.Diagnostics.Stopwatch.StartNew();
-            LasHalihazirSonucu sonuc;
-            try
-            {
-                _sonIlerleme = -1;
-                sonuc = await System.Threading.Tasks.Task.Run(() => LasHalihazir.Cikar(bulut, ayar, IlerlemeBildir));
-            }
-            catch (Exception ex)
-            {
-                IslemBitti();
-                MessageBox.Show("Halihazır çizgileri çıkarılamadı: " + ex.Message, "Halihazır Çizgileri",
-                    MessageBoxButtons.OK, MessageBoxIcon.Error);
-                return;
-            }
-            IslemBitti();
-            var acik = new HashSet<string>();
-            if (ayar.Yol) { acik.Add("YOL_KENARI"); }
-            if (ayar.Sev) { acik.Add("SEV_UST"); acik.Add("SEV_ALT"); }
-            if (ayar.Bina) { acik.Add("BINA"); }
-            if (ayar.Ray) { acik.Add("RAY"); acik.Add("HAT_EKSENI"); }
-            CizimeEkle(sonuc.Cizgiler, acik, null);
-            string ozet = string.Join(", ", sonuc.Cizgiler.GroupBy(c => c.Tabaka).OrderBy(g => g.Key)
-                .Select(g => g.Key + " " + g.Count().ToString() + " (" +
-                    g.Sum(c => c.Boy()).ToString("0") + " m)"));
-            _konumLabel.Text = "Halihazır (" + saat.Elapsed.TotalSeconds.ToString("0.0") +
-                " sn): " + (ozet.Length > 0 ? ozet : "çizgi bulunamadı") + ".";
-            if (sonuc.Cizgiler.Count == 0)
-            {
-                MessageBox.Show("Çizgi bulunamadı." + Environment.NewLine +
-                    string.Join(Environment.NewLine, sonuc.Notlar), "Halihazır Çizgileri",
-                    MessageBoxButtons.OK, MessageBoxIcon.Information);
-                return;
-            }
-            if (MessageBox.Show(ozet.Replace(", ", Environment.NewLine) + Environment.NewLine + Environment.NewLine +
-                string.Join(Environment.NewLine, sonuc.Notlar) + Environment.NewLine + Environment.NewLine +
-                "Çizgiler düzenlenebilir; Düzenle menüsü ve araç çubuğuyla düzeltip sağdaki tabakalardan yönetebilirsiniz." + Environment.NewLine +
-                "Şimdi DXF olarak kaydedilsin mi? (Sonra Düzenle > Çizimi Kaydet ile de kaydedilebilir.)",
-                "Halihazır Çizgileri", MessageBoxButtons.YesNo, MessageBoxIcon.Information)
-                == DialogResult.Yes)
-            {
-                CizimiKaydet();
-            }
-        }
-
-        private void RaySinifiniTemizle()
+        void BilgiyiYaz()
         {
             var bulut = _bulut;
-            if (bulut == null)
+            var satirlar = new List<string>();
+            satirlar.Add("Dosya: " + Path.GetFileName(bulut.DosyaYolu));
+            satirlar.Add("LAS sürümü: " + bulut.Surum + "   Nokta biçimi: " + bulut.NoktaBicimi);
+            satirlar.Add("Üreten: " + (string.IsNullOrWhiteSpace(bulut.UretenYazilim) ? "-" : bulut.UretenYazilim));
+            satirlar.Add("Toplam nokta: " + bulut.ToplamNokta.ToString("N0"));
+            satirlar.Add("Yüklenen: " + bulut.Sayi.ToString("N0") + (bulut.Adim > 1 ? "  (her " + bulut.Adim + " noktadan biri)" : "  (tamamı)"));
+            satirlar.Add("Bellek sınırı: " + _noktaSiniri.ToString("N0") + " nokta (boş bellek " + _bosBellekGb.ToString("0.0") + " GB"
+                + (Environment.Is64BitProcess ? ")" : ", 32 bit)"));
+            satirlar.Add("");
+            satirlar.Add("Y (sağa):   " + Sayi(bulut.MinX) + " ... " + Sayi(bulut.MaxX));
+            satirlar.Add("X (yukarı): " + Sayi(bulut.MinY) + " ... " + Sayi(bulut.MaxY));
+            satirlar.Add("Z (kot):    " + Sayi(bulut.MinZ) + " ... " + Sayi(bulut.MaxZ));
+            satirlar.Add("Boyut: " + Sayi(bulut.MaxX - bulut.MinX, "0.0") + " m x " + Sayi(bulut.MaxY - bulut.MinY, "0.0") + " m");
+            satirlar.Add("Yoğunluk: " + bulut.MinYogunluk + " ... " + bulut.MaxYogunluk);
+            satirlar.Add("Renk (RGB): " + (bulut.Rgb != null ? "var" : "yok"));
+            if (_guzergah != null)
             {
-                return;
+                satirlar.Add("");
+                satirlar.Add("Güzergah: " + _guzergah.Ad);
+                satirlar.Add(double.IsNaN(_gzBasKm)
+                    ? "Nokta bulutu alanından geçmiyor!"
+                    : "Buluttaki kısmı: " + GuzergahNesnesi.KmMetni(_gzBasKm, 3) + " - " + GuzergahNesnesi.KmMetni(_gzBitKm, 3));
             }
-            byte rayS = (byte)_rayAyarlari.RaySinifi;
-            for (int i = 0; i < bulut.Sayi; i++)
+            _bilgiKutusu.Text = string.Join(Environment.NewLine, satirlar);
+        }
+
+        void MenuleriGuncelle()
+        {
+            foreach (var menu in _renkMenuleri)
             {
-                if (bulut.Sinif[i] == rayS)
-                {
-                    byte yeni = bulut.CikinceSinifi(i, rayS, false);
-                    bulut.SinifiDegistir(i, yeni);
-                    _sinifGorunur[yeni] = true;
-                }
+                var tur = (Renklendirme)menu.Tag;
+                menu.Checked = tur == _renklendirme;
+                menu.Enabled = tur != Renklendirme.Renk || (_bulut != null && _bulut.Rgb != null);
             }
-            SinifListesiniDoldur();
+            foreach (var m in _boyutMenuleri)
+                m.Checked = (int)m.Tag == _noktaBoyutu;
+            _enkesitMenusu.Enabled = _bulut != null && _guzergah != null;
+            _rayBulMenusu.Enabled = _bulut != null && !_isleniyor;
+            _siniflandirMenusu.Enabled = _bulut != null && !_isleniyor;
+            _geriAlMenusu.Enabled = _bulut != null && !_isleniyor;
+            _rayTemizleMenusu.Enabled = _bulut != null && !_isleniyor
+                && _bulut.SinifSayilari[_rayAyarlari.RaySinifi] > 0;
+            _sinifKaydetMenusu.Enabled = _bulut != null && !_isleniyor;
+            _rayCizgileriMenusu.Enabled = _bulut != null && !_isleniyor
+                && _bulut.SinifSayilari[_rayAyarlari.RaySinifi] > 0;
+            _halihazirMenusu.Enabled = _bulut != null && !_isleniyor;
+            _modelMenusu.Enabled = _bulut != null && !_isleniyor;
+            _halihazirKaydetMenusu.Enabled = _halihazirTemizleMenusu.Enabled = _cizgiler.Count > 0 && !_isleniyor;
+        }
+
+        /// <summary>Uzun sürecek arka plan işlemi öncesi: arayüz kilitlenir, ilerleme çubuğu açılır.</summary>
+        void IslemBasladi(string metin)
+        {
+            _isleniyor = true;
             MenuleriGuncelle();
-            RenkleriHesapla();
-            Yenile();
-            _konumLabel.Text = LasBulutu.SinifAdi(rayS) + " sınıfındaki noktalar dosyadaki sınıflarına (dosyada da " +
-                LasBulutu.SinifAdi(rayS) + " olanlar sınıflandırılmamışa) döndürüldü.";
+            _ilerleme.Value = 0;
+            _ilerleme.Visible = true;
+            _konumLabel.Text = metin;
+            Cursor = Cursors.WaitCursor;
         }
 
-        private bool SiniflandirmaAyarlariniSor()
+        void IslemBitti()
         {
-            var a = _siniflandirmaAyarlari;
-            var tahmin = LasSiniflandirici.KaynagiTahminEt(_bulut!);
-            if (!ReferenceEquals(_kaynakBulutu, _bulut))
+            _isleniyor = false;
+            _ilerleme.Visible = false;
+            Cursor = Cursors.Default;
+            MenuleriGuncelle();
+        }
+
+        void IlerlemeBildir(double oran)
+        {
+            int yuzde = Math.Max(0, Math.Min(100, (int)(oran * 100)));
+            if (yuzde == _sonIlerleme || !IsHandleCreated)
+                return;
+            _sonIlerleme = yuzde;
+            BeginInvoke(new Action(() => _ilerleme.Value = yuzde));
+        }
+
+        bool RayAyarlariniSor()
+        {
+            var a = _rayAyarlari;
+            var dlg = new OlcekliForm
             {
-                if (a.Kaynak != tahmin)
-                {
-                    a.Kaynak = tahmin;
-                    tahmin.OtomatikDegerleriUygula(a);
-                }
-                _kaynakBulutu = _bulut;
-            }
-            using var dlg = new OlcekliForm
-            {
-                Text = "Otomatik Sınıflandır",
+                Text = "Rayları Otomatik Bul",
                 FormBorderStyle = FormBorderStyle.FixedDialog,
                 StartPosition = FormStartPosition.CenterParent,
-                MaximizeBox = false,
-                MinimizeBox = false,
-                ShowInTaskbar = false,
-                ClientSize = new Size(430, 600)
+                MaximizeBox = false, MinimizeBox = false, ShowInTaskbar = false,
+                ClientSize = new Size(430, 300)
             };
-            int y = 12;
-            CheckBox Gp(string metin, bool secili)
-            {
-                var kutu = new CheckBox { Text = metin, Checked = secili, Location = new Point(12, y), AutoSize = true };
-                dlg.Controls.Add(kutu);
-                y += 24;
-                return kutu;
-            }
-            NumericUpDown Gp2(string metin, double deger)
-            {
-                dlg.Controls.Add(new Label { Text = metin, Location = new Point(12, y + 3), AutoSize = true });
-                var kutu = new NumericUpDown
-                {
-                    DecimalPlaces = 2,
-                    Increment = 0.1m,
-                    Minimum = 0m,
-                    Maximum = 10000m,
-                    Location = new Point(318, y),
-                    Size = new Size(100, 21)
-                };
-                kutu.Value = Math.Max(kutu.Minimum, Math.Min(kutu.Maximum, (decimal)deger));
-                dlg.Controls.Add(kutu);
-                y += 28;
-                return kutu;
-            }
+            var y = 12;
             dlg.Controls.Add(new Label
             {
-                Text = "Noktalar geometriye göre sınıflanır: zemin modeli, zeminden yükseklik ve çevresindeki noktaların şekli (dağınık: bitki, yatay ince uzun: tel, düşey: direk). Tavanı olan bölge tünel, tünelde kaplamanın önündeki uzun parçalar kablo tavası, tünel dışındaki dik düzgün yüzeyler duvar olur; diğer yüzeyler sınıflandırılmamış kalır.",
-                Location = new Point(12, y),
-                Size = new Size(406, 62)
+                Text = "Raylar, yanlarından yüksekte duran dar ve uzun sırtlar (ray başı) olarak aranır ve "
+                    + LasBulutu.SinifAdi(a.RaySinifi) + " sınıfına (" + a.RaySinifi + ") alınır. "
+                    + "Diğer sınıflar korunur.",
+                Location = new Point(12, y), Size = new Size(406, 40)
             });
-            y += 68;
-            dlg.Controls.Add(new Label { Text = "Veri kaynağı:", Location = new Point(12, y + 3), AutoSize = true });
-            var kaynakK = new ComboBox
+            y += 40;
+            SayiKutusu Alan(string metin, double deger, ref int sy) => (SayiKutusu)Sayi(dlg, metin, deger, ref sy);
+            var acikliK = Alan("Hat açıklığı (mm):", a.HatAcikligi * 1000, ref y);
+            var yukseklikK = Alan("Ray yüksekliği, baştan aşağı (cm):", a.RayYuksekligi * 100, ref y);
+            var yanK = Alan("Ray başının yanlardan en az yüksekliği (cm):", a.YanFarki * 100, ref y);
+            var boyK = Alan("En kısa ray parçası (m):", a.EnAzBoy, ref y);
+            var esK = new CheckBox
             {
-                DropDownStyle = ComboBoxStyle.DropDownList,
-                Location = new Point(110, y),
-                Size = new Size(308, 21)
+                Text = "Yalnızca eşi olan raylar (hat açıklığı kadar ötede paralel ray)", Checked = a.EsAra,
+                Location = new Point(12, y), AutoSize = true
             };
-            kaynakK.Items.AddRange(new object[] { "Lazer tarama (LiDAR)", "Fotogrametri (drone görüntüsü)" });
-            dlg.Controls.Add(kaynakK);
             y += 26;
-            var kaynakNotu = new Label
+            var gorunenK = new CheckBox
             {
-                Location = new Point(12, y),
-                Size = new Size(406, 30),
-                ForeColor = SystemColors.GrayText
+                Text = "Yalnızca görünen (tikli) sınıflardaki noktalarda ara", Checked = _yalnizGorunenSiniflarda,
+                Location = new Point(12, y), AutoSize = true
             };
-            dlg.Controls.Add(kaynakNotu);
-            y += 34;
-            var zeminK = Gp("Zemin (2)", a.Zemin);
-            var bitkiK = Gp("Bitki: alçak (3), orta (4), yüksek (5)", a.Bitki);
-            var telK = Gp("Tel (14)", a.Tel);
-            var direkK = Gp("Direk (15)", a.Direk);
-            var gurultuK = Gp("Gürültü: alçak (7), yalnız noktalar (18)", a.Gurultu);
-            var tunelK = Gp("Tünel kaplaması (64)", a.Tunel);
-            var tavaK = Gp("Tünelde kablo tavası (65)", a.KabloTavasi);
-            var duvarK = Gp("Duvar: istinat, portal, dik düzgün yüzey (66)", a.Duvar);
-            var rayK = Gp("Rayları da bul (" + _rayAyarlari.RaySinifi + ")", _raylariDaBul);
-            y += 6;
-            var toleransK = Gp2("Zemin sayılan yükseklik (cm):", a.ZeminToleransi * 100.0);
-            var alcakK = Gp2("Alçak bitki üst sınırı (m):", a.AlcakBitki);
-            var ortaK = Gp2("Orta bitki üst sınırı (m):", a.OrtaBitki);
-            var telYuksekK = Gp2("Telin zeminden en az yüksekliği (m):", a.TelYuksekligi);
-            var direkBoyK = Gp2("Direğin en kısa boyu (m):", a.DirekBoyu);
-            int sinifsiz = _bulut!.SinifSayilari[0] + _bulut.SinifSayilari[1];
-            var yalnizK = Gp("Yalnızca sınıflandırılmamış (0, 1) noktalar (diğer sınıflar korunur) — " +
-                sinifsiz.ToString("N0") + " nokta", a.YalnizSiniflandirilmamis && sinifsiz > 0);
-            var korunan = new bool[256];
-            foreach (byte s in LasSiniflandirici.KorunanDosyaSiniflari)
-            {
-                korunan[s] = true;
-            }
-            int korunanSayisi = 0;
-            for (int i = 0; i < _bulut.Sayi; i++)
-            {
-                if (korunan[_bulut.DosyaSinifi[i]])
-                {
-                    korunanSayisi++;
-                }
-            }
-            var koruK = Gp("Dosyadaki bina (6), su (9), yol (11), köprü (17) sınıflarını koru — " +
-                korunanSayisi.ToString("N0") + " nokta", a.DosyaSiniflariniKoru);
-            koruK.Enabled = korunanSayisi > 0;
-            kaynakK.SelectedIndexChanged += delegate
-            {
-                var k = kaynakK.SelectedIndex == 1 ? LasVeriKaynagi.Fotogrametri : LasVeriKaynagi.Lidar;
-                if (k == a.Kaynak)
-                {
-                    return;
-                }
-                a.Kaynak = k;
-                var md = a.Kaynak;
-                md.OtomatikDegerleriUygula(a);
-                zeminK.Checked = a.Zemin; bitkiK.Checked = a.Bitki; telK.Checked = a.Tel;
-                direkK.Checked = a.Direk; gurultuK.Checked = a.Gurultu; tunelK.Checked = a.Tunel;
-                tavaK.Checked = a.KabloTavasi; duvarK.Checked = a.Duvar;
-                toleransK.Value = (decimal)(a.ZeminToleransi * 100.0);
-                alcakK.Value = (decimal)a.AlcakBitki; ortaK.Value = (decimal)a.OrtaBitki;
-                telYuksekK.Value = (decimal)a.TelYuksekligi; direkBoyK.Value = (decimal)a.DirekBoyu;
-                KaynakNotunuGuncelle();
-            };
-            kaynakK.SelectedIndex = a.Kaynak == LasVeriKaynagi.Fotogrametri ? 1 : 0;
-            void KaynakNotunuGuncelle()
-            {
-                kaynakNotu.Text = (a.Kaynak == LasVeriKaynagi.Fotogrametri
-                    ? "Fotogrametri bulutu için önerilen ayarlar (elle değiştirebilirsiniz)."
-                    : "Lazer tarama bulutu için önerilen ayarlar (elle değiştirebilirsiniz).") +
-                    (a.Kaynak == tahmin ? " Veri kaynağı dosyadan tahmin edildi." : "");
-                rayK.Enabled = a.Kaynak == LasVeriKaynagi.Lidar;
-            }
-            KaynakNotunuGuncelle();
-            y += 10;
+            dlg.Controls.AddRange(new Control[] { esK, gorunenK });
+
             var tamam = new Button
             {
-                Text = "Sınıflandır",
-                Location = new Point(252, y),
-                Size = new Size(85, 26)
+                Text = "Bul", Location = new Point(262, 262), Size = new Size(75, 26)
             };
             var iptal = new Button
             {
-                Text = "İptal",
-                Location = new Point(343, y),
-                Size = new Size(75, 26),
+                Text = "İptal", Location = new Point(343, 262), Size = new Size(75, 26),
                 DialogResult = DialogResult.Cancel
             };
-            dlg.ClientSize = new Size(430, y + 38);
-            tamam.Click += delegate
+            tamam.Click += (s, ev) =>
             {
-                a.Zemin = zeminK.Checked; a.Bitki = bitkiK.Checked; a.Tel = telK.Checked;
-                a.Direk = direkK.Checked; a.Gurultu = gurultuK.Checked; a.Tunel = tunelK.Checked;
-                a.KabloTavasi = tavaK.Checked; a.Duvar = duvarK.Checked;
-                _raylariDaBul = rayK.Checked;
-                a.ZeminToleransi = (double)toleransK.Value / 100.0;
-                a.AlcakBitki = (double)alcakK.Value;
-                a.OrtaBitki = (double)ortaK.Value;
-                a.TelYuksekligi = (double)telYuksekK.Value;
-                a.DirekBoyu = (double)direkBoyK.Value;
-                a.YalnizSiniflandirilmamis = yalnizK.Checked;
-                a.DosyaSiniflariniKoru = koruK.Checked;
+                a.HatAcikligi = acikliK.Deger() / 1000;
+                a.RayYuksekligi = yukseklikK.Deger() / 100;
+                a.YanFarki = yanK.Deger() / 100;
+                a.EnAzBoy = boyK.Deger();
+                a.EsAra = esK.Checked;
+                _yalnizGorunenSiniflarda = gorunenK.Checked;
                 dlg.DialogResult = DialogResult.OK;
-                dlg.Close();
             };
             dlg.Controls.AddRange(new Control[] { tamam, iptal });
             dlg.AcceptButton = tamam;
             dlg.CancelButton = iptal;
-            return dlg.ShowDialog(this) == DialogResult.OK;
-        }
-
-        private async void OtomatikSiniflandir()
-        {
-            if (_bulut == null || _isleniyor || !SiniflandirmaAyarlariniSor())
-            {
-                return;
-            }
-            var bulut = _bulut;
-            var ayar = _siniflandirmaAyarlari;
-            var rayAyar = _rayAyarlari;
-            bool raylar = _raylariDaBul && ayar.Kaynak == LasVeriKaynagi.Lidar;
-            var eksenAyar = _rayEksenAyarlari;
-            Func<double, double, double[]?> yon = GuzergahYonu;
-            IslemBasladi("Sınıflandırılıyor...");
-            var saat = System.Diagnostics.Stopwatch.StartNew();
-            List<LasRayHatti>? hatlar = null;
-            int[] sayilar;
-            try
-            {
-                _sonIlerleme = -1;
-                sayilar = await System.Threading.Tasks.Task.Run(() =>
-                {
-                    var s = LasSiniflandirici.Siniflandir(bulut, ayar, rayAyar.RaySinifi, o => IlerlemeBildir(raylar ? o * 0.7 : o));
-                    if (raylar)
-                    {
-                        LasRayBulucu.Siniflandir(bulut, rayAyar, null, o => IlerlemeBildir(0.7 + o * 0.3));
-                        hatlar = LasRayEksenleri.Hesapla(bulut, rayAyar.RaySinifi, eksenAyar, yon);
-                    }
-                    return s;
-                });
-            }
-            catch (Exception ex)
-            {
-                IslemBitti();
-                MessageBox.Show("Sınıflandırılamadı: " + ex.Message, "Nokta Bulutu",
-                    MessageBoxButtons.OK, MessageBoxIcon.Error);
-                return;
-            }
-            IslemBitti();
-            if (hatlar != null)
-            {
-                _rayHatlari = hatlar.Count > 0 ? hatlar : null;
-            }
-            for (int sınıf = 0; sınıf < 256; sınıf++)
-            {
-                if (sayilar[sınıf] > 0)
-                {
-                    _sinifGorunur[sınıf] = true;
-                }
-            }
-            _sinifGorunur[rayAyar.RaySinifi] = true;
-            SinifListesiniDoldur();
-            _renklendirme = Renklendirme.Sinif;
-            MenuleriGuncelle();
-            RenkleriHesapla();
-            Yenile();
-            var ozet = string.Join(", ", Enumerable.Range(0, 256)
-                .Where(s => sayilar[s] > 0)
-                .Select(s => LasBulutu.SinifAdi(s) + " " + sayilar[s].ToString("N0")));
-            _konumLabel.Text = "Sınıflandırıldı (" + saat.Elapsed.TotalSeconds.ToString("0.0") + " sn): " + ozet +
-                (raylar ? "; Ray " + bulut.SinifSayilari[rayAyar.RaySinifi].ToString("N0") : "") + ".";
-            if (ayar.YalnizSiniflandirilmamis && sayilar.Sum() == 0)
-            {
-                MessageBox.Show("Hiçbir noktanın sınıfı değişmedi: yalnızca sınıflandırılmamış (0, 1) noktalar sınıflandı " +
-                    "ve dosyadaki diğer sınıflar korundu. Bütün noktaları yeniden sınıflandırmak için bu seçeneğin işaretini kaldırın.",
-                    "Otomatik Sınıflandır", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            }
+            using (dlg)
+                return dlg.ShowDialog(this) == DialogResult.OK;
         }
     }
 }
