@@ -23,16 +23,16 @@ public partial class CizimEkrani : Form
         {
             Anahtar = "noktalar",
             Aciklama = "Çizimdeki bütün nokta objeleri.",
-            Menu = () => new AracAlaniKomutu[5] { new AracAlaniKomutu("Nokta Editörü...", (Action)delegate
+            Menu = () => new AracAlaniKomutu[5] { new AracAlaniKomutu("Nokta Editörü...", delegate
             {
                 noktaEditoruMenuItem_Click(this, EventArgs.Empty);
             }, true)
             {
                 Kalin = true
-            }, MenuKomutu("Nokta At", Bul(new string[] { "Çizim", "Nokta At" })), AracAlaniKomutu.Ayrac, new AracAlaniKomutu("Tümünü Seç", (Action)delegate
+            }, MenuKomutu("Nokta At", Bul(new string[] { "Çizim", "Nokta At" })), AracAlaniKomutu.Ayrac, new AracAlaniKomutu("Tümünü Seç", delegate
             {
                 AracAlaniSec(nesneler.OfType<NoktaNesnesi>(), false, false);
-            }, true), new AracAlaniKomutu("Yakınlaş", (Action)delegate
+            }, true), new AracAlaniKomutu("Yakınlaş", delegate
             {
                 cizimPaneli1.Yakinlastir(nesneler.OfType<NoktaNesnesi>(), 20d);
                 cizimPaneli1.Invalidate();
@@ -45,7 +45,7 @@ public partial class CizimEkrani : Form
         {
             Anahtar = "noktagruplari",
             Aciklama = "Noktalar koduna göre gruplanır.",
-            Menu = () => new AracAlaniKomutu[1] { new AracAlaniKomutu("Yeni Nokta Grubu...", (Action)null, true) }
+            Menu = () => new AracAlaniKomutu[1] { new AracAlaniKomutu("Yeni Nokta Grubu...", null, true) }
         });
         kategori.Ekle(NoktaListesi(new AracAlaniDugumu(Adetli("_Tüm Noktalar", noktalar.Count), KomutSimgesi("Nokta"))
         {
@@ -70,13 +70,13 @@ public partial class CizimEkrani : Form
         {
             Anahtar = "yuzeyler",
             Uyari = ((guncelOlmayan > 0) ? (guncelOlmayan.ToString() + " koridor yüzeyi güncel değil (sağ tık > Güncel Olmayanları Güncelle).") : ((guncelOlmayanHacim > 0) ? (guncelOlmayanHacim.ToString() + " hacim yüzeyi güncel değil (sağ tık > Hacim Yüzeylerini Güncelle ya da Hacim Paneli'ni açın).") : null)),
-            Menu = () => new AracAlaniKomutu[8] { MenuKomutu("XML'den Yükle ve Çiz...", yuzeyXmldenMenuItem), MenuKomutu("DXF'ten Yükle ve Çiz...", yuzeyDxftenMenuItem), MenuKomutu("Nokta Dosyasından Üçgenle ve Çiz...", yuzeyNoktalardanMenuItem), AracAlaniKomutu.Ayrac, new AracAlaniKomutu("LandXML Olarak Kaydet...", (Action)delegate
+            Menu = () => new AracAlaniKomutu[8] { MenuKomutu("XML'den Yükle ve Çiz...", yuzeyXmldenMenuItem), MenuKomutu("DXF'ten Yükle ve Çiz...", yuzeyDxftenMenuItem), MenuKomutu("Nokta Dosyasından Üçgenle ve Çiz...", yuzeyNoktalardanMenuItem), AracAlaniKomutu.Ayrac, new AracAlaniKomutu("LandXML Olarak Kaydet...", delegate
             {
                 YuzeyleriLandXmlKaydet(null);
             }, yuzeyler.Count > 0), AracAlaniKomutu.Ayrac, new AracAlaniKomutu("Güncel Olmayanları Güncelle", KoridorYuzeyleriniGuncelle, guncelOlmayan > 0)
             {
                 Kalin = (guncelOlmayan > 0)
-            }, new AracAlaniKomutu("Hacim Yüzeylerini Güncelle", (Action)delegate
+            }, new AracAlaniKomutu("Hacim Yüzeylerini Güncelle", delegate
             {
                 HacimYuzeyleriniEsitle(true);
             }, cizimPaneli1.HacimHesaplari.Count > 0)
@@ -104,10 +104,10 @@ public partial class CizimEkrani : Form
             Menu = () => new AracAlaniKomutu[5] { new AracAlaniKomutu("Yeni Güzergah Çiz...", YeniGuzergahCiz, true)
             {
                 Kalin = true
-            }, new AracAlaniKomutu("Xml Dosyasından Güzergah Çiz...", (Action)delegate
+            }, new AracAlaniKomutu("Xml Dosyasından Güzergah Çiz...", delegate
             {
                 guzergahXmlCizMenuItem_Click(this, EventArgs.Empty);
-            }, true), AracAlaniKomutu.Ayrac, new AracAlaniKomutu("Enkesit Oluştur...", EnkesitOlustur, true), new AracAlaniKomutu("Kesit Editörü...", (Action)delegate
+            }, true), AracAlaniKomutu.Ayrac, new AracAlaniKomutu("Enkesit Oluştur...", EnkesitOlustur, true), new AracAlaniKomutu("Kesit Editörü...", delegate
             {
                 kesitEditoruMenuItem_Click(this, EventArgs.Empty);
             }, true) }
@@ -133,11 +133,11 @@ public partial class CizimEkrani : Form
             Menu = () => new AracAlaniKomutu[4] { new AracAlaniKomutu("Koridor Oluştur...", KoridorOlustur, true)
             {
                 Kalin = true
-            }, AracAlaniKomutu.Ayrac, new AracAlaniKomutu("Platform Tanımları...", (Action)delegate
+            }, AracAlaniKomutu.Ayrac, new AracAlaniKomutu("Platform Tanımları...", delegate
             {
                 using PlatformTanimlariForm platformTanimlariForm = new PlatformTanimlariForm(null, "Platform Tanımları Editörü");
                 platformTanimlariForm.ShowDialog(this);
-            }, true), new AracAlaniKomutu("Şev Tanımları...", (Action)delegate
+            }, true), new AracAlaniKomutu("Şev Tanımları...", delegate
             {
                 using SevTanimlariForm sevTanimlariForm = new SevTanimlariForm(null, null, "Şev Tanımları Editörü");
                 sevTanimlariForm.ShowDialog(this);
@@ -164,13 +164,13 @@ public partial class CizimEkrani : Form
             {
                 KomutBaslat(DuzenKomutu.FeatureLineCiz);
             },
-            Menu = () => new AracAlaniKomutu[4] { new AracAlaniKomutu("Feature Line Oluştur", (Action)delegate
+            Menu = () => new AracAlaniKomutu[4] { new AracAlaniKomutu("Feature Line Oluştur", delegate
             {
                 KomutBaslat(DuzenKomutu.FeatureLineCiz);
             }, true)
             {
                 Kalin = true
-            }, new AracAlaniKomutu("Objelerden Oluştur", (Action)delegate
+            }, new AracAlaniKomutu("Objelerden Oluştur", delegate
             {
                 KomutBaslat(DuzenKomutu.FeatureLineObjeden);
             }, true), new AracAlaniKomutu("Güzergahtan Oluştur...", GuzergahtanFeatureLine, true), new AracAlaniKomutu("Koridordan Oluştur...", KoridordanFeatureLineBaslat, true) }
@@ -192,14 +192,14 @@ public partial class CizimEkrani : Form
             List<FeatureLineNesnesi> secili = satirlar.OfType<FeatureLineNesnesi>().ToList();
             return new AracAlaniKomutu[3]
             {
-                new AracAlaniKomutu("Yükseklik Editörü...", (Action)delegate
+                new AracAlaniKomutu("Yükseklik Editörü...", delegate
                 {
                     YukseklikEditorunuAc(secili.FirstOrDefault());
                 }, secili.Count == 1)
                 {
                     Kalin = true
                 },
-                new AracAlaniKomutu("Hızlı Profil Oluştur", (Action)delegate
+                new AracAlaniKomutu("Hızlı Profil Oluştur", delegate
                 {
                     HizliProfilYerlestir(secili.FirstOrDefault());
                 }, secili.Count == 1),

@@ -53,7 +53,7 @@ namespace XmlToValnetix
           XmlToValnetix.Cizim.YuzeyNesnesi yuzey = this.HacimYuzeyi(h);
           if (yuzey == null)
               return;
-          this.cizimPaneli1.Nesneler.Remove((XmlToValnetix.Cizim.CizimNesnesi)yuzey);
+          this.cizimPaneli1.Nesneler.Remove(yuzey);
           this.cizimPaneli1.DegisiklikKaydet();
           this.cizimPaneli1.Invalidate();
           this.AracAlaniniGuncelle(true);
@@ -78,10 +78,10 @@ namespace XmlToValnetix
               return;
           if (koridor.AraziYuzeyiAl() == null)
               MessageBox.Show(this, "Koridorun arazi yüzeyi yok; kazı/dolgu hesaplanamaz. Koridor Özellikleri > Bilgi'den arazi yüzeyini seçin.\nTablo yine de yerleştirilecek; arazi seçilince dolar.", "Kübaj Tablosu", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
-          this.TabloYerlestirmeyeBasla("Koridor Kübaj Tablosu", (Func<XmlToValnetix.Cizim.HacimTablosuNesnesi>)(() => new XmlToValnetix.Cizim.HacimTablosuNesnesi
+          this.TabloYerlestirmeyeBasla("Koridor Kübaj Tablosu", () => new XmlToValnetix.Cizim.HacimTablosuNesnesi
           {
               Koridor = koridor
-          }));
+          });
       }
 
       private void MalzemeTablolariBaslat()
@@ -93,7 +93,7 @@ namespace XmlToValnetix
       {
           if (koridor == null)
               return;
-          List<string> malzemeler = koridor.MalzemeTablolari().Keys.OrderBy<string, string>((Func<string, string>)(a => a), (IComparer<string>)StringComparer.CurrentCultureIgnoreCase).ToList<string>();
+          List<string> malzemeler = koridor.MalzemeTablolari().Keys.OrderBy(a => a, StringComparer.CurrentCultureIgnoreCase).ToList();
           if (malzemeler.Count == 0)
           {
               MessageBox.Show(this, "Koridorun platformlarında malzeme tanımlı değil.\nTip Kesit Editörü'nde platformu açıp sağdaki Malzeme Listesi'nden malzemeleri (subbalast, balast...) tanımlayın.", "Malzeme Kübaj Tabloları", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
@@ -118,7 +118,7 @@ namespace XmlToValnetix
                       IntegralHeight = false
                   };
                   foreach (string str in malzemeler)
-                      checkedListBox.Items.Add((object)str, true);
+                      checkedListBox.Items.Add(str, true);
                   FlowLayoutPanel flowLayoutPanel = new FlowLayoutPanel()
                   {
                       Dock = DockStyle.Bottom,
@@ -140,29 +140,29 @@ namespace XmlToValnetix
                   };
                   flowLayoutPanel.Controls.AddRange(new Control[2]
                   {
-          (Control) iptalButonu,
-          (Control) tamamButonu
+          iptalButonu,
+          tamamButonu
                   });
-                  olcekliForm.Controls.Add((Control)checkedListBox);
-                  olcekliForm.Controls.Add((Control)new Label()
+                  olcekliForm.Controls.Add(checkedListBox);
+                  olcekliForm.Controls.Add(new Label()
                   {
                       Text = "Ayr\u0131 tablo yerle\u015ftirilecek malzemeler:",
                       Dock = DockStyle.Top,
                       Height = 22,
                       Padding = new Padding(4, 5, 0, 0)
                   });
-                  olcekliForm.Controls.Add((Control)flowLayoutPanel);
-                  olcekliForm.AcceptButton = (IButtonControl)tamamButonu;
-                  olcekliForm.CancelButton = (IButtonControl)iptalButonu;
-                  if (olcekliForm.ShowDialog((IWin32Window)this) != DialogResult.OK)
+                  olcekliForm.Controls.Add(flowLayoutPanel);
+                  olcekliForm.AcceptButton = tamamButonu;
+                  olcekliForm.CancelButton = iptalButonu;
+                  if (olcekliForm.ShowDialog(this) != DialogResult.OK)
                       return;
-                  List<string> secilenler = checkedListBox.CheckedItems.Cast<string>().ToList<string>();
+                  List<string> secilenler = checkedListBox.CheckedItems.Cast<string>().ToList();
                   if (secilenler.Count == 0)
                       return;
                   this.BeginInvoke(new Action(() =>
                   {
                       this.KomutuBitir();
-                      this._tabloYerlestir = (Action<double, double>)((x, y) =>
+                      this._tabloYerlestir = (x, y) =>
                       {
                           XmlToValnetix.Cizim.Tabaka tabaka = this.cizimPaneli1.TabakaBulVeyaEkle("HACIM_TABLOSU", Color.White, true, false);
                           double yaziYuksekligi = Math.Round(2.5 * XmlToValnetix.Cizim.CizimAyarlari.ProjeOlcegi / 1000.0, 3);
@@ -177,13 +177,13 @@ namespace XmlToValnetix
                                   YaziYuksekligi = yaziYuksekligi,
                                   Tabaka = tabaka
                               };
-                              this.cizimPaneli1.Nesneler.Add((XmlToValnetix.Cizim.CizimNesnesi)tablo);
+                              this.cizimPaneli1.Nesneler.Add(tablo);
                               x = tablo.SagKenar + yaziYuksekligi * 6.0;
                           }
                           this.cizimPaneli1.DegisiklikKaydet();
                           this.cizimPaneli1.Invalidate();
-                          this.KomutIpucu(secilenler.Count.ToString() + " malzeme kübaj tablosu yerleştirildi: " + string.Join(", ", (IEnumerable<string>)secilenler) + ".");
-                      });
+                          this.KomutIpucu(secilenler.Count.ToString() + " malzeme kübaj tablosu yerleştirildi: " + string.Join(", ", secilenler) + ".");
+                      };
                       this.cizimPaneli1.NoktaAlmayaBasla(false);
                       this.cizimPaneli1.Focus();
                       this.KomutIpucu("Malzeme Kübaj Tabloları: ilk tablonun sol üst köşesini tıklayın (Esc: vazgeç).");
@@ -202,7 +202,7 @@ namespace XmlToValnetix
               this.HacimPaneliniAc();
           }
           else
-              this.TabloYerlestirmeyeBasla("Yüzey Hacim Tablosu", (Func<XmlToValnetix.Cizim.HacimTablosuNesnesi>)(() => new XmlToValnetix.Cizim.HacimTablosuNesnesi()));
+              this.TabloYerlestirmeyeBasla("Yüzey Hacim Tablosu", () => new XmlToValnetix.Cizim.HacimTablosuNesnesi());
       }
 
       private void TabloYerlestirmeyeBasla(string ad, Func<XmlToValnetix.Cizim.HacimTablosuNesnesi> olustur)
@@ -213,18 +213,18 @@ namespace XmlToValnetix
       private void TabloYerlestirmeyiAc(string ad, Func<XmlToValnetix.Cizim.HacimTablosuNesnesi> olustur)
       {
           this.KomutuBitir();
-          this._tabloYerlestir = (Action<double, double>)((x, y) =>
+          this._tabloYerlestir = (x, y) =>
           {
               XmlToValnetix.Cizim.HacimTablosuNesnesi tablo = olustur();
               tablo.KonumX = x;
               tablo.KonumY = y;
               tablo.YaziYuksekligi = Math.Round(2.5 * XmlToValnetix.Cizim.CizimAyarlari.ProjeOlcegi / 1000.0, 3);
               tablo.Tabaka = this.cizimPaneli1.TabakaBulVeyaEkle("HACIM_TABLOSU", Color.White, true, false);
-              this.cizimPaneli1.Nesneler.Add((XmlToValnetix.Cizim.CizimNesnesi)tablo);
+              this.cizimPaneli1.Nesneler.Add(tablo);
               this.cizimPaneli1.DegisiklikKaydet();
               this.cizimPaneli1.Invalidate();
               this.KomutIpucu(ad + " yerle\u015ftirildi (" + tablo.SatirSayisi.ToString() + " sat\u0131r). Kaynak de\u011fi\u015fince tablo kendili\u011finden g\u00fcncellenir.");
-          });
+          };
           this.cizimPaneli1.NoktaAlmayaBasla(false);
           this.cizimPaneli1.Focus();
           this.KomutIpucu(ad + ": tablonun sol üst köşesini tıklayın (Esc: vazgeç).");
@@ -240,28 +240,28 @@ namespace XmlToValnetix
       {
           ToolStripMenuItem cizimSirasiMenusu = new ToolStripMenuItem("Çizim Sırası");
           cizimSirasiMenusu.DropDownItems.AddRange(this.CizimSirasiOgeleri(true));
-          this.duzenleMenuItem.DropDownItems.Add((ToolStripItem)new ToolStripSeparator());
-          this.duzenleMenuItem.DropDownItems.Add((ToolStripItem)cizimSirasiMenusu);
+          this.duzenleMenuItem.DropDownItems.Add(new ToolStripSeparator());
+          this.duzenleMenuItem.DropDownItems.Add(cizimSirasiMenusu);
       }
 
       private ToolStripItem[] CizimSirasiOgeleri(bool resimler)
       {
           ToolStripMenuItem oge(string metin, CizimEkrani.DuzenKomutu komut, string ipucu)
           {
-              return new ToolStripMenuItem(metin, (Image)null, (EventHandler)((s, e) => this.KomutBaslat(komut))) { ToolTipText = ipucu };
+              return new ToolStripMenuItem(metin, null, (s, e) => this.KomutBaslat(komut)) { ToolTipText = ipucu };
           }
 
           List<ToolStripItem> list = new List<ToolStripItem>()
           {
-              (ToolStripItem) oge("En Öne Getir", CizimEkrani.DuzenKomutu.EnOneGetir, "Seçili objeleri bütün objelerin üstüne getirir."),
-              (ToolStripItem) oge("En Arkaya Gönder", CizimEkrani.DuzenKomutu.EnArkayaGonder, "Seçili objeleri bütün objelerin altına gönderir."),
-              (ToolStripItem) oge("Bir Kademe Öne", CizimEkrani.DuzenKomutu.BirOne, "Seçili objeleri bir üstlerindeki objenin üstüne alır."),
-              (ToolStripItem) oge("Bir Kademe Arkaya", CizimEkrani.DuzenKomutu.BirArkaya, "Seçili objeleri bir altlarındaki objenin altına alır.")
+              oge("En Öne Getir", CizimEkrani.DuzenKomutu.EnOneGetir, "Seçili objeleri bütün objelerin üstüne getirir."),
+              oge("En Arkaya Gönder", CizimEkrani.DuzenKomutu.EnArkayaGonder, "Seçili objeleri bütün objelerin altına gönderir."),
+              oge("Bir Kademe Öne", CizimEkrani.DuzenKomutu.BirOne, "Seçili objeleri bir üstlerindeki objenin üstüne alır."),
+              oge("Bir Kademe Arkaya", CizimEkrani.DuzenKomutu.BirArkaya, "Seçili objeleri bir altlarındaki objenin altına alır.")
           };
           if (resimler)
           {
-              list.Add((ToolStripItem)new ToolStripSeparator());
-              list.Add((ToolStripItem)new ToolStripMenuItem("Resimleri En Arkaya Gönder", (Image)null, (EventHandler)((s, e) => this.ResimleriArkayaGonder()))
+              list.Add(new ToolStripSeparator());
+              list.Add(new ToolStripMenuItem("Resimleri En Arkaya Gönder", null, (s, e) => this.ResimleriArkayaGonder())
               {
                   ToolTipText = "Çizimdeki bütün raster resimleri (TIF, ECW) objelerin altına gönderir; seçim gerekmez."
               });
@@ -290,7 +290,7 @@ namespace XmlToValnetix
 
       private void ResimleriArkayaGonder()
       {
-          List<XmlToValnetix.Cizim.CizimNesnesi> list = this.cizimPaneli1.Nesneler.OfType<XmlToValnetix.Cizim.RasterResimNesnesi>().Cast<XmlToValnetix.Cizim.CizimNesnesi>().ToList<XmlToValnetix.Cizim.CizimNesnesi>();
+          List<XmlToValnetix.Cizim.CizimNesnesi> list = this.cizimPaneli1.Nesneler.OfType<XmlToValnetix.Cizim.RasterResimNesnesi>().Cast<XmlToValnetix.Cizim.CizimNesnesi>().ToList();
           if (list.Count == 0)
           {
               this.KomutIpucu("Resimleri En Arkaya Gönder: çizimde raster resim yok.");
@@ -308,80 +308,78 @@ namespace XmlToValnetix
       private void BlokMenusunuOlustur()
       {
           ToolStripMenuItem blokMenusu = new ToolStripMenuItem("Blok");
-          ToolStripMenuItem olustur = new ToolStripMenuItem("Blok Oluştur...", (Image)null, (EventHandler)((s, e) => this.KomutBaslat(CizimEkrani.DuzenKomutu.BlokOlustur))) { ToolTipText = "Seçilen objelerden baz noktalı bir blok oluşturur (AutoCAD BLOCK)." };
-          ToolStripMenuItem duzenle = new ToolStripMenuItem("Bloğu Düzenle", (Image)null, (EventHandler)((s, e) => this.KomutBaslat(CizimEkrani.DuzenKomutu.BlokDuzenle))) { ToolTipText = "Seçilen bloğun objelerini yerinde düzenler; çizimin geri kalanı soluk gösterilir (AutoCAD BEDIT). Bloğa çift tıklamak da açar." };
-          ToolStripMenuItem baz = new ToolStripMenuItem("Baz Noktasını Değiştir", (Image)null, (EventHandler)((s, e) => this.BlokBazNoktasiIste((double[])null)));
-          ToolStripMenuItem kaydet = new ToolStripMenuItem("Kaydet ve Kapat", (Image)null, (EventHandler)((s, e) => this.BlokDuzenlemesiniKapat(true, true)));
-          ToolStripMenuItem vazgec = new ToolStripMenuItem("Değişikliklerden Vazgeç", (Image)null, (EventHandler)((s, e) => this.BlokDuzenlemesiniKapat(false, true)));
+          ToolStripMenuItem olustur = new ToolStripMenuItem("Blok Oluştur...", null, (s, e) => this.KomutBaslat(CizimEkrani.DuzenKomutu.BlokOlustur)) { ToolTipText = "Seçilen objelerden baz noktalı bir blok oluşturur (AutoCAD BLOCK)." };
+          ToolStripMenuItem duzenle = new ToolStripMenuItem("Bloğu Düzenle", null, (s, e) => this.KomutBaslat(CizimEkrani.DuzenKomutu.BlokDuzenle)) { ToolTipText = "Seçilen bloğun objelerini yerinde düzenler; çizimin geri kalanı soluk gösterilir (AutoCAD BEDIT). Bloğa çift tıklamak da açar." };
+          ToolStripMenuItem baz = new ToolStripMenuItem("Baz Noktasını Değiştir", null, (s, e) => this.BlokBazNoktasiIste(null));
+          ToolStripMenuItem kaydet = new ToolStripMenuItem("Kaydet ve Kapat", null, (s, e) => this.BlokDuzenlemesiniKapat(true, true));
+          ToolStripMenuItem vazgec = new ToolStripMenuItem("Değişikliklerden Vazgeç", null, (s, e) => this.BlokDuzenlemesiniKapat(false, true));
           blokMenusu.DropDownItems.AddRange(new ToolStripItem[6]
           {
-        (ToolStripItem) olustur,
-        (ToolStripItem) duzenle,
-        (ToolStripItem) new ToolStripSeparator(),
-        (ToolStripItem) baz,
-        (ToolStripItem) kaydet,
-        (ToolStripItem) vazgec
+        olustur,
+        duzenle,
+        new ToolStripSeparator(),
+        baz,
+        kaydet,
+        vazgec
           });
-          blokMenusu.DropDownOpening += (EventHandler)((s, e) =>
+          blokMenusu.DropDownOpening += (s, e) =>
           {
               duzenle.Enabled = !this.BlokDuzenleniyor;
-              bool flag = vazgec.Enabled = this.BlokDuzenleniyor;
-              kaydet.Enabled = flag;
-              baz.Enabled = flag;
-          });
-          this.cizimMenuItem.DropDownItems.Add((ToolStripItem)new ToolStripSeparator());
-          this.cizimMenuItem.DropDownItems.Add((ToolStripItem)blokMenusu);
+              vazgec.Enabled = kaydet.Enabled = baz.Enabled = this.BlokDuzenleniyor;
+          };
+          this.cizimMenuItem.DropDownItems.Add(new ToolStripSeparator());
+          this.cizimMenuItem.DropDownItems.Add(blokMenusu);
           this.cizimPaneli1.UstCizim += new PaintEventHandler(this.BlokUstCizim);
-          this.cizimPaneli1.MouseDoubleClick += (MouseEventHandler)((s, e) =>
+          this.cizimPaneli1.MouseDoubleClick += (s, e) =>
           {
               if (e.Button != MouseButtons.Left || this.BlokDuzenleniyor || !this.EkranBosBekliyor())
                   return;
               double dunyaX;
               double dunyaY;
-              this.cizimPaneli1.Gorunum.EkrandanDunyayaHassas((PointF)e.Location, this.cizimPaneli1.Width, this.cizimPaneli1.Height, out dunyaX, out dunyaY);
-              if (!(this.cizimPaneli1.KaredekiNesne(dunyaX, dunyaY, (Func<XmlToValnetix.Cizim.CizimNesnesi, bool>)null) is XmlToValnetix.Cizim.BlokNesnesi blok))
+              this.cizimPaneli1.Gorunum.EkrandanDunyayaHassas(e.Location, this.cizimPaneli1.Width, this.cizimPaneli1.Height, out dunyaX, out dunyaY);
+              if (!(this.cizimPaneli1.KaredekiNesne(dunyaX, dunyaY, null) is XmlToValnetix.Cizim.BlokNesnesi blok))
                   return;
               this.BlokDuzenlemeyeBasla(blok);
-          });
+          };
       }
 
       private void BlokSagTikOgeleri(ContextMenuStrip menu, List<XmlToValnetix.Cizim.CizimNesnesi> secililer)
       {
           if (this.BlokDuzenleniyor)
           {
-              ToolStripMenuItem kaydetOgesi = new ToolStripMenuItem("Blok Düzenlemesini Kaydet ve Kapat", (Image)null, (EventHandler)((s, e) => this.BlokDuzenlemesiniKapat(true, true)));
+              ToolStripMenuItem kaydetOgesi = new ToolStripMenuItem("Blok Düzenlemesini Kaydet ve Kapat", null, (s, e) => this.BlokDuzenlemesiniKapat(true, true));
               kaydetOgesi.Font = new Font(kaydetOgesi.Font, FontStyle.Bold);
-              menu.Items.Add((ToolStripItem)kaydetOgesi);
-              menu.Items.Add((ToolStripItem)new ToolStripMenuItem("Blok Düzenlemesinden Vazgeç", (Image)null, (EventHandler)((s, e) => this.BlokDuzenlemesiniKapat(false, true))));
-              menu.Items.Add((ToolStripItem)new ToolStripMenuItem("Blok Baz Noktasını Değiştir", (Image)null, (EventHandler)((s, e) => this.BlokBazNoktasiIste((double[])null))));
-              menu.Items.Add((ToolStripItem)new ToolStripSeparator());
+              menu.Items.Add(kaydetOgesi);
+              menu.Items.Add(new ToolStripMenuItem("Blok Düzenlemesinden Vazgeç", null, (s, e) => this.BlokDuzenlemesiniKapat(false, true)));
+              menu.Items.Add(new ToolStripMenuItem("Blok Baz Noktasını Değiştir", null, (s, e) => this.BlokBazNoktasiIste(null)));
+              menu.Items.Add(new ToolStripSeparator());
           }
           else
           {
               XmlToValnetix.Cizim.BlokNesnesi blokNesnesi;
               if (secililer.Count == 1 && (blokNesnesi = secililer[0] as XmlToValnetix.Cizim.BlokNesnesi) != null)
               {
-                  ToolStripMenuItem duzenleOgesi = new ToolStripMenuItem("Bloğu Düzenle", (Image)null, (EventHandler)((s, e) => this.BlokDuzenlemeyeBasla(blokNesnesi)));
+                  ToolStripMenuItem duzenleOgesi = new ToolStripMenuItem("Bloğu Düzenle", null, (s, e) => this.BlokDuzenlemeyeBasla(blokNesnesi));
                   duzenleOgesi.Font = new Font(duzenleOgesi.Font, FontStyle.Bold);
-                  menu.Items.Add((ToolStripItem)duzenleOgesi);
-                  menu.Items.Add((ToolStripItem)new ToolStripSeparator());
+                  menu.Items.Add(duzenleOgesi);
+                  menu.Items.Add(new ToolStripSeparator());
                   return;
               }
               if (secililer.Count <= 0)
                   return;
-              menu.Items.Add((ToolStripItem)new ToolStripMenuItem("Seçilenlerden Blok Oluştur...", (Image)null, (EventHandler)((s, e) => this.KomutBaslat(CizimEkrani.DuzenKomutu.BlokOlustur))));
-              menu.Items.Add((ToolStripItem)new ToolStripSeparator());
+              menu.Items.Add(new ToolStripMenuItem("Seçilenlerden Blok Oluştur...", null, (s, e) => this.KomutBaslat(CizimEkrani.DuzenKomutu.BlokOlustur)));
+              menu.Items.Add(new ToolStripSeparator());
           }
       }
 
       private static bool BlogaGirebilir(XmlToValnetix.Cizim.CizimNesnesi n)
       {
-          return !(n is XmlToValnetix.Cizim.GuzergahNesnesi || n is XmlToValnetix.Cizim.YuzeyNesnesi || n is XmlToValnetix.Cizim.KoridorNesnesi || n is XmlToValnetix.Cizim.BoykesitGorunumNesnesi || n is XmlToValnetix.Cizim.GuzergahEtiketNesnesi || n is XmlToValnetix.Cizim.IYerlesikParcaliNesne) && !object.ReferenceEquals((object)XmlToValnetix.Cizim.NesneDonusumleri.Klonla(n), (object)n);
+          return !(n is XmlToValnetix.Cizim.GuzergahNesnesi || n is XmlToValnetix.Cizim.YuzeyNesnesi || n is XmlToValnetix.Cizim.KoridorNesnesi || n is XmlToValnetix.Cizim.BoykesitGorunumNesnesi || n is XmlToValnetix.Cizim.GuzergahEtiketNesnesi || n is XmlToValnetix.Cizim.IYerlesikParcaliNesne) && !object.ReferenceEquals(XmlToValnetix.Cizim.NesneDonusumleri.Klonla(n), n);
       }
 
       private string YeniBlokAdi()
       {
-          HashSet<string> source = new HashSet<string>(this.TumBloklar().Select<XmlToValnetix.Cizim.BlokNesnesi, string>((Func<XmlToValnetix.Cizim.BlokNesnesi, string>)(b => b.Ad ?? "")), (IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase);
+          HashSet<string> source = new HashSet<string>(this.TumBloklar().Select(b => b.Ad ?? ""), StringComparer.OrdinalIgnoreCase);
           int num = 1;
           while (source.Contains("Blok" + num.ToString()))
               ++num;
@@ -391,28 +389,28 @@ namespace XmlToValnetix
       /// <summary>Çizimdeki (ve varsa düzenlenen bloğun geçici çizimindeki) bütün bloklar.</summary>
       private IEnumerable<XmlToValnetix.Cizim.BlokNesnesi> TumBloklar()
       {
-          IEnumerable<XmlToValnetix.Cizim.CizimNesnesi> nesneler = this.cizimPaneli1.Nesneler.AsEnumerable<XmlToValnetix.Cizim.CizimNesnesi>();
+          IEnumerable<XmlToValnetix.Cizim.CizimNesnesi> nesneler = this.cizimPaneli1.Nesneler.AsEnumerable();
           if (this._blokDuzenlemesi != null)
-              nesneler = nesneler.Concat<XmlToValnetix.Cizim.CizimNesnesi>((IEnumerable<XmlToValnetix.Cizim.CizimNesnesi>)this._blokDuzenlemesi.AnaNesneler);
+              nesneler = nesneler.Concat(this._blokDuzenlemesi.AnaNesneler);
           return CizimEkrani.TumBloklar(nesneler);
       }
 
       private void BlokOlustur(List<XmlToValnetix.Cizim.CizimNesnesi> secili)
       {
-          List<XmlToValnetix.Cizim.CizimNesnesi> list = secili.Where<XmlToValnetix.Cizim.CizimNesnesi>(new Func<XmlToValnetix.Cizim.CizimNesnesi, bool>(CizimEkrani.BlogaGirebilir)).ToList<XmlToValnetix.Cizim.CizimNesnesi>();
+          List<XmlToValnetix.Cizim.CizimNesnesi> list = secili.Where(CizimEkrani.BlogaGirebilir).ToList();
           if (list.Count == 0)
           {
               this.KomutIpucu("Blok Oluştur: seçimde bloğa konabilecek obje yok (güzergah, yüzey, koridor, profil görünümü, tablo gibi objeler bloğa konmaz).");
           }
           else
           {
-              List<double[]> noktalar = list.SelectMany<XmlToValnetix.Cizim.CizimNesnesi, double[]>((Func<XmlToValnetix.Cizim.CizimNesnesi, IEnumerable<double[]>>)(n => n.UcNoktalariTam())).ToList<double[]>();
+              List<double[]> noktalar = list.SelectMany(n => n.UcNoktalariTam()).ToList();
               this._bekleyenBlokOlusturma = new XmlToValnetix.CizimEkrani.BlokOlusturmaAyari()
               {
                   Nesneler = list,
                   Ad = this.YeniBlokAdi(),
-                  BazX = noktalar.Count > 0 ? noktalar.Min<double[]>((Func<double[], double>)(p => p[0])) : 0.0,
-                  BazY = noktalar.Count > 0 ? noktalar.Min<double[]>((Func<double[], double>)(p => p[1])) : 0.0
+                  BazX = noktalar.Count > 0 ? noktalar.Min(p => p[0]) : 0.0,
+                  BazY = noktalar.Count > 0 ? noktalar.Min(p => p[1]) : 0.0
               };
               this.BlokOlusturPenceresiniAc();
           }
