@@ -117,8 +117,8 @@ namespace XmlToValnetix
                       CheckOnClick = true,
                       IntegralHeight = false
                   };
-                  foreach (string str in malzemeler)
-                      checkedListBox.Items.Add(str, true);
+                  foreach (string malzeme in malzemeler)
+                      checkedListBox.Items.Add(malzeme, true);
                   FlowLayoutPanel flowLayoutPanel = new FlowLayoutPanel()
                   {
                       Dock = DockStyle.Bottom,
@@ -251,7 +251,7 @@ namespace XmlToValnetix
               return new ToolStripMenuItem(metin, null, (s, e) => this.KomutBaslat(komut)) { ToolTipText = ipucu };
           }
 
-          List<ToolStripItem> list = new List<ToolStripItem>()
+          List<ToolStripItem> ogeler = new List<ToolStripItem>()
           {
               oge("En Öne Getir", CizimEkrani.DuzenKomutu.EnOneGetir, "Seçili objeleri bütün objelerin üstüne getirir."),
               oge("En Arkaya Gönder", CizimEkrani.DuzenKomutu.EnArkayaGonder, "Seçili objeleri bütün objelerin altına gönderir."),
@@ -260,13 +260,13 @@ namespace XmlToValnetix
           };
           if (resimler)
           {
-              list.Add(new ToolStripSeparator());
-              list.Add(new ToolStripMenuItem("Resimleri En Arkaya Gönder", null, (s, e) => this.ResimleriArkayaGonder())
+              ogeler.Add(new ToolStripSeparator());
+              ogeler.Add(new ToolStripMenuItem("Resimleri En Arkaya Gönder", null, (s, e) => this.ResimleriArkayaGonder())
               {
                   ToolTipText = "Çizimdeki bütün raster resimleri (TIF, ECW) objelerin altına gönderir; seçim gerekmez."
               });
           }
-          return list.ToArray();
+          return ogeler.ToArray();
       }
 
       private void CizimSirasiUygula(List<XmlToValnetix.Cizim.CizimNesnesi> nesneler, CizimEkrani.DuzenKomutu komut)
@@ -283,23 +283,23 @@ namespace XmlToValnetix
           }
           else
               sira = XmlToValnetix.Cizim.CizimPaneli.CizimSirasi.BirOne;
-          bool flag = this.cizimPaneli1.CizimSirasiniDegistir(nesneler, sira);
+          bool degisti = this.cizimPaneli1.CizimSirasiniDegistir(nesneler, sira);
           this.cizimPaneli1.DegisiklikKaydet();
-          this.KomutIpucu(CizimEkrani.KomutAdlari[komut] + ": " + (flag ? nesneler.Count.ToString() + " obje (geri almak için Ctrl+Z)." : "sıra zaten öyle."));
+          this.KomutIpucu(CizimEkrani.KomutAdlari[komut] + ": " + (degisti ? nesneler.Count.ToString() + " obje (geri almak için Ctrl+Z)." : "sıra zaten öyle."));
       }
 
       private void ResimleriArkayaGonder()
       {
-          List<XmlToValnetix.Cizim.CizimNesnesi> list = this.cizimPaneli1.Nesneler.OfType<XmlToValnetix.Cizim.RasterResimNesnesi>().Cast<XmlToValnetix.Cizim.CizimNesnesi>().ToList();
-          if (list.Count == 0)
+          List<XmlToValnetix.Cizim.CizimNesnesi> resimler = this.cizimPaneli1.Nesneler.OfType<XmlToValnetix.Cizim.RasterResimNesnesi>().Cast<XmlToValnetix.Cizim.CizimNesnesi>().ToList();
+          if (resimler.Count == 0)
           {
               this.KomutIpucu("Resimleri En Arkaya Gönder: çizimde raster resim yok.");
           }
           else
           {
-              bool flag = this.cizimPaneli1.CizimSirasiniDegistir(list, XmlToValnetix.Cizim.CizimPaneli.CizimSirasi.EnArkaya);
+              bool degisti = this.cizimPaneli1.CizimSirasiniDegistir(resimler, XmlToValnetix.Cizim.CizimPaneli.CizimSirasi.EnArkaya);
               this.cizimPaneli1.DegisiklikKaydet();
-              this.KomutIpucu("Resimleri En Arkaya Gönder: " + (flag ? list.Count.ToString() + " resim objelerin altına gönderildi." : "resimler zaten en arkada."));
+              this.KomutIpucu("Resimleri En Arkaya Gönder: " + (degisti ? resimler.Count.ToString() + " resim objelerin altına gönderildi." : "resimler zaten en arkada."));
           }
       }
 
@@ -379,11 +379,11 @@ namespace XmlToValnetix
 
       private string YeniBlokAdi()
       {
-          HashSet<string> source = new HashSet<string>(this.TumBloklar().Select(b => b.Ad ?? ""), StringComparer.OrdinalIgnoreCase);
-          int num = 1;
-          while (source.Contains("Blok" + num.ToString()))
-              ++num;
-          return "Blok" + num.ToString();
+          HashSet<string> adlar = new HashSet<string>(this.TumBloklar().Select(b => b.Ad ?? ""), StringComparer.OrdinalIgnoreCase);
+          int no = 1;
+          while (adlar.Contains("Blok" + no.ToString()))
+              ++no;
+          return "Blok" + no.ToString();
       }
 
       /// <summary>Çizimdeki (ve varsa düzenlenen bloğun geçici çizimindeki) bütün bloklar.</summary>
@@ -397,17 +397,17 @@ namespace XmlToValnetix
 
       private void BlokOlustur(List<XmlToValnetix.Cizim.CizimNesnesi> secili)
       {
-          List<XmlToValnetix.Cizim.CizimNesnesi> list = secili.Where(CizimEkrani.BlogaGirebilir).ToList();
-          if (list.Count == 0)
+          List<XmlToValnetix.Cizim.CizimNesnesi> uygunlar = secili.Where(CizimEkrani.BlogaGirebilir).ToList();
+          if (uygunlar.Count == 0)
           {
               this.KomutIpucu("Blok Oluştur: seçimde bloğa konabilecek obje yok (güzergah, yüzey, koridor, profil görünümü, tablo gibi objeler bloğa konmaz).");
           }
           else
           {
-              List<double[]> noktalar = list.SelectMany(n => n.UcNoktalariTam()).ToList();
+              List<double[]> noktalar = uygunlar.SelectMany(n => n.UcNoktalariTam()).ToList();
               this._bekleyenBlokOlusturma = new XmlToValnetix.CizimEkrani.BlokOlusturmaAyari()
               {
-                  Nesneler = list,
+                  Nesneler = uygunlar,
                   Ad = this.YeniBlokAdi(),
                   BazX = noktalar.Count > 0 ? noktalar.Min(p => p[0]) : 0.0,
                   BazY = noktalar.Count > 0 ? noktalar.Min(p => p[1]) : 0.0
