@@ -27,13 +27,14 @@ namespace XmlToValnetix
         public string GorunumAdi => _adKutu.Text.Trim();
         /// <summary>Proje hattı çizilsin mi?</summary>
         public bool ProjeHatti => _projeKutu.Checked;
-        /// <summary>Seçili yüzey boykesitlerinin adları (tümü seçiliyse boş).</summary>
+        /// <summary>Seçili yüzey boykesitlerinin adları (tümü seçiliyse boş, hiçbiri seçili değilse ";").</summary>
         public string Boykesitler
         {
             get
             {
                 return _boykesitListesi.CheckedItems.Count == _boykesitListesi.Items.Count
                     ? ""
+                    : _boykesitListesi.CheckedItems.Count == 0 ? ";"
                     : string.Join(";", _boykesitListesi.CheckedItems.Cast<string>());
             }
         }

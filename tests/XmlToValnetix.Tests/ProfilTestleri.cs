@@ -114,6 +114,27 @@ namespace XmlToValnetix.Tests
             Assert.Equal(60.0, b.BitisKm, 6);
         }
 
+        // Yerleştirme formunda boykesitlerin hepsinin işareti kaldırılınca görünüm hiçbirini çizmez, biri işaretliyse yalnız onu.
+        [Fact]
+        public void ProfilGorunumuYalnizIsaretliBoykesitleriCizer()
+        {
+            Arayuz.Calistir(() =>
+            {
+                var g = DogruGuzergah();
+                g.Boykesitler.Add(new YuzeyBoykesiti { Ad = "Mevcut" });
+                g.Boykesitler.Add(new YuzeyBoykesiti { Ad = "Kazı" });
+                using (var form = new ProfilGorunumuForm(new List<CizimNesnesi> { g }, g, null))
+                {
+                    var liste = form.Controls.OfType<System.Windows.Forms.CheckedListBox>().Single();
+                    liste.SetItemChecked(0, false);
+                    liste.SetItemChecked(1, false);
+                    Assert.Empty(new BoykesitGorunumNesnesi(form.Guzergah) { Boykesitler = form.Boykesitler }.CizilenBoykesitler());
+                    liste.SetItemChecked(1, true);
+                    Assert.Equal("Kazı", new BoykesitGorunumNesnesi(form.Guzergah) { Boykesitler = form.Boykesitler }.CizilenBoykesitler().Single().Ad);
+                }
+            });
+        }
+
         // Profil görünümünün "Proje Kotu" bandı (10 m aralık, 4 ondalık) kotları çizicinin proje hattından okur.
         // Kurp başı kotu 102 - 0.02·20 = 101.6. Km 90'da x = 10: 101.6 + 0.02·10 - 0.03·10²/(2·40) = 101.7625;
         // PVI'de orta ordinat A·L/8 = 0.03·40/8 = 0.15 → 101.85. Kurbun dışında eğim doğrusu: km 150'de

@@ -35,7 +35,7 @@ namespace XmlToValnetix.Cizim
         public bool KotOtomatik { get; set; } = true;
 
         [System.ComponentModel.Category("Profiller"), System.ComponentModel.DisplayName("Yüzey Boykesitleri"),
-         System.ComponentModel.Description("Çizilecek yüzey boykesitlerinin adları (';' ile ayrılır). Boş: güzergahın bütün yüzey boykesitleri.")]
+         System.ComponentModel.Description("Çizilecek yüzey boykesitlerinin adları (';' ile ayrılır). Boş: güzergahın bütün yüzey boykesitleri; ';': hiçbiri.")]
         public string Boykesitler { get; set; } = "";
 
         [System.ComponentModel.Category("Profiller"), System.ComponentModel.DisplayName("Proje Hattı"),
@@ -127,7 +127,7 @@ namespace XmlToValnetix.Cizim
         public List<YuzeyBoykesiti> CizilenBoykesitler()
         {
             var adlar = (Boykesitler ?? "").Split(';').Select(a => a.Trim()).Where(a => a.Length > 0).ToList();
-            return Guzergah.Boykesitler.Where(b => adlar.Count == 0 || adlar.Contains(b.Ad)).ToList();
+            return Guzergah.Boykesitler.Where(b => string.IsNullOrWhiteSpace(Boykesitler) || adlar.Contains(b.Ad)).ToList();
         }
 
         /// <summary>Oto-ızgara: [pencereXMin, pencereYMin, pencereXMax, pencereYMax, altKot, ustKot, km0, km1].</summary>
